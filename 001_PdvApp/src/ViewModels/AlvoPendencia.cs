@@ -1,0 +1,3 @@
+namespace Pdv.App.ViewModels;
+
+public sealed record AlvoPendencia(string Campo, int? NItem = null);

@@ -1,0 +1,12 @@
+using Avalonia.Controls;
+using Pdv.App.ViewModels;
+
+namespace Pdv.App.Views;
+
+public partial class RecebimentoAntigoWindow : Window
+{
+    /// <summary>
+    /// Loads the XAML layout and wires CampoCliente and CampoApenasVencidos fields.
+    /// </summary>
+    public RecebimentoAntigoWindow() => InitializeComponent();
+}

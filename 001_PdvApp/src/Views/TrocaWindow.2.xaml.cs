@@ -1,0 +1,18 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.Markup.Xaml;
+using Pdv.App.ViewModels;
+
+namespace Pdv.App.Views
+{
+    public partial class TrocaWindow : Window
+    {
+        public TrocaWindow()
+        {
+            // Loads the markup, which also creates its own TrocaViewModel data context.
+            AvaloniaXamlLoader.Load(this);
+        }
+    }
+}

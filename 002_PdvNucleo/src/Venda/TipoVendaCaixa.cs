@@ -1,0 +1,10 @@
+namespace Pdv.Nucleo.Venda;
+
+public enum TipoVendaCaixa
+{
+    Todos,
+    NaoFiscal,
+    Nfce,
+    Sat,
+    Nfe
+}
