@@ -871,9 +871,8 @@ public sealed class FechamentoRepositorio
 /// <param name="Fechamento">A hora do fechamento (o proximo registro de
 /// fechamento do mesmo caixa), ou nula com o caixa ainda aberto.</param>
 /// <param name="CodUsuario">O operador que abriu o caixa.</param>
-/// <param name="Login">O login do operador.</param>
-public sealed record AberturaParaReimpressao(
-    DateTime Abertura, DateTime? Fechamento, int CodUsuario, string Login)
+/// <param name="Usuario">O login do operador.</param>
+public sealed partial record AberturaParaReimpressao
 {
     /// <summary>
     /// O rotulo da opcao de reimpressao: a abertura e o fechamento, ou

@@ -9,6 +9,12 @@ public sealed class ParametrosNaoEncontradosException : System.Exception
     /// The name of the table with no matching row.
     /// </summary>
     public string Tabela { get; }
+
+    public ParametrosNaoEncontradosException(string tabela, int codEmpresa, int codLoja, int? numPdv)
+        : base($"Nenhum registro em {tabela} para a empresa {codEmpresa}, loja {codLoja}" + (numPdv is null ? "." : $", PDV {numPdv}."))
+    {
+        Tabela = tabela;
+    }
 }
 
 /// <summary>
@@ -24,4 +30,11 @@ public sealed class ParametrosAmbiguosException : System.Exception
     /// The id of each repeated row, or "?" where the row had no id.
     /// </summary>
     public System.Collections.Generic.IReadOnlyList<string> Ids { get; }
+
+    public ParametrosAmbiguosException(string tabela, int codEmpresa, int codLoja, int? numPdv, System.Collections.Generic.IReadOnlyList<string> ids)
+        : base($"Mais de um registro em {tabela} para a empresa {codEmpresa}, loja {codLoja}" + (numPdv is null ? "" : $", PDV {numPdv}") + $" (ids {string.Join(", ", ids)}).")
+    {
+        Tabela = tabela;
+        Ids = ids;
+    }
 }
