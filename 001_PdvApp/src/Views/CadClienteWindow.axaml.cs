@@ -23,6 +23,7 @@ public partial class CadClienteWindow : Window
     public CadClienteWindow()
     {
         InitializeComponent();
+        CampoCidade.AsyncPopulator = BuscarCidadesAsync;
         // Focus is set on Opened because controls cannot take focus before the window is shown.
         Opened += AoAbrir;
     }

@@ -16,6 +16,8 @@ public partial class FuncoesCaixaWindow : Window
 {
     private FuncoesCaixaViewModel? Vm => DataContext as FuncoesCaixaViewModel;
 
+    public FuncoesCaixaWindow() => InitializeComponent();
+
     /// <summary>
     /// Async void because it is an event handler. Any exception from the awaited call ends up on
     /// the UI dispatcher instead of going back to a caller.
