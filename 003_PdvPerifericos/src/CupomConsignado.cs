@@ -67,15 +67,15 @@ public static class CupomConsignado
         if (comCabecalhoTexto)
         {
             var cabecalho = ComprovanteCaixa.Cabecalho(loja);
-            linhas.Add(new LinhaCupom(cabecalho[0], centrada: true, negrito: true));
-            foreach (var l in cabecalho.Skip(1)) linhas.Add(new LinhaCupom(l, centrada: true));
+            linhas.Add(new LinhaCupom(cabecalho[0], Centrada: true, Negrito: true));
+            foreach (var l in cabecalho.Skip(1)) linhas.Add(new LinhaCupom(l, Centrada: true));
             linhas.Add(new LinhaCupom(""));
         }
 
         linhas.Add(new LinhaCupom(Tracos()));
-        linhas.Add(new LinhaCupom($"Data Consignado: {d.DataConsignado.ToString("dd/MM/yyyy", PtBr)}", centrada: true));
+        linhas.Add(new LinhaCupom($"Data Consignado: {d.DataConsignado.ToString("dd/MM/yyyy", PtBr)}", Centrada: true));
         linhas.Add(new LinhaCupom(Tracos()));
-        linhas.Add(new LinhaCupom("CONSIGNADO", centrada: true, negrito: true));
+        linhas.Add(new LinhaCupom("CONSIGNADO", Centrada: true, Negrito: true));
         linhas.Add(new LinhaCupom(Tracos()));
         linhas.Add(new LinhaCupom(""));
 
@@ -83,8 +83,8 @@ public static class CupomConsignado
         // os já devolvidos ficam fora do cupom.
         var impressos = ItensImpressos(d);
 
-        linhas.Add(new LinhaCupom("Descricao", negrito: true));
-        linhas.Add(new LinhaCupom(CabecalhoColunas(), negrito: true));
+        linhas.Add(new LinhaCupom("Descricao", Negrito: true));
+        linhas.Add(new LinhaCupom(CabecalhoColunas(), Negrito: true));
         linhas.Add(new LinhaCupom(Tracos()));
         foreach (var item in impressos)
         {
@@ -115,13 +115,13 @@ public static class CupomConsignado
         linhas.Add(new LinhaCupom(""));
 
         linhas.Add(new LinhaCupom(Tracos()));
-        linhas.Add(new LinhaCupom($"Consignado nº {d.NumConsignado.ToString(PtBr)}", centrada: true, negrito: true));
-        linhas.Add(new LinhaCupom($"Nº Caixa: {d.NumCaixa.ToString(PtBr)}", centrada: true));
-        linhas.Add(new LinhaCupom($"Emissao: {d.Emissao.ToString("dd/MM/yyyy HH:mm", PtBr)}", centrada: true));
+        linhas.Add(new LinhaCupom($"Consignado nº {d.NumConsignado.ToString(PtBr)}", Centrada: true, Negrito: true));
+        linhas.Add(new LinhaCupom($"Nº Caixa: {d.NumCaixa.ToString(PtBr)}", Centrada: true));
+        linhas.Add(new LinhaCupom($"Emissao: {d.Emissao.ToString("dd/MM/yyyy HH:mm", PtBr)}", Centrada: true));
         // A blank seller name prints no line at all, not an empty "Vendedor:" line.
         if (d.Vendedor.Trim().Length > 0)
             foreach (var p in Fatiar($"Vendedor: {d.Vendedor.Trim()}", Largura))
-                linhas.Add(new LinhaCupom(p, centrada: true));
+                linhas.Add(new LinhaCupom(p, Centrada: true));
 
         linhas.Add(new LinhaCupom(""));
         linhas.Add(new LinhaCupom(""));
@@ -295,13 +295,13 @@ public static class CupomConsignado
         const float meio = 105.9f;
         const float martaf = 47.1f;          // coluna do texto ao lado do logo
 
-        doc.LogoEm(caminhoLogo, 5f, 10f, 41f, 14f, centroH: false);
-        doc.Em(loja.RazaoSocial, martaf, 13.5f, 9f, negrito: true, negativo: false, centroH: false);
+        doc.LogoEm(caminhoLogo, 5f, 10f, 41f, 14f);
+        doc.Em(loja.RazaoSocial, martaf, 13.5f, 9f, negrito: true);
         doc.EmCentro($"CNPJ: {loja.Cnpj}", meio, 49f, 13.5f, 6.75f, false, false);
         if (loja.Fantasia.Trim().Length > 0)
-            doc.EmDireita(loja.Fantasia.Trim(), ValorTotal, 13.5f, 9f, negrito: true, negativo: false);
+            doc.EmDireita(loja.Fantasia.Trim(), ValorTotal, 13.5f, 9f, negrito: true);
         var endereco = $"{loja.Endereco}, {loja.Numero} {loja.Complemento}".TrimEnd();
-        doc.Em(endereco, martaf, 18.2f, 6.75f, false, false, centroH: false);
+        doc.Em(endereco, martaf, 18.2f, 6.75f, false, false);
         doc.EmCentro($"Bairro: {loja.Bairro}  CEP: {loja.Cep}", meio, 49f, 18.2f, 6.75f, false, false);
         doc.EmDireita($"{loja.Cidade}/{loja.Uf}", ValorTotal, 18.2f, 6.75f, false, false);
         if (loja.Telefone.Trim().Length > 0)
@@ -310,21 +310,21 @@ public static class CupomConsignado
             doc.EmCentro($"Celular: {loja.Celular.Trim()}", 106f, 76f, 22f, 6.75f, false, false);
         // The page counter only prints when there is more than one page.
         if (totalPaginas > 1)
-            doc.EmDireita($"{pagina} / {totalPaginas}", ValorTotal, 22.5f, 6.75f, negrito: true, negativo: false);
+            doc.EmDireita($"{pagina} / {totalPaginas}", ValorTotal, 22.5f, 6.75f, negrito: true);
         doc.ReguaEm(24.5f, 0.25f);
 
         // o título CONSIGNADO centralizado em 198 mm de largura.
-        doc.EmCentro("CONSIGNADO", M, 198f, 29f, 9.75f, negrito: true, negativo: false);
+        doc.EmCentro("CONSIGNADO", M, 198f, 29f, 9.75f, negrito: true);
 
         doc.ReguaEm(30.8f, 0.25f);
-        doc.Em("Código", ColCodigo, 39.6f, 7f, negrito: true, negativo: false);
-        doc.Em("Descrição", ColDescricao, 39.6f, 7f, negrito: true, negativo: false);
-        doc.Em("Marca / Ref", ColMarca, 39.6f, 7f, negrito: true, negativo: false);
-        doc.EmDireita("Qtd", ColQtd, 39.6f, 7f, negrito: true, negativo: false);
-        doc.Em("Un", ColUnidade, 39.6f, 7f, negrito: true, negativo: false);
-        doc.EmDireita("Vl. Unit", ColUnitario, 39.6f, 7f, negrito: true, negativo: false);
-        doc.EmDireita("Vl. Desc", ColDesconto, 39.6f, 7f, negrito: true, negativo: false);
-        doc.EmDireita("Vl. Total", ValorTotal, 39.6f, 7f, negrito: true, negativo: false);
+        doc.Em("Código", ColCodigo, 39.6f, 7f, negrito: true);
+        doc.Em("Descrição", ColDescricao, 39.6f, 7f, negrito: true);
+        doc.Em("Marca / Ref", ColMarca, 39.6f, 7f, negrito: true);
+        doc.EmDireita("Qtd", ColQtd, 39.6f, 7f, negrito: true);
+        doc.Em("Un", ColUnidade, 39.6f, 7f, negrito: true);
+        doc.EmDireita("Vl. Unit", ColUnitario, 39.6f, 7f, negrito: true);
+        doc.EmDireita("Vl. Desc", ColDesconto, 39.6f, 7f, negrito: true);
+        doc.EmDireita("Vl. Total", ValorTotal, 39.6f, 7f, negrito: true);
         doc.ReguaEm(41.1f, 0.25f);
     }
 
@@ -333,11 +333,11 @@ public static class CupomConsignado
     {
         // a linha do item tem 5 mm, e o texto corre um pouco abaixo do topo dela.
         var a = y + 3.5f;
-        doc.Em(item.CodInterno.Trim(), ColCodigo, a, 6.75f, false, false, centroH: false);
+        doc.Em(item.CodInterno.Trim(), ColCodigo, a, 6.75f, false, false);
         doc.EmCortado(item.Descricao.Trim(), ColDescricao, a, LarguraDescricao, 8.25f, false);
         doc.EmCortado(item.Marca.Trim(), ColMarca, a, 36f, 6.75f, false);
         doc.EmDireita(Quantidade(item.Saldo), ColQtd, a, 6.75f, false, false);
-        doc.Em(item.Unidade.Trim(), ColUnidade, a, 6.75f, false, false, centroH: false);
+        doc.Em(item.Unidade.Trim(), ColUnidade, a, 6.75f, false, false);
         doc.EmDireita(Moeda(item.ValUnitarioBruto), ColUnitario, a, 6.75f, false, false);
         doc.EmDireita(Moeda(DescontoDaLinha(item)), ColDesconto, a, 6.75f, false, false);
         doc.EmDireita(Moeda(item.Total), ValorTotal, a, 6.75f, true, false);
@@ -359,15 +359,15 @@ public static class CupomConsignado
         Total(doc, "Desconto", d.Desconto > 0 ? "-" + Moeda(d.Desconto) : Moeda(0m), y + 18f);
         Total(doc, "Acréscimo", d.Acrescimo > 0 ? Moeda(d.Acrescimo) : Moeda(0m), y + 22.2f);
 
-        doc.Em("Valor a Pagar", RotuloTotal, y + 26.6f, 9f, negrito: true, negativo: false, centroH: false);
-        doc.EmDireita(Moeda(d.ValorTotal), ValorTotal, y + 26.6f, 10f, negrito: true, negativo: false);
+        doc.Em("Valor a Pagar", RotuloTotal, y + 26.6f, 9f, negrito: true);
+        doc.EmDireita(Moeda(d.ValorTotal), ValorTotal, y + 26.6f, 10f, negrito: true);
 
         // o cliente fica à esquerda dos totalizadores; cada parte do endereço
         // em sua própria linha.
         if (d.NomeCliente.Trim().Length > 0)
             doc.EmCortado($"NOME: {d.NomeCliente.Trim()}", ColCliente, y + 5f, 58f, 8.25f, true);
         if (d.CpfCnpjCliente.Trim().Length > 0)
-            doc.Em($"CPF/CNPJ: {d.CpfCnpjCliente.Trim()}", ColCpf, y + 5f, 8.25f, false, false, centroH: false);
+            doc.Em($"CPF/CNPJ: {d.CpfCnpjCliente.Trim()}", ColCpf, y + 5f, 8.25f, false, false);
         if (d.EnderecoCliente is { } end)
         {
             if (end.Endereco.Trim().Length > 0)
@@ -376,17 +376,17 @@ public static class CupomConsignado
                 doc.EmCortado($"Nº: {end.Numero.Trim()}   {end.Complemento.Trim()}".TrimEnd(),
                     ColCliente, y + 13.8f, 80f, 8.25f, false);
             if (end.Cep.Trim().Length > 0)
-                doc.Em($"CEP: {end.Cep.Trim()}", ColCep, y + 13.8f, 8.25f, false, false, centroH: false);
+                doc.Em($"CEP: {end.Cep.Trim()}", ColCep, y + 13.8f, 8.25f, false, false);
             if (end.Bairro.Trim().Length > 0)
                 doc.EmCortado($"BAIRRO: {end.Bairro.Trim()}", ColCliente, y + 18.2f, 119f, 8.25f, false);
             if (end.Cidade.Trim().Length > 0)
                 doc.EmCortado($"CIDADE/UF: {end.Cidade.Trim()}/{end.Uf.Trim()}", ColCliente, y + 22.6f, 119f, 8.25f, false);
             if (end.Telefone.Trim().Length > 0)
                 doc.Em($"TELEFONE: {end.Telefone.Trim()}", ColCliente, y + 27f, 8.25f,
-                    false, false, centroH: false);
+                    false, false);
             if (end.Celular.Trim().Length > 0)
                 doc.Em($"CELULAR: {end.Celular.Trim()}", ColCpf, y + 27f, 8.25f,
-                    false, false, centroH: false);
+                    false, false);
         }
 
         // o bloco de assinatura: o traço e, abaixo dele, o nome do cliente centralizado
@@ -400,7 +400,7 @@ public static class CupomConsignado
 
     private static void Total(DocumentoA4 doc, string rotulo, string valor, float y)
     {
-        doc.Em(rotulo, RotuloTotal, y, 8.25f, false, false, centroH: false);
+        doc.Em(rotulo, RotuloTotal, y, 8.25f, false, false);
         doc.EmDireita(valor, ValorTotal, y, 8.25f, false, false);
     }
 
@@ -416,7 +416,7 @@ public static class CupomConsignado
         // a linha do número desce junto com as linhas extras da observação.
         var yNum = y + 10f + Math.Max(0, observacao.Count - 1) * AlturaLinhaObs;
         doc.EmCentro($"Consignado nº {d.NumConsignado.ToString(PtBr)}", 10.2f,
-            64.7f, yNum, 9.75f, negrito: true, negativo: false);
+            64.7f, yNum, 9.75f, negrito: true);
         doc.EmCentro($"Emissao: {d.Emissao.ToString("dd/MM/yyyy HH:mm", PtBr)}",
             75.8f, 58.8f, yNum, 8f, false, false);
         // The cash register number is padded to three digits, so 7 → "007".

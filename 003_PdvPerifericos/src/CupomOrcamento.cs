@@ -56,19 +56,19 @@ public static class CupomOrcamento
         if (comCabecalhoTexto)
         {
             var cab = ComprovanteCaixa.Cabecalho(loja);
-            l.Add(new LinhaCupom(cab[0], negrito: true, centro: true));
+            l.Add(new LinhaCupom(cab[0], Negrito: true, Centrada: true));
             foreach (var t in cab.Skip(1))
-                l.Add(new LinhaCupom(t, centro: true));
+                l.Add(new LinhaCupom(t, Centrada: true));
             l.Add(new LinhaCupom(""));
         }
         l.Add(new LinhaCupom(Tracos()));
-        l.Add(new LinhaCupom(d.TituloBobina, negrito: true, centro: true));
+        l.Add(new LinhaCupom(d.TituloBobina, Negrito: true, Centrada: true));
         l.Add(new LinhaCupom(Tracos()));
         if (d.Validade is { } validade)
-            l.Add(new LinhaCupom("Validade Proposta: " + validade.ToString("dd/MM/yyyy", PtBr), centro: true));
+            l.Add(new LinhaCupom("Validade Proposta: " + validade.ToString("dd/MM/yyyy", PtBr), Centrada: true));
         l.Add(new LinhaCupom(""));
-        l.Add(new LinhaCupom("Descricao", negrito: true));
-        l.Add(new LinhaCupom(CabecalhoColunas(), negrito: true));
+        l.Add(new LinhaCupom("Descricao", Negrito: true));
+        l.Add(new LinhaCupom(CabecalhoColunas(), Negrito: true));
         l.Add(new LinhaCupom(Tracos()));
         foreach (var item in d.Itens)
         {
@@ -96,17 +96,17 @@ public static class CupomOrcamento
         l.Add(new LinhaCupom(""));
         l.Add(new LinhaCupom(""));
         l.Add(new LinhaCupom(""));
-        l.Add(new LinhaCupom(Total("Valor a Pagar", Dinheiro(d.ValorAPagar)), negrito: true));
+        l.Add(new LinhaCupom(Total("Valor a Pagar", Dinheiro(d.ValorAPagar)), Negrito: true));
         if (d.Formas is { Count: > 0 } formas)
         {
             l.Add(new LinhaCupom(""));
-            l.Add(new LinhaCupom("FORMA / VALOR PAGO", negrito: true));
+            l.Add(new LinhaCupom("FORMA / VALOR PAGO", Negrito: true));
             foreach (var f in formas)
                 l.Add(new LinhaCupom(Total(RotuloForma(f.DesForma, Dinheiro(f.ValRecebido)),
                     Dinheiro(f.ValRecebido))));
             l.Add(new LinhaCupom(""));
             l.Add(new LinhaCupom(Total("Total Pagamento", Dinheiro(d.TotalPago))));
-            l.Add(new LinhaCupom(Total("Troco", Dinheiro(d.Troco)), negrito: true));
+            l.Add(new LinhaCupom(Total("Troco", Dinheiro(d.Troco)), Negrito: true));
             // Only due dates on a later day than the emission are listed as instalments. A payment
             // due on the emission day is left out, and the list is sorted by due date.
             var parcelas = formas.Where(f => f.DtaVencimento.Date > d.Emissao.Date)
@@ -114,7 +114,7 @@ public static class CupomOrcamento
             if (parcelas.Count > 0)
             {
                 l.Add(new LinhaCupom(""));
-                l.Add(new LinhaCupom("Datas Vencimento Parcelas", negrito: true));
+                l.Add(new LinhaCupom("Datas Vencimento Parcelas", Negrito: true));
                 foreach (var f in parcelas)
                 {
                     var direita = f.DtaVencimento.ToString("dd/MM/yyyy", PtBr) + "  " + Dinheiro(f.ValRecebido);
@@ -124,16 +124,16 @@ public static class CupomOrcamento
         }
         l.Add(new LinhaCupom(""));
         l.Add(new LinhaCupom(Tracos()));
-        l.Add(new LinhaCupom(d.RotuloNumero + d.NumOrcamento.ToString(PtBr), negrito: true, centro: true));
-        l.Add(new LinhaCupom("Nº Caixa: " + d.NumCaixa.ToString(PtBr), centro: true));
+        l.Add(new LinhaCupom(d.RotuloNumero + d.NumOrcamento.ToString(PtBr), Negrito: true, Centrada: true));
+        l.Add(new LinhaCupom("Nº Caixa: " + d.NumCaixa.ToString(PtBr), Centrada: true));
         if (d.DataDocumento is { } docData)
-            l.Add(new LinhaCupom("Data Pré Venda: " + docData.ToString("dd/MM/yyyy", PtBr), centro: true));
-        l.Add(new LinhaCupom("Emissao: " + d.Emissao.ToString("dd/MM/yyyy HH:mm", PtBr), centro: true));
+            l.Add(new LinhaCupom("Data Pré Venda: " + docData.ToString("dd/MM/yyyy", PtBr), Centrada: true));
+        l.Add(new LinhaCupom("Emissao: " + d.Emissao.ToString("dd/MM/yyyy HH:mm", PtBr), Centrada: true));
         // Vendedor, NomeCliente, CpfCnpjCliente and the address fields are trimmed and not
         // null-checked here, so they must not be null.
         if (d.Vendedor.Trim().Length > 0)
             foreach (var t in Fatiar("Vendedor: " + d.Vendedor.Trim(), Largura))
-                l.Add(new LinhaCupom(t, centro: true));
+                l.Add(new LinhaCupom(t, Centrada: true));
         l.Add(new LinhaCupom(""));
         l.Add(new LinhaCupom(""));
         l.Add(new LinhaCupom(Tracos()));
@@ -332,7 +332,7 @@ public static class CupomOrcamento
     {
         var linha = y + 3.5f;
         doc.Em(item.CodInterno.Trim(), ColCodigo, linha, 6.75f);
-        doc.EmCortado(item.Descricao.Trim(), ColDescricao, linha, LarguraDescricao);
+        doc.EmCortado(item.Descricao.Trim(), ColDescricao, linha, LarguraDescricao, 8.25f);
         doc.EmDireita(Quantidade(item.Qtd), ColQtd, linha, 6.75f);
         doc.Em(item.Unidade.Trim(), ColUnidade, linha, 6.75f);
         doc.EmDireita(Moeda(item.ValUnitario), ColUnitario, linha, 6.75f);
@@ -352,21 +352,21 @@ public static class CupomOrcamento
         doc.EmDireita(Moeda(d.ValorAPagar), ColTotal, y + 26.6f, 10f, negrito: true);
         // Unlike the text receipt, each customer field here prints independently of the name.
         if (d.NomeCliente.Trim().Length > 0)
-            doc.EmCortado("NOME: " + d.NomeCliente.Trim(), ColCliente, y + 5, 58, negrito: true);
+            doc.EmCortado("NOME: " + d.NomeCliente.Trim(), ColCliente, y + 5, 58, 8.25f, negrito: true);
         if (d.CpfCnpjCliente.Trim().Length > 0)
             doc.Em("CPF/CNPJ: " + d.CpfCnpjCliente.Trim(), ColCpf, y + 5, 8.25f);
         if (d.EnderecoCliente is { } end)
         {
             if (end.Endereco.Trim().Length > 0)
-                doc.EmCortado("ENDEREÇO: " + end.Endereco.Trim(), ColCliente, y + 9.4f, 119);
+                doc.EmCortado("ENDEREÇO: " + end.Endereco.Trim(), ColCliente, y + 9.4f, 119, 8.25f);
             if (end.Numero.Trim().Length > 0)
-                doc.EmCortado(("Nº: " + end.Numero.Trim() + "   " + end.Complemento.Trim()).TrimEnd(), ColCliente, y + 13.8f, 80);
+                doc.EmCortado(("Nº: " + end.Numero.Trim() + "   " + end.Complemento.Trim()).TrimEnd(), ColCliente, y + 13.8f, 80, 8.25f);
             if (end.Cep.Trim().Length > 0)
                 doc.Em("CEP: " + end.Cep.Trim(), ColCep, y + 13.8f, 8.25f);
             if (end.Bairro.Trim().Length > 0)
-                doc.EmCortado("BAIRRO: " + end.Bairro.Trim(), ColCliente, y + 18.2f, 119);
+                doc.EmCortado("BAIRRO: " + end.Bairro.Trim(), ColCliente, y + 18.2f, 119, 8.25f);
             if (end.Cidade.Trim().Length > 0)
-                doc.EmCortado("CIDADE/UF: " + end.Cidade.Trim() + "/" + end.Uf.Trim(), ColCliente, y + 22.6f, 119);
+                doc.EmCortado("CIDADE/UF: " + end.Cidade.Trim() + "/" + end.Uf.Trim(), ColCliente, y + 22.6f, 119, 8.25f);
             if (end.Telefone.Trim().Length > 0)
                 doc.Em("TELEFONE: " + end.Telefone.Trim(), ColCliente, y + 27, 8.25f);
             if (end.Celular.Trim().Length > 0)
@@ -402,7 +402,7 @@ public static class CupomOrcamento
         foreach (var f in formas)
         {
             var linha = parcela + 3.5f;
-            doc.EmCortado(f.DesForma.Trim(), 13.3f, linha, 137);
+            doc.EmCortado(f.DesForma.Trim(), 13.3f, linha, 137, 8.25f);
             // A due date of DateTime.MinValue means none, and the column is left blank.
             if (f.DtaVencimento > DateTime.MinValue)
                 doc.EmDireita(f.DtaVencimento.ToString("dd/MM/yyyy", PtBr), 179.3f, linha, 8.25f);

@@ -147,10 +147,10 @@ public static class CupomOrdemServico
             var cabecalho = ComprovanteCaixa.Cabecalho(loja);
             // The first header line is bold and the rest are plain. ComprovanteCaixa.Cabecalho is
             // expected to return at least one line, otherwise indexing [0] throws.
-            linhas.Add(new LinhaCupom(cabecalho[0], Negrito: true, Sublinhado: false, Centralizado: true));
+            linhas.Add(new LinhaCupom(cabecalho[0], Negrito: true, Centrada: true));
             foreach (var linha in cabecalho.Skip(1))
             {
-                linhas.Add(new LinhaCupom(linha, Negrito: false, Sublinhado: false, Centralizado: true));
+                linhas.Add(new LinhaCupom(linha, Negrito: false, Centrada: true));
             }
 
             linhas.Add(new LinhaCupom(""));
@@ -160,14 +160,14 @@ public static class CupomOrdemServico
         // line.
         foreach (var linha in Quebrar(Limpo(d.Status), Largura))
         {
-            linhas.Add(new LinhaCupom(linha, Negrito: true, Sublinhado: false, Centralizado: true));
+            linhas.Add(new LinhaCupom(linha, Negrito: true, Centrada: true));
         }
 
         linhas.Add(new LinhaCupom(Tracos()));
-        linhas.Add(new LinhaCupom(Titulo, Negrito: true, Sublinhado: false, Centralizado: true));
-        linhas.Add(new LinhaCupom(Limpo(d.Numero), Negrito: true, Sublinhado: false, Centralizado: true));
-        linhas.Add(new LinhaCupom(DuasColunas("Data Inicio", "Data Previsão"), Negrito: true, Sublinhado: false, Centralizado: false));
-        linhas.Add(new LinhaCupom(DuasColunas(Data(d.DataInicio), DataPrevisao(d)), Negrito: false, Sublinhado: false, Centralizado: false));
+        linhas.Add(new LinhaCupom(Titulo, Negrito: true, Centrada: true));
+        linhas.Add(new LinhaCupom(Limpo(d.Numero), Negrito: true, Centrada: true));
+        linhas.Add(new LinhaCupom(DuasColunas("Data Inicio", "Data Previsão"), Negrito: true, Centrada: false));
+        linhas.Add(new LinhaCupom(DuasColunas(Data(d.DataInicio), DataPrevisao(d)), Negrito: false, Centrada: false));
         linhas.Add(new LinhaCupom(Tracos()));
 
         var endereco = d.EnderecoCliente;
@@ -198,7 +198,7 @@ public static class CupomOrdemServico
                 EquipamentoDaOficina(linhas, d);
                 break;
             default:
-                linhas.Add(new LinhaCupom("Informações", Negrito: true, Sublinhado: false, Centralizado: true));
+                linhas.Add(new LinhaCupom("Informações", Negrito: true, Centrada: true));
                 linhas.Add(new LinhaCupom(""));
                 Par(linhas, "Acessorios:", d.Acessorios);
                 Par(linhas, "Defeito:", d.Defeito);
@@ -206,15 +206,15 @@ public static class CupomOrdemServico
         }
 
         linhas.Add(new LinhaCupom(Tracos()));
-        linhas.Add(new LinhaCupom("Descrição", Negrito: true, Sublinhado: false, Centralizado: false));
-        linhas.Add(new LinhaCupom(CabecalhoColunas(), Negrito: true, Sublinhado: false, Centralizado: false));
+        linhas.Add(new LinhaCupom("Descrição", Negrito: true, Centrada: false));
+        linhas.Add(new LinhaCupom(CabecalhoColunas(), Negrito: true, Centrada: false));
         linhas.Add(new LinhaCupom(Tracos()));
 
         foreach (var item in d.Itens)
         {
             foreach (var pedaco in Quebrar(DescricaoImpressa(item), Largura))
             {
-                linhas.Add(new LinhaCupom(pedaco, Negrito: true, Sublinhado: false, Centralizado: false));
+                linhas.Add(new LinhaCupom(pedaco, Negrito: true, Centrada: false));
             }
 
             linhas.Add(new LinhaCupom(LinhaDoItem(CodigoImpresso(d.Leiaute, item), item)));
@@ -237,21 +237,21 @@ public static class CupomOrdemServico
             {
                 // 33 characters plus the 13-character label "Responsável: " fill the 46-column
                 // line.
-                linhas.Add(new LinhaCupom(Cortar(Limpo(item.Responsavel), 33), Negrito: false, Sublinhado: false, Centralizado: false, Rotulo: "Responsável: "));
+                linhas.Add(new LinhaCupom(Cortar(Limpo(item.Responsavel), 33), Negrito: false, Centrada: false, RotuloNegrito: "Responsável: "));
             }
         }
 
         linhas.Add(new LinhaCupom(Tracos()));
         linhas.Add(new LinhaCupom(Total("Desconto", Dinheiro(d.Desconto))));
         linhas.Add(new LinhaCupom(Total("Acréscimo", Dinheiro(d.Acrescimo))));
-        linhas.Add(new LinhaCupom(Total("Total Pagamento", Dinheiro(d.ValorTotal)), Negrito: true, Sublinhado: false, Centralizado: false));
+        linhas.Add(new LinhaCupom(Total("Total Pagamento", Dinheiro(d.ValorTotal)), Negrito: true, Centrada: false));
         linhas.Add(new LinhaCupom(Tracos()));
 
         if (Limpo(d.Observacao).Length > 0)
         {
             foreach (var linha in Quebrar("Obs: " + Limpo(d.Observacao), Largura))
             {
-                linhas.Add(new LinhaCupom(linha, Negrito: false, Sublinhado: false, Centralizado: true));
+                linhas.Add(new LinhaCupom(linha, Negrito: false, Centrada: true));
             }
         }
 
@@ -260,7 +260,7 @@ public static class CupomOrdemServico
             linhas.Add(new LinhaCupom(""));
             foreach (var linha in Quebrar(Limpo(d.TermoGarantia), Largura))
             {
-                linhas.Add(new LinhaCupom(linha, Negrito: true, Sublinhado: false, Centralizado: true));
+                linhas.Add(new LinhaCupom(linha, Negrito: true, Centrada: true));
             }
         }
 
@@ -281,7 +281,7 @@ public static class CupomOrdemServico
             // date.
             linhas.Add(new LinhaCupom(
                 d.Emissao.ToString("dd/MM/yyyy", PtBr) + "   " + d.Emissao.ToString("HH:mm:ss", PtBr),
-                Negrito: true, Sublinhado: false, Centralizado: true));
+                Negrito: true, Centrada: true));
         }
 
         // Blank lines at the end leave paper to feed past the cutter.
@@ -359,7 +359,7 @@ public static class CupomOrdemServico
     /// <summary>Equipamento da oficina: veiculo nos campos Placa/Marca/Modelo/Cor e KM.</summary>
     private static void EquipamentoDaOficina(List<LinhaCupom> linhas, DadosCupomOrdemServico d)
     {
-        linhas.Add(new LinhaCupom("Informações do Veiculo", Negrito: true, Sublinhado: false, Centralizado: true));
+        linhas.Add(new LinhaCupom("Informações do Veiculo", Negrito: true, Centrada: true));
         linhas.Add(new LinhaCupom(""));
         Par(linhas, "Placa:", d.Veiculo?.Placa);
         Par(linhas, "Marca:", d.Veiculo?.Marca);
@@ -397,7 +397,7 @@ public static class CupomOrdemServico
     private static void InformacoesAdicionais(List<LinhaCupom> linhas, DadosCupomOrdemServico d)
     {
         linhas.Add(new LinhaCupom(""));
-        linhas.Add(new LinhaCupom("Informações Adicionais", Negrito: true, Sublinhado: false, Centralizado: true));
+        linhas.Add(new LinhaCupom("Informações Adicionais", Negrito: true, Centrada: true));
         linhas.Add(new LinhaCupom(""));
         Par(linhas, "Aparelho:", d.Aparelho);
         Par(linhas, "Marca:", d.Marca);
@@ -424,7 +424,7 @@ public static class CupomOrdemServico
             pedacos.Add("");
         }
 
-        linhas.Add(new LinhaCupom(pedacos[0], Negrito: false, Sublinhado: false, Centralizado: false, Rotulo: rotulo.PadLeft(LarguraRotulo) + " "));
+        linhas.Add(new LinhaCupom(pedacos[0], Negrito: false, Centrada: false, RotuloNegrito: rotulo.PadLeft(LarguraRotulo) + " "));
         foreach (var pedaco in pedacos.Skip(1))
         {
             // Continuation lines are indented 12 spaces, so the value lines up under its first
@@ -573,7 +573,7 @@ public static class CupomOrdemServico
         {
             new DocumentoA4(pdf.Paginas[p]).EmDireita(
                 $"{p + 1} / {pdf.Paginas.Count}", 200.8f, 22.1f, 6.75f,
-                negrito: true, italico: false);
+                negrito: true);
         }
 
         return pdf.Paginas;
@@ -811,7 +811,7 @@ public static class CupomOrdemServico
         {
             new DocumentoA4(pdf.Paginas[p]).EmDireita(
                 $"{p + 1} / {pdf.Paginas.Count}", 200.8f, 22.1f, 6.75f,
-                negrito: true, italico: false);
+                negrito: true);
         }
 
         return pdf.Paginas;
@@ -1014,7 +1014,7 @@ public static class CupomOrdemServico
         // the header up instead of leaving a gap.
         if (caminhoLogo != null && File.Exists(caminhoLogo))
         {
-            doc.LogoEm(caminhoLogo, M, y, 210 - (2 * M), 22f, invertido: true);
+            doc.LogoEm(caminhoLogo, M, y, 210 - (2 * M), 22f, centrado: true);
             y += 22f;
         }
 

@@ -30,10 +30,10 @@ public static class CupomValeTroca
             IReadOnlyList<string> cabecalho = ComprovanteCaixa.Cabecalho(loja);
             // The first header line is highlighted as the store name, and any remaining lines are
             // centered plainly.
-            linhas.Add(new LinhaCupom(cabecalho[0], Negrito: true, Centralizado: true));
+            linhas.Add(new LinhaCupom(cabecalho[0], Negrito: true, Centrada: true));
             foreach (string bloco in cabecalho.Skip(1))
             {
-                linhas.Add(new LinhaCupom(bloco, Centralizado: true));
+                linhas.Add(new LinhaCupom(bloco, Centrada: true));
             }
 
             linhas.Add(new LinhaCupom(""));
@@ -100,7 +100,7 @@ public static class CupomValeTroca
         {
             foreach (string bloco in Quebrar(d.Observacao.Trim(), Largura))
             {
-                linhas.Add(new LinhaCupom(bloco, Centralizado: true));
+                linhas.Add(new LinhaCupom(bloco, Centrada: true));
             }
         }
 
@@ -112,23 +112,23 @@ public static class CupomValeTroca
             venda += "  NFC-e: " + d.NumNfce.ToString(PtBr);
         }
 
-        linhas.Add(new LinhaCupom(venda, Negrito: true, Centralizado: true));
+        linhas.Add(new LinhaCupom(venda, Negrito: true, Centrada: true));
         // The register number is left-padded with zeros to at least three digits, so 7 prints as
         // "007".
-        linhas.Add(new LinhaCupom("Caixa: " + d.NumCaixa.ToString(PtBr).PadLeft(3, '0'), Centralizado: true));
+        linhas.Add(new LinhaCupom("Caixa: " + d.NumCaixa.ToString(PtBr).PadLeft(3, '0'), Centrada: true));
         linhas.Add(new LinhaCupom(
             "Emissao: " + d.Emissao.ToString("dd/MM/yyyy HH:mm", PtBr),
-            Centralizado: true));
+            Centrada: true));
         foreach (string bloco in Quebrar("Usuario: " + d.Usuario.Trim(), Largura))
         {
-            linhas.Add(new LinhaCupom(bloco, Centralizado: true));
+            linhas.Add(new LinhaCupom(bloco, Centrada: true));
         }
 
         if (d.Vendedor.Trim().Length > 0)
         {
             foreach (string bloco in Quebrar("Vendedor: " + d.Vendedor.Trim(), Largura))
             {
-                linhas.Add(new LinhaCupom(bloco, Centralizado: true));
+                linhas.Add(new LinhaCupom(bloco, Centrada: true));
             }
         }
 

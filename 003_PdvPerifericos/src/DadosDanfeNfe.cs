@@ -63,3 +63,43 @@ public sealed record EmitenteDanfe(
     string Municipio,
     string Uf,
     string? Cep);
+
+/// <summary>Tarja atravessada no DANFE quando a nota não vale como uma autorizada em produção.</summary>
+public enum TarjaDanfeNfe
+{
+    Nenhuma,
+    Homologacao,
+    Cancelada,
+    Denegada,
+}
+
+/// <summary>Destinatário ou local de entrega.</summary>
+public sealed record PessoaDanfe(
+    string Nome,
+    string Documento,
+    string Logradouro,
+    string Numero,
+    string? Complemento,
+    string Bairro,
+    string Municipio,
+    string Uf,
+    string? Cep,
+    string? Fone);
+
+/// <summary>Uma duplicata da cobrança (cobr.dup).</summary>
+public sealed record DuplicataDanfe(string Numero, DateTime? Vencimento, decimal Valor);
+
+/// <summary>Totais do ICMSTot.</summary>
+public sealed record TotaisDanfe(
+    decimal VBc,
+    decimal VIcms,
+    decimal VBcSt,
+    decimal VSt,
+    decimal VProd,
+    decimal VIcmsDeson,
+    decimal VFrete,
+    decimal VSeg,
+    decimal VDesc,
+    decimal VOutro,
+    decimal VIpi,
+    decimal VNf);

@@ -97,57 +97,57 @@ public static class DanfeA4
         // Bloco da empresa: logo à esquerda; razão social (em negrito), CNPJ/IE
         // e nome fantasia à direita na primeira linha; endereço, bairro/CEP e
         // cidade/UF na segunda.
-        doc.LogoEm(caminhoLogo, x: 5f, yRazaoSocial: 10f, largura: 40f, altura: 13f, caixa: false);
+        doc.LogoEm(caminhoLogo, xMm: 5f, yMm: 10f, larguraMm: 40f, alturaMm: 13f);
 
-        doc.Em(loja.RazaoSocial, x: 44.97f, y: 13.5f, size: 9f, bold: true);
+        doc.Em(loja.RazaoSocial, xMm: 44.97f, yMm: 13.5f, tamanho: 9f, negrito: true);
 
         string documentos = "CNPJ: " + loja.Cnpj;
         // The IE is optional. When it is blank, only the CNPJ is shown.
         if (d.InscricaoEstadual.Trim().Length > 0)
             documentos += "   IE: " + d.InscricaoEstadual.Trim();
-        doc.EmCentro(documentos, x: 93.13f, largura: 54f, y: 13.5f, size: 6.75f);
+        doc.EmCentro(documentos, xMm: 93.13f, larguraMm: 54f, yMm: 13.5f, tamanho: 6.75f);
 
         if (loja.Fantasia.Trim().Length > 0)
-            doc.EmDireita(loja.Fantasia.Trim(), x: 200.13f, y: 13.5f, size: 9f, bold: true);
+            doc.EmDireita(loja.Fantasia.Trim(), xMm: 200.13f, yMm: 13.5f, tamanho: 9f, negrito: true);
 
         doc.Em($"{loja.Endereco}, {loja.Numero} {loja.Complemento}".TrimEnd(),
-               x: 44.97f, y: 18.2f, size: 6.75f);
+               xMm: 44.97f, yMm: 18.2f, tamanho: 6.75f);
         doc.EmCentro("Bairro: " + loja.Bairro + "  CEP: " + loja.Cep,
-                     x: 104.7f, largura: 58f, y: 18.2f, size: 6.75f);
-        doc.EmDireita(loja.Cidade + "/" + loja.Uf, x: 199.7f, y: 18.2f, size: 6.75f);
+                     xMm: 104.7f, larguraMm: 58f, yMm: 18.2f, tamanho: 6.75f);
+        doc.EmDireita(loja.Cidade + "/" + loja.Uf, xMm: 199.7f, yMm: 18.2f, tamanho: 6.75f);
 
         // The page counter appears only when there is more than one page.
         if (totalPaginas > 1)
-            doc.EmDireita(pagina + " / " + totalPaginas, x: ColTotal, y: 22f, size: 6.75f, bold: true);
+            doc.EmDireita(pagina + " / " + totalPaginas, xMm: ColTotal, yMm: 22f, tamanho: 6.75f, negrito: true);
 
         // Régua, DANFE NFC-e e identificação da venda (NNF, série, emissão).
         doc.ReguaEm(23.68f, espessura: 0.25f);
-        doc.EmCentro("DANFE NFC-e", x: M, largura: 202f, y: 28f, size: 11f, bold: true);
+        doc.EmCentro("DANFE NFC-e", xMm: M, larguraMm: 202f, yMm: 28f, tamanho: 11f, negrito: true);
         doc.EmCentro("Documento Auxiliar da Nota Fiscal de Consumidor Eletrônica",
-                     x: M, largura: 202f, y: 32f, size: 7.5f);
+                     xMm: M, larguraMm: 202f, yMm: 32f, tamanho: 7.5f);
 
         // Contingency takes priority over homologation, so at most one notice is printed.
         string aviso = d.Contingencia
             ? "EMITIDA EM CONTINGÊNCIA — PENDENTE DE AUTORIZAÇÃO"
             : d.Homologacao ? "EMITIDA EM AMBIENTE DE HOMOLOGAÇÃO — SEM VALOR FISCAL" : "";
         if (aviso.Length > 0)
-            doc.EmCentro(aviso, x: M, largura: 202f, y: 36.5f, size: 8.5f, bold: true);
+            doc.EmCentro(aviso, xMm: M, larguraMm: 202f, yMm: 36.5f, tamanho: 8.5f, negrito: true);
 
         // Cpf may also hold a CNPJ, because the reader falls back to it when the recipient has no
         // CPF.
         string venda = $"NFC-e nº {d.NNf}   ·   Série {d.Serie}   ·   {d.DhEmi:dd/MM/yyyy HH:mm:ss}"
                      + "   ·   Consumidor: " + (d.Cpf.Trim().Length > 0 ? d.Cpf.Trim() : "não identificado");
-        doc.EmCentro(venda, x: M, largura: 202f, y: 41.5f, size: 8f);
+        doc.EmCentro(venda, xMm: M, larguraMm: 202f, yMm: 41.5f, tamanho: 8f);
 
         // Cabeçalho das colunas dos itens: os textos à esquerda começam no início
         // da coluna; QTD, UNITÁRIO e TOTAL terminam no fim dela.
-        doc.Em("ITEM", x: ColItem, y: InicioDosItens + 4.5f, size: 7f, bold: true);
-        doc.Em("CÓDIGO", x: ColCodigo, y: InicioDosItens + 4.5f, size: 7f, bold: true);
-        doc.Em("DESCRIÇÃO", x: ColDescricao, y: InicioDosItens + 4.5f, size: 7f, bold: true);
-        doc.EmDireita("QTD", x: ColQtd, y: InicioDosItens + 4.5f, size: 7f, bold: true);  // fim de QTD
-        doc.Em("UN", x: ColUnidade, y: InicioDosItens + 4.5f, size: 7f, bold: true);
-        doc.EmDireita("UNITÁRIO", x: ColUnitario, y: InicioDosItens + 4.5f, size: 7f, bold: true);
-        doc.EmDireita("TOTAL", x: ColTotal, y: InicioDosItens + 4.5f, size: 7f, bold: true);
+        doc.Em("ITEM", xMm: ColItem, yMm: InicioDosItens + 4.5f, tamanho: 7f, negrito: true);
+        doc.Em("CÓDIGO", xMm: ColCodigo, yMm: InicioDosItens + 4.5f, tamanho: 7f, negrito: true);
+        doc.Em("DESCRIÇÃO", xMm: ColDescricao, yMm: InicioDosItens + 4.5f, tamanho: 7f, negrito: true);
+        doc.EmDireita("QTD", xMm: ColQtd, yMm: InicioDosItens + 4.5f, tamanho: 7f, negrito: true);  // fim de QTD
+        doc.Em("UN", xMm: ColUnidade, yMm: InicioDosItens + 4.5f, tamanho: 7f, negrito: true);
+        doc.EmDireita("UNITÁRIO", xMm: ColUnitario, yMm: InicioDosItens + 4.5f, tamanho: 7f, negrito: true);
+        doc.EmDireita("TOTAL", xMm: ColTotal, yMm: InicioDosItens + 4.5f, tamanho: 7f, negrito: true);
         doc.ReguaEm(InicioDosItens + 6f, espessura: 0.25f);
     }
 
@@ -160,16 +160,16 @@ public static class DanfeA4
         // The baseline sits at 70% of the row height, 3.5 mm into a 5 mm row, so the text lands
         // inside its own row.
         float baseline = y + altura * 0.7f;
-        doc.Em(numero.ToString(PtBr), x: ColItem, y: baseline, size: 7.5f);
-        doc.Em(item.CodInterno.Trim(), x: ColCodigo, y: baseline, size: 7.5f);
+        doc.Em(numero.ToString(PtBr), xMm: ColItem, yMm: baseline, tamanho: 7.5f);
+        doc.Em(item.CodInterno.Trim(), xMm: ColCodigo, yMm: baseline, tamanho: 7.5f);
         // Cortada quando não cabe, no máximo de 95 mm.
-        doc.EmCortado(item.Descricao.Trim(), x: ColDescricao, y: baseline, largura: 95f, size: 8.25f);
+        doc.EmCortado(item.Descricao.Trim(), xMm: ColDescricao, yMm: baseline, larguraMm: 95f, tamanho: 8.25f);
 
         // Inteiro sem casas (1 / 146); fracionário com 3 casas, sem negrito.
-        doc.EmDireita(Quantidade(item.Qtd), x: ColQtd, y: baseline, size: 7.5f);
-        doc.Em(item.Unidade.Trim(), x: ColUnidade, y: baseline, size: 7.5f);
-        doc.EmDireita(Moeda(item.ValUnitario), x: ColUnitario, y: baseline, size: 7.5f);
-        doc.EmDireita(Moeda(item.ValTotal), x: ColTotal, y: baseline, size: 7.5f, bold: true);
+        doc.EmDireita(Quantidade(item.Qtd), xMm: ColQtd, yMm: baseline, tamanho: 7.5f);
+        doc.Em(item.Unidade.Trim(), xMm: ColUnidade, yMm: baseline, tamanho: 7.5f);
+        doc.EmDireita(Moeda(item.ValUnitario), xMm: ColUnitario, yMm: baseline, tamanho: 7.5f);
+        doc.EmDireita(Moeda(item.ValTotal), xMm: ColTotal, yMm: baseline, tamanho: 7.5f, negrito: true);
     }
 
     // -----------------------------------------------------------------------
@@ -187,43 +187,43 @@ public static class DanfeA4
 
         doc.ReguaEm(y, espessura: 0.25f);
         float linha = y + 5f;
-        doc.Em("Qtd. total de itens", x: totaisY, y: linha, size: 8.25f);
-        doc.EmDireita(d.Itens.Count.ToString(PtBr), x: doTotal, y: linha, size: 8.25f);
-        doc.Em("Valor total", x: totaisY, y: linha + 4.2f, size: 8.25f);
-        doc.EmDireita(Moeda(d.ValorTotal), x: doTotal, y: linha + 4.2f, size: 8.25f);
+        doc.Em("Qtd. total de itens", xMm: totaisY, yMm: linha, tamanho: 8.25f);
+        doc.EmDireita(d.Itens.Count.ToString(PtBr), xMm: doTotal, yMm: linha, tamanho: 8.25f);
+        doc.Em("Valor total", xMm: totaisY, yMm: linha + 4.2f, tamanho: 8.25f);
+        doc.EmDireita(Moeda(d.ValorTotal), xMm: doTotal, yMm: linha + 4.2f, tamanho: 8.25f);
         // Moves past the two fixed lines, item count and total, at 4.2 mm each.
         linha += 8.4f;
         if (d.Desconto > 0)
         {
-            doc.Em("Desconto", x: totaisY, y: linha, size: 8.25f);
-            doc.EmDireita("-" + Moeda(d.Desconto), x: doTotal, y: linha, size: 8.25f);
+            doc.Em("Desconto", xMm: totaisY, yMm: linha, tamanho: 8.25f);
+            doc.EmDireita("-" + Moeda(d.Desconto), xMm: doTotal, yMm: linha, tamanho: 8.25f);
             linha += 4.2f;
         }
 
         // fim marks where the totals column ends; the amount due is written below it.
         float fim = linha;
-        doc.Em("VALOR A PAGAR", x: 140.47f, y: fim + 5f, size: 9f, bold: true);
-        doc.EmDireita(Moeda(d.ValorAPagar), x: doTotal, y: fim + 5.5f, size: 12f, bold: true);
+        doc.Em("VALOR A PAGAR", xMm: 140.47f, yMm: fim + 5f, tamanho: 9f, negrito: true);
+        doc.EmDireita(Moeda(d.ValorAPagar), xMm: doTotal, yMm: fim + 5.5f, tamanho: 12f, negrito: true);
 
         // The payments column starts at the same height as the totals, side by side with them, and
         // grows on its own.
         float linhaFormas = y + 5f;
-        doc.Em("FORMA PAGTO", x: pagamentosY, y: linhaFormas, size: 7f, bold: true);
-        doc.EmDireita("VALOR PAGO", x: 104f, y: linhaFormas, size: 7f, bold: true);
+        doc.Em("FORMA PAGTO", xMm: pagamentosY, yMm: linhaFormas, tamanho: 7f, negrito: true);
+        doc.EmDireita("VALOR PAGO", xMm: 104f, yMm: linhaFormas, tamanho: 7f, negrito: true);
         linha = linhaFormas;
         foreach (var f in d.Formas)
         {
             // Each payment line is 4.4 mm high, the same step AlturaDosPagamentos uses when
             // reserving space.
             linha += 3.45f + 0.95f;
-            doc.EmCortado(f.DesForma.Trim(), x: pagamentosY, y: linha, largura: 70f, size: 8.25f);
-            doc.EmDireita(Moeda(f.ValRecebido), x: 104f, y: linha, size: 8.25f, bold: true);
+            doc.EmCortado(f.DesForma.Trim(), xMm: pagamentosY, yMm: linha, larguraMm: 70f, tamanho: 8.25f);
+            doc.EmDireita(Moeda(f.ValRecebido), xMm: 104f, yMm: linha, tamanho: 8.25f, negrito: true);
         }
         if (d.Troco > 0)
         {
             linha += 3.45f + 0.95f;
-            doc.Em("Troco", x: pagamentosY, y: linha, size: 8.25f);
-            doc.EmDireita(Moeda(d.Troco), x: 104f, y: linha, size: 8.25f);
+            doc.Em("Troco", xMm: pagamentosY, yMm: linha, tamanho: 8.25f);
+            doc.EmDireita(Moeda(d.Troco), xMm: 104f, yMm: linha, tamanho: 8.25f);
         }
 
         // The QR rule goes below whichever column is longer, totals or payments, so it never cuts
@@ -233,16 +233,16 @@ public static class DanfeA4
 
         const float qrTam = 30f;
         if (qrCode != null)
-            doc.ImagemEm(qrCode, x: 10f, y: qrY + 4f, tamanho: qrTam);
+            doc.ImagemEm(qrCode, xMm: 10f, yMm: qrY + 4f, ladoMm: qrTam);
 
         const float consulteX = 10f + qrTam + 6f;          // 6 mm à direita do QR
-        doc.Em("Consulte pela chave de acesso em", x: consulteX, y: qrY + 8f, size: 8f);
-        doc.Em(d.UrlChave, x: consulteX, y: qrY + 12f, size: 7.5f);
-        doc.Em(ChaveEmGrupos(d.Chave), x: consulteX, y: qrY + 17.5f, size: 9f, bold: true);
+        doc.Em("Consulte pela chave de acesso em", xMm: consulteX, yMm: qrY + 8f, tamanho: 8f);
+        doc.Em(d.UrlChave, xMm: consulteX, yMm: qrY + 12f, tamanho: 7.5f);
+        doc.Em(ChaveEmGrupos(d.Chave), xMm: consulteX, yMm: qrY + 17.5f, tamanho: 9f, negrito: true);
         if (d.Protocolo.Trim().Length > 0)
-            doc.Em("Protocolo de autorização: " + d.Protocolo.Trim(), x: consulteX, y: qrY + 22.5f, size: 8f);
+            doc.Em("Protocolo de autorização: " + d.Protocolo.Trim(), xMm: consulteX, yMm: qrY + 22.5f, tamanho: 8f);
         doc.Em("Tributos Totais Incidentes (Lei 12.741): R$ " + Moeda(d.VTotTrib),
-               x: consulteX, y: qrY + 27f, size: 8f);
+               xMm: consulteX, yMm: qrY + 27f, tamanho: 8f);
 
         // Bottom of the QR code plus 4 mm. The fiscal message starts 4 mm below that.
         float fimFecho = qrY + qrTam + 4f;
@@ -250,7 +250,7 @@ public static class DanfeA4
         foreach (string linhaMensagem in LinhasDaMensagemFiscal(doc, d))
         {
             doc.EmCentro(linhaMensagem,
-                x: M, largura: 202f, y: infoY, size: TamanhoMensagemFiscal);
+                xMm: M, larguraMm: 202f, yMm: infoY, tamanho: TamanhoMensagemFiscal);
             infoY += AlturaLinhaMensagemFiscal;
         }
     }

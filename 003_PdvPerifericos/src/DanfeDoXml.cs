@@ -68,9 +68,9 @@ public static class DanfeDoXml
             itens.Add(new ItemCupom(
                 CodInterno: Texto(prod, "cProd"), Descricao: Texto(prod, "xProd"),
                 Qtd: qCom, Unidade: Texto(prod, "uCom"),
-                ValUnitario: Dec(prod, "vUnCom"), VAcressoItem: acres,
-                ValTotal: vProd - vDesc + vOutro, TaxaAcrescimo: 0, ValAcrescimo: 0,
-                ValorDesconto: vDesc));
+                ValUnitario: Dec(prod, "vUnCom"), ValDesconto: acres,
+                ValTotal: vProd - vDesc + vOutro, Economizou: 0,
+                ValDescontoLinha: vDesc));
         }
 
         // Lê-se os `detPag` do `<pag>`, na ordem do XML.
@@ -107,7 +107,7 @@ public static class DanfeDoXml
             Troco: pag is null ? 0 : Dec(pag, "vTroco"),
             Chave: chave,
             UrlChave: supl is null ? "" : Texto(supl, "urlChave"),
-            Qr: supl is null ? "" : Texto(supl, "qrCode"),
+            QrCode: supl is null ? "" : Texto(supl, "qrCode"),
             NNf: Longo(ide, "nNF"),
             Serie: (int)Longo(ide, "serie"),
             DhEmi: dhEmi,
@@ -121,7 +121,7 @@ public static class DanfeDoXml
         XElement? adicional = Filho(inf, "infAdic");
         // Blank when infAdic or infAdFisco is missing. The layout code treats that as a message
         // with no lines.
-        dados.MensagemFiscal = adicional is null ? "" : Texto(adicional, "infAdFisco").Trim();
+        dados = dados with { MensagemFiscal = adicional is null ? "" : Texto(adicional, "infAdFisco").Trim() };
         return dados;
     }
 

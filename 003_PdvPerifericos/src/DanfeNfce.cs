@@ -3,6 +3,9 @@ using System.Text;
 
 namespace Pdv.Perifericos;
 
+// Older copies of DadosDanfe, ItemCupom and FormaCupom, out of the build: the ones built are in
+// DadosDanfe.cs and ImpressaoCupom.cs.
+#if COPIA_ANTIGA_DANFE
 /// <summary>
 /// Entrada tipada do DANFE do NFC-e.
 /// </summary>
@@ -46,6 +49,7 @@ public sealed class DadosDanfe
 public sealed record ItemCupom(string CodInterno, string Descricao, decimal Qtd, string Unidade, decimal ValUnitario, decimal ValTotal, decimal DescontoImpresso = 0m);
 
 public sealed record FormaCupom(string DesForma, decimal ValRecebido);
+#endif
 
 /// <summary>
 /// Monta o espelho textual do DANFE do NFC-e (papel 80mm, 46 colunas): bytes ESC/POS

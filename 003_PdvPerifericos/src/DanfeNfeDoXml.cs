@@ -74,17 +74,17 @@ public static class DanfeNfeDoXml
         var infAdic = Filho(inf, "infAdic");
 
         return new DadosDanfeNfe(
-            ChaveAcesso: chave,
+            Chave: chave,
             Protocolo: Texto(infProt, "nProt"),
-            DataRecebimento: DataHoraOpcional(infProt, "dhRecbto"),
-            CodigoSituacao: codigo,
+            DhRecbto: DataHoraOpcional(infProt, "dhRecbto"),
+            CStat: codigo,
             Tarja: tarja,
-            NaturezaOperacao: Texto(ide, "natOp"),
+            NatOp: Texto(ide, "natOp"),
             Serie: Inteiro(ide, "serie"),
-            Numero: Longo(ide, "nNF"),
-            TipoOperacao: Inteiro(ide, "tpNF"),
-            DataEmissao: LerDhEmi(ide),
-            DataSaidaEntrada: DataHoraOpcional(ide, "dhSaiEnt"),
+            NNf: Longo(ide, "nNF"),
+            TpNf: Inteiro(ide, "tpNF"),
+            DhEmi: LerDhEmi(ide),
+            DhSaiEnt: DataHoraOpcional(ide, "dhSaiEnt"),
             tpAmb,
             Emitente: Emitente(Filho(inf, "emit")),
             Contato: contato ?? new ContatoEmitenteDanfe("", "", ""),
@@ -95,8 +95,8 @@ public static class DanfeNfeDoXml
             Totais: Totais(icmsTot),
             Transporte: Transporte(transp),
             Itens: itens.Select(Item).ToList(),
-            InformacaoAdicionalFisco: Texto(infAdic, "infAdFisco"),
-            InformacaoAdicionalContribuinte: Texto(infAdic, "infCpl"));
+            InfAdFisco: Texto(infAdic, "infAdFisco"),
+            InfCpl: Texto(infAdic, "infCpl"));
     }
 
     private static EmitenteDanfe Emitente(XElement? emit)

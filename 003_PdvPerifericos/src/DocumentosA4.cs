@@ -55,7 +55,7 @@ public static class DocumentosA4
         // signature below then needs 30mm of what remains.
         if (d.Observacao.Trim().Length > 0 && doc.RestanteMm > 20f)
         {
-            doc.Texto($"Observação: {d.Observacao.Trim()}", doc.EsquerdaMm, 8.5f, negrito: false, serif: true);
+            doc.Texto($"Observação: {d.Observacao.Trim()}", doc.EsquerdaMm, 8.5f, negrito: false);
             doc.Pular(6f);
         }
         if (doc.RestanteMm > 30f)
@@ -105,7 +105,7 @@ public static class DocumentosA4
         // Chave de acesso + QR no fim, dentro do que sobrar na folha.
         doc.Regua();
         doc.Pular(4f);
-        doc.Centrado($"Consulte pela Chave de Acesso em {d.UrlChave}", 8.5f, negrito: false, serif: true);
+        doc.Centrado($"Consulte pela Chave de Acesso em {d.UrlChave}", 8.5f, negrito: false);
         doc.Pular(4.5f);
         doc.Centrado(ChaveEmGrupos(d.Chave), 10f, negrito: true);
         doc.Pular(6f);
@@ -120,11 +120,10 @@ public static class DocumentosA4
         }
         if (d.Protocolo.Trim().Length > 0)
         {
-            doc.Centrado($"Protocolo de autorização: {d.Protocolo.Trim()}", 8.5f, negrito: false, serif: true);
+            doc.Centrado($"Protocolo de autorização: {d.Protocolo.Trim()}", 8.5f, negrito: false);
             doc.Pular(4.5f);
         }
-        doc.Centrado($"Tributos Totais Incidentes (Lei 12.741): R$ {DocumentoA4.Moeda(d.VTotTrib)}", 8f, negrito: false,
-            serif: true);
+        doc.Centrado($"Tributos Totais Incidentes (Lei 12.741): R$ {DocumentoA4.Moeda(d.VTotTrib)}", 8f, negrito: false);
 
         doc.Rodape($"Consulta pela chave de acesso em {d.UrlChave}");
         return pagina;
@@ -219,7 +218,7 @@ public static class DocumentosA4
         // With no payment forms or under 25mm left, the whole block is skipped, change included.
         if (formas.Count == 0 || doc.RestanteMm < 25f)
             return;
-        doc.Texto("FORMA DE PAGAMENTO", doc.EsquerdaMm, 8f, negrito: true, serif: false);
+        doc.Texto("FORMA DE PAGAMENTO", doc.EsquerdaMm, 8f, negrito: true);
         doc.Pular(5f);
         List<(string Rotulo, string Valor)> pagamentos =
             [.. formas.Select(f => (f.DesForma.Trim(), DocumentoA4.Moeda(f.ValRecebido)))];

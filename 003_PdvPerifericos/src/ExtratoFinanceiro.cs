@@ -53,14 +53,14 @@ public static class ExtratoFinanceiro
         if (comCabecalhoTexto)
         {
             var cab = ComprovanteCaixa.Cabecalho(loja);
-            linhas.Add(new LinhaCupom(cab[0], Bold: true, Centraliza: true));
+            linhas.Add(new LinhaCupom(cab[0], Negrito: true, Centrada: true));
             foreach (var l in cab.Skip(1))
-                linhas.Add(new LinhaCupom(l, Centraliza: true));
+                linhas.Add(new LinhaCupom(l, Centrada: true));
             linhas.Add(new LinhaCupom(""));
         }
 
         linhas.Add(Traco());
-        linhas.Add(new LinhaCupom("Extrato Financeiro do Cliente", Bold: true, Centraliza: true));
+        linhas.Add(new LinhaCupom("Extrato Financeiro do Cliente", Negrito: true, Centrada: true));
         linhas.Add(Traco());
 
         var c = d.Cliente;
@@ -75,18 +75,18 @@ public static class ExtratoFinanceiro
         if (Tem(c.Celular)) linhas.Add(Texto("CELULAR: " + c.Celular.Trim()));
 
         linhas.Add(Traco());
-        linhas.Add(new LinhaCupom("TITULOS A RECEBER", Bold: true, Centraliza: true));
+        linhas.Add(new LinhaCupom("TITULOS A RECEBER", Negrito: true, Centrada: true));
         linhas.Add(Traco());
 
         // No financeiro novo a descrição não é impressa; no antigo sai uma linha por título.
-        linhas.Add(new LinhaCupom(Colunas(("Fatura", 0), ("Emissão", ColEmissao), ("Vencimento", ColVencimento)), Bold: true));
+        linhas.Add(new LinhaCupom(Colunas(("Fatura", 0), ("Emissão", ColEmissao), ("Vencimento", ColVencimento)), Negrito: true));
         // In the old financial mode the header gains a "Descrição" line to match the extra
         // description line printed under each title.
-        if (!d.FinanceiroNovo) linhas.Add(new LinhaCupom("Descrição", Bold: true));
+        if (!d.FinanceiroNovo) linhas.Add(new LinhaCupom("Descrição", Negrito: true));
         // Column offsets here must match the ones used for each title row below, or headers and
         // values drift apart on the 46-character roll.
-        linhas.Add(new LinhaCupom(Colunas(("Valor Bruto", 0), ("Acrescimo", ColAcrescimo), ("Desconto", ColDesconto)), Bold: true));
-        linhas.Add(new LinhaCupom(Colunas(("Valor Liquido", 0), ("Atraso", ColAtraso)), Bold: true));
+        linhas.Add(new LinhaCupom(Colunas(("Valor Bruto", 0), ("Acrescimo", ColAcrescimo), ("Desconto", ColDesconto)), Negrito: true));
+        linhas.Add(new LinhaCupom(Colunas(("Valor Liquido", 0), ("Atraso", ColAtraso)), Negrito: true));
         linhas.Add(Traco());
 
         foreach (var t in d.Titulos)
@@ -108,12 +108,12 @@ public static class ExtratoFinanceiro
 
         // The dotted label is longer than the coupon, so it is cut to exactly Largura characters;
         // shortening the constant below 46 would make this slice throw.
-        linhas.Add(new LinhaCupom(TotalComPontos[..Largura], Bold: true));
+        linhas.Add(new LinhaCupom(TotalComPontos[..Largura], Negrito: true));
         // Labels are padded to RotuloTotal so every total value starts in the same column.
-        linhas.Add(new LinhaCupom("Valor Bruto:".PadRight(RotuloTotal) + Moeda(d.TotalBruto), Bold: true));
-        linhas.Add(new LinhaCupom("Acrescimos:".PadRight(RotuloTotal) + Moeda(d.TotalAcrescimo), Bold: true));
-        linhas.Add(new LinhaCupom("Descontos:".PadRight(RotuloTotal) + Moeda(d.TotalDesconto), Bold: true));
-        linhas.Add(new LinhaCupom("Valor Liquido:".PadRight(RotuloTotal) + Moeda(d.TotalLiquido), Bold: true));
+        linhas.Add(new LinhaCupom("Valor Bruto:".PadRight(RotuloTotal) + Moeda(d.TotalBruto), Negrito: true));
+        linhas.Add(new LinhaCupom("Acrescimos:".PadRight(RotuloTotal) + Moeda(d.TotalAcrescimo), Negrito: true));
+        linhas.Add(new LinhaCupom("Descontos:".PadRight(RotuloTotal) + Moeda(d.TotalDesconto), Negrito: true));
+        linhas.Add(new LinhaCupom("Valor Liquido:".PadRight(RotuloTotal) + Moeda(d.TotalLiquido), Negrito: true));
         linhas.Add(Traco());
 
         return linhas;
@@ -130,11 +130,11 @@ public static class ExtratoFinanceiro
         var linhas = new List<LinhaCupom>();
         // Store header lines are cut to the coupon width before centring, so a long company name
         // cannot widen the WhatsApp text.
-        static LinhaCupom Cabec(string l) => new(Cortar(l, Largura), Centraliza: true);
+        static LinhaCupom Cabec(string l) => new(Cortar(l, Largura), Centrada: true);
 
         foreach (var l in ComprovanteCaixa.Cabecalho(loja)) linhas.Add(Cabec(l));
         linhas.Add(Traco());
-        linhas.Add(new LinhaCupom("Extrato Financeiro do Cliente", Centraliza: true));
+        linhas.Add(new LinhaCupom("Extrato Financeiro do Cliente", Centrada: true));
         linhas.Add(Traco());
         linhas.Add(new LinhaCupom(""));
 
@@ -150,7 +150,7 @@ public static class ExtratoFinanceiro
 
         linhas.Add(new LinhaCupom(""));
         linhas.Add(Traco());
-        linhas.Add(new LinhaCupom("TITULOS A RECEBER", Centraliza: true));
+        linhas.Add(new LinhaCupom("TITULOS A RECEBER", Centrada: true));
         linhas.Add(Traco());
         linhas.Add(new LinhaCupom(""));
 
@@ -169,7 +169,7 @@ public static class ExtratoFinanceiro
             linhas.Add(Traco());
         }
 
-        linhas.Add(new LinhaCupom("TOTAIS", Centraliza: true));
+        linhas.Add(new LinhaCupom("TOTAIS", Centrada: true));
         linhas.Add(Traco());
         linhas.Add(new LinhaCupom(""));
         linhas.Add(Texto("Valor Bruto: " + Moeda(d.TotalBruto)));
@@ -184,7 +184,7 @@ public static class ExtratoFinanceiro
         // The emission stamp uses day/month/year with 24-hour time; cutting keeps it within
         // Largura.
         linhas.Add(new LinhaCupom(Cortar("Emissao: " + d.Emissao.ToString("dd/MM/yyyy HH:mm", PtBr), Largura),
-                                  Centraliza: true));
+                                  Centrada: true));
         return linhas;
     }
 
@@ -267,7 +267,7 @@ public static class ExtratoFinanceiro
         for (int p = 1; p <= paginas.Count; p++)
         {
             int qtd = paginas[p - 1];
-            var pagina = new PaginaImpressa(meia ? FormatoImpressao.A4MeiaFolha : FormatoImpressao.A4Inteira, dpi);
+            var pagina = new PaginaImpressa(meia ? FormatoImpressao.A4MeiaFolha : FormatoImpressao.A4, dpi);
             var doc = new DocumentoA4(pagina);
 
             CabecalhoDaFolha(doc, d, loja, ie, caminhoLogo, p, paginas.Count);
@@ -305,22 +305,22 @@ public static class ExtratoFinanceiro
         doc.EmCortado(loja.RazaoSocial.Trim(), X(188.86f), Base(MargemTopo, 0.34f, 9.75f),
                       W(222.99f), 9.75f);
         doc.EmCentro("CNPJ: " + loja.Cnpj + "  IE: " + ie.Trim(), X(410.34f), W(200.32f),
-                     Base(MargemTopo, 0.46f, 6.75f), 6.75f, bold: false);
-        doc.EmDireita(loja.Fantasia.Trim(), X(763.46f), Base(MargemTopo, 0f, 9.75f), 9.75f, bold: true);
+                     Base(MargemTopo, 0.46f, 6.75f), 6.75f, negrito: false);
+        doc.EmDireita(loja.Fantasia.Trim(), X(763.46f), Base(MargemTopo, 0f, 9.75f), 9.75f, negrito: true);
         doc.EmCortado((loja.Endereco + ", " + loja.Numero + " " + loja.Complemento).TrimEnd(),
                       X(188.86f), Base(MargemTopo, 19.80f, 6.75f), W(222.99f), 6.75f);
         doc.EmCentro("Bairro: " + loja.Bairro + " CEP: " + loja.Cep, X(408.19f), W(154.96f),
-                     Base(MargemTopo, 18.90f, 6.75f), 6.75f, bold: false);
+                     Base(MargemTopo, 18.90f, 6.75f), 6.75f, negrito: false);
         doc.EmDireita(loja.Cidade + "/" + loja.Uf, X(763.46f), Base(MargemTopo, 19.91f, 6.75f), 6.75f);
         // Celular and telephone are written only when they hold non-blank text.
         if (loja.Celular.Trim().Length > 0)
             doc.EmDireita("Celular: " + loja.Celular.Trim(), X(409.25f + 45.75f), Base(MargemTopo, 31.69f, 6.75f), 6.75f);
         if (loja.Telefone.Trim().Length > 0)
-            doc.Em("Fone: " + loja.Telefone.Trim(), X(413.17f + 48.83f), Base(MargemTopo, 31.91f, 6.75f), 6.75f, ajusta: false);
-        doc.EmDireita(pagina + " / " + totalPaginas, X(759.01f), Base(MargemTopo, 36.02f, 6.75f), 6.75f, bold: true);
+            doc.Em("Fone: " + loja.Telefone.Trim(), X(413.17f + 48.83f), Base(MargemTopo, 31.91f, 6.75f), 6.75f);
+        doc.EmDireita(pagina + " / " + totalPaginas, X(759.01f), Base(MargemTopo, 36.02f, 6.75f), 6.75f, negrito: true);
 
         doc.ReguaEm(MargemTopo + V(51.71f), 0.25f);
-        doc.EmCentro("Extrato Financeiro do Cliente", X(0f), W(763.47f), Base(MargemTopo, 53.27f, 9.75f), 9.75f, bold: true);
+        doc.EmCentro("Extrato Financeiro do Cliente", X(0f), W(763.47f), Base(MargemTopo, 53.27f, 9.75f), 9.75f, negrito: true);
         doc.ReguaEm(MargemTopo + V(73.61f), 0.25f);
 
         var c = d.Cliente;
@@ -333,31 +333,31 @@ public static class ExtratoFinanceiro
         if (Tem(c.Bairro))
             doc.EmCortado("BAIRRO: " + c.Bairro.Trim(), X(15.34f), Base(MargemTopo, 111.74f, 8.25f), W(453.54f), 8.25f);
         if (Tem(c.Cep))
-            doc.Em("CEP: " + c.Cep.Trim(), X(474.48f), Base(MargemTopo, 112.62f, 8.25f), 8.25f, ajusta: false);
+            doc.Em("CEP: " + c.Cep.Trim(), X(474.48f), Base(MargemTopo, 112.62f, 8.25f), 8.25f);
         if (Tem(c.Cidade))
             doc.EmCortado("CIDADE/UF: " + c.Cidade.Trim() + "/" + c.Uf.Trim(), X(15.34f), Base(MargemTopo, 127.98f, 8.25f), W(453.54f), 8.25f);
         if (Tem(c.Telefone))
-            doc.Em("TELEFONE: " + c.Telefone.Trim(), X(15.34f), Base(MargemTopo, 144.54f, 8.25f), 8.25f, ajusta: false);
+            doc.Em("TELEFONE: " + c.Telefone.Trim(), X(15.34f), Base(MargemTopo, 144.54f, 8.25f), 8.25f);
         if (Tem(c.Celular))
-            doc.Em("CELULAR: " + c.Celular.Trim(), X(474.48f), Base(MargemTopo, 143.87f, 8.25f), 8.25f, ajusta: false);
+            doc.Em("CELULAR: " + c.Celular.Trim(), X(474.48f), Base(MargemTopo, 143.87f, 8.25f), 8.25f);
 
         doc.ReguaEm(MargemTopo + V(161.86f), 0.25f);
-        doc.EmCentro("TITULOS A RECEBER", X(0f), W(763.47f), Base(MargemTopo, 163.86f, 9.75f), 9.75f, bold: true);
+        doc.EmCentro("TITULOS A RECEBER", X(0f), W(763.47f), Base(MargemTopo, 163.86f, 9.75f), 9.75f, negrito: true);
         doc.ReguaEm(MargemTopo + V(185.20f), 0.25f);
 
         float cab = Base(MargemTopo, 189.62f, FonteColunas);
         // Header column positions are written as sums of two pixel offsets; the sums must stay
         // equal to the X positions used for the row values in LinhaDaFolha.
-        doc.Em("Fatura", X(18f - 2f), cab, FonteColunas, bold: true, ajusta: false);
-        doc.Em("Emissão", X(34.48f + 34.43f), cab, FonteColunas, bold: true, ajusta: false);
+        doc.Em("Fatura", X(18f - 2f), cab, FonteColunas, negrito: true);
+        doc.Em("Emissão", X(34.48f + 34.43f), cab, FonteColunas, negrito: true);
         if (!d.FinanceiroNovo)
-            doc.Em("Descrição", X(31.69f + 112.81f), cab, FonteColunas, bold: true, ajusta: false);
-        doc.Em("Valor Bruto", X(347.34f + 16.38f), cab, FonteColunas, bold: true, ajusta: false);
-        doc.Em("Acrescimo", X(406.11f + 29.42f), cab, FonteColunas, bold: true, ajusta: false);
-        doc.Em("Desconto", X(456.40f + 43.38f), cab, FonteColunas, bold: true, ajusta: false);
-        doc.Em("Valor Liquido", X(516.56f + 43.69f), cab, FonteColunas, bold: true, ajusta: false);
-        doc.Em("Vencimento", X(580.93f + 54.91f), cab, FonteColunas, bold: true, ajusta: false);
-        doc.Em("Atraso", X(657.33f + 54.10f), cab, FonteColunas, bold: true, ajusta: false);
+            doc.Em("Descrição", X(31.69f + 112.81f), cab, FonteColunas, negrito: true);
+        doc.Em("Valor Bruto", X(347.34f + 16.38f), cab, FonteColunas, negrito: true);
+        doc.Em("Acrescimo", X(406.11f + 29.42f), cab, FonteColunas, negrito: true);
+        doc.Em("Desconto", X(456.40f + 43.38f), cab, FonteColunas, negrito: true);
+        doc.Em("Valor Liquido", X(516.56f + 43.69f), cab, FonteColunas, negrito: true);
+        doc.Em("Vencimento", X(580.93f + 54.91f), cab, FonteColunas, negrito: true);
+        doc.Em("Atraso", X(657.33f + 54.10f), cab, FonteColunas, negrito: true);
         // The ruler under the column labels ends the header band; AlturaCabecalho (59 mm) must
         // remain at least its height, about 10 + 206.52 / 3.7795 ≈ 64.6 mm from the top edge minus
         // the top margin.
@@ -368,16 +368,16 @@ public static class ExtratoFinanceiro
     private static void LinhaDaFolha(DocumentoA4 doc, TituloDoExtrato t, bool financeiroNovo, float y)
     {
         float b = Base(y, 0.22f, 8.25f);
-        doc.Em(t.Fatura.ToString(PtBr), X(15.87f), b, 8.25f, ajusta: false);
-        doc.Em(Data(t.Emissao), X(68.79f), b, 8.25f, ajusta: false);
+        doc.Em(t.Fatura.ToString(PtBr), X(15.87f), b, 8.25f);
+        doc.Em(Data(t.Emissao), X(68.79f), b, 8.25f);
         if (!financeiroNovo)
             doc.EmCortado((t.Descricao ?? "").Trim(), X(144.38f), b, W(219.21f) - 1f, 8.25f);
-        doc.Em(Moeda(t.Bruto), X(363.59f), b, 8.25f, ajusta: false);
-        doc.Em(Moeda(t.Acrescimo), X(435.4f), b, 8.25f, ajusta: false);
-        doc.Em(Moeda(t.Desconto), X(499.65f), b, 8.25f, ajusta: false);
-        doc.Em(Moeda(t.Liquido), X(560.13f), b, 8.25f, ajusta: false);
-        doc.Em(Data(t.Vencimento), X(635.72f), b, 8.25f, ajusta: false);
-        doc.Em(Atraso(t.DiasAtraso), X(711.31f), b, 8.25f, ajusta: false);
+        doc.Em(Moeda(t.Bruto), X(363.59f), b, 8.25f);
+        doc.Em(Moeda(t.Acrescimo), X(435.4f), b, 8.25f);
+        doc.Em(Moeda(t.Desconto), X(499.65f), b, 8.25f);
+        doc.Em(Moeda(t.Liquido), X(560.13f), b, 8.25f);
+        doc.Em(Data(t.Vencimento), X(635.72f), b, 8.25f);
+        doc.Em(Atraso(t.DiasAtraso), X(711.31f), b, 8.25f);
     }
 
     /// <summary>Totais, logo abaixo do último título, entre duas réguas.</summary>
@@ -387,11 +387,11 @@ public static class ExtratoFinanceiro
         float b = Base(y, 5.56f, 8.25f);
         // The dotted label is centred in the width ending where the Valor Bruto column begins, and
         // the totals line up under each value column.
-        doc.EmCentro(TotalComPontos, X(0f), W(362.83f), b, 8.25f, bold: true);
-        doc.Em(Moeda(d.TotalBruto), X(363.59f), b, 8.25f, bold: true, ajusta: false);
-        doc.Em(Moeda(d.TotalAcrescimo), X(435.4f), b, 8.25f, bold: true, ajusta: false);
-        doc.Em(Moeda(d.TotalDesconto), X(499.65f), b, 8.25f, bold: true, ajusta: false);
-        doc.Em(Moeda(d.TotalLiquido), X(560.13f), b, 8.25f, bold: true, ajusta: false);
+        doc.EmCentro(TotalComPontos, X(0f), W(362.83f), b, 8.25f, negrito: true);
+        doc.Em(Moeda(d.TotalBruto), X(363.59f), b, 8.25f, negrito: true);
+        doc.Em(Moeda(d.TotalAcrescimo), X(435.4f), b, 8.25f, negrito: true);
+        doc.Em(Moeda(d.TotalDesconto), X(499.65f), b, 8.25f, negrito: true);
+        doc.Em(Moeda(d.TotalLiquido), X(560.13f), b, 8.25f, negrito: true);
         doc.ReguaEm(y + V(24.50f), 0.25f);
     }
 

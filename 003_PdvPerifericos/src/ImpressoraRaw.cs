@@ -95,7 +95,7 @@ public static class ImpressoraRaw
     }
 
     [SupportedOSPlatform("linux")]
-    private static string? EnviarNoLinux(string impressora, byte[] dados)
+    internal static string? EnviarNoLinux(string impressora, byte[] dados, bool raw = true)
     {
         // lp lê de arquivo: basta gravar o arquivo e chamar com -o raw.
         var caminho = Path.GetTempFileName();
@@ -113,8 +113,11 @@ public static class ImpressoraRaw
             };
             inicio.ArgumentList.Add("-d");
             inicio.ArgumentList.Add(impressora);
-            inicio.ArgumentList.Add("-o");
-            inicio.ArgumentList.Add("raw");
+            if (raw)
+            {
+                inicio.ArgumentList.Add("-o");
+                inicio.ArgumentList.Add("raw");
+            }
             // Arguments go in through ArgumentList, so a printer name with spaces stays a single
             // argument.
             inicio.ArgumentList.Add(caminho);

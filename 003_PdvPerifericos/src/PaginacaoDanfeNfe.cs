@@ -129,3 +129,18 @@ internal static class PaginacaoDanfeNfe
         return quantidade;
     }
 }
+
+/// <summary>Uma folha do DANFE planejada: os itens que leva e, se houver, as linhas de continuação.</summary>
+internal sealed record FolhaPlanejadaDanfe(
+    int Numero,
+    int PrimeiroItem,
+    int QuantidadeItens,
+    float TopoItensPt,
+    float AlturaItensPt,
+    bool Continuacao,
+    int PrimeiraLinhaContinuacao,
+    int LinhasContinuacao,
+    float TopoContinuacaoPt)
+{
+    public bool Primeira => Numero == 1;
+}

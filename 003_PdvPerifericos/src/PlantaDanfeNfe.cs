@@ -543,3 +543,10 @@ internal static class PlantaDanfeNfe
     // Folga para o arredondamento de float nas comparações de altura.
     public const float Folga = 0.01f;
 }
+
+/// <summary>Caixa do DANFE em pt: X, Y (do topo do bloco), largura L e altura A. Arredondada tem
+/// os cantos de raio <see cref="PlantaDanfeNfe.RaioPt"/>.</summary>
+internal sealed record CaixaDanfeNfe(float X, float Y, float L, float A, bool Arredondada);
+
+/// <summary>Coluna da tabela de itens: nome, início X e largura L em pt.</summary>
+internal sealed record ColunaItemDanfe(string Nome, float X, float L);

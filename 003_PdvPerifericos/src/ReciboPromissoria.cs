@@ -89,7 +89,7 @@ public static class ReciboPromissoria
         {
             l.Add(new LinhaCupom());
             l.Add(new LinhaCupom(Tracos()));
-            l.Add(new LinhaCupom("****** LIMITE DE CREDITO ******", Centralizado: true));
+            l.Add(new LinhaCupom("****** LIMITE DE CREDITO ******", Centrada: true));
             l.Add(new LinhaCupom(Tracos()));
             l.Add(new LinhaCupom());
             l.Add(new LinhaCupom("Saldo Anterior: " + d.SaldoCreditoAnterior.ToString("#,##0.00", PtBr)));
@@ -116,7 +116,7 @@ public static class ReciboPromissoria
     {
         var l = Comeco(loja, comCabecalhoTexto, "****** NOTA PROMISSORIA ******");
 
-        l.Add(new LinhaCupom("DATA IMPRESSÃO: " + DateTime.Now.ToString("dd/MM/yyyy HH:mm"), Centralizado: true));
+        l.Add(new LinhaCupom("DATA IMPRESSÃO: " + DateTime.Now.ToString("dd/MM/yyyy HH:mm"), Centrada: true));
         l.Add(new LinhaCupom());
 
         // The note's face value is the sum of all instalments, accumulated in the same pass that
@@ -207,15 +207,15 @@ public static class ReciboPromissoria
             // The header's first line is taken as the store name and printed bold; the header must
             // have at least one line or indexing throws.
             var cabecalho = ComprovanteCaixa.Cabecalho(loja);
-            l.Add(new LinhaCupom(cabecalho[0], Negrito: true, Centralizado: true));
+            l.Add(new LinhaCupom(cabecalho[0], Negrito: true, Centrada: true));
             foreach (var linha in cabecalho.Skip(1))
             {
-                l.Add(new LinhaCupom(linha, Centralizado: true));
+                l.Add(new LinhaCupom(linha, Centrada: true));
             }
         }
 
         l.Add(new LinhaCupom(Tracos()));
-        l.Add(new LinhaCupom(titulo, Negrito: true, Centralizado: true));
+        l.Add(new LinhaCupom(titulo, Negrito: true, Centrada: true));
         l.Add(new LinhaCupom(Tracos()));
         l.Add(new LinhaCupom());
         return l;
@@ -282,8 +282,8 @@ public static class ReciboPromissoria
         linhas.Add(new LinhaCupom());
         linhas.Add(new LinhaCupom());
         linhas.Add(new LinhaCupom());
-        linhas.Add(new LinhaCupom("______________________________", Centralizado: true));
-        linhas.Add(new LinhaCupom("ASSINATURA CLIENTE", Centralizado: true));
+        linhas.Add(new LinhaCupom("______________________________", Centrada: true));
+        linhas.Add(new LinhaCupom("ASSINATURA CLIENTE", Centrada: true));
     }
 
     private static string Tracos() => new string('-', Largura);

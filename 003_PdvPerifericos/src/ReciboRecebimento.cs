@@ -26,19 +26,19 @@ public static class ReciboRecebimento
         if (comCabecalhoTexto)
         {
             var cabecalho = ComprovanteCaixa.Cabecalho(loja);
-            linhas.Add(new LinhaCupom(cabecalho[0], Negrito: true, Centralizado: true));
+            linhas.Add(new LinhaCupom(cabecalho[0], Negrito: true, Centrada: true));
             foreach (var l in cabecalho.Skip(1))
             {
-                linhas.Add(new LinhaCupom(l, Centralizado: true));
+                linhas.Add(new LinhaCupom(l, Centrada: true));
             }
 
             linhas.Add(new LinhaCupom());
         }
 
         linhas.Add(Traco());
-        linhas.Add(new LinhaCupom("RECEBIMENTO DE TÍTULO", Negrito: true, DobroAltura: true, Centralizado: true));
+        linhas.Add(new LinhaCupom("RECEBIMENTO DE TÍTULO", Negrito: true, Dupla: true, Centrada: true));
         linhas.Add(new LinhaCupom(
-            "Data Quitação: " + agora.ToString("dd/MM/yyyy HH:mm:ss", PtBr), Centralizado: true));
+            "Data Quitação: " + agora.ToString("dd/MM/yyyy HH:mm:ss", PtBr), Centrada: true));
         linhas.Add(Traco());
         // Column widths 8+16+9+10 plus three single spaces make 46, matching the separator width.
         linhas.Add(new LinhaCupom(
@@ -69,12 +69,12 @@ public static class ReciboRecebimento
         linhas.Add(Par("Total troco:", totalTroco.ToString("0.00", PtBr)));
         linhas.Add(new LinhaCupom());
 
-        linhas.Add(new LinhaCupom($"Nº Caixa: {numCaixa}", Centralizado: true));
+        linhas.Add(new LinhaCupom($"Nº Caixa: {numCaixa}", Centrada: true));
         linhas.Add(new LinhaCupom());
         linhas.Add(new LinhaCupom());
         linhas.Add(new LinhaCupom());
-        linhas.Add(new LinhaCupom(new string('_', 30), Centralizado: true));
-        linhas.Add(new LinhaCupom("Assinatura", Centralizado: true));
+        linhas.Add(new LinhaCupom(new string('_', 30), Centrada: true));
+        linhas.Add(new LinhaCupom("Assinatura", Centrada: true));
         linhas.Add(new LinhaCupom());
         linhas.Add(Traco());
 
@@ -123,7 +123,7 @@ public static class ReciboRecebimento
     /// Labels are padded to 16 characters so values line up in one column.
     /// </summary>
     private static LinhaCupom Par(string rotulo, string valor) =>
-        new LinhaCupom(valor, Rotulo: rotulo.PadRight(16));
+        new LinhaCupom(valor, RotuloNegrito: rotulo.PadRight(16));
 
     /// <summary>
     /// Cuts text longer than the column and pads shorter text with spaces, so each cell is always

@@ -60,10 +60,10 @@ public static class ReciboRecebimentoAntigo
         {
             // The first header line is bold; the others are plain, and all are centred.
             var cabecalho = ComprovanteCaixa.Cabecalho(loja);
-            linhas.Add(new LinhaCupom(cabecalho[0], Negrito: true, Dupla: false, Centralizado: true));
+            linhas.Add(new LinhaCupom(cabecalho[0], Negrito: true, Dupla: false, Centrada: true));
             foreach (var linha in cabecalho.Skip(1))
             {
-                linhas.Add(new LinhaCupom(linha, Negrito: false, Dupla: false, Centralizado: true));
+                linhas.Add(new LinhaCupom(linha, Negrito: false, Dupla: false, Centrada: true));
             }
             linhas.Add(new LinhaCupom("", false, false, false));
         }
@@ -77,7 +77,7 @@ public static class ReciboRecebimentoAntigo
         // rows line up under the dashes.
         linhas.Add(new LinhaCupom(
             Coluna("Nº Título", 8) + " " + Coluna("Cliente", 16) + " " + Coluna("Valor", 9) + " " + Coluna("Quitação", 10),
-            Negrito: true, Dupla: false, Centralizado: false));
+            Negrito: true, Dupla: false, Centrada: false));
         linhas.Add(Traco());
         return linhas;
     }
@@ -90,7 +90,7 @@ public static class ReciboRecebimentoAntigo
         => new LinhaCupom(
             Coluna(t.CodTitulo.ToString(PtBr), 8) + " " + Coluna(t.Cliente, 16) + " "
             + Coluna(t.ValOriginal.ToString("#,##0.00", PtBr), 9) + " " + Coluna(quitacao.ToString("dd/MM/yyyy", PtBr), 10),
-            Negrito: false, Dupla: false, Centralizado: false);
+            Negrito: false, Dupla: false, Centrada: false);
 
     private static List<LinhaCupom> Rodape(List<LinhaCupom> linhas, int numCaixa)
     {
@@ -191,7 +191,7 @@ public static class ReciboRecebimentoAntigo
     /// The label is padded to 16 columns so the values of all totals start at the same column.
     /// </summary>
     private static LinhaCupom Par(string rotulo, string valor)
-        => new(valor, Negrito: false, Dupla: false, Centralizado: false, Rotulo: rotulo.PadRight(16));
+        => new(valor, Negrito: false, Dupla: false, Centrada: false, RotuloNegrito: rotulo.PadRight(16));
 
     /// <summary>
     /// With tamanho 8, "1234567890" becomes "12345678" and "12" becomes "12" followed by six

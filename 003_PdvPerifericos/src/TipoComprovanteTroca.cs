@@ -1,0 +1,9 @@
+namespace Pdv.Perifericos;
+
+/// <summary>Título do comprovante de troca.</summary>
+public enum TipoComprovanteTroca
+{
+    Troca,
+    Haver,
+    Sangria,
+}
