@@ -353,9 +353,9 @@ public static class LogoDaLoja
                 return Diagnostico(DiagnosticoLogoLoja.ArquivoAusenteNoServidor(codLoja, url));
             }
 
-            // Any status other than Ok or Ausente, or an empty body, counts as a failure and
+            // Any status other than Baixado or Ausente, or an empty body, counts as a failure and
             // starts the six-hour wait for this key.
-            if (download.Status != StatusDownloadLogo.Ok || download.Bytes == null || download.Bytes.Length == 0)
+            if (download.Status != StatusDownloadLogo.Baixado || download.Bytes == null || download.Bytes.Length == 0)
             {
                 MarcarFalha(pasta, arquivoDaFalha, chave);
                 return Diagnostico(DiagnosticoLogoLoja.DownloadFalhou(codLoja, url,

@@ -1,12 +1,14 @@
 namespace Pdv.Nucleo.Marca;
 
 /// <summary>
-/// All fields after Perfil default to an empty string, so a missing address field reads as "" and
-/// not as null.
+/// Resposta do GET da logo da loja; LogoLido null quando a resposta nao confirmou a leitura. The
+/// address fields default to an empty string, so a missing one reads as "" and not as null.
 /// </summary>
 public sealed record LogoDaLojaNaApi(
-    string UrlDoLogo,
-    int Perfil,
+    int IdLoja,
+    string? UrlLogo,
+    string? DtaAlteracao,
+    bool? LogoLido,
     string Nome = "",
     string Documento = "",
     string Endereco = "",

@@ -47,8 +47,8 @@ public sealed record DetalheVendaCaixa(
     // Vendedor que fechou a venda no servidor (FK cad_vendedor). 0 quando a consulta não o traz.
     long CodVendedor = 0)
 {
-    // Venda fiscal: TIPO_VENDA 100 (modelo 65) ou 200 (orçamento NFC-e)
-    public bool Fiscal => Resumo.Tipo is TipoVendaCaixa.Nfce or TipoVendaCaixa.Orcamento;
+    // Venda fiscal: NFC-e (modelo 65)
+    public bool Fiscal => Resumo.Tipo is TipoVendaCaixa.Nfce;
 
     // Soma do desconto por item (QTD_VEND × DESC_ITEM)
     public decimal DescontoItens =>

@@ -1,5 +1,3 @@
-using Pdv.Nucleo.Fiscal;
-
 namespace Pdv.Nucleo.Venda;
 
 /// <summary>

@@ -1067,7 +1067,7 @@ public sealed class OrcamentoRepositorio
             Unidade: l.Unidade,
             Marca: l.Marca,
             Qtd: l.Qtd,
-            ValUnitario: l.ValUnitarioBruto,
+            ValUnitarioBruto: l.ValUnitarioBruto,
             ValDescontoItem: l.ValDescontoItem,
             ValDescontoVenda: l.ValDescontoVenda,
             ValAcrescimoVenda: l.ValAcrescimoVenda,

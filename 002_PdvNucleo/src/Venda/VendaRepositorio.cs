@@ -78,12 +78,9 @@ limit 1",
             await VerificarVouchersJaConsumidosAsync(conexao, tx, vouchers, ct).ConfigureAwait(false);
           if (principal.VendaServicos is not null)
           {
-            // Copy the record before setting Servicos so the instance returned by Dapper is not
-            // changed in place.
-            var principalExistente = existenteNfce with { };
             // On retry the services sale is found as the next receipt on the same till, of type
             // 'V'. In the first save it was numbered right after the main sale.
-            principalExistente.Servicos = await conexao.QueryFirstOrDefaultAsync<VendaGravada>(new CommandDefinition(
+            var servicosExistente = await conexao.QueryFirstOrDefaultAsync<VendaGravada>(new CommandDefinition(
               @"select s.cod_venda::bigint as CodVenda,
        coalesce(s.num_cupom, 0)::bigint as NumCupom
 from tb_venda p
@@ -96,7 +93,8 @@ join tb_venda s
 where p.cod_venda = @codVenda
 limit 1",
               new { codVenda = existenteNfce.CodVenda }, tx, cancellationToken: ct)).ConfigureAwait(false);
-            existenteNfce = principalExistente;
+            // A copy with Servicos set, so the instance returned by Dapper is not changed in place.
+            existenteNfce = existenteNfce with { Servicos = servicosExistente };
           }
           // Returning here leaves the transaction uncommitted. Disposing it rolls back, which only
           // drops the lock.
