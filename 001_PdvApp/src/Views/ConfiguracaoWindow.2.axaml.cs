@@ -24,6 +24,7 @@ public partial class ConfiguracaoWindow : Window
     public ConfiguracaoWindow()
     {
         InitializeComponent();
+        AddHandler(KeyDownEvent, AoTeclarTunel, RoutingStrategies.Tunnel);
         // This is added after InitializeComponent, so only dynamic lookups of this key will find
         // it.
         Resources["TemaAba"] = CriarTemaAba();
