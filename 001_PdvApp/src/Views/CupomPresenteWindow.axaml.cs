@@ -10,8 +10,15 @@ namespace Pdv.App.Views;
 /// Escolha ao fechar venda: <b>vale troca</b> (com itens) ou <b>cupom presente</b> (sem
 /// itens). Teclas F2/F3, toque nos cartões, Esc ou voltar para cancelar.
 /// </summary>
-public class CupomPresenteWindow : Window
+public partial class CupomPresenteWindow : Window
 {
+    public CupomPresenteWindow()
+    {
+        InitializeComponent();
+        Opened += AoAparecer;
+        KeyDown += AoTeclar;
+    }
+
     /// <summary>
     /// Returns null when the cashier cancels (Esc or the back button), so callers must treat null
     /// as "no choice" and not as a default option.
@@ -25,24 +32,6 @@ public class CupomPresenteWindow : Window
     /// Null is the cancel result, the same value Esc produces.
     /// </summary>
     private void AoVoltar(object? r, RoutedEventArgs e) => Close(null);
-
-    // ===== Geradas pelo Avalonia (.g.cs): resolve os controles do .axaml em campos =====
-    [global::System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "12.1.1.0")]
-    internal global::Avalonia.Controls.Button? BtnComItens;
-    [global::System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "12.1.1.0")]
-    internal global::Avalonia.Controls.Button? BtnSemItens;
-    [global::System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "12.1.1.0")]
-    [global::System.Diagnostics.CodeAnalysis.ExcludeFromCodeCoverage]
-    public void InitializeComponent(bool loadXaml = true)
-    {
-        if (loadXaml)
-        {
-            global::Avalonia.Markup.Xaml.AvaloniaXamlLoader.Load(this);
-        }
-        var nameScope = global::Avalonia.Controls.NameScopeExtensions.FindNameScope(this);
-        BtnComItens = nameScope?.Find<global::Avalonia.Controls.Button>("BtnComItens");
-        BtnSemItens = nameScope?.Find<global::Avalonia.Controls.Button>("BtnSemItens");
-    }
 
     /// <summary>Foca a janela ao abrir, para que o atalho de teclado funcione logo de cara.</summary>
     private void AoAparecer(object? s, EventArgs e)

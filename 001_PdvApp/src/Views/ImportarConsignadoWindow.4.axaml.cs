@@ -4,7 +4,7 @@ namespace Pdv.App.Views;
 
 public partial class ImportarConsignadoWindow : Window
 {
-    private sealed partial class EscolhaNoCombo
+    private sealed partial class EscolhaNoCombo : Pdv.App.EscolhaNoCombo
     {
         public AutoCompleteBox campo = null!;
         public Control proximo = null!;
