@@ -1,0 +1,44 @@
+using System.Runtime.CompilerServices;
+using Npgsql;
+using Pdv.Dados.Conexao;
+using Pdv.Dados.Configuracao;
+using Pdv.Dados.Migracao;
+
+namespace Pdv.Tests.Comum;
+
+/// <summary>
+/// Um banco só do teste: criado com nome único pelo papel do appsettings.Local.json do repositório,
+/// migrado (salvo <c>migrar: false</c>) e apagado no Dispose.
+/// </summary>
+public sealed class BancoDeTeste : IDisposable
+{
+    private readonly ConfiguracaoPdv _principal;
+
+    public string Nome { get; } = "pdv_teste_" + Guid.NewGuid().ToString("N")[..12];
+    public ConfiguracaoPdv Configuracao { get; }
+    public FabricaConexao Fabrica { get; }
+
+    public BancoDeTeste(bool migrar = true)
+    {
+        _principal = ConfiguracaoPdv.CarregarProcurandoAcima(PastaDesteArquivo());
+        Executar($"create database {Nome}");
+        Configuracao = _principal with { Banco = _principal.Banco with { Nome = Nome } };
+        Fabrica = new FabricaConexao(Configuracao);
+        if (!migrar) return;
+        var resultado = new MigradorBanco(Fabrica).Atualizar();
+        if (resultado.Desfecho == MigradorBanco.Desfecho.Falhou)
+            throw new InvalidOperationException(resultado.Mensagem);
+    }
+
+    public void Dispose() => Executar($"drop database if exists {Nome} with (force)");
+
+    private void Executar(string sql)
+    {
+        using var conexao = new NpgsqlConnection(_principal.Banco.StringConexao);
+        conexao.Open();
+        using var comando = new NpgsqlCommand(sql, conexao);
+        comando.ExecuteNonQuery();
+    }
+
+    private static string PastaDesteArquivo([CallerFilePath] string arquivo = "") => Path.GetDirectoryName(arquivo)!;
+}
