@@ -10,6 +10,12 @@ namespace Pdv.Tef;
 /// <summary>Monta o provedor a partir da configuracao do caixa. A janela recebe a interface, nunca a implementacao.</summary>
 public static class FabricaTef
 {
+    /// <summary>Quando definido, troca os endereços dos provedores na nuvem pelas rotas deste servidor (<c>{EnderecoNuvem}/supertef</c> etc.).</summary>
+    public static string? EnderecoNuvem { get; set; }
+
+    private static string Nuvem(string padrao, string rota) =>
+        string.IsNullOrWhiteSpace(EnderecoNuvem) ? padrao : EnderecoNuvem.TrimEnd('/') + "/" + rota;
+
     public static ITefProvider? Criar(ConfiguracaoTef config, LogTef? log = null)
     {
         // A null configuration throws here, while a configuration without TEF returns null rather
@@ -26,15 +32,15 @@ public static class FabricaTef
         // library line is obtained when needed, not here.
         return config.Provedor switch
         {
-            ProvedorTef.SuperTef => new SuperTefProvider(config, registro, "https://api.supertef.com.br/api", null, null),
-            ProvedorTef.SmartTef => new Tef.SmartTef.SmartTefProvider(config, registro, "https://api.smarttef.mobi", null, null, null),
+            ProvedorTef.SuperTef => new SuperTefProvider(config, registro, Nuvem("https://api.supertef.com.br/api", "supertef"), null, null),
+            ProvedorTef.SmartTef => new Tef.SmartTef.SmartTefProvider(config, registro, Nuvem("https://api.smarttef.mobi", "smarttef"), null, null, null),
             ProvedorTef.PayGo => new PayGoProvider(config, registro, () => LinhaPgWeb.DoProcesso(registro)),
             // Sem a CliSiTef montada a partir da configuracao, o caixa fica sem provedor.
             ProvedorTef.SiTef => CriarSiTef(config, registro),
             // Mercado Pago Point.
-            ProvedorTef.MercadoPago => new MercadoPagoProvider(config, registro, "https://api.mercadopago.com", null),
+            ProvedorTef.MercadoPago => new MercadoPagoProvider(config, registro, Nuvem("https://api.mercadopago.com", "mercadopago"), null),
             // Voti TEF.
-            ProvedorTef.VotiTef => new VotiTefProvider(config, registro, "https://voti-tef-api.onrender.com/v1", null),
+            ProvedorTef.VotiTef => new VotiTefProvider(config, registro, Nuvem("https://voti-tef-api.onrender.com/v1", "votitef"), null),
             _ => null,
         };
     }

@@ -8,7 +8,7 @@ public static class ProvedorTefExtensoes
 
     /// <summary>O terminal responde pela rede, sem plug-in na máquina do PDV.</summary>
     public static bool EhNuvem(this ProvedorTef provedor) =>
-        provedor is ProvedorTef.SmartTef or ProvedorTef.SuperTef or ProvedorTef.MercadoPago or ProvedorTef.IxbemexTef;
+        provedor is ProvedorTef.SmartTef or ProvedorTef.SuperTef or ProvedorTef.MercadoPago or ProvedorTef.VotiTef;
 
     /// <summary>
     /// Unlisted values get the generic label "TEF" instead of throwing.
@@ -20,7 +20,7 @@ public static class ProvedorTefExtensoes
         ProvedorTef.SmartTef => "SmartTEF",
         ProvedorTef.SuperTef => "SuperTEF",
         ProvedorTef.MercadoPago => "Mercado Pago",
-        ProvedorTef.IxbemexTef => "IXBEMEX TEF",
+        ProvedorTef.VotiTef => "IXBEMEX TEF",
         _ => "TEF",
     };
 }

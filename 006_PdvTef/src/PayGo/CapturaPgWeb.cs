@@ -602,7 +602,7 @@ public sealed class CapturaPgWeb
         var campo = CampoDoGetData(dado);
         // Without an input type, the card number field would accept anything, so it is forced to
         // numeric.
-        if (campo.Tela.Tipo == TipoEntradaCampoTef.Nenhum)
+        if (campo.Tela.Tipo == TipoEntradaCampoTef.SomenteLeitura)
         {
             campo = campo with { Tela = campo.Tela with { Tipo = TipoEntradaCampoTef.Numerico } };
         }

@@ -193,7 +193,7 @@ public sealed class PayGoProvider : ITefProvider
             // is reported as approved.
             var desfazer = await Linha.ConfirmarAsync(274737u, Chaves(transacao), transacao.Id);
             _log.Registrar(transacao.Id, "PAYGO aprovada ACIMA do pedido: REV_ABORT -> " + ConstantesPgWeb.NomeRetorno(desfazer.Retorno));
-            if (desfazer.Aprovada) return new ResultadoCobrancaTef(SituacaoTef.Recusada,
+            if (desfazer.Aprovada) return new ResultadoCobrancaTef(SituacaoTef.Negada,
                 $"O TEF aprovou R$ {transacao.ValorAprovado.ToString("#,##0.00", CultureInfo.GetCultureInfo("pt-BR"))}, acima do valor " +
                 $"pedido (R$ {transacao.Valor.ToString("#,##0.00", CultureInfo.GetCultureInfo("pt-BR"))}): a transação foi desfeita.");
         }

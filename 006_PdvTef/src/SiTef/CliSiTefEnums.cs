@@ -84,6 +84,9 @@ public enum FuncaoCliSiTef
 
     // 699 é TLS. Fica reservada.
     RegistroTerminalTls = 699,
+
+    /// <summary>Retorno -13 da contagem: o documento não tem pendência.</summary>
+    SemPendencias = -13,
 }
 
 /// <summary>Códigos CMD do CliSiTef.h.</summary>

@@ -136,7 +136,7 @@ public sealed class PendenciasCliSiTef
             CupomFiscal = cupom,
             DataFiscal = data,
             HoraFiscal = hora,
-            ParamAdic = ParametrosCliSiTef.ParamAdic(funcao, funcaoParametro: 1, origemParametro: 0),
+            ParamAdic = ParametrosCliSiTef.ParamAdic(funcao, 1, 0),
         });
         if (ct.CanBeCanceled)
         {
@@ -156,7 +156,7 @@ public sealed class PendenciasCliSiTef
             await _linha.DesmarcarConfiguracaoAsync(transacao).ConfigureAwait(false);
         }
 
-        if (ciclo.FalhaDaLinha is not null || ciclo.Classificacao != ClassificacaoCliSiTef.Concluida)
+        if (ciclo.FalhaDaLinha is not null || ciclo.Classificacao != ClassificacaoCliSiTef.Aprovada)
         {
             return (null, ciclo.Mensagem.Length > 0 ? ciclo.Mensagem : "A consulta das pendências do SiTef não terminou.");
         }
@@ -194,10 +194,10 @@ public sealed class PendenciasCliSiTef
     /// fecha um pagamento por este casamento só aceita pendência desta lista.
     /// </summary>
     public static bool FuncaoDeCancelamento(string? funcaoOriginal) =>
-        MesmaFuncao(funcaoOriginal, (int)FuncaoCliSiTef.CancelaPagamentoCartao) ||
-        MesmaFuncao(funcaoOriginal, (int)FuncaoCliSiTef.CancelaTransaAPIPdv) ||
-        MesmaFuncao(funcaoOriginal, (int)FuncaoCliSiTef.CancelaPagamentoCartaoGenerico) ||
-        MesmaFuncao(funcaoOriginal, (int)FuncaoCliSiTef.CancelaPreAutorizacao);
+        MesmaFuncao(funcaoOriginal, (int)FuncaoCliSiTef.Cancelamento) ||
+        MesmaFuncao(funcaoOriginal, (int)FuncaoCliSiTef.CancelamentoCarteiraDigital) ||
+        MesmaFuncao(funcaoOriginal, (int)FuncaoCliSiTef.CancelamentoCredito) ||
+        MesmaFuncao(funcaoOriginal, (int)FuncaoCliSiTef.CancelamentoDebito);
 
     /// <summary>
     /// Finaliza direto pelo PDV — a rede de segurança do pagamento do SiTef

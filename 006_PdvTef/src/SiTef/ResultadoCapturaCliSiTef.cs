@@ -52,7 +52,7 @@ public sealed record ResultadoCapturaCliSiTef
         return new ResultadoCapturaCliSiTef
         {
             Retorno = falha.ChegouNaDll ? falha.Retorno : null,
-            Classificacao = pausado ? ClassificacaoCliSiTef.NaoAprovadaConfirmada : ClassificacaoCliSiTef.Invalida,
+            Classificacao = ClassificacaoCliSiTef.Negada,
             PedePosChecagem = pausado,
             Mensagem = falha.Mensagem,
             FalhaDaLinha = falha,

@@ -278,7 +278,7 @@ public sealed partial class SiTefProvider : ITefProvider
         }
 
         // O voucher aprovado fora do grupo do voucher é desfeito.
-        if (funcao == FuncaoCliSiTef.Voucher)
+        if (funcao == FuncaoCliSiTef.Pagamento)
         {
             // A missing 100 is only logged and the voucher stays approved. Only a modality present
             // and outside "03…" is undone, e.g. "0101".
@@ -713,7 +713,7 @@ public sealed partial class SiTefProvider : ITefProvider
         // Reais to centavos, rounded half away from zero. For example, 10.005 gives 1001.
         var valorEmCentavos = (long)decimal.Round(transacao.Valor * 100, 0, MidpointRounding.AwayFromZero);
         var casamento = PendenciasCliSiTef.CasarPagamento(
-            consulta.Pendencias, idsDosRegistros, valorEmCentavos, funcaoDoRegistro);
+            consulta.Pendencias, idsDosRegistros, valorEmCentavos, (int)funcaoDoRegistro);
 
         switch (casamento.Casamento)
         {
@@ -1102,8 +1102,8 @@ public sealed partial class SiTefProvider : ITefProvider
                                             centavos == (long)decimal.Round(t.Valor * 100, 0, MidpointRounding.AwayFromZero) &&
                                             PendenciasCliSiTef.MesmaFuncao(pendencia.FuncaoOriginal,
                                                 int.TryParse(Dado(t, ChaveFuncao), NumberStyles.None, CultureInfo.InvariantCulture, out var funcao)
-                                                    ? (FuncaoCliSiTef)funcao
-                                                    : ParametrosCliSiTef.FuncaoDaCobranca(t.Tipo)))
+                                                    ? funcao
+                                                    : (int)ParametrosCliSiTef.FuncaoDaCobranca(t.Tipo)))
             .ToList();
         // Zero or several matches by amount return null. The private overload only sets porValor
         // for a single match.
