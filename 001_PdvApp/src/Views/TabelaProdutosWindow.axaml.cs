@@ -21,6 +21,8 @@ public partial class TabelaProdutosWindow : Window
 
     private TabelaProdutosViewModel? Vm => DataContext as TabelaProdutosViewModel;
 
+    public TabelaProdutosWindow() => InitializeComponent();
+
     private async void AoAbrir(object? remetente, EventArgs e)
     {
         AtualizarClasses();
