@@ -544,9 +544,9 @@ internal static class PlantaDanfeNfe
     public const float Folga = 0.01f;
 }
 
-/// <summary>Caixa do DANFE em pt: X, Y (do topo do bloco), largura L e altura A. Arredondada tem
-/// os cantos de raio <see cref="PlantaDanfeNfe.RaioPt"/>.</summary>
-internal sealed record CaixaDanfeNfe(float X, float Y, float L, float A, bool Arredondada);
+/// <summary>Caixa do DANFE em pt: X, Y (do topo do bloco), largura L e altura A. Os quadros têm
+/// cantos de raio <see cref="PlantaDanfeNfe.RaioPt"/>, salvo os de canto vivo (caixas de dentro).</summary>
+internal sealed record CaixaDanfeNfe(float X, float Y, float L, float A, bool CantoVivo);
 
 /// <summary>Coluna da tabela de itens: nome, início X e largura L em pt.</summary>
 internal sealed record ColunaItemDanfe(string Nome, float X, float L);
