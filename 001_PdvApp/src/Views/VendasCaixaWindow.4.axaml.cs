@@ -38,13 +38,13 @@ public sealed class FiltroVendaTextoConverter : IValueConverter
             {
                 EnvioVendaCaixa.Todos => "TODOS",
                 EnvioVendaCaixa.Enviadas => "ENVIADAS",
-                EnvioVendaCaixa.PendentesEnvio => "SINCRONIZAÇÃO PENDENTE",
+                EnvioVendaCaixa.Pendentes => "SINCRONIZAÇÃO PENDENTE",
                 _ => value.ToString() ?? ""
             },
             TipoVendaCaixa tipo => tipo switch
             {
                 TipoVendaCaixa.Todos => "TODOS",
-                TipoVendaCaixa.Venda => "VENDA",
+                TipoVendaCaixa.NaoFiscal => "VENDA",
                 TipoVendaCaixa.Nfce => "NFC-e",
                 TipoVendaCaixa.Sat => "SAT",
                 TipoVendaCaixa.Nfe => "NF-e",

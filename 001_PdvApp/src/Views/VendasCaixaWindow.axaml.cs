@@ -52,6 +52,13 @@ public partial class VendasCaixaWindow : Window
     public Func<VendaCaixaItemViewModel, Task>? ValeTrocaSolicitado { get; set; }
 
     private VendasCaixaViewModel? Vm => DataContext as VendasCaixaViewModel;
+
+    public VendasCaixaWindow()
+    {
+        InitializeComponent();
+        ConfigurarCalendario(BotaoCalendarioInicial, CalendarioInicial, CampoDataInicial);
+        ConfigurarCalendario(BotaoCalendarioFinal, CalendarioFinal, CampoDataFinal);
+    }
     /// <summary>
     /// Keyboard handling defers to an open calendar flyout so Escape closes the flyout rather than
     /// the window.
