@@ -1,4 +1,5 @@
 using System.Runtime.CompilerServices;
+using Dapper;
 using Npgsql;
 using Pdv.Dados.Conexao;
 using Pdv.Dados.Configuracao;
@@ -21,7 +22,7 @@ public sealed class BancoDeTeste : IDisposable
     public BancoDeTeste(bool migrar = true)
     {
         _principal = ConfiguracaoPdv.CarregarProcurandoAcima(PastaDesteArquivo());
-        Executar($"create database {Nome}");
+        NoPrincipal($"create database {Nome}");
         Configuracao = _principal with { Banco = _principal.Banco with { Nome = Nome } };
         Fabrica = new FabricaConexao(Configuracao);
         if (!migrar) return;
@@ -30,9 +31,16 @@ public sealed class BancoDeTeste : IDisposable
             throw new InvalidOperationException(resultado.Mensagem);
     }
 
-    public void Dispose() => Executar($"drop database if exists {Nome} with (force)");
+    public void Dispose() => NoPrincipal($"drop database if exists {Nome} with (force)");
 
-    private void Executar(string sql)
+    /// <summary>Roda SQL no banco do teste (para semear as tabelas que a carga do ERP preencheria).</summary>
+    public int Executar(string sql, object? parametros = null)
+    {
+        using var conexao = Fabrica.Abrir();
+        return conexao.Execute(sql, parametros);
+    }
+
+    private void NoPrincipal(string sql)
     {
         using var conexao = new NpgsqlConnection(_principal.Banco.StringConexao);
         conexao.Open();
