@@ -1,5 +1,8 @@
 namespace Pdv.Sync.Api;
 
+/// <summary>Por que a sincronização não roda agora; Nenhum é o mesmo que Liberado.</summary>
+public enum MotivoBloqueio { Liberado, VendaEmAndamento, ForaDaTelaPrincipal, EmCooldown, Nenhum = Liberado }
+
 /// <summary>
 /// Decide se o programa pode ir falar com a retaguarda agora, e por quanto tempo segura a
 /// bronca depois de uma falha de comunicação.
@@ -11,9 +14,16 @@ public sealed class CircuitoSincronizacao
 {
 	private readonly TimeSpan _cooldown;
 	private DateTime? _liberadoA;
+	private readonly int _limiteBloqueios;
+	private int _bloqueiosSeguidos;
 
-	public CircuitoSincronizacao(int cooldownMinutos = 10)
+	/// <param name="limiteBloqueiosConsecutivos">
+	/// Quantas avaliações seguidas a venda em andamento ou a tela fora da principal seguram; a
+	/// seguinte libera. Zero: seguram sempre. O cooldown nunca é furado.
+	/// </param>
+	public CircuitoSincronizacao(int cooldownMinutos = 10, int limiteBloqueiosConsecutivos = 0)
 	{
+		_limiteBloqueios = limiteBloqueiosConsecutivos;
 		// Zero or negative falls back to 10 minutes instead of a cooldown that never holds.
 		_cooldown = TimeSpan.FromMinutes(cooldownMinutos <= 0 ? 10 : cooldownMinutos);
 	}
@@ -29,9 +39,10 @@ public sealed class CircuitoSincronizacao
 	{
 		// The order sets the reason reported: a sale in progress outranks the other two even when
 		// they also apply.
-		if (temVendaEmAndamento) return MotivoBloqueio.VendaEmAndamento;
-		if (!naTelaPrincipal) return MotivoBloqueio.ForaDaTelaPrincipal;
+		if ((temVendaEmAndamento || !naTelaPrincipal) && (_limiteBloqueios <= 0 || ++_bloqueiosSeguidos <= _limiteBloqueios))
+			return temVendaEmAndamento ? MotivoBloqueio.VendaEmAndamento : MotivoBloqueio.ForaDaTelaPrincipal;
 		if (EmCooldown(agora)) return MotivoBloqueio.EmCooldown;
+		_bloqueiosSeguidos = 0;
 		return MotivoBloqueio.Liberado;
 	}
 

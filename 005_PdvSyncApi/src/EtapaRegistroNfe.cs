@@ -2,6 +2,7 @@ using Dapper;
 using Npgsql;
 using Pdv.Dados.Conexao;
 using Pdv.Fiscal.Nfe;
+using Pdv.Sync.Operacao;
 
 namespace Pdv.Sync.Api;
 
@@ -106,10 +107,10 @@ public sealed class EtapaRegistroNfe
         // The type and its payload must agree. An unknown type, or a type without its payload,
         // only adds its situation to the warnings and counts as a failure, with no attempt
         // recorded.
-        if (item.Tipo == TipoOutboxNfe.Registro && item.Registro is { } registro)
+        if (item.Tipo == TipoOutboxNfe.Autorizada && item.Registro is { } registro)
             return await AutorizadaAsync(item, registro, agora, avisos, ct).ConfigureAwait(false);
 
-        if (item.Tipo == TipoOutboxNfe.Denegacao && item.Denegacao is { } denegacao)
+        if (item.Tipo == TipoOutboxNfe.Denegada && item.Denegacao is { } denegacao)
             return await DenegadaAsync(item, denegacao, agora, avisos, ct).ConfigureAwait(false);
 
         avisos.Add(OutboxRegistroNfe.Situacao(item, agora).Texto);
@@ -236,7 +237,7 @@ public sealed class EtapaRegistroNfe
     private async Task RegistrarFalhaInesperadaAsync(ItemOutboxNfe item, Exception erro, CancellationToken ct)
     {
         // Items of any other type are not rewritten.
-        if (item.Tipo is not (TipoOutboxNfe.Registro or TipoOutboxNfe.Denegacao))
+        if (item.Tipo is not (TipoOutboxNfe.Autorizada or TipoOutboxNfe.Denegada))
             return;
         try
         {
@@ -277,8 +278,8 @@ public sealed class EtapaRegistroNfe
     private static void Avisar(List<string> avisos, ItemOutboxNfe item, DateTimeOffset agora)
     {
         var situacao = OutboxRegistroNfe.Situacao(item, agora);
-        // A Confirmado situation adds no warning.
-        if (situacao.Nivel != NivelRegistroNfe.Confirmado)
+        // A Nenhum situation adds no warning.
+        if (situacao.Nivel != NivelRegistroNfe.Nenhum)
             avisos.Add(situacao.Texto);
     }
 

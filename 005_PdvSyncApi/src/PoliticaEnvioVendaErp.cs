@@ -3,6 +3,12 @@ using System.Globalization;
 
 namespace Pdv.Sync.Api;
 
+/// <summary>O que fazer com a venda que tem NF-e: enviar, só marcar sem reenvio, ou conferir o cancelamento no ERP.</summary>
+public enum EnvioVendaComNfe { Normal, MarcarSemReenvio, ConferirCancelamentoNoErp }
+
+/// <summary>A operação do comprovante de troca no ERP.</summary>
+public enum OperacaoEnvioTrocaErp { Invalida, CriarComprovanteAberto, QuitarComprovanteExistente, CriarSangriaQuitada }
+
 public readonly record struct ResumoPendentes(
     int MovimentosEnviados,
     int AuditoriasEnviadas,

@@ -8,7 +8,7 @@ namespace Pdv.Sync.Api;
 /// O corpo fica cru de propósito: quem chama é que entende o formato (cada API tem um), e
 /// este tipo não amarra a um contrato que pode mudar do lado delas.
 /// </remarks>
-public readonly record struct RespostaApi(int Status, string Corpo, string Erro)
+public readonly record struct RespostaApi(int Status, string Corpo, string Erro = "")
 {
 	/// <summary>2xx: a API aceitou a chamada.</summary>
 	public bool Ok => Status is >= 200 and < 300;

@@ -67,12 +67,12 @@ public sealed class ServicoAutenticacao
             // so callers never get Valido with an empty token.
             return string.IsNullOrWhiteSpace(token)
                 ? new RetornoAutenticacao(
-                    ResultadoAutenticacao.FalhaComunicacao,
+                    ResultadoAutenticacao.FalhaDeRede,
                     "",
                     data,
                     _cliente.HostOficial,
                     Descrever(resposta, cronometro.Elapsed) + " (200 sem token)")
-                : new RetornoAutenticacao(ResultadoAutenticacao.Valido, token, data, _cliente.HostOficial);
+                : new RetornoAutenticacao(ResultadoAutenticacao.Ok, token, data, _cliente.HostOficial);
         }
 
         // Only recognised rejections become CredencialInvalida; everything else, including
@@ -80,7 +80,7 @@ public sealed class ServicoAutenticacao
         // is wrong.
         var veredito = EhCredencialInvalida(resposta)
             ? ResultadoAutenticacao.CredencialInvalida
-            : ResultadoAutenticacao.FalhaComunicacao;
+            : ResultadoAutenticacao.FalhaDeRede;
         return new RetornoAutenticacao(veredito, "", data, _cliente.HostOficial, Descrever(resposta, cronometro.Elapsed));
     }
 

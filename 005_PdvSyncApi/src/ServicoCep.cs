@@ -23,6 +23,9 @@ public sealed class ServicoCep
     /// </summary>
     private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(10) };
 
+    /// <summary>O serviço de CEP; o início do programa o aponta para o de Enderecos:Cep quando configurado.</summary>
+    public static string Endereco { get; set; } = "https://viacep.com.br/ws";
+
     public async Task<EnderecoCep?> BuscarAsync(string cep, CancellationToken ct = default)
     {
         // Accepts formatted input such as "01001-000" by keeping only digits; anything not exactly
@@ -31,7 +34,7 @@ public sealed class ServicoCep
         if (digitos.Length != 8) return null;
         try
         {
-            var corpo = await Http.GetStringAsync($"https://viacep.com.br/ws/{digitos}/json/", ct).ConfigureAwait(false);
+            var corpo = await Http.GetStringAsync($"{Endereco.TrimEnd('/')}/{digitos}/json/", ct).ConfigureAwait(false);
             using var doc = JsonDocument.Parse(corpo);
             // ViaCEP answers a nonexistent CEP with an object carrying "erro", which maps to null
             // rather than an empty address.

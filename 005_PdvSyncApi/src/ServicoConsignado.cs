@@ -454,7 +454,7 @@ public sealed class ServicoConsignado
             ct,
             // Com a fila ocupada, retorna logo; a tentativa seguinte pega a
             // fila quando a sincronização atual terminar.
-            esperar: false);
+            aguardar: false);
 
     /// <summary>
     /// Tenta enviar já um único consignado pendente, com a mesma trava e o
@@ -480,7 +480,7 @@ public sealed class ServicoConsignado
                     "A sincronização já está em andamento. Aguarde e tente novamente.",
                     ""),
                 ct,
-                esperar: false).ConfigureAwait(false);
+                aguardar: false).ConfigureAwait(false);
             // False also covers a busy queue and a record edited during sending.
             return resultado.Enviados > 0;
         }

@@ -926,7 +926,7 @@ public sealed class ServicoEnvioPendentes
                     ? _xmls.Localizar(
                         v.ChaveNfce,
                         cancelada: v.FlgCancelado,
-                        dataHoraEmissao: v.DtaVenda)
+                        dtaVenda: v.DtaVenda)
                     : null;
                 if (xmlFiscal is null)
                 {

@@ -61,16 +61,16 @@ public sealed class ServicoLicencaApi
             if (idLoja <= 0 || empresa <= 0) return null;   // loja sem vínculo não tem licença a consultar
 
             return new LicencaDaApi(
-                FlgCancelado: Booleano(r, "flgCancelado"),
-                FlgBloqueado: Booleano(r, "flgBloqueado"),
-                FlgBloqueadoPelaRevenda: Booleano(r, "flgBloqueadoPelaRevenda"),
-                FlgInadimplente: Booleano(r, "flgInadimplente"),
+                Cancelada: Booleano(r, "flgCancelado"),
+                Bloqueada: Booleano(r, "flgBloqueado"),
+                BloqueadaPelaRevenda: Booleano(r, "flgBloqueadoPelaRevenda"),
+                Inadimplente: Booleano(r, "flgInadimplente"),
                 TipoLicenca: Texto(r, "desTipoLicenca"),
                 VencimentoTrial: Texto(r, "dtaVencimentoTrial"),
-                CnpjJ: empresa,
-                IdLoja: idLoja,
+                CodEmpresa: empresa,
+                CodLoja: idLoja,
                 DataDoServidor: dataDoServidor,
-                IdRevenda: RevendaOuNula(r, "idRevenda"));
+                CodRevenda: RevendaOuNula(r, "idRevenda"));
         }
         catch (JsonException)
         {

@@ -59,7 +59,7 @@ public sealed class ServicoLogoLojaApi
             // 403 and 404 are SemLogo, not Falhou, so the caller can tell "this store has no logo"
             // apart from a network or server error.
             if (resposta.StatusCode is System.Net.HttpStatusCode.Forbidden or System.Net.HttpStatusCode.NotFound)
-                return new DownloadDoLogo(StatusDownloadLogo.SemLogo, null, $"HTTP {(int)resposta.StatusCode}");
+                return new DownloadDoLogo(StatusDownloadLogo.Ausente, null, $"HTTP {(int)resposta.StatusCode}");
             if (!resposta.IsSuccessStatusCode)
                 return Falhou($"HTTP {(int)resposta.StatusCode}");
 
@@ -81,7 +81,7 @@ public sealed class ServicoLogoLojaApi
             }
 
             // A 200 with an empty body counts as a failure, never as a logo with zero bytes.
-            return memoria.Length == 0 ? Falhou("arquivo vazio") : new DownloadDoLogo(StatusDownloadLogo.Lido, memoria.ToArray(), "");
+            return memoria.Length == 0 ? Falhou("arquivo vazio") : new DownloadDoLogo(StatusDownloadLogo.Baixado, memoria.ToArray(), "");
         }
         catch (OperationCanceledException) when (ct.IsCancellationRequested)
         {

@@ -196,7 +196,7 @@ public sealed class ServicoOrcamento
                 resultado.Add(new OrcamentoEspelho((long)Numero(j, "idVenda"), (long)Numero(j, "numCupom"),
                     (int)Numero(j, "numCaixa"), emissao, Data(j, "dtaValidadProposta"), (long)Numero(j, "idCliente"),
                     (long)Numero(j, "codVendedor"), Texto(j, "desObservacao"), Texto(j, "desObservacaoInterna"),
-                    Numero(j, "valDesconto"), Numero(j, "valAcrescimo"), Numero(j, "valTotal"), Flag(j, "flagCancelado")));
+                    Numero(j, "valDesconto"), Numero(j, "valAcrescimo"), Numero(j, "valTotal"), Flag(j, "flagCancelado"), null));
         return resultado;
     }
 

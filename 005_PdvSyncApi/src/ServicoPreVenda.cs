@@ -184,6 +184,24 @@ public sealed class ServicoPreVenda
             .OfType<OrcamentoEspelho>().ToArray();
     }
 
+    /// <summary>
+    /// Capas do ERP para a busca da importação: pré-vendas ("P") ou orçamentos ("O") do período
+    /// (dias inclusivos), do cliente ou vendedor, mais recentes primeiro, até o limite. Situação 0
+    /// é em aberto e 1 cancelada; o texto é o número ou parte da observação.
+    /// </summary>
+    public async Task<IReadOnlyList<OrcamentoEspelho>> BuscarListaAsync(DateTime inicio, DateTime fim, long? codCliente,
+        long? codVendedor, string tpoVenda, int? situacao, int limite, string? texto, CancellationToken ct = default)
+    {
+        var capas = tpoVenda == "O"
+            ? await new ServicoOrcamento(api, fabrica, empresa, loja, usuario).BaixarCapasAsync(codCliente, codVendedor, ct).ConfigureAwait(false)
+            : await BaixarCapasAsync(codCliente, codVendedor, null, false, ct).ConfigureAwait(false);
+        var t = (texto ?? "").Trim();
+        return capas.Where(c => c.DataOrcamento.Date >= inicio.Date && c.DataOrcamento.Date <= fim.Date
+                && (situacao is null || c.Cancelado == (situacao == 1))
+                && (t.Length == 0 || c.NumOrcamento.ToString(Inv) == t || c.Observacao.Contains(t, StringComparison.OrdinalIgnoreCase)))
+            .OrderByDescending(c => c.DataOrcamento).Take(limite).ToList();
+    }
+
     /// <summary>Comparação exata dos campos que o espelho expõe.</summary>
     public static bool MesmoConteudo(OrcamentoDetalhe local, OrcamentoEspelho remoto)
     {

@@ -193,10 +193,10 @@ public sealed class ServicoRecebimentoAntigo
                 IdTitulo: Inteiro(no, "idTitulo"),
                 DesTitulo: Texto(no, "desTitulo"),
                 TpoTitulo: Texto(no, "tpoTitulo"),
-                QtdMeses: (int)Inteiro(no, "qtdParcelas"),
+                QtdParcelas: (int)Inteiro(no, "qtdParcelas"),
                 NumParcela: (int)Inteiro(no, "numParcela"),
                 TpoParcela: Texto(no, "tpoParcela"),
-                CodParceiro: Inteiro(no, "idCliente"),
+                IdCliente: Inteiro(no, "idCliente"),
                 DtaCadastro: Data(no, "dtaCadastro"),
                 DtaAlteracao: Data(no, "dtaAlteracao"),
                 DtaEntrada: Data(no, "dtaEntrada"),
@@ -206,10 +206,10 @@ public sealed class ServicoRecebimentoAntigo
                 ValDesconto: Numero(no, "valDesconto"),
                 ValAcrescimo: Numero(no, "valAcrescimo"),
                 ValParcela: Numero(no, "valParcela"),
-                Quitado: Logico(no, "flgQuitado"),
+                FlgQuitado: Logico(no, "flgQuitado"),
                 ObsTitulo: Texto(no, "obsTitulo"),
-                CodConta: Inteiro(no, "idConta"),
-                CodFormaPagamento: Inteiro(no, "idFormaPagamentoLancamento"),
+                IdConta: Inteiro(no, "idConta"),
+                IdFormaPagamentoLancamento: Inteiro(no, "idFormaPagamentoLancamento"),
                 Empresa: (int)Inteiro(no, "empresa"),
                 Loja: (int)Inteiro(no, "loja")));
         }
@@ -231,7 +231,7 @@ public sealed class ServicoRecebimentoAntigo
             lista.Add(new TituloDoLoteErp(
                 IdTitulo: Inteiro(no, "idTitulo"),
                 ValTitulo: Numero(no, "valTitulo"),
-                Quitado: Logico(no, "flgQuitado")));
+                FlgQuitado: Logico(no, "flgQuitado")));
         }
 
         return lista;

@@ -80,12 +80,12 @@ public sealed class ServicoSituacaoFinanceiraApi
             }
 
             return new SituacaoFinanceiraDaApi(
-                bloquear: ServicoLicencaApi.Booleano(raiz, "bloquear"),
-                verificado: ServicoLicencaApi.Booleano(raiz, "verificado"),
-                motivo: ServicoLicencaApi.Texto(raiz, "motivo"),
-                vencimento: ServicoLicencaApi.Texto(raiz, "vencimento"),
-                diasEmAtraso: InteiroOuNulo(raiz, "diasEmAtraso"),
-                mensagem: ServicoLicencaApi.Texto(raiz, "mensagem"));
+                Bloquear: ServicoLicencaApi.Booleano(raiz, "bloquear"),
+                Verificado: ServicoLicencaApi.Booleano(raiz, "verificado"),
+                Motivo: ServicoLicencaApi.Texto(raiz, "motivo"),
+                Vencimento: ServicoLicencaApi.Texto(raiz, "vencimento"),
+                DiasEmAtraso: InteiroOuNulo(raiz, "diasEmAtraso"),
+                Mensagem: ServicoLicencaApi.Texto(raiz, "mensagem"));
         }
         catch (JsonException)
         {

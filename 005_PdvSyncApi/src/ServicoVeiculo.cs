@@ -127,8 +127,8 @@ public sealed class ServicoVeiculo
                 ? idp : enviado.IdProprietario;
 
             return new VeiculoOficina(
-                IdVeiculo: idVeiculo.Value,
-                IdProprietario: idProprietario,
+                Id: idVeiculo.Value,
+                CodProprietario: idProprietario,
                 Placa: Texto(raiz, "placa") ?? enviado.Placa,
                 Marca: Texto(raiz, "marca") ?? enviado.Marca,
                 Modelo: Texto(raiz, "modelo") ?? enviado.Modelo,

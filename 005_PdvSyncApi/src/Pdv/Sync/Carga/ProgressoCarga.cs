@@ -1,5 +1,8 @@
 namespace Pdv.Sync.Carga;
 
+/// <summary>Onde uma etapa da carga está; DadosSistema é o andamento das tabelas do sistema (cidades, NCM…).</summary>
+public enum FaseEtapa { Iniciada, Atualizada, Baixando, Gravando, Concluida, Pulada, DadosSistema }
+
 /// <summary>Andamento reportado durante a carga — alimenta a barra de progresso da tela de sincronização.</summary>
 public readonly record struct ProgressoCarga(String Etapa, Int32 Registros, FaseEtapa Fase, Int32 Total = 0);
 
