@@ -1,0 +1,68 @@
+using Dapper;
+using Pdv.Nucleo.Venda;
+using Pdv.Tests.Comum;
+using Xunit;
+
+namespace Pdv.Tests.Nucleo;
+
+public sealed class VendaTeste
+{
+    [Fact]
+    public async Task CarrinhoComKitPesadoEDescontoEGravadoELidoDeVolta()
+    {
+        using var banco = new BancoDeTeste();
+        await using (var conexao = await banco.Fabrica.AbrirAsync())
+            await conexao.ExecuteAsync("""
+                insert into tb_pdv (cod_empresa, cod_loja, num_pdv, num_ultimo_cupom) values (1, 1, 1, 0);
+                insert into tb_produto (cod_plu, cod_empresa, cod_loja, flg_status, cod_interno, cod_ean, des_produto, unidade, val_venda, flg_kit, flg_envia_balanca, tporegistro)
+                values (10, 1, 1, true, 'KIT', '', 'Kit churrasco', 'UN', 30, true, false, 'P'),
+                       (11, 1, 1, true, 'CARVAO', '', 'Carvao', 'UN', 20, false, false, 'P'),
+                       (12, 1, 1, true, 'SAL', '', 'Sal grosso', 'UN', 6, false, false, 'P'),
+                       (20, 1, 1, true, 'PICANHA', '123', 'Picanha', 'KG', 80, false, true, 'P');
+                insert into tb_producao_kit_item (cod_empresa, cod_loja, cod_produto_capa, cod_plu, qtd_item, val_venda)
+                values (1, 1, 10, 11, 1, 18), (1, 1, 10, 12, 2, 0);
+                """);
+        var produtos = new ProdutoVendaRepositorio(banco.Fabrica, 1, 1);
+        var agora = DateTime.Now;
+        var carrinho = new CarrinhoVenda();
+
+        // Um kit digitado vira os componentes, com o preço da composição ou o do cadastro.
+        var kit = await produtos.BuscarAutoAsync("KIT");
+        var componentes = await produtos.KitItensAsync(kit!.CodPlu);
+        var cadastros = new List<ProdutoParaVenda?>();
+        foreach (var componente in componentes)
+            cadastros.Add(await produtos.BuscarAutoAsync(ExplosaoKit.CodigoDoComponente(componente)));
+        foreach (var linha in ExplosaoKit.Montar(componentes, cadastros, 1, agora).Linhas)
+            carrinho.Adicionar(Registrar(carrinho, linha.Produto, linha.Quantidade, linha.PrecoUnitario, agora));
+
+        // Etiqueta de balança: código 0123, 1,250 kg.
+        var codigo = "2001230012500";
+        codigo = codigo[..12] + EtiquetaBalanca.Ean13Dv(codigo[..12]);
+        var etiqueta = EtiquetaBalanca.Desmembrar("20CCCCPPPPPPD", codigo);
+        var pesado = await produtos.BuscarPorEanAsync(etiqueta.Codigo.TrimStart('0'));
+        var valores = PrecificacaoItem.AplicarEtiqueta(etiqueta, pesado!, agora, 1);
+        carrinho.Adicionar(Registrar(carrinho, pesado!, valores.Qtd, valores.PrecoUnitario, agora));
+
+        carrinho.RatearDescontoAcrescimoGeral(13m, 0m);
+        Assert.Equal(130m - 13m, carrinho.TotalCupom);
+
+        var dinheiro = new FormaIncluida { CodForma = 1, DesForma = "DINHEIRO", TpoForma = 0, ValRecebido = 117m, DtaVencimento = agora };
+        var venda = new VendaParaGravar("", "", carrinho.TotalDescontoVenda, 0m, carrinho.TotalCupom, null, null,
+            117m, 0m, carrinho.Itens, [dinheiro]);
+        var gravada = await new VendaRepositorio(banco.Fabrica, 1, 1, 1, 1).GravarAsync(venda);
+
+        var lida = await new VendasCaixaRepositorio(banco.Fabrica, 1, 1, 1, 1).DetalharAsync(gravada.CodVenda);
+        Assert.Equal(1, gravada.NumCupom);
+        Assert.Equal(117m, lida!.Resumo.Total);
+        Assert.Equal(13m, lida.Resumo.Desconto);
+        Assert.Equal(
+            [("CARVAO", 1m, 18m), ("SAL", 2m, 6m), ("PICANHA", 1.25m, 80m)],
+            lida.Itens.Select(i => (i.CodInterno, i.Quantidade, i.ValorUnitario)));
+        Assert.Equal(117m, lida.Itens.Sum(i => i.Total));
+    }
+
+    private static ItemVenda Registrar(CarrinhoVenda carrinho, ProdutoParaVenda produto, decimal qtd, decimal preco, DateTime agora) =>
+        ItemVenda.Registrar(carrinho.ProximaSeq, produto, qtd, preco, 0m, TipoDesconto.Valor,
+            PrecificacaoItem.TotalDoItem(qtd, preco, 0m, TipoDesconto.Valor),
+            PrecificacaoItem.PromocaoVigente(produto, agora), FiscalDoItem.Vazio);
+}
