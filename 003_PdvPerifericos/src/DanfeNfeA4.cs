@@ -15,7 +15,7 @@ namespace Pdv.Perifericos;
 public static class DanfeNfeA4
 {
     private static readonly CultureInfo PtBr = new("pt-BR");
-    private const float Rotulo = 5f, Valor = 7f;
+    private const float Rotulo = 5f, Valor = 7f, FonteItem = 5.5f;
 
     public static IReadOnlyList<PaginaImpressa> Montar(DadosDanfeNfe d, string? caminhoLogo, float dpi)
     {
@@ -131,8 +131,8 @@ public static class DanfeNfeA4
 
         Texto(doc, P.DanfeTitulo, t, "DANFE", 11f, true, 9f, centro: true);
         var descricao = P.DanfeDescricao;
-        Texto(doc, descricao, t, "Documento Auxiliar da", 6f, baseLinhaPt: 7f, centro: true);
-        Texto(doc, descricao, t, "Nota Fiscal Eletrônica", 6f, baseLinhaPt: 14f, centro: true);
+        Texto(doc, descricao, t, "Documento Auxiliar da", 5.5f, baseLinhaPt: 7f, centro: true);
+        Texto(doc, descricao, t, "Nota Fiscal Eletrônica", 5.5f, baseLinhaPt: 14f, centro: true);
         Texto(doc, P.DanfeEntrada, t, "0 - ENTRADA", 6f);
         Texto(doc, P.DanfeSaida, t, "1 - SAÍDA", 6f);
         Texto(doc, P.DanfeTipo, t, d.TpNf.ToString(PtBr), 9f, true, centro: true);
@@ -145,7 +145,7 @@ public static class DanfeNfeA4
         if (d.Chave.Length > 0)
             doc.BarrasEm(new Code128Writer().encode(d.Chave), X(barras), Y(barras, t), Mm(barras.L), Mm(barras.A));
         Texto(doc, P.ChaveRotulo, t, "CHAVE DE ACESSO", Rotulo);
-        Texto(doc, P.ChaveTexto, t, Chave(d.Chave), 7.5f, true, centro: true);
+        Texto(doc, P.ChaveTexto, t, Chave(d.Chave), 6.5f, true, centro: true);
         Texto(doc, P.Consulta, t, "Consulta de autenticidade no portal nacional da NF-e", 6.5f, baseLinhaPt: 11f, centro: true);
         Texto(doc, P.Consulta, t, "ou no site da Sefaz Autorizadora", 6.5f, baseLinhaPt: 19f, centro: true);
 
@@ -266,7 +266,7 @@ public static class DanfeNfeA4
         {
             var rotulo = i == 3 && d.Itens.Any(it => it.Csosn) ? "O/CSOSN" : RotulosColunas[i];
             var c = P.ColunasItens[i];
-            doc.EmCentro(rotulo, Mm(P.MargemEsquerdaPt + c.X), Mm(c.L), Y(faixa, t) + Mm(10.5f), 5f, true);
+            doc.EmCentro(rotulo, Mm(P.MargemEsquerdaPt + c.X), Mm(c.L), Y(faixa, t) + Mm(10.5f), 4.5f);
         }
         Texto(doc, P.ItensRotuloValor, t, "VALOR", 5f, true, 7f, true);
         Texto(doc, P.ItensRotuloAliquotas, t, "ALÍQUOTAS", 5f, true, 7f, true);
@@ -301,8 +301,8 @@ public static class DanfeNfeA4
             for (var c = 0; c < valores.Length; c++)
             {
                 var col = P.ColunasItens[c];
-                if (c >= 6) doc.EmDireita(valores[c], Mm(P.MargemEsquerdaPt + col.X + col.L - 1.5f), baseLinha, P.FonteDescricao);
-                else if (c != 1) doc.EmCortado(valores[c], Mm(P.MargemEsquerdaPt + col.X + 1.5f), baseLinha, Mm(col.L - 2f), P.FonteDescricao);
+                if (c >= 6) doc.EmDireita(valores[c], Mm(P.MargemEsquerdaPt + col.X + col.L - 1.5f), baseLinha, FonteItem);
+                else if (c != 1) doc.EmCortado(valores[c], Mm(P.MargemEsquerdaPt + col.X + 1.5f), baseLinha, Mm(col.L - 2f), FonteItem);
             }
             var descricao = P.ColunasItens[1];
             var linhas = descricoes[n];
