@@ -67,7 +67,7 @@ public sealed class LocalizadorXmlVenda
 
             // O arquivo só vale se trouxer a chave desta venda.
             return xml.Contains(chave, StringComparison.Ordinal)
-                ? new XmlFiscalLocalizado(caminho, xml, chave, espelho: false)
+                ? new XmlFiscalLocalizado(caminho, xml, chave, DoLegado: false)
                 : null;
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException)

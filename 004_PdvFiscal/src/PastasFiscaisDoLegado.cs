@@ -70,7 +70,7 @@ public sealed class PastasFiscaisDoLegado
             if (xml == null || !xml.Contains("Id=\"NFe" + chave + "\"", StringComparison.Ordinal))
                 continue;
 
-            var achado = new XmlFiscalLocalizado(caminho, xml, chave, espelho: true);
+            var achado = new XmlFiscalLocalizado(caminho, xml, chave, DoLegado: true);
             if (xml.Contains("<protNFe", StringComparison.Ordinal))
                 return achado;
 
@@ -99,7 +99,7 @@ public sealed class PastasFiscaisDoLegado
             var xml = Ler(caminho);
             if (xml != null && xml.Contains("<procEventoNFe", StringComparison.Ordinal)
                             && xml.Contains("<chNFe>" + chave + "</chNFe>", StringComparison.Ordinal))
-                return new XmlFiscalLocalizado(caminho, xml, chave, espelho: true);
+                return new XmlFiscalLocalizado(caminho, xml, chave, DoLegado: true);
         }
         return null;
     }
@@ -183,7 +183,7 @@ public sealed class PastasFiscaisDoLegado
         if (!ChaveDaNota(chave, numNfce, serie, cnpjDigitos))
             return null;
 
-        return new XmlFiscalLocalizado(caminho, xml, chave, espelho: true);
+        return new XmlFiscalLocalizado(caminho, xml, chave, DoLegado: true);
     }
 
     /// <summary>

@@ -12,7 +12,7 @@ public sealed record ResultadoEmissao(
     int CStat,
     string Motivo,
     string Xml,
-    string Erro)
+    string Erro = "")
 {
     /// <summary>1 = produção, 2 = homologação.</summary>
     public int TpAmb { get; init; }

@@ -3,8 +3,204 @@ using System.Net.Http;
 using System.Net.Security;
 using System.Security.Cryptography.X509Certificates;
 using System.Xml.Schema;
+using System.Security.Authentication;
+using System.Text;
+using System.Text.RegularExpressions;
+using System.Xml.Linq;
 
 namespace Pdv.Fiscal;
+
+/// <summary>
+/// Transporte SOAP 1.2 dos serviços da SEFAZ (layout 4.00), com o certificado A1 da loja como
+/// certificado de cliente. O endereço vem de <see cref="EnderecosSefaz"/> pelo modelo, UF e ambiente.
+/// </summary>
+public sealed class TransporteSefaz
+{
+    private const string NsNfe = "http://www.portalfiscal.inf.br/nfe";
+    private const string NsWsdl = "http://www.portalfiscal.inf.br/nfe/wsdl/";
+    private static readonly XNamespace Ns = NsNfe;
+    private static readonly Regex Chave44 = new(@"(?<!\d)\d{44}(?!\d)", RegexOptions.CultureInvariant);
+
+    private readonly X509Certificate2 _certificado;
+    private readonly HttpMessageHandler? _handler;
+
+    public TransporteSefaz(X509Certificate2 certificado) : this(certificado, null) { }
+
+    /// <param name="handler">Handler HTTP injetado; null cria um com o certificado de cliente.</param>
+    public TransporteSefaz(X509Certificate2 certificado, HttpMessageHandler? handler)
+    {
+        _certificado = certificado ?? throw new ArgumentNullException(nameof(certificado));
+        _handler = handler;
+    }
+
+    /// <summary>Modelo do documento: escolhe a tabela de endereços (NFC-e por padrão).</summary>
+    public ModeloFiscal Modelo { get; init; } = ModeloFiscal.Nfce;
+
+    public TimeSpan Timeout { get; init; } = TimeSpan.FromSeconds(30);
+
+    /// <summary>O lote enviNFe síncrono (indSinc 1) com a nota assinada.</summary>
+    public static string MontarLote(string xmlAssinado, long idLote) =>
+        $"<enviNFe xmlns=\"{NsNfe}\" versao=\"4.00\"><idLote>{idLote}</idLote><indSinc>1</indSinc>{SemDeclaracao(xmlAssinado)}</enviNFe>";
+
+    /// <summary>A primeira chave de 44 dígitos citada no texto; null se não houver.</summary>
+    public static string? ExtrairChaveDoMotivo(string motivo)
+    {
+        var achada = Chave44.Match(motivo ?? "");
+        return achada.Success ? achada.Value : null;
+    }
+
+    /// <summary>
+    /// O protocolo é deste documento: cita a chave esperada, traz o protNFe, a assinatura do XML vale
+    /// para a chave e o digVal reproduz o digest da assinatura. Não olha o cStat.
+    /// </summary>
+    public static bool VinculaProtocolo(string chave, string protocolo, string digVal, string protNfeXml,
+        string chaveEsperada, string xmlAssinado) =>
+        string.Equals(chave, chaveEsperada, StringComparison.Ordinal)
+        && !string.IsNullOrWhiteSpace(protNfeXml)
+        && AssinadorNfce.VerificarParaChave(xmlAssinado, chaveEsperada)
+        && AssinadorNfce.DigestDoProtocoloConfere(xmlAssinado, chaveEsperada, digVal);
+
+    public async Task<RetornoAutorizacao> EnviarAsync(string xmlAssinado, long idLote, string uf, int tpAmb,
+        CancellationToken ct = default)
+    {
+        var ret = await ChamarAsync(ServicoSefaz.NFeAutorizacao4, "nfeAutorizacaoLote",
+            MontarLote(xmlAssinado, idLote), uf, tpAmb, ct).ConfigureAwait(false);
+        var prot = ret.Element(Ns + "protNFe");
+        var inf = prot?.Element(Ns + "infProt");
+        var infRec = ret.Element(Ns + "infRec");
+        return new RetornoAutorizacao(Int(ret, "cStat"), Txt(ret, "xMotivo"), Int(inf, "cStat"), Txt(inf, "xMotivo"),
+            Txt(inf, "nProt"), Txt(inf, "chNFe"), Txt(inf, "digVal"), Xml(prot))
+        {
+            NRec = Txt(infRec, "nRec"),
+            TMed = Int(infRec, "tMed")
+        };
+    }
+
+    public async Task<RetornoRecibo> ConsultarReciboAsync(string nRec, string uf, int tpAmb, CancellationToken ct = default)
+    {
+        var ret = await ChamarAsync(ServicoSefaz.NFeRetAutorizacao4, "nfeRetAutorizacaoLote",
+            $"<consReciNFe xmlns=\"{NsNfe}\" versao=\"4.00\"><tpAmb>{tpAmb}</tpAmb><nRec>{nRec}</nRec></consReciNFe>",
+            uf, tpAmb, ct).ConfigureAwait(false);
+        var protocolos = ret.Elements(Ns + "protNFe").Select(p =>
+        {
+            var inf = p.Element(Ns + "infProt");
+            return new ProtocoloNfe(Int(inf, "cStat"), Txt(inf, "xMotivo"), Txt(inf, "chNFe"), Txt(inf, "nProt"),
+                Txt(inf, "digVal"), Xml(p));
+        }).ToList();
+        return new RetornoRecibo(Int(ret, "cStat"), Txt(ret, "xMotivo"), Txt(ret, "nRec"), protocolos);
+    }
+
+    public async Task<RetornoConsulta> ConsultarAsync(string chave, string uf, int tpAmb, CancellationToken ct = default)
+    {
+        var ret = await ChamarAsync(ServicoSefaz.NFeConsultaProtocolo4, "nfeConsultaNF",
+            $"<consSitNFe xmlns=\"{NsNfe}\" versao=\"4.00\"><tpAmb>{tpAmb}</tpAmb><xServ>CONSULTAR</xServ><chNFe>{chave}</chNFe></consSitNFe>",
+            uf, tpAmb, ct).ConfigureAwait(false);
+        var prot = ret.Element(Ns + "protNFe");
+        var inf = prot?.Element(Ns + "infProt");
+        var motivo = Txt(ret, "xMotivo");
+        return new RetornoConsulta(Int(ret, "cStat"), motivo, Txt(inf, "nProt"),
+            inf is null ? Txt(ret, "chNFe") : Txt(inf, "chNFe"), Txt(inf, "digVal"), Xml(prot))
+        {
+            CStatSituacao = Int(inf, "cStat"),
+            XMotivoSituacao = Txt(inf, "xMotivo"),
+            ChaveCitada = ExtrairChaveDoMotivo(motivo)
+        };
+    }
+
+    /// <summary>NFeStatusServico4: (cStat, xMotivo); 107 é serviço em operação.</summary>
+    public async Task<(int CStat, string XMotivo)> StatusServicoAsync(string uf, int tpAmb, CancellationToken ct = default)
+    {
+        var ret = await ChamarAsync(ServicoSefaz.NFeStatusServico4, "nfeStatusServicoNF",
+            $"<consStatServ xmlns=\"{NsNfe}\" versao=\"4.00\"><tpAmb>{tpAmb}</tpAmb><cUF>{Ufs.CodigoIbge(uf)}</cUF><xServ>STATUS</xServ></consStatServ>",
+            uf, tpAmb, ct).ConfigureAwait(false);
+        return (Int(ret, "cStat"), Txt(ret, "xMotivo"));
+    }
+
+    public async Task<RetornoEvento> EnviarEventoAsync(string envEventoAssinado, string uf, int tpAmb, CancellationToken ct = default)
+    {
+        var ret = await ChamarAsync(ServicoSefaz.NFeRecepcaoEvento4, "nfeRecepcaoEvento",
+            SemDeclaracao(envEventoAssinado), uf, tpAmb, ct).ConfigureAwait(false);
+        var retEvento = ret.Element(Ns + "retEvento");
+        var inf = retEvento?.Element(Ns + "infEvento");
+        return new RetornoEvento(Int(ret, "cStat"), Txt(ret, "xMotivo"), Int(inf, "cStat"), Txt(inf, "xMotivo"),
+            Txt(inf, "chNFe"), Txt(inf, "nProt"), Xml(retEvento))
+        {
+            TpEvento = Txt(inf, "tpEvento"),
+            DhRegEvento = Txt(inf, "dhRegEvento")
+        };
+    }
+
+    /// <summary>
+    /// Envia o envelope e devolve o elemento de retorno (o primeiro filho do nfeResultMsg). Falha de
+    /// conexão antes do envio sai como <see cref="SefazIndisponivelException"/> com CertamenteNaoEnviado.
+    /// </summary>
+    private async Task<XElement> ChamarAsync(ServicoSefaz servico, string operacao, string dados, string uf, int tpAmb,
+        CancellationToken ct)
+    {
+        string url;
+        try { url = EnderecosSefaz.Servico(Modelo, uf, tpAmb, servico); }
+        catch (InvalidOperationException e) { throw new SefazIndisponivelException(e.Message, e) { CertamenteNaoEnviado = true }; }
+
+        var wsdl = NsWsdl + servico;
+        var envelope = "<?xml version=\"1.0\" encoding=\"utf-8\"?>"
+            + "<soap12:Envelope xmlns:soap12=\"http://www.w3.org/2003/05/soap-envelope\">"
+            + $"<soap12:Body><nfeDadosMsg xmlns=\"{wsdl}\">{dados}</nfeDadosMsg></soap12:Body></soap12:Envelope>";
+
+        using var cliente = _handler is null
+            ? new HttpClient(new HttpClientHandler
+            {
+                ClientCertificates = { _certificado },
+                ClientCertificateOptions = ClientCertificateOption.Manual,
+                SslProtocols = SslProtocols.Tls12 | SslProtocols.Tls13
+            }, disposeHandler: true)
+            : new HttpClient(_handler, disposeHandler: false);
+        cliente.Timeout = Timeout;
+        using var conteudo = new StringContent(envelope, Encoding.UTF8);
+        conteudo.Headers.ContentType = System.Net.Http.Headers.MediaTypeHeaderValue.Parse(
+            $"application/soap+xml; charset=utf-8; action=\"{wsdl}/{operacao}\"");
+
+        string texto;
+        try
+        {
+            using var resposta = await cliente.PostAsync(url, conteudo, ct).ConfigureAwait(false);
+            texto = await resposta.Content.ReadAsStringAsync(ct).ConfigureAwait(false);
+            if (!resposta.IsSuccessStatusCode)
+                throw new SefazIndisponivelException($"A SEFAZ respondeu HTTP {(int)resposta.StatusCode} em {servico}.");
+        }
+        catch (HttpRequestException e)
+        {
+            throw new SefazIndisponivelException($"Sem comunicação com a SEFAZ ({servico}): {e.Message}", e)
+            {
+                CertamenteNaoEnviado = e.HttpRequestError is HttpRequestError.NameResolutionError
+                    or HttpRequestError.ConnectionError or HttpRequestError.SecureConnectionError
+            };
+        }
+        catch (TaskCanceledException e) when (!ct.IsCancellationRequested)
+        {
+            throw new SefazIndisponivelException($"A SEFAZ não respondeu em {Timeout.TotalSeconds:0} s ({servico}).", e);
+        }
+
+        try
+        {
+            var resultado = XDocument.Parse(texto).Descendants()
+                .FirstOrDefault(e => e.Name.LocalName == "nfeResultMsg")?.Elements().FirstOrDefault();
+            return resultado ?? throw new SefazIndisponivelException($"Resposta da SEFAZ sem nfeResultMsg ({servico}).");
+        }
+        catch (System.Xml.XmlException e)
+        {
+            throw new SefazIndisponivelException($"Resposta da SEFAZ ilegível ({servico}): {e.Message}", e);
+        }
+    }
+
+    private static string SemDeclaracao(string xml) =>
+        xml.StartsWith("<?xml", StringComparison.Ordinal) ? xml[(xml.IndexOf("?>", StringComparison.Ordinal) + 2)..] : xml;
+
+    private static string Txt(XElement? pai, string nome) => pai?.Element(Ns + nome)?.Value.Trim() ?? "";
+
+    private static int Int(XElement? pai, string nome) => int.TryParse(Txt(pai, nome), out var n) ? n : 0;
+
+    private static string Xml(XElement? elemento) => elemento?.ToString(SaveOptions.DisableFormatting) ?? "";
+}
 
 /// <summary>
 /// Raised when the tax authority's service cannot be reached. It says nothing about whether the

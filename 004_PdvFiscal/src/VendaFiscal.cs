@@ -4,26 +4,26 @@ namespace Pdv.Fiscal;
 public sealed class VendaFiscal
 {
     public required LojaFiscal Loja { get; init; }
-    public required IReadOnlyList<ItemFiscal> Itens { get; init; }
-    public required IReadOnlyList<FormaFiscal> Formas { get; init; }
-    public required decimal TotalDesconto { get; init; }
-    public required decimal TotalAcrescimo { get; init; }
+    public IReadOnlyList<ItemFiscal> Itens { get; set; }
+    public IReadOnlyList<FormaFiscal> Formas { get; set; }
+    public decimal TotalDesconto { get; set; }
+    public decimal TotalAcrescimo { get; set; }
     /// <summary>
     /// Change defaults to zero when it is not set.
     /// </summary>
-    public decimal Troco { get; init; }
+    public decimal Troco { get; set; }
     /// <summary>true = unitário comercial calculado a partir do VProd do item.</summary>
-    public bool UnitarioComercialPeloVProd { get; init; } = false;
+    public bool UnitarioComercialPeloVProd { get; set; } = false;
     /// <summary>
     /// Grava cEAN/cEANTrib como "SEM GTIN"; default false.
     /// </summary>
-    public bool RemoverEan { get; init; } = false;
+    public bool RemoverEan { get; set; } = false;
     public string CpfCliente { get; init; } = "";
-    public string InfoComplementar { get; init; } = "";
+    public string InfoComplementar { get; set; } = "";
     /// <summary>
     /// Defaults to 1.
     /// </summary>
-    public int IndPres { get; init; } = 1;
+    public int IndPres { get; set; } = 1;
 }
 
 /// <summary>Emitente da venda.</summary>

@@ -84,7 +84,7 @@ internal static class ClassificadorRetornoNfe
             : consulta.CStat switch
             {
                 217 => DesfechoSefazNfe.NaoConsta,
-                561 or 562 => consulta.ChaveCitada is null ? DesfechoSefazNfe.Indeterminada : DesfechoSefazNfe.OutraVersaoNoJson,
+                561 or 562 => consulta.ChaveCitada is null ? DesfechoSefazNfe.Indeterminada : DesfechoSefazNfe.NumeroUsadoOutraChave,
                 656 => DesfechoSefazNfe.ConsumoIndevido,
                 _ => DesfechoSefazNfe.Indeterminada,
             };

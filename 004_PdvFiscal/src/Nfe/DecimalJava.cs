@@ -75,13 +75,14 @@ internal readonly record struct DecimalJava(BigInteger Inteiro, int Escala)
         return new DecimalJava(negativo ? -inteiro : inteiro, fracao - expoente);
     }
 
-    /// <summary>O setScale: meio para cima (HALF_UP) ou meio par (HALF_EVEN).</summary>
-    public DecimalJava ComEscala(int escala, bool meioParaCima)
+    /// <summary>O setScale: meio para cima (HALF_UP), meio par (HALF_EVEN) ou, com <paramref name="trunca"/>, DOWN.</summary>
+    public DecimalJava ComEscala(int escala, bool meioParaCima = false, bool trunca = false)
     {
         // Raising the scale pads exactly. Lowering it divides by a power of ten with rounding.
         return escala >= Escala
             ? new DecimalJava(Inteiro * BigInteger.Pow(10, escala - Escala), escala)
-            : new DecimalJava(Dividir(Inteiro, BigInteger.Pow(10, Escala - escala), meioParaCima), escala);
+            : new DecimalJava(trunca ? BigInteger.Divide(Inteiro, BigInteger.Pow(10, Escala - escala))
+                : Dividir(Inteiro, BigInteger.Pow(10, Escala - escala), meioParaCima), escala);
     }
 
     /// <summary>O round(MathContext) da JVM, com meio par.</summary>

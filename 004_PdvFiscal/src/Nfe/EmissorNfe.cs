@@ -188,7 +188,7 @@ public sealed class EmissorNfe
         }
         // Tentativa pendente ou indeterminada bloqueia emissão nova: concilie antes.
         var pendente = anteriores.FirstOrDefault(t =>
-            t.Estado == EstadoTentativaNfe.Pendente
+            t.Estado == EstadoTentativaNfe.Enviando
             || t.Estado == EstadoTentativaNfe.Indeterminada);
         if (pendente != null)
         {

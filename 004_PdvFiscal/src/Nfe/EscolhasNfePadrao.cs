@@ -31,13 +31,13 @@ public static class EscolhasNfePadrao
         // When no nature has the wanted internal id, the code is 0 and the issuer receives no
         // nature.
         return new EscolhasNfe(
-            CodNaturezaOperacao: natureza?.CodNatureza ?? 0,
-            FinalConsumidor: finalConsumidor,
-            DataSaidaEntrada: null,
-            Destinatario: destinatario,
-            Pagamentos: new Dictionary<int, string>(),
+            CodNatureza: natureza?.CodNatureza ?? 0,
+            RetiradaNaLoja: false,
+            DhSaiEnt: null,
+            Destinatario: destinatario with { FlgConsumidorFinal = finalConsumidor },
+            CfopPorItem: new Dictionary<int, string>(),
             Transporte: Transporte(),
-            Observacao: venda.Observacao ?? "");
+            ObservacaoOperador: venda.Observacao ?? "");
     }
 
     public static DestinatarioNfe Destinatario(ContextoFiscalNfe contexto, EmitenteLocalNfe loja)

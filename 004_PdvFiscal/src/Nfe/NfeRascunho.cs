@@ -50,3 +50,10 @@ public sealed record RecusaNfe(
     string Mensagem,
     int? NItem = null,
     string? Campo = null);
+
+/// <summary>Aviso da nota: não impede a emissão; mesmo formato da recusa.</summary>
+public sealed record AvisoNfe(
+    string Codigo,
+    string Mensagem,
+    int? NItem = null,
+    string? Campo = null);

@@ -100,7 +100,7 @@ public static class OutboxRegistroNfe
             DhEmiDoXml(registro.Xml) ?? registro.DhEmi ?? "",
             agora,
             registro,
-            denegacao: null);
+            Denegacao: null);
 
         var item = ComHistorico(pastas, novo);
         await GravarDuravelAsync(pastas.CaminhoRegistroPendente(item.Chave), item, ct).ConfigureAwait(false);
@@ -153,7 +153,7 @@ public static class OutboxRegistroNfe
             (int)denegacao.NumSerie,
             DhEmiDoXml(denegacao.Xml) ?? denegacao.DhEmi ?? "",
             agora,
-            registro: null,
+            Registro: null,
             denegacao);
 
         var item = ComHistorico(pastas, novo);
@@ -346,13 +346,13 @@ public static class OutboxRegistroNfe
         foreach (var item in itens)
         {
             var s = Situacao(item, agora);
-            pendencias.Add(new PendenciaOutboxNfe(item.Chave, item.Serie, item.NumNF, ehInutilizacao: false, s.Nivel, s.Idade, s.Texto));
+            pendencias.Add(new PendenciaOutboxNfe(item.Chave, item.Serie, item.NumNF, AInutilizar: false, s.Nivel, s.Idade, s.Texto));
         }
 
         foreach (var item in aInutilizar)
         {
             var s = Situacao(item, agora);
-            pendencias.Add(new PendenciaOutboxNfe("", item.Serie, item.NumNF, ehInutilizacao: true, s.Nivel, s.Idade, s.Texto));
+            pendencias.Add(new PendenciaOutboxNfe("", item.Serie, item.NumNF, AInutilizar: true, s.Nivel, s.Idade, s.Texto));
         }
 
         if (pendencias.Count == 0)

@@ -22,5 +22,5 @@ public sealed record PagamentoVendaNfe(
     string CodAutorizacaoCartao,
     long? CodOperadoraCartao,
     string TefPaymentId,
-    int? NumTefProvedor,
-    bool FlgTefEstornado);
+    int? NumTefProvedor = null,
+    bool FlgTefEstornado = false);

@@ -63,8 +63,8 @@ public sealed record RegistroNfeSaida
     /// Itens and Pagamentos default to empty lists, so readers can iterate without a null check.
     /// </summary>
     [JsonPropertyName("itens")]
-    public IReadOnlyList<ItemRegistroNfe> Itens { get; init; } = [];
+    public IReadOnlyList<ItemRegistroNfe> Itens { get; set; } = [];
 
     [JsonPropertyName("pagamentos")]
-    public IReadOnlyList<PagamentoRegistroNfe> Pagamentos { get; init; } = [];
+    public IReadOnlyList<PagamentoRegistroNfe> Pagamentos { get; set; } = [];
 }

@@ -15,7 +15,7 @@ public static class RegistroRecusaNfe
     public static void Registrar(NfeResultado resultado, int numCaixa, string? pasta = null)
     {
         // Only failures are logged; a successful note writes nothing.
-        if (resultado.Desfecho == DesfechoNfe.Sucesso) return;
+        if (resultado.Desfecho == DesfechoNfe.Autorizada) return;
         var t = resultado.Tentativa;
         // The signed XML goes only with the outcomes listed in GuardaXml; every other outcome logs
         // an empty string.
@@ -58,5 +58,5 @@ public static class RegistroRecusaNfe
 
     /// <summary>Os desfechos em que o XML assinado vai junto na linha do registro.</summary>
     static bool GuardaXml(DesfechoNfe desfecho) =>
-        desfecho is DesfechoNfe.Denegada or DesfechoNfe.Rejeitada or DesfechoNfe.DescartadaNaContingencia or DesfechoNfe.NumeroJaUsado;
+        desfecho is DesfechoNfe.Denegada or DesfechoNfe.Rejeitada or DesfechoNfe.NumeroJaUsado;
 }

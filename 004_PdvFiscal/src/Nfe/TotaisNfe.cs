@@ -168,32 +168,32 @@ public sealed record TotaisNfe
     /// <summary>
     /// Valor da Nota Fiscal após IBS/CBS (vNFTot).
     /// </summary>
-    public double? VNfTot { get; init; }
+    public double? VNfTot { get; set; }
 
     /// <summary>
     /// Valor da base de cálculo do IBS e da CBS (vBCIBSCBS).
     /// </summary>
-    public double VBcIbsCbs { get; init; }
+    public double VBcIbsCbs { get; set; }
 
     /// <summary>
     /// Valor total do IBS estadual (vIBSUF).
     /// </summary>
-    public double VIbsUf { get; init; }
+    public double VIbsUf { get; set; }
 
     /// <summary>
     /// Valor total do IBS municipal (vIBSMun).
     /// </summary>
-    public double VIbsMun { get; init; }
+    public double VIbsMun { get; set; }
 
     /// <summary>
     /// Valor total do IBS (vIBS).
     /// </summary>
-    public double VIbs { get; init; }
+    public double VIbs { get; set; }
 
     /// <summary>
     /// Valor total da CBS (vCBS).
     /// </summary>
-    public double VCbs { get; init; }
+    public double VCbs { get; set; }
 
     /// <summary>
     /// Somatório dos valores pagos (vPag).

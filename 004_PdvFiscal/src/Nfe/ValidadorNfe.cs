@@ -1017,6 +1017,26 @@ public static partial class ValidadorNfe
         r.Add(new RecusaNfe("FATURA_NAO_FECHA", $"A fatura não fecha: valor original R$ {Dinheiro(original)} menos desconto R$ {Dinheiro(desconto)}, líquido R$ {Dinheiro(liquido)}, duplicatas R$ {Dinheiro(somaDuplicatas)}" + (duplicataZerada ? ", com duplicata zerada" : "") + " (rejeição 851). Avise o suporte.", null, "cobr/fat"));
     }
 
+    /// <summary>O transporte: modalidade do leiaute, documento da transportadora e placa do veículo quando informados.</summary>
+    private static void Transporte(NfeRascunho rascunho, List<RecusaNfe> r)
+    {
+        TransporteNfe t = rascunho.Transporte;
+        if (t is null) return;
+        string modFrete = string.IsNullOrWhiteSpace(t.NumModFrete) ? "9" : t.NumModFrete.Trim();
+        if (modFrete is not ("0" or "1" or "2" or "3" or "4" or "9"))
+        {
+            r.Add(new RecusaNfe("TRANSPORTE_INVALIDO", $"Modalidade de frete {modFrete} inválida: use 0, 1, 2, 3, 4 ou 9.", null, "transp/modFrete"));
+            return;
+        }
+        if (modFrete == "9") return;
+        string documento = Documento(t.NumCpfCnpj);
+        if (documento.Length > 0 && !CpfValido(documento) && !CnpjValido(documento))
+            r.Add(new RecusaNfe("TRANSPORTE_INVALIDO", "O CPF/CNPJ da transportadora é inválido. Corrija o cadastro da transportadora.", null, "transporta/CNPJ"));
+        string placa = Documento(t.DesPlaca);
+        if (placa.Length > 0 && (!PlacaValida(placa) || Sigla(t.DesUfVeiculo).Length != 2))
+            r.Add(new RecusaNfe("TRANSPORTE_INVALIDO", "A placa do veículo é inválida ou está sem UF. Corrija os dados do veículo.", null, "veicTransp/placa"));
+    }
+
     private static void InformacoesAdicionais(NfeRascunho rascunho, List<RecusaNfe> r)
     {
         // Regime 6 skips the 2000-character limit for information to the tax authority.

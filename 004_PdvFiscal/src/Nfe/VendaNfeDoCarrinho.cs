@@ -119,21 +119,20 @@ public sealed class VendaNfeDoCarrinho
             item.CodPlu,
             CodImposto: produto?.CodImposto ?? item.CodImposto,
             IdClassTrib: produto?.IdClassTrib,
-            ProducaoPropria: produto?.FlgProducaoPropria ?? false,
+            FlgProducaoPropria: produto?.FlgProducaoPropria ?? false,
             FlgDerivadoCombustivel: produto?.FlgDerivadoCombustivel ?? item.FlgDerivadoCombustivel,
             CodInterno: produto?.CodInterno ?? item.CodInterno,
-            CodigoEan: produto?.CodEan ?? item.CodEan,
+            CodEan: produto?.CodEan ?? item.CodEan,
             Descricao: Descricao(item),
             Unidade: produto?.Unidade ?? item.Unidade,
             Ncm: produto?.Ncm ?? item.Ncm,
             Cest: produto?.Cest ?? item.Cest,
-            Qtd: Envio(item.Qtd, 3),
-            ValorUnitario: Envio(item.ValVendaBruto),
-            ValorBruto: Envio((item.ValVendaBruto - item.ValDescontoItem) * item.Qtd),
-            ValDescontoItem: Envio(item.ValDescontoItem),
+            Quantidade: Envio(item.Qtd, 3),
+            ValUnitario: Envio(item.ValVendaBruto),
+            Subtotal: Envio((item.ValVendaBruto - item.ValDescontoItem) * item.Qtd),
+            ValDesconto: Envio(item.ValDescontoItem),
             ValDescontoVenda: Envio(item.ValDescontoVenda),
-            ValAcrescimoVenda: Envio(item.ValAcrescimoVenda),
-            ValorFrete: "")
+            ValAcrescimoVenda: Envio(item.ValAcrescimoVenda))
         {
             // O tipo vem do cadastro do produto, e na falta dele do próprio item.
             TpoRegistro = TipoDoItem(item, produto?.TpoRegistro),
