@@ -1,6 +1,6 @@
--- Bloco 1: as tabelas e sequências do PDV.
+-- Bloco 1: as tabelas e sequências do PDV (numa base antiga, as que já existem ficam como estão).
 
-create table tb_venda (
+create table if not exists tb_venda (
     cod_cidade bigint,
     cod_cliente bigint,
     cod_empresa bigint,
@@ -61,7 +61,7 @@ create table tb_venda (
     primary key (cod_venda)
 );
 
-create table tb_venda_item (
+create table if not exists tb_venda_item (
     aliq_icms numeric,
     aliq_ipi numeric,
     cod_consignado bigint,
@@ -121,7 +121,7 @@ create table tb_venda_item (
     primary key (cod_item)
 );
 
-create table tb_pdv_config (
+create table if not exists tb_pdv_config (
     balanca_baud_rate integer,
     balanca_data_bits integer,
     balanca_handshaking integer,
@@ -180,7 +180,7 @@ create table tb_pdv_config (
     tpo_impressao integer
 );
 
-create table tb_pre_venda (
+create table if not exists tb_pre_venda (
     cod_cidade bigint,
     cod_cliente bigint,
     cod_empresa bigint,
@@ -236,7 +236,7 @@ create table tb_pre_venda (
     primary key (cod_venda)
 );
 
-create table tb_venda_espera (
+create table if not exists tb_venda_espera (
     cod_cidade bigint,
     cod_cliente bigint,
     cod_empresa bigint,
@@ -288,7 +288,7 @@ create table tb_venda_espera (
     primary key (cod_venda)
 );
 
-create table tb_pre_venda_item (
+create table if not exists tb_pre_venda_item (
     aliq_icms numeric,
     aliq_ipi numeric,
     cod_empresa bigint,
@@ -339,7 +339,7 @@ create table tb_pre_venda_item (
     primary key (id)
 );
 
-create table tb_venda_temp (
+create table if not exists tb_venda_temp (
     aliq_icms numeric,
     cod_cest bigint,
     cod_cofins_situacao_tributaria bigint,
@@ -390,7 +390,7 @@ create table tb_venda_temp (
     primary key (seq)
 );
 
-create table tb_venda_item_espera (
+create table if not exists tb_venda_item_espera (
     aliq_icms numeric,
     aliq_ipi numeric,
     cod_empresa bigint,
@@ -440,7 +440,7 @@ create table tb_venda_item_espera (
     primary key (cod_item)
 );
 
-create table tb_pdv_parametros_gerais (
+create table if not exists tb_pdv_parametros_gerais (
     cod_empresa bigint,
     cod_loja bigint,
     des_codificacao_etiqueta_balanca text,
@@ -490,7 +490,7 @@ create table tb_pdv_parametros_gerais (
     primary key (id)
 );
 
-create table tb_financeiro_titulo_recebido (
+create table if not exists tb_financeiro_titulo_recebido (
     cod_boleto bigint,
     cod_categoria bigint,
     cod_conta bigint,
@@ -538,7 +538,7 @@ create table tb_financeiro_titulo_recebido (
     primary key (id)
 );
 
-create table tb_loja (
+create table if not exists tb_loja (
     cod_cidade bigint,
     cod_empresa bigint,
     cod_revenda bigint,
@@ -575,7 +575,7 @@ create table tb_loja (
     primary key (id)
 );
 
-create table tb_produto (
+create table if not exists tb_produto (
     cest text,
     cod_cest bigint,
     cod_ean text,
@@ -615,7 +615,7 @@ create table tb_produto (
     primary key (cod_plu)
 );
 
-create table tb_financeiro_titulo (
+create table if not exists tb_financeiro_titulo (
     cod_boleto bigint,
     cod_categoria bigint,
     cod_conta bigint,
@@ -653,7 +653,7 @@ create table tb_financeiro_titulo (
     primary key (cod_titulo)
 );
 
-create table tb_os (
+create table if not exists tb_os (
     acessorios text,
     aparelho text,
     cod_cliente bigint,
@@ -690,7 +690,7 @@ create table tb_os (
     primary key (cod_os)
 );
 
-create table tb_financeiro_titulo_recebido_new (
+create table if not exists tb_financeiro_titulo_recebido_new (
     cod_autorizacao_cartao text,
     cod_conta_pagamento bigint,
     cod_empresa bigint,
@@ -727,7 +727,7 @@ create table tb_financeiro_titulo_recebido_new (
     primary key (id)
 );
 
-create table tb_venda_financeiro (
+create table if not exists tb_venda_financeiro (
     cod_autorizacao_cartao text,
     cod_cliente bigint,
     cod_empresa bigint,
@@ -762,7 +762,7 @@ create table tb_venda_financeiro (
     primary key (cod_pagamento)
 );
 
-create table tb_os_item (
+create table if not exists tb_os_item (
     cod_ean text,
     cod_empresa bigint,
     cod_funcionario bigint,
@@ -796,7 +796,7 @@ create table tb_os_item (
     primary key (id)
 );
 
-create table tb_pdv (
+create table if not exists tb_pdv (
     cod_empresa bigint,
     cod_loja bigint,
     codigo_seguranca_id_nfce text,
@@ -829,7 +829,7 @@ create table tb_pdv (
     id bigserial primary key
 );
 
-create table tb_financeiro_titulo_item (
+create table if not exists tb_financeiro_titulo_item (
     cod_empresa bigint,
     cod_financeiro_titulo_capa bigint,
     cod_forma_pagamento_origem bigint,
@@ -860,7 +860,7 @@ create table tb_financeiro_titulo_item (
     primary key (id)
 );
 
-create table tb_pessoa (
+create table if not exists tb_pessoa (
     cod_cidade bigint,
     cod_empresa bigint,
     cod_interno bigint,
@@ -890,7 +890,7 @@ create table tb_pessoa (
     primary key (cod_pessoa)
 );
 
-create table tb_pre_venda_financeiro (
+create table if not exists tb_pre_venda_financeiro (
     cod_cliente bigint,
     cod_empresa bigint,
     cod_forma_pagamento bigint,
@@ -916,7 +916,7 @@ create table tb_pre_venda_financeiro (
     primary key (id)
 );
 
-create table tb_imposto_item (
+create table if not exists tb_imposto_item (
     cod_beneficio_fiscal text,
     cod_cfop_dentro integer,
     cod_cofins_situacao_tributaria bigint,
@@ -943,7 +943,7 @@ create table tb_imposto_item (
     primary key (id)
 );
 
-create table tb_perfil_usuario (
+create table if not exists tb_perfil_usuario (
     boladministrador boolean default false,
     bolcontas_pagar boolean default false,
     bolcontas_receber boolean default false,
@@ -964,7 +964,7 @@ create table tb_perfil_usuario (
     primary key (id)
 );
 
-create table tb_veiculo (
+create table if not exists tb_veiculo (
     ano_modelo text,
     cod_empresa bigint,
     cod_loja bigint,
@@ -984,7 +984,7 @@ create table tb_veiculo (
     primary key (id)
 );
 
-create table tb_financeiro_forma_pagamento (
+create table if not exists tb_financeiro_forma_pagamento (
     chave_pix text,
     cod_cidade bigint,
     cod_empresa bigint,
@@ -1004,7 +1004,7 @@ create table tb_financeiro_forma_pagamento (
     primary key (cod_forma)
 );
 
-create table tb_comprovante_troca (
+create table if not exists tb_comprovante_troca (
     bolquitado boolean default false,
     cod_cliente bigint,
     cod_empresa bigint,
@@ -1023,7 +1023,7 @@ create table tb_comprovante_troca (
     primary key (id)
 );
 
-create table tb_movimento_caixa (
+create table if not exists tb_movimento_caixa (
     cod_empresa bigint,
     cod_forma_pagamento bigint,
     cod_loja bigint,
@@ -1041,7 +1041,7 @@ create table tb_movimento_caixa (
     primary key (id)
 );
 
-create table tb_fechamento_cego (
+create table if not exists tb_fechamento_cego (
     cod_empresa bigint,
     cod_forma bigint,
     cod_usuario bigint,
@@ -1059,7 +1059,7 @@ create table tb_fechamento_cego (
     primary key (id)
 );
 
-create table tb_fiscal_caixa (
+create table if not exists tb_fiscal_caixa (
     cod_empresa bigint,
     cod_fiscal bigint,
     cod_interno bigint,
@@ -1076,7 +1076,7 @@ create table tb_fiscal_caixa (
     primary key (cod_fiscal)
 );
 
-create table tb_pdv_auditoria (
+create table if not exists tb_pdv_auditoria (
     cod_empresa bigint,
     cod_fiscal bigint,
     cod_loja bigint,
@@ -1093,7 +1093,7 @@ create table tb_pdv_auditoria (
     primary key (id)
 );
 
-create table tb_haver_cliente (
+create table if not exists tb_haver_cliente (
     cod_cliente bigint,
     cod_empresa bigint,
     cod_loja bigint,
@@ -1109,7 +1109,7 @@ create table tb_haver_cliente (
     primary key (id)
 );
 
-create table tb_class_trib (
+create table if not exists tb_class_trib (
     cod_empresa bigint,
     cod_loja bigint,
     id_class_trib bigint,
@@ -1123,7 +1123,7 @@ create table tb_class_trib (
     primary key (id_class_trib)
 );
 
-create table tb_configuracao_notificacao (
+create table if not exists tb_configuracao_notificacao (
     cod_empresa bigint,
     cod_loja bigint,
     des_nome_notificacao text,
@@ -1137,7 +1137,7 @@ create table tb_configuracao_notificacao (
     primary key (id)
 );
 
-create table tb_fechamento_recebimento (
+create table if not exists tb_fechamento_recebimento (
     cod_empresa bigint,
     cod_forma_pagamento bigint,
     cod_loja bigint,
@@ -1151,7 +1151,7 @@ create table tb_fechamento_recebimento (
     primary key (id)
 );
 
-create table tb_tabela_ibpt (
+create table if not exists tb_tabela_ibpt (
     des_chave text,
     des_fonte text,
     id bigint,
@@ -1164,7 +1164,7 @@ create table tb_tabela_ibpt (
     primary key (id)
 );
 
-create table tb_usuario (
+create table if not exists tb_usuario (
     cod_empresa bigint,
     cod_loja bigint,
     cod_perfil_usuario bigint,
@@ -1176,7 +1176,7 @@ create table tb_usuario (
     constraint tb_usuario_email_key unique (des_email)
 );
 
-create table tb_imposto_item_icms_uf (
+create table if not exists tb_imposto_item_icms_uf (
     cod_empresa bigint,
     cod_loja bigint,
     icms_aliq_interna numeric,
@@ -1188,7 +1188,7 @@ create table tb_imposto_item_icms_uf (
     primary key (id)
 );
 
-create table estado_colunas_grid (
+create table if not exists estado_colunas_grid (
     cod_empresa bigint,
     indice integer,
     largura integer,
@@ -1198,7 +1198,7 @@ create table estado_colunas_grid (
     visivel boolean default false
 );
 
-create table tb_financeiro_cartao_taxa_item (
+create table if not exists tb_financeiro_cartao_taxa_item (
     cod_empresa bigint,
     cod_financeiro_cartao_taxa_capa bigint,
     cod_loja bigint,
@@ -1209,7 +1209,7 @@ create table tb_financeiro_cartao_taxa_item (
     primary key (id)
 );
 
-create table tb_producao_kit_item (
+create table if not exists tb_producao_kit_item (
     cod_empresa bigint,
     cod_loja bigint,
     cod_plu bigint,
@@ -1218,7 +1218,7 @@ create table tb_producao_kit_item (
     val_venda numeric
 );
 
-create table tb_pre_venda_cupom (
+create table if not exists tb_pre_venda_cupom (
     cod_empresa bigint,
     cod_loja bigint,
     cod_pre_venda bigint,
@@ -1227,7 +1227,7 @@ create table tb_pre_venda_cupom (
     primary key (id)
 );
 
-create table tb_termo_garantia (
+create table if not exists tb_termo_garantia (
     cod_empresa bigint,
     cod_loja bigint,
     cod_termo_garantia bigint,
@@ -1236,7 +1236,7 @@ create table tb_termo_garantia (
     primary key (cod_termo_garantia)
 );
 
-create table tb_preco_quantidade (
+create table if not exists tb_preco_quantidade (
     cod_empresa bigint,
     cod_loja bigint,
     produto bigint,
@@ -1244,7 +1244,7 @@ create table tb_preco_quantidade (
     val_preco_quantidade numeric
 );
 
-create table tb_operadora_cartao (
+create table if not exists tb_operadora_cartao (
     id bigint,
     num_cnpj text,
     des_descricao text,
@@ -1253,7 +1253,7 @@ create table tb_operadora_cartao (
     primary key (id)
 );
 
-create table tb_certificado_digital (
+create table if not exists tb_certificado_digital (
     certificadodigital bytea,
     cod_certificado bigint,
     des_senha text,
@@ -1262,7 +1262,7 @@ create table tb_certificado_digital (
     primary key (cod_certificado)
 );
 
-create table tb_status (
+create table if not exists tb_status (
     cod_empresa bigint,
     cod_loja bigint,
     cod_status bigint,
@@ -1270,7 +1270,7 @@ create table tb_status (
     primary key (cod_status)
 );
 
-create table tb_vendedor (
+create table if not exists tb_vendedor (
     cod_empresa bigint,
     cod_loja bigint,
     cod_vendedor bigint,
@@ -1278,7 +1278,7 @@ create table tb_vendedor (
     primary key (cod_vendedor)
 );
 
-create table tb_cidade (
+create table if not exists tb_cidade (
     cod_cidade bigint,
     cod_estado bigint,
     cod_ibge bigint,
@@ -1286,7 +1286,7 @@ create table tb_cidade (
     primary key (cod_cidade)
 );
 
-create table tb_bandeira_cartao (
+create table if not exists tb_bandeira_cartao (
     id bigint,
     des_descricao text,
     cod_empresa bigint,
@@ -1294,7 +1294,7 @@ create table tb_bandeira_cartao (
     primary key (id)
 );
 
-create table tb_secao_imagem (
+create table if not exists tb_secao_imagem (
     cod_empresa bigint,
     cod_loja bigint,
     cod_secao bigint,
@@ -1302,7 +1302,7 @@ create table tb_secao_imagem (
     primary key (cod_secao)
 );
 
-create table tb_financeiro_cartao_taxa_capa (
+create table if not exists tb_financeiro_cartao_taxa_capa (
     bandeira bigint,
     id bigint,
     operadora bigint,
@@ -1310,52 +1310,52 @@ create table tb_financeiro_cartao_taxa_capa (
     primary key (id)
 );
 
-create table tb_configuracao_cashback (
+create table if not exists tb_configuracao_cashback (
     cod_empresa bigint,
     cod_loja bigint,
     flg_status boolean default false,
     valor_percentual_cashback numeric
 );
 
-create table tb_anp (
+create table if not exists tb_anp (
     codigo_anp text,
     descricao_anp text,
     id bigint,
     primary key (id)
 );
 
-create table tb_estado (
+create table if not exists tb_estado (
     cod_estado bigint,
     des_sigla text,
     primary key (cod_estado)
 );
 
-create table tb_ncm (
+create table if not exists tb_ncm (
     cod_ncm bigint,
     num_ncm text,
     primary key (cod_ncm)
 );
 
-create table tb_consignado_capa (
+create table if not exists tb_consignado_capa (
     cod_empresa bigint,
     flg_enviado boolean default false
 );
 
-create table tb_cest (
+create table if not exists tb_cest (
     id bigint,
     num_cest text,
     primary key (id)
 );
 
-create sequence tb_venda_seq;
-create sequence tb_venda_item_seq;
-create sequence tb_venda_financeiro_seq;
-create sequence tb_comprovante_troca_seq;
-create sequence tb_mov_caixa_seq;
-create sequence tb_os_seq;
-create sequence tb_os_item_seq;
-create sequence tb_pre_venda_cupom_seq;
-create sequence tb_financeiro_titulo_recebido_seq;
-create sequence tb_fechamento_recebimento_seq;
-create sequence tb_recebimento_lote_seq;
-create sequence tb_financeiro_titulo_seq;
+create sequence if not exists tb_venda_seq;
+create sequence if not exists tb_venda_item_seq;
+create sequence if not exists tb_venda_financeiro_seq;
+create sequence if not exists tb_comprovante_troca_seq;
+create sequence if not exists tb_mov_caixa_seq;
+create sequence if not exists tb_os_seq;
+create sequence if not exists tb_os_item_seq;
+create sequence if not exists tb_pre_venda_cupom_seq;
+create sequence if not exists tb_financeiro_titulo_recebido_seq;
+create sequence if not exists tb_fechamento_recebimento_seq;
+create sequence if not exists tb_recebimento_lote_seq;
+create sequence if not exists tb_financeiro_titulo_seq;
