@@ -63,6 +63,15 @@ namespace Pdv.App.Views
 
         private OrcamentoViewModel? Vm => DataContext as OrcamentoViewModel;
 
+        public OrcamentoWindow()
+        {
+            InitializeComponent();
+            CampoCliente.AsyncPopulator = PopularClientesAsync;
+            CampoProduto.AsyncPopulator = PopularProdutosAsync;
+            CalendarioOrcamento.Configurar(BotaoCalendario, CalendarioValidade, CampoValidade);
+            ConfigurarNavegacao();
+        }
+
         // Nada roda com uma ação em andamento nem com o pagamento
         // incluindo.
         private bool Travada => Vm is { } v && (v.Ocupado || v.Pagamento.Incluindo);
