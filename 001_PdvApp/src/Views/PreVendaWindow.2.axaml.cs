@@ -11,6 +11,9 @@ public partial class PreVendaWindow : Window
     public PreVendaWindow()
     {
         // Builds the controls from PreVendaWindow.axaml, whose x:Class must name this type.
-        AvaloniaXamlLoader.Load(this);
+        InitializeComponent();
+        CampoCliente.AsyncPopulator = PopularClientesAsync;
+        CampoProduto.AsyncPopulator = PopularProdutosAsync;
+        ConfigurarNavegacao();
     }
 }
