@@ -214,7 +214,7 @@ public sealed class VendaFiscalDoCarrinho
                 Telefone = loja.Telefone, InscricaoEstadual = loja.InscricaoEstadual,
                 TpoRegime = (int)loja.TpoRegime, FlgReformaTributaria = loja.FlgReforma,
             },
-            CpfCliente = cpfCliente,
+            CpfCliente = cpfCliente ?? "",
             Itens = itensFiscais,
         };
         var formasFiscais = new List<FormaFiscal>();

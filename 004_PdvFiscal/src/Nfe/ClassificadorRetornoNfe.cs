@@ -25,7 +25,7 @@ internal static class ClassificadorRetornoNfe
         return retorno.CStatLote switch
         {
             103 => retorno.NRec.Trim() is { Length: > 0 } nRec && nRec.All(char.IsAsciiDigit)
-                ? DesfechoSefazNfe.EmProcessamento
+                ? DesfechoSefazNfe.LoteRecebido
                 : DesfechoSefazNfe.Indeterminada,
             0 or 104 or 105 => DesfechoSefazNfe.Indeterminada,
             106 => DesfechoSefazNfe.ConsultarChave,
