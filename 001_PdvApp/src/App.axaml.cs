@@ -135,6 +135,12 @@ namespace Pdv.App
                 return new JanelaDeErro(ex.Message);
             }
 
+            // Serviços de fora que a configuração aponta para outro endereço.
+            Pdv.Fiscal.EnderecosSefaz.EnderecoLocal = config.Enderecos.Sefaz;
+            Pdv.Tef.FabricaTef.EnderecoNuvem = config.Enderecos.TefNuvem;
+            if (!string.IsNullOrWhiteSpace(config.Enderecos.Cep))
+                ServicoCep.Endereco = config.Enderecos.Cep;
+
             var fabrica = new FabricaConexao(config);
             // Migration runs before any repository is built, so every service below sees the
             // current schema; a failed migration shows only the error window and no login.

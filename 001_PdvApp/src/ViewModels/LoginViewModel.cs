@@ -124,7 +124,7 @@ public partial class LoginViewModel : ViewModelBase
                 return;
             }
 
-            ResultadoAutenticacao resultado = ResultadoAutenticacao.SemConexao;
+            ResultadoAutenticacao resultado = ResultadoAutenticacao.FalhaDeRede;
             bool servidorOficial = false;
             DateTime? dataDoServidor = null;
             if (_autenticacao != null)
@@ -139,13 +139,13 @@ public partial class LoginViewModel : ViewModelBase
                     _cliente.Token = retorno.Token;
                 }
 
-                if (resultado != ResultadoAutenticacao.Autenticado && retorno.Detalhe.Length > 0)
+                if (resultado != ResultadoAutenticacao.Ok && retorno.Detalhe.Length > 0)
                 {
                     Registrar($"Login de {Email?.Trim()}: {resultado} -- {retorno.Detalhe}");
                 }
 
                 VerificandoConexao = false;
-                ServidorAlcancavel = resultado != ResultadoAutenticacao.SemConexao;
+                ServidorAlcancavel = resultado != ResultadoAutenticacao.FalhaDeRede;
                 Situacao = ServidorAlcancavel ? "Servidor conectado" : "Sem conexão — o caixa abre com validação local";
             }
 
@@ -162,7 +162,7 @@ public partial class LoginViewModel : ViewModelBase
             switch (veredito.Acao)
             {
                 case AcaoLogin.Entrar:
-                    if (resultado == ResultadoAutenticacao.Autenticado)
+                    if (resultado == ResultadoAutenticacao.Ok)
                     {
                         await AtualizarMarcaAsync(veredito.Usuario);
                     }
