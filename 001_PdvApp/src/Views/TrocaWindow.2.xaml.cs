@@ -11,8 +11,9 @@ namespace Pdv.App.Views
     {
         public TrocaWindow()
         {
-            // Loads the markup, which also creates its own TrocaViewModel data context.
-            AvaloniaXamlLoader.Load(this);
+            InitializeComponent();
+            CampoProdutoEntrada.AsyncPopulator = BuscarProdutos;
+            CampoCliente.AsyncPopulator = BuscarClientes;
         }
     }
 }
