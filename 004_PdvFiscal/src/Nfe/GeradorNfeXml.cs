@@ -28,7 +28,7 @@ public static class GeradorNfeXml
         x.Append($"<infNFe Id=\"NFe{chave}\" versao=\"4.00\">");
         EscreverIde(x, r, id, chave);
         EscreverEmit(x, r.Emitente);
-        EscreverDest(x, r.Destinatario, r.IndIeDest);
+        EscreverDest(x, r.Destinatario, r.IndIeDest, id.TpAmb);
         if (r.LocalEntrega is { } entrega) EscreverEntrega(x, entrega, r.Destinatario);
         if (!string.IsNullOrWhiteSpace(r.AutXmlDocumento))
         {
@@ -124,11 +124,13 @@ public static class GeradorNfeXml
         x.Append("</emit>");
     }
 
-    private static void EscreverDest(StringBuilder x, DestinatarioNfe d, string indIeDest)
+    private static void EscreverDest(StringBuilder x, DestinatarioNfe d, string indIeDest, int tpAmb)
     {
         x.Append("<dest>");
         Documento(x, d.NumCpf);
-        Tag(x, "xNome", Esc(SaneadorTextoNfe.CortarComoErp(SaneadorTextoNfe.S3(d.DesNome), 59)));
+        // Em homologação a SEFAZ só aceita este nome do destinatário (rejeição 598).
+        Tag(x, "xNome", tpAmb == 2 ? "NF-E EMITIDA EM AMBIENTE DE HOMOLOGACAO - SEM VALOR FISCAL"
+            : Esc(SaneadorTextoNfe.CortarComoErp(SaneadorTextoNfe.S3(d.DesNome), 59)));
         x.Append("<enderDest>");
         EscreverEndereco(x, d.DesEndereco, d.NumEndereco, d.DesComplemento, d.DesBairro, d.CodIbge, d.DesCidade, d.Uf, d.NumCep);
         Tag(x, "cPais", "1058");
