@@ -49,16 +49,23 @@ public sealed class EnvioPendentesTeste
         Assert.True(await db.ExecuteScalarAsync<bool>("select bool_and(flg_enviado) from tb_comprovante_troca"));
     }
 
-    internal static async Task<long> GravarVendaAsync(ErpDeTeste erp, string codigo, decimal qtd)
+    internal static async Task<(IReadOnlyList<ItemVenda> Itens, FormaIncluida Dinheiro)> CarrinhoAsync(ErpDeTeste erp, string codigo, decimal qtd)
     {
         var produto = (await new ProdutoVendaRepositorio(erp.Banco.Fabrica, 1, 1).BuscarAutoAsync(codigo))!;
         var agora = DateTime.Now;
+        var fiscal = await new ProdutoVendaRepositorio(erp.Banco.Fabrica, 1, 1).FiscalDoItemAsync(produto.CodImposto, "SP", false, 0);
         var carrinho = new CarrinhoVenda();
         carrinho.Adicionar(ItemVenda.Registrar(carrinho.ProximaSeq, produto, qtd, produto.ValVenda, 0m, TipoDesconto.Valor,
             PrecificacaoItem.TotalDoItem(qtd, produto.ValVenda, 0m, TipoDesconto.Valor),
-            PrecificacaoItem.PromocaoVigente(produto, agora), FiscalDoItem.Vazio));
-        var dinheiro = new FormaIncluida { CodForma = 1, DesForma = "DINHEIRO", TpoForma = 0, ValRecebido = carrinho.TotalCupom, DtaVencimento = agora };
-        var venda = new VendaParaGravar("", "", 0m, 0m, carrinho.TotalCupom, null, null, carrinho.TotalCupom, 0m, carrinho.Itens, [dinheiro]);
+            PrecificacaoItem.PromocaoVigente(produto, agora), fiscal));
+        return (carrinho.Itens, new FormaIncluida { CodForma = 1, DesForma = "DINHEIRO", TpoForma = 0, ValRecebido = carrinho.TotalCupom, DtaVencimento = agora });
+    }
+
+    internal static async Task<long> GravarVendaAsync(ErpDeTeste erp, string codigo, decimal qtd, DadosNfeVenda? nfe = null)
+    {
+        var (itens, dinheiro) = await CarrinhoAsync(erp, codigo, qtd);
+        var total = dinheiro.ValRecebido;
+        var venda = new VendaParaGravar("", "", 0m, 0m, total, nfe is null ? null : 2, null, total, 0m, itens, [dinheiro], Nfe: nfe);
         return (await new VendaRepositorio(erp.Banco.Fabrica, 1, 1, 1, 1).GravarAsync(venda)).CodVenda;
     }
 
