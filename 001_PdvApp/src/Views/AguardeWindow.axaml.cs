@@ -9,6 +9,13 @@ public partial class AguardeWindow : Window
     bool _podeFechar;     // controla se a janela esta autorizada a fechar
     bool _fechada;        // evita chamar Close varias vezes na mesma janela
 
+    public AguardeWindow()
+    {
+        InitializeComponent();
+        Closing += Fechando;
+        Closed += Fechada;
+    }
+
     /// <summary>
     /// Abre janela modal com mensagem. Retorna a instancia e mostra de forma nao bloqueante.
     /// Chamador chama <see cref="Fechar"/> quando a operacao terminar.

@@ -12,6 +12,13 @@ namespace Pdv.App.Views;
 
 public partial class AvisoWindow : Window
 {
+	public AvisoWindow()
+	{
+		InitializeComponent();
+		Opened += AoAbrir;
+		KeyDown += AoTeclar;
+	}
+
 	private void AoFechar(object? r, RoutedEventArgs e) { Close(true); }
 
 	/// <summary>Mostra o aviso (centralizado no caixa) e aguarda OK / Enter / ESC / X.</summary>
