@@ -63,7 +63,7 @@ public static class CarrinhoDaOrdemServico
             string? personalizada = descricao.Length > 0 && !descricao.Equals(cadastro.Descricao.Trim(), StringComparison.Ordinal)
                 ? descricao
                 : null;
-            // The discount type is Nenhum because the per-unit discount comes from the order.
+            // The discount type is Valor because the per-unit discount comes from the order as an amount.
             // Items with no fiscal record fall back to FiscalDoItem.Vazio rather than failing.
             var venda = ItemVenda.Registrar(
                 carrinho.ProximaSeq,
@@ -71,11 +71,11 @@ public static class CarrinhoDaOrdemServico
                 item.Qtd,
                 item.ValUnitarioBruto,
                 item.DescontoItemPorUnidade,
-                TipoDesconto.Nenhum,
+                TipoDesconto.Valor,
                 item.ValLiquidoItem,
-                semFracionar: false,
+                PrecificacaoItem.PromocaoVigente(cadastro, DateTime.Now),
                 fiscais.TryGetValue(item.CodPlu, out var fiscal) ? fiscal : FiscalDoItem.Vazio,
-                descricaoPersonalizada: personalizada,
+                descricaoAdicional: personalizada,
                 null,
                 OrigemDoEan.OrdemServico);
             // A OS já distribuiu esses valores entre os itens na própria ordem:
