@@ -55,7 +55,7 @@ public sealed class ConsignadoOrquestrador
         _janela.BuscarClientes = async texto => (await _clientesFinanceiros.BuscarClientesAsync(
             long.TryParse(texto, out var c) ? c : null, texto)).Where(cliente => !string.IsNullOrWhiteSpace(cliente.Nome)).Select(cliente => new ClienteAmigavel(cliente)).ToArray();
         _janela.BuscarProdutos = async texto =>
-            (await _produtos.BuscarPorDescricaoAsync(texto, somenteAtivos: true)).Select(p => new ProdutoAmigavel(p)).ToArray();
+            (await _produtos.BuscarPorDescricaoAsync(texto)).Select(p => new ProdutoAmigavel(p)).ToArray();
         _janela.BuscarCodigo = BuscarCodigoAsync;
         _janela.SelecionarProduto = async produto =>
         {
@@ -80,7 +80,7 @@ public sealed class ConsignadoOrquestrador
         _janela.Sincronizar = () => ExecutarAsync(SincronizarAsync, false);
         _janela.Salvar = whats => ExecutarAsync(() => SalvarAsync(whats), false);
         _janela.Voltar = () => ExecutarAsync(VoltarAsync, false);
-        _janela.CadastrarCliente = () => ExecutarAsync(() => new ClientesOrquestrador(fabrica, api, usuario, caixa).AbrirCadastroAsync(_janela, codigo: null));
+        _janela.CadastrarCliente = () => ExecutarAsync(() => new ClientesOrquestrador(fabrica, api, usuario, caixa).AbrirCadastroAsync(_janela));
         _janela.Editar = (item, texto, campo) => ExecutarAsync(() => EditarAsync(item, texto, campo));
         _janela.Remover = item => ExecutarAsync(() => RemoverAsync(item));
         _janela.Faturar = () => ExecutarAsync(FaturarAsync, false);
@@ -105,7 +105,7 @@ public sealed class ConsignadoOrquestrador
             o._janela.FocarInicio();
         };
         // Closing the dialog without a result is treated as not saved.
-        return await DialogoModal.MostrarAsync(o._janela, dono) ?? new ResultadoOrcamento(false);
+        return await DialogoModal.MostrarAsync<ResultadoOrcamento?>(o._janela, dono!) ?? new ResultadoOrcamento(false);
     }
 
     private async Task CarregarAsync()
@@ -146,7 +146,7 @@ public sealed class ConsignadoOrquestrador
     }
 
     private Task AvisarAsync(string texto)
-        => AvisoWindow.MostrarAsync(_janela, texto, "ATENÇÃO", siga: true);
+        => AvisoWindow.MostrarAsync(_janela, texto, "ATENÇÃO");
 
     private async Task PreencherProdutoAsync(ProdutoParaVenda p)
     {
@@ -363,14 +363,14 @@ public sealed class ConsignadoOrquestrador
         IReadOnlyDictionary<Guid, decimal> rascunho)
     {
         var produto = await _produtos.BuscarAutoAsync(codigo);
-        if (produto is null) return new DevolucaoBipada("Produto informado não existe.");
+        if (produto is null) return new DevolucaoBipada("Produto informado não existe.", null);
         if (!_vm.QuantidadeInteiraQuandoPrecisa(produto, qtd))
         {
             // The validation message is moved from the screen into the scan result, so the error
             // shows in the scanner dialog rather than in the main window.
             var erro = _vm.Erro;
             _vm.LimparErro();
-            return new DevolucaoBipada(erro!);
+            return new DevolucaoBipada(erro!, null);
         }
         var mensagem = _vm.ReservarDevolucao(produto.CodPlu, qtd, rascunho, out var item);
         return new DevolucaoBipada(mensagem, mensagem.Length == 0 ? item : null);
@@ -379,7 +379,7 @@ public sealed class ConsignadoOrquestrador
     private async Task DevolverTudoAsync()
     {
         if (!_vm.TemItens) { _vm.InformarErro("Nenhum produto inserido."); return; }
-        if (!_vm.Validar(exigirPagamento: false)) return;
+        if (!_vm.Validar()) return;
         if (!await ConfirmacaoWindow.PerguntarAsync(_janela, "DEVOLVER TUDO",
                 "Voce tem certeza que deseja devolver todos os itens?")) return;
         _vm.DevolverTudo();
@@ -399,12 +399,11 @@ public sealed class ConsignadoOrquestrador
             DataContext = modal,
             BuscarClientes = async texto => (await _clientes.BuscarPessoasAsync(texto, true))
                 .Where(p => !string.IsNullOrWhiteSpace(p.Nome)).Cast<object>(),
-            Buscar = async (f, ct) => await _repo.PesquisarParaImportarAsync(
-                ConsignadoViewModel.FiltroDaEscolha(f), ct),
+            Buscar = PesquisarParaImportarAsync,
         };
         janela.CadastrarCliente = () => new ClientesOrquestrador(_fabrica, _api, _usuario, _caixa)
-            .AbrirCadastroAsync(janela, codigo: null);
-        var selecionado = await DialogoModal.MostrarAsync(janela, _janela);
+            .AbrirCadastroAsync(janela);
+        var selecionado = await DialogoModal.MostrarAsync<IReadOnlyList<OrcamentoResumo>?>(janela, _janela);
         if (selecionado is not { Count: > 0 }) return;
         // Selecting more than one consignment goes straight to batch invoicing and does not touch
         // the screen items.
@@ -424,9 +423,32 @@ public sealed class ConsignadoOrquestrador
                 ?? throw new InvalidOperationException($"Produto {i.CodPlu} não existe ou está inativo. Atualize a carga antes de importar.");
             itens.Add(new ItemOrcamentoTela(produtoUnidade, i.Qtd, i.ValUnitarioBruto, i.ValDescontoItem,
                 i.ValDescontoVenda, i.ValAcrescimoVenda, i.FlgDescricaoAdicional ? i.Descricao : null, i.CodItemErp,
-                i.QtdDevolvida, VeioDoDocumento: true, i.CodItem));
+                i.QtdDevolvida, veioDoDocumento: true, i.CodItem));
         }
         await AplicarDocumentoAsync(o, itens);
+    }
+
+    /// <summary>
+    /// The search of the import screen. Online, the ERP's open consignments of the filter (those of
+    /// other registers too) are mirrored here first; the list is then read locally, so it always holds
+    /// this register's own. Offline, or when the ERP fails, the screen says it lists only these.
+    /// </summary>
+    private async Task<IReadOnlyList<OrcamentoResumo>> PesquisarParaImportarAsync(ImportarConsignadoViewModel escolha,
+        CancellationToken ct)
+    {
+        var filtro = ConsignadoViewModel.FiltroDaEscolha(escolha);
+        escolha.Aviso = ImportarConsignadoViewModel.MsgSemRede;
+        if (NetworkInterface.GetIsNetworkAvailable() && !string.IsNullOrWhiteSpace(_api.Token))
+        {
+            try
+            {
+                foreach (var capa in await _sync.BaixarCapasAsync(filtro.CodCliente, null, filtro.Numero, filtro.SemCliente, ct))
+                    await _repo.EspelharAsync(capa, ct);
+                escolha.Aviso = "";
+            }
+            catch (Exception ex) when (ex is not OperationCanceledException and not OutOfMemoryException) { }
+        }
+        return await _repo.ListarLocaisAsync(filtro, ct);
     }
 
     private async Task<OrcamentoDetalhe?> DetalharAtualizadoAsync(OrcamentoResumo selecionado)
@@ -497,7 +519,7 @@ public sealed class ConsignadoOrquestrador
         // Os que restaram faturam assim mesmo: o operador já confirmou o lote dos selecionados.
         if (descartados.Count > 0)
             await AvisoWindow.MostrarAsync(_janela, LoteDeFaturamento.DescartadosNaImportacao(
-                docs.Count, descartados, "C"), "FATURAR CONSIGNADOS", siga: true);
+                docs.Count, descartados, "C"), "FATURAR CONSIGNADOS");
         await _repo.LimparVendaTempAsync();
         _janela.Concluir(new ResultadoOrcamento(true, docs));
     }
@@ -570,7 +592,7 @@ public sealed class ConsignadoOrquestrador
         if (!await ConfirmacaoWindow.PerguntarAsync(_janela, titulo, pergunta)) return false;
         var codFiscal = await FiscalCaixaWindow.PedirAsync(_janela,
             new FiscalCaixaRepositorio(_fabrica, _usuario.CodEmpresa, _usuario.CodLoja), _config.FlgExigeCartaoFiscal,
-            FuncaoFiscal.LiberarTitulos);
+            FuncaoFiscal.LiberacaoDeCliente);
         if (codFiscal is null) return false;
         // A failure to write the audit record does not undo the release the supervisor approved.
         try
@@ -666,7 +688,7 @@ public sealed class ConsignadoOrquestrador
         var r = await _sync.EnviarAsync();
         _vm.QtdPendentes = await _repo.PendentesDeEnvioAsync();
         var (titulo, mensagem) = DescreverSincronizacao(r);
-        await AvisoWindow.MostrarAsync(_janela, mensagem, titulo, siga: true);
+        await AvisoWindow.MostrarAsync(_janela, mensagem, titulo);
     }
 
     /// <summary>
@@ -776,7 +798,7 @@ public sealed class ConsignadoOrquestrador
         // A unique temporary name keeps files apart; the file is always deleted in the finally
         // block and the page images are always disposed.
         var arquivo = Path.Combine(Path.GetTempPath(), "IxbemexPdv", Guid.NewGuid().ToString("N") + ".pdf");
-        var paginas = CupomConsignado.MontarFolha(dados, cabecalho, FormatoImpressao.Papel300x300,
+        var paginas = CupomConsignado.MontarFolha(dados, cabecalho, FormatoImpressao.A4,
             LogoDaLoja.Caminho(_usuario.CodEmpresa, _usuario.CodLoja), 300);
         try
         {

@@ -1,7 +1,6 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using System.Globalization;
 using Pdv.Nucleo;
-using Pdv.Nucleo.Clientes;
 using Pdv.Sync;
 using Pdv.Sync.Api;
 

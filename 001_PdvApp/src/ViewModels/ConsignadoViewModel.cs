@@ -231,7 +231,7 @@ public sealed partial class ConsignadoViewModel : ViewModelBase
             .Sum(i => i.Saldo);
 
         var checagem = RegistroDeItem.EstoqueSuficiente(emLinha, estoqueAtual);
-        if (checagem.Veredicto == VeredictoRegistro.Registrar) return true;
+        if (checagem.Veredicto == VeredictoRegistro.Ok) return true;
 
         Erro = checagem.Mensagem;
         return false;
@@ -714,6 +714,19 @@ public sealed partial class ConsignadoViewModel : ViewModelBase
         else if (faturar ? Total <= 0 : Total < 0) Erro = MsgTotalLiquido;
         return Erro.Length == 0;
     }
+
+    /// <summary>
+    /// Refreshes the legend beside the grid (counts, returned and net quantities, totals) from the
+    /// lines as they stand, so a cell applied just before saving shows there too.
+    /// </summary>
+    public void AtualizarLegenda() => AtualizarTotais();
+
+    /// <summary>
+    /// The filter of the import screen as the local search takes it: the period, the customer chosen,
+    /// the consignment number and "without customer" only.
+    /// </summary>
+    public static FiltroOrcamentosLocais FiltroDaEscolha(ImportarConsignadoViewModel escolha) =>
+        new(escolha.Inicio, escolha.Fim, escolha.Cliente?.CodPessoa, null, escolha.NumeroCupom, escolha.SemCliente);
 
     private void AoMudarItem(object? remetente, System.ComponentModel.PropertyChangedEventArgs e)
     {

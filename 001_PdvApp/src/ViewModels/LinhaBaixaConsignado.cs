@@ -26,6 +26,8 @@ public sealed partial class LinhaBaixaConsignado : ObservableObject
     public string CodEan => Item.CodEan.Trim();
     public string Descricao => Item.Descricao.Trim();
     public string Marca => Item.Marca.Trim();
+    /// <summary>A linha de detalhe sob a descrição: a marca, quando há, e o saldo em aberto.</summary>
+    public string Detalhe => Marca.Length > 0 ? $"{Marca} · SALDO {SaldoTexto}" : $"SALDO {SaldoTexto}";
 
     // Status calculado pelo repositório, já contando o que volta nesta baixa.
     public string StatusCondicional => Nucleo.Venda.OrcamentoRepositorio.StatusDoItem(Item.Qtd, QtdDevolvida);

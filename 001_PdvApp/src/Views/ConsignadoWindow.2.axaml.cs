@@ -434,11 +434,29 @@ private Task SalvarConsignadoAsync(bool whatsApp) =>
     {
         Vm?.AtualizarLegenda();
 
-        if (Salvar != null) await Salvar();
+        // Through Executar, so a refusal the save leaves on the view model is shown.
+        await Executar(() => Salvar?.Invoke(whatsApp) ?? Task.CompletedTask);
 
         // The confirmation is not awaited, so saving finishes without waiting for it.
         if (Vm?.TemErro != true) _ = ConfirmarSalvoAsync(whatsApp);
+        else FocarPeloErro();
     });
+
+/// <summary>
+/// After a save the focus goes where the operator carries on, once the screen has settled: the
+/// first field of the screen made ready for the next consignment or, when the consignment stayed
+/// saved on screen (its WhatsApp sending was cancelled), the button that sends it again.
+/// </summary>
+private Task ConfirmarSalvoAsync(bool whatsApp) => Dispatcher.UIThread.InvokeAsync(() =>
+{
+    if (!IsVisible || _permitirFechar || Vm == null) return;
+    if (Vm.Salvo) FocarSelecionando(whatsApp ? BotaoWhatsApp : BotaoSalvar);
+    else FocarInicio();
+}, DispatcherPriority.Background).GetTask();
+
+/// <summary>The grid cell being typed in, if the keyboard is in one.</summary>
+private TextBox? CampoEmEdicao =>
+    ListaItens.GetVisualDescendants().OfType<TextBox>().FirstOrDefault(t => t.IsKeyboardFocusWithin);
 
 /// <summary>
 /// A cell still being typed in is applied before the action, so saving uses its text; if the action
@@ -536,6 +554,51 @@ private void FocarPeloErro()
         {
             _incluindoEntrada = false;
         }
+    }
+
+    /// <summary>
+    /// Looks the typed code up (Enter, Tab with text, or leaving the field). Enter is the reader's
+    /// path: the product found is included at once. An empty field, a code whose product is already
+    /// in the entry (leaving the field again would reset the quantity typed since) or a lookup
+    /// already running is not looked up again.
+    /// </summary>
+    private async Task ProcessarCodigoAsync(bool incluir)
+    {
+        var codigo = (CampoCodigo.Text ?? "").Trim();
+        if (_processandoCodigo || _modalAberto || BuscarCodigo == null || Vm?.PodeEditar != true || codigo.Length == 0)
+            return;
+
+        _processandoCodigo = true;
+        try
+        {
+            var preparado = Vm.ProdutoEntrada?.Produto is { } p && (codigo == p.CodEan.Trim() || codigo == p.CodInterno.Trim());
+            if (!preparado && !await BuscarCodigo(codigo))
+            {
+                await MostrarErroAsync(!incluir);
+                FocarCodigo();
+                return;
+            }
+            if (incluir) await IncluirEntradaAsync(true);
+            else if (CampoCodigo.IsKeyboardFocusWithin) FocarSelecionando(CampoQtd);
+        }
+        finally
+        {
+            _processandoCodigo = false;
+        }
+    }
+
+    /// <summary>
+    /// A product text that matches no product of the list starts a new entry: what was prepared is
+    /// dropped and the text is tried as a product code (an EAN or internal code typed or read into
+    /// the description box).
+    /// </summary>
+    private async void AbrirNovoProduto(string texto)
+    {
+        _produtoPreparado = null;
+        Vm?.LimparEntrada();
+        CampoCodigo.Text = texto.Trim();
+        FocarCodigo();
+        await ProcessarCodigoAsync(false);
     }
 
     private void FocarErroEntrada()

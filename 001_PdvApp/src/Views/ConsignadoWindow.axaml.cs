@@ -369,6 +369,12 @@ public partial class ConsignadoWindow : Window
         else
             CampoCliente.Text = ""; // com texto o clique limpa o campo
     }
+    private async void AoCadastrarCliente(object? s, RoutedEventArgs e) => await Executar(CadastrarCliente);
+    private async void AoRemover(object? s, RoutedEventArgs e)
+    {
+        if (s is Control { DataContext: ItemOrcamentoTela item } && Remover != null)
+            await Executar(() => Remover(item));
+    }
     private async void AoEditarQuantidade(object? s, RoutedEventArgs e) => await EditarCampo(s, "quantidadeItem");
     private async void AoEditarDevolvida(object? s, RoutedEventArgs e) => await EditarCampo(s, "quantidadeDevolvida");
     private async void AoEditarDesconto(object? s, RoutedEventArgs e) => await EditarCampo(s, "descontoItem");

@@ -67,7 +67,7 @@ namespace Pdv.App.Views {
 					Nomear(new TextBox {
 						Classes = { "campo" },
 						Padding = new Thickness(10, 0, 38, 0),
-						[!TextBox.TextProperty] = new Binding(caminho, BindingMode.OneWay) { StringFormat = "{0:dd/MM/yyyy}" },
+						[!TextBox.TextProperty] = new Binding(caminho) { Mode = BindingMode.OneWay, StringFormat = "{0:dd/MM/yyyy}" },
 						PlaceholderText = "dd/mm/aaaa"
 					}, nomeCampo),
 					Nomear(new Button {
@@ -227,7 +227,7 @@ namespace Pdv.App.Views {
 
 			var filtroCliente = new StackPanel {
 				Spacing = 5,
-				[!IsEnabledProperty] = new Binding("FiltrosHabilitados"),
+				[!IsEnabledProperty] = new Binding("PodeFiltrarPorDocumento"),
 				Children = {
 					Rotulo("CLIENTE"),
 					new Panel {
@@ -236,7 +236,7 @@ namespace Pdv.App.Views {
 								Classes = { "campo" },
 								Padding = new Thickness(36, 0, 10, 0),
 								PlaceholderText = "Nome, CPF/CNPJ, fantasia ou telefone…",
-								[!AutoCompleteBox.SelectedItemProperty] = new Binding("ClienteSelecionado", BindingMode.TwoWay),
+								[!AutoCompleteBox.SelectedItemProperty] = new Binding("Cliente") { Mode = BindingMode.TwoWay },
 								MinimumPrefixLength = 2,
 								ValueMemberBinding = new Binding("Nome"),
 								FilterMode = AutoCompleteFilterMode.None,
@@ -253,7 +253,7 @@ namespace Pdv.App.Views {
 				Classes = { "acao", "confirmar" },
 				VerticalAlignment = VerticalAlignment.Bottom,
 				MinWidth = 170,
-				[!IsEnabledProperty] = new Binding("PodeBuscar"),
+				[!IsEnabledProperty] = new Binding("PodeFiltrar"),
 				Content = ConteudoAcao(IconeLupa, "BUSCAR (ENTER)")
 			};
 			buscar.Click += AoBuscar;
@@ -274,30 +274,30 @@ namespace Pdv.App.Views {
 				Children = {
 					new StackPanel {
 						Spacing = 5,
-						[!IsEnabledProperty] = new Binding("FiltrosHabilitados"),
+						[!IsEnabledProperty] = new Binding("PodeFiltrar"),
 						Children = {
 							Rotulo("PERÍODO · DE"),
-							CampoData("CampoDataInicial", "DataInicial", "BotaoCalendarioInicial", "Escolher a data inicial", "CalendarioInicial")
+							CampoData("CampoDataInicial", "Inicio", "BotaoCalendarioInicial", "Escolher a data inicial", "CalendarioInicial")
 						}
 					},
 					new StackPanel {
 						[Grid.ColumnProperty] = 1,
 						Spacing = 5,
-						[!IsEnabledProperty] = new Binding("FiltrosHabilitados"),
+						[!IsEnabledProperty] = new Binding("PodeFiltrar"),
 						Children = {
 							Rotulo("ATÉ"),
-							CampoData("CampoDataFinal", "DataFinal", "BotaoCalendarioFinal", "Escolher a data final", "CalendarioFinal")
+							CampoData("CampoDataFinal", "Fim", "BotaoCalendarioFinal", "Escolher a data final", "CalendarioFinal")
 						}
 					},
 					new StackPanel {
 						[Grid.ColumnProperty] = 2,
 						Spacing = 5,
-						[!IsEnabledProperty] = new Binding("PodeBuscar"),
+						[!IsEnabledProperty] = new Binding("PodeFiltrar"),
 						Children = {
 							Rotulo("Nº CUPOM"),
 							Nomear(new TextBox {
 								Classes = { "campo", "numero" },
-								[!TextBox.TextProperty] = new Binding("NumeroCupom", BindingMode.TwoWay),
+								[!TextBox.TextProperty] = new Binding("Cupom") { Mode = BindingMode.TwoWay },
 								PlaceholderText = "Nº do cupom"
 							}, "CampoCupom")
 						}
@@ -310,8 +310,8 @@ namespace Pdv.App.Views {
 							Nomear(new CheckBox {
 								VerticalAlignment = VerticalAlignment.Center,
 								MinHeight = 0,
-								[!ToggleButton.IsCheckedProperty] = new Binding("ApenasSemCliente", BindingMode.TwoWay),
-								[!IsEnabledProperty] = new Binding("PodeFiltrarSemCliente"),
+								[!ToggleButton.IsCheckedProperty] = new Binding("SemCliente") { Mode = BindingMode.TwoWay },
+								[!IsEnabledProperty] = new Binding("PodeMarcarSemCliente"),
 								[ToolTip.TipProperty] = "Lista só os consignados que não têm cliente informado",
 								Content = new TextBlock {
 									Text = "Apenas sem cliente",
@@ -328,7 +328,7 @@ namespace Pdv.App.Views {
 
 			var filtros = new Border {
 				Classes = { "painel" },
-				[!IsEnabledProperty] = new Binding("!Carregando"),
+				[!IsEnabledProperty] = new Binding("!Ocupado"),
 				Child = new StackPanel {
 					Children = {
 						TituloSecao(IconeLupa, "FILTROS DA CONSULTA"),
@@ -355,8 +355,8 @@ namespace Pdv.App.Views {
 						Padding = new Thickness(0),
 						VerticalAlignment = VerticalAlignment.Center,
 						[ToolTip.TipProperty] = "Marcar / desmarcar todos os consignados da grade",
-						[!ToggleButton.IsCheckedProperty] = new Binding("TodosMarcados", BindingMode.TwoWay),
-						[!IsEnabledProperty] = new Binding("TemConsignados")
+						[!ToggleButton.IsCheckedProperty] = new Binding("MarcacaoGeral") { Mode = BindingMode.TwoWay },
+						[!IsEnabledProperty] = new Binding("TemLinhas")
 					}, "MarcarTudo"),
 					Ordenar(1, "cupom", "Nº CUPOM"),
 					Ordenar(2, "caixa", "CAIXA"),
@@ -373,8 +373,8 @@ namespace Pdv.App.Views {
 				Classes = { "grade" },
 				Focusable = true,
 				[!ItemsControl.ItemsSourceProperty] = new Binding("Consignados"),
-				[!SelectingItemsControl.SelectedItemProperty] = new Binding("ConsignadoSelecionado", BindingMode.TwoWay),
-				[!IsEnabledProperty] = new Binding("!Carregando"),
+				[!SelectingItemsControl.SelectedItemProperty] = new Binding("Atual") { Mode = BindingMode.TwoWay },
+				[!IsEnabledProperty] = new Binding("!Ocupado"),
 				ItemTemplate = new FuncDataTemplate<LinhaConsignadoImportar>((_, _) => CriarModeloLinhaConsignado())
 			}, "ListaConsignados");
 			lista.DoubleTapped += AoDuploClique;
@@ -411,7 +411,7 @@ namespace Pdv.App.Views {
 							Children = {
 								lista,
 								new StackPanel {
-									[!IsVisibleProperty] = new Binding("GradeVazia"),
+									[!IsVisibleProperty] = new Binding("SemResultados"),
 									HorizontalAlignment = HorizontalAlignment.Center,
 									VerticalAlignment = VerticalAlignment.Center,
 									Spacing = 10,
@@ -448,7 +448,7 @@ namespace Pdv.App.Views {
 									}
 								},
 								new StackPanel {
-									[!IsVisibleProperty] = new Binding("Carregando"),
+									[!IsVisibleProperty] = new Binding("Ocupado"),
 									HorizontalAlignment = HorizontalAlignment.Center,
 									VerticalAlignment = VerticalAlignment.Center,
 									Spacing = 12,
@@ -496,7 +496,7 @@ namespace Pdv.App.Views {
 				Classes = { "acao", "confirmar" },
 				Height = 48,
 				MinWidth = 200,
-				[!IsEnabledProperty] = new Binding("!Carregando"),
+				[!IsEnabledProperty] = new Binding("!Ocupado"),
 				Content = ConteudoAcao("M5 12l5 5L20 7", "CONFIRMAR (F10)")
 			};
 			confirmar.Click += AoConfirmar;
@@ -519,7 +519,7 @@ namespace Pdv.App.Views {
 							VerticalAlignment = VerticalAlignment.Center,
 							Children = {
 								new TextBlock {
-									[!TextBlock.TextProperty] = new Binding("Resumo"),
+									[!TextBlock.TextProperty] = new Binding("Situacao"),
 									FontSize = 11.5,
 									[!TextBlock.ForegroundProperty] = new DynamicResourceExtension("PdvRotulo"),
 									VerticalAlignment = VerticalAlignment.Center
@@ -529,21 +529,21 @@ namespace Pdv.App.Views {
 									CornerRadius = new CornerRadius(6),
 									Padding = new Thickness(9, 3),
 									VerticalAlignment = VerticalAlignment.Center,
-									[!IsVisibleProperty] = new Binding("TemConsignados"),
+									[!IsVisibleProperty] = new Binding("TemLinhas"),
 									Child = new TextBlock {
-										[!TextBlock.TextProperty] = new Binding("TextoMarcados"),
+										[!TextBlock.TextProperty] = new Binding("SelecaoTexto"),
 										FontSize = 11.5,
 										FontWeight = FontWeight.SemiBold,
 										[!TextBlock.ForegroundProperty] = new DynamicResourceExtension("MarcaSecundaria")
 									}
 								},
 								new TextBlock {
-									[!TextBlock.TextProperty] = new Binding("TextoTotal"),
+									[!TextBlock.TextProperty] = new Binding("TotalSelecionadoTexto"),
 									FontSize = 12.5,
 									FontWeight = FontWeight.Bold,
 									VerticalAlignment = VerticalAlignment.Center,
 									[!TextBlock.ForegroundProperty] = new DynamicResourceExtension("PdvTotalNumero"),
-									[!IsVisibleProperty] = new Binding("TemConsignados")
+									[!IsVisibleProperty] = new Binding("TemLinhas")
 								}
 							}
 						},
@@ -559,6 +559,55 @@ namespace Pdv.App.Views {
 
 			NameScope.SetNameScope(this, escopo);
 			escopo.Complete();
+		}
+
+		/// <summary>A customer of the list: the name, and the CPF/CNPJ under it.</summary>
+		static Control CriarModeloCliente() => new StackPanel {
+			Margin = new Thickness(0, 3),
+			Spacing = 2,
+			Children = {
+				new TextBlock { FontSize = 13, FontWeight = FontWeight.SemiBold, [!TextBlock.TextProperty] = new Binding("Nome") },
+				new TextBlock {
+					FontSize = 10.5,
+					[!TextBlock.ForegroundProperty] = new DynamicResourceExtension("PdvRotulo"),
+					[!TextBlock.TextProperty] = new Binding("Cpf")
+				}
+			}
+		};
+
+		/// <summary>A consignment of the grid, in the columns of the header: the mark, then the
+		/// fields the header sorts by.</summary>
+		Control CriarModeloLinhaConsignado() {
+			TextBlock Coluna(int coluna, string caminho, string? formato = null) => new TextBlock {
+				[Grid.ColumnProperty] = coluna,
+				VerticalAlignment = VerticalAlignment.Center,
+				TextTrimming = TextTrimming.CharacterEllipsis,
+				[!TextBlock.TextProperty] = new Binding("Consignado." + caminho) { StringFormat = formato }
+			};
+			var colunas = new Grid {
+				Classes = { "colunas" },
+				ColumnDefinitions = new ColumnDefinitions("34,80,52,125,135,*,110,*"),
+				ColumnSpacing = 12,
+				Children = {
+					new CheckBox {
+						Focusable = false,
+						MinWidth = 0,
+						Padding = new Thickness(0),
+						VerticalAlignment = VerticalAlignment.Center,
+						[!ToggleButton.IsCheckedProperty] = new Binding("Selecionado") { Mode = BindingMode.TwoWay }
+					},
+					Coluna(1, "NumOrcamento"),
+					Coluna(2, "NumCaixa"),
+					Coluna(3, "DataOrcamento", "{0:dd/MM/yyyy}"),
+					Coluna(4, "CpfCliente"),
+					Coluna(5, "NomeCliente"),
+					Coluna(6, "ValTotal", "{0:N2}"),
+					Coluna(7, "Observacao")
+				}
+			};
+			colunas.Children[6].HorizontalAlignment = HorizontalAlignment.Right;
+			colunas.Loaded += AoCarregarColunas;
+			return colunas;
 		}
 	}
 }

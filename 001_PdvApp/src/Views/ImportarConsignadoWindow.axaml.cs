@@ -387,14 +387,15 @@ namespace Pdv.App.Views
         {
             if (CadastrarCliente is null) return;
             await CadastrarCliente();
+            if (BuscarClientes is null) return;
             // The box text is kept as the search term so the reloaded customer list matches what
             // was typed.
-            Vm.Pesquisa = CampoCliente.Text ?? "";
-            await Vm.Clientes.CarregarAsync();
-            CampoCliente.ItemsSource = Vm.Clientes.Itens;
-            // Re-selects the customer by Id from the fresh list, since the previous item instance
+            var escolhido = Vm.Cliente;
+            var clientes = (await BuscarClientes(CampoCliente.Text ?? "")).OfType<PessoaLinha>().ToList();
+            CampoCliente.ItemsSource = clientes;
+            // Re-selects the customer by code from the fresh list, since the previous item instance
             // is no longer in ItemsSource.
-            CampoCliente.SelectedItem = Vm.Clientes.Itens.FirstOrDefault(p => p.Id == Vm.Clientes.Selecionado?.Id);
+            CampoCliente.SelectedItem = clientes.FirstOrDefault(p => p.CodPessoa == escolhido?.CodPessoa);
             CampoCliente.Text = (CampoCliente.SelectedItem as PessoaLinha)?.Nome ?? "";
             CampoCliente.Focus();
         }
