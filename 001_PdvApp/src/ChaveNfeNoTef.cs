@@ -74,7 +74,7 @@ internal static class ChaveNfeNoTef
         }
 
         var abertas = (await jornal.ListarAbertasAsync(codEmpresa, codLoja, ct)).Transacoes;
-        foreach (var t in abertas.Where(t => ids.Contains(t.Id) && t.Estado != EstadoTransacaoTef.Cancelada))
+        foreach (var t in abertas.Where(t => ids.Contains(t.Id) && t.Desfecho is not (DesfechoTef.Desfeita or DesfechoTef.Estornada)))
         {
             t.ChaveNfce = texto;
             if (codVenda > 0)

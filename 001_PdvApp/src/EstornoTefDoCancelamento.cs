@@ -199,7 +199,7 @@ public sealed class EstornoTefDoCancelamento
                 CodUsuario = _codUsuario,
                 CriadaEm = agora,
                 AtualizadaEm = agora,
-                Estado = EstadoTransacaoTef.EmAndamento,
+                Estado = EstadoTransacaoTef.Solicitada,
                 PaymentId = id,
                 CodVenda = codVenda,
             };

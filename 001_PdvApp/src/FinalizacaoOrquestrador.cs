@@ -638,7 +638,7 @@ public static partial class FinalizacaoOrquestrador
                     // This runs for every change of payment type, including clearing it, so the
                     // flag goes back to false.
                     vm.FormaSelecionadaVaiAoTef = vm.FormaSelecionada is { } formaSelecionada
-                        && tef.TipoDaForma(formaSelecionada.Forma.TpoForma) != TipoCobrancaTef.Nenhuma;
+                        && tef.TipoDaForma(formaSelecionada.Forma.TpoForma) != TipoCobrancaTef.Nenhum;
                 }
                 if (args.PropertyName == nameof(FinalizacaoViewModel.FormaSelecionada) && vm.FormaSelecionada is { } formaEscolhida)
                 {
@@ -683,7 +683,7 @@ public static partial class FinalizacaoOrquestrador
                     {
                         continue;
                     }
-                    if (tef.TipoDaForma(forma.TpoForma) != TipoCobrancaTef.Nenhuma)
+                    if (tef.TipoDaForma(forma.TpoForma) != TipoCobrancaTef.Nenhum)
                     {
                         cobrancasTef++;
                         continue;
@@ -1174,7 +1174,7 @@ public static partial class FinalizacaoOrquestrador
             var vencimento = LerData(vm.VencimentoTexto) ?? PagamentosVenda.VencimentoPadrao(forma.TpoForma, forma.QtdDiasVencer, DateTime.Today);
             var checagem = PagamentosVenda.ValidarInclusao(valor, vencimento, DateTime.Today);
             // Any verdict other than Salva stops the inclusion with the validator's message.
-            if (checagem.Veredicto != VeredictoRegistro.Salva)
+            if (checagem.Veredicto != VeredictoRegistro.Ok)
             {
                 vm.AvisarErro(checagem.Mensagem);
                 janela.FocarAposAviso(
@@ -1213,7 +1213,7 @@ public static partial class FinalizacaoOrquestrador
                             {
                                 return;
                             }
-                            var codFiscal = await FiscalCaixaWindow.PedirAsync(janela, fiscais, config.FlgExigeCartaoFiscal, FuncaoFiscal.AnularVenda);
+                            var codFiscal = await FiscalCaixaWindow.PedirAsync(janela, fiscais, config.FlgExigeCartaoFiscal, FuncaoFiscal.LiberacaoDeCliente);
                             if (codFiscal == null)
                             {
                                 return;
@@ -1238,7 +1238,7 @@ public static partial class FinalizacaoOrquestrador
                             async () =>
                             {
                                 var codFiscal = await FiscalCaixaWindow.PedirAsync(
-                                    janela, fiscais, config.FlgExigeCartaoFiscal, FuncaoFiscal.AnularVenda);
+                                    janela, fiscais, config.FlgExigeCartaoFiscal, FuncaoFiscal.LiberacaoDeCliente);
                                 if (codFiscal == null)
                                 {
                                     return false;
@@ -1268,13 +1268,13 @@ public static partial class FinalizacaoOrquestrador
             var tipoTef = tef.TipoDaForma(forma.TpoForma);
             // While the fiscal situation is blocked, no new TEF charge can start. Payments without
             // TEF are still allowed.
-            if (fiscalBloqueada && tipoTef != TipoCobrancaTef.Nenhuma)
+            if (fiscalBloqueada && tipoTef != TipoCobrancaTef.Nenhum)
             {
                 vm.AvisarErro("A situação da NFC-e desta venda precisa ser conferida antes de mexer no TEF. Feche o PDV e abra novamente para executar a recuperação fiscal.");
                 return;
             }
             // Com as vendas não fiscais desativadas e sem NF-e, o TEF só passa se a trava do transmitir permitir.
-            if (tipoTef != TipoCobrancaTef.Nenhuma && config.FlgDesativarNaoFiscal && !permiteNfe)
+            if (tipoTef != TipoCobrancaTef.Nenhum && config.FlgDesativarNaoFiscal && !permiteNfe)
             {
                 var recusaSemTefNaoFiscal = TravaDoTransmitir.Recusa(config);
                 if (recusaSemTefNaoFiscal != null)
@@ -1290,7 +1290,7 @@ public static partial class FinalizacaoOrquestrador
                 taxaCartao = await TaxaCartaoWindow.PedirAsync(
                     janela,
                     new TaxaCartaoRepositorio(fabrica, usuario.CodEmpresa, usuario.CodLoja),
-                    tipoTef != TipoCobrancaTef.Nenhuma);
+                    tipoTef != TipoCobrancaTef.Nenhum);
                 if (taxaCartao == null)
                 {
                     return; // Cancelado na tela das taxas.
@@ -1328,7 +1328,7 @@ public static partial class FinalizacaoOrquestrador
                 valAcrescimoForma = RoundAbnt.Arredondar(forma.PerAcrescimo * baseDaForma / 100, 2);
                 // Without TEF the rateio goes into the cart before the line exists, even if the
                 // inclusion fails later.
-                if (tipoTef == TipoCobrancaTef.Nenhuma)
+                if (tipoTef == TipoCobrancaTef.Nenhum)
                 {
                     // Sem TEF o rateio entra já; com TEF, só depois da cobrança aprovada.
                     subtotalComRateio(valDescontoForma, valAcrescimoForma);
@@ -1344,7 +1344,7 @@ public static partial class FinalizacaoOrquestrador
             var incluiu = false;
             try
             {
-                if (tipoTef != TipoCobrancaTef.Nenhuma)
+                if (tipoTef != TipoCobrancaTef.Nenhum)
                 {
                     // The remaining amount is computed before the rateio goes into the cart. With
                     // TEF the cart is not touched until approval, so the discount and surcharge
@@ -1558,7 +1558,7 @@ public static partial class FinalizacaoOrquestrador
             // lines are removed.
             switch (TefDaFinalizacao.DestinoDoRateio(pagamentos.Formas, saindo, rateioDeFormaAplicado))
             {
-                case DestinoRateioDaForma.Nenhum:
+                case DestinoRateioDaForma.Nada:
                     return;
                 case DestinoRateioDaForma.Manter:
                     await AvisoWindow.MostrarAsync(janela,
@@ -1819,7 +1819,7 @@ public static partial class FinalizacaoOrquestrador
                 // O fiscal de caixa confere o desconto em percentual do subtotal.
                 var desconto = subtotalCheio > 0 ? resultado.ValDesconto / subtotalCheio * 100 : 0;
                 var codFiscal = await FiscalCaixaWindow.PedirAsync(
-                    janela, fiscais, config.FlgExigeCartaoFiscal, FuncaoFiscal.DescontoVenda, desconto);
+                    janela, fiscais, config.FlgExigeCartaoFiscal, FuncaoFiscal.Desconto, desconto);
                 if (codFiscal == null)
                 {
                     // A refused fiscal authorization works the same as cancelling the dialog.

@@ -10,7 +10,6 @@ using Pdv.Dados.Conexao;
 using Pdv.Dados.Configuracao;
 using Pdv.Dados.Repositorios;
 using Pdv.Nucleo.Login;
-using Pdv.Nucleo.Parsing;
 using Pdv.Nucleo.Venda;
 using Pdv.Fiscal;
 using Pdv.Perifericos;
@@ -245,7 +244,7 @@ public static class FinalizacaoOsOrquestrador
             {
                 // (PDV-226) Só forma tipo 0 (Dinheiro) digita o valor direto: as do TEF cobram
                 // pelo PinPad mesmo quando a NFC-e está desativada (Form1.pas:2062-2084).
-                vm.FormaSelecionadaVaiAoTef = vm.FormaSelecionada is { } sel && tef.TipoDaForma(sel.Forma.TpoForma) != TipoCobrancaTef.SemTef;
+                vm.FormaSelecionadaVaiAoTef = vm.FormaSelecionada is { } sel && tef.TipoDaForma(sel.Forma.TpoForma) != TipoCobrancaTef.Nenhum;
             }
             if (args.PropertyName == nameof(FinalizacaoViewModel.ValRecebidoTexto))
             {
@@ -365,7 +364,7 @@ public static class FinalizacaoOsOrquestrador
             // forma; valor precisa ser positivo (mensagem do PDV).
             var vencimento = LerData(vm.VencimentoTexto) ?? VencimentoDaForma(forma.TpoForma, DateTime.Today);
             var recusa = PagamentosVenda.ValidarInclusao(valor, vencimento, DateTime.Today);
-            if (recusa.Veredicto != VeredictoRegistro.Correto)
+            if (recusa.Veredicto != VeredictoRegistro.Ok)
             {
                 vm.AvisarErro(recusa.Mensagem);
                 // "encimento" matches both "Vencimento" and "vencimento" in the refusal text. Any
@@ -411,7 +410,7 @@ public static class FinalizacaoOsOrquestrador
                         {
                             return;
                         }
-                        var clivenc = await Views.FiscalCaixaWindow.PedirAsync(janela, fiscais, config.FlgExigeCartaoFiscal, FuncaoFiscal.LiberarVendaAcimaLimiteCredito);
+                        var clivenc = await Views.FiscalCaixaWindow.PedirAsync(janela, fiscais, config.FlgExigeCartaoFiscal, FuncaoFiscal.LiberacaoDeCliente);
                         if (clivenc is not { } codLib) { return; }
                         // The supervisor who released the sale is kept in codFiscalVenda. A later
                         // credit-limit release in the same session replaces it.
@@ -430,7 +429,7 @@ public static class FinalizacaoOsOrquestrador
                     ConsultaLimiteCredito.TelaDeLimite(janela),
                     async () =>
                     {
-                        var fs = await Views.FiscalCaixaWindow.PedirAsync(janela, fiscais, config.FlgExigeCartaoFiscal, FuncaoFiscal.LiberarVendaAcimaLimiteCredito);
+                        var fs = await Views.FiscalCaixaWindow.PedirAsync(janela, fiscais, config.FlgExigeCartaoFiscal, FuncaoFiscal.LiberacaoDeCliente);
                         if (fs is not { } codFs)
                         {
                             return false;
@@ -455,7 +454,7 @@ public static class FinalizacaoOsOrquestrador
             var tipoTef = tef.TipoDaForma(forma.TpoForma);
             // While the NFC-e state of this sale is unresolved, no method that reaches the
             // terminal may be charged. Cash and other non-TEF methods still go through.
-            if (fiscalBloqueada && tipoTef != TipoCobrancaTef.SemTef)
+            if (fiscalBloqueada && tipoTef != TipoCobrancaTef.Nenhum)
             {
                 vm.AvisarErro("A situação da NFC-e desta venda precisa ser conferida antes de mexer no TEF. Feche o PDV e abra novamente para executar a recuperação fiscal.");
                 return;
@@ -466,7 +465,7 @@ public static class FinalizacaoOsOrquestrador
             if (forma.FlgObrigaInformarTaxaCartao)
             {
                 taxaCartao = await Views.TaxaCartaoWindow.PedirAsync(
-                    janela, new TaxaCartaoRepositorio(fabrica, usuario.CodEmpresa, usuario.CodLoja), tipoTef != TipoCobrancaTef.SemTef);
+                    janela, new TaxaCartaoRepositorio(fabrica, usuario.CodEmpresa, usuario.CodLoja), tipoTef != TipoCobrancaTef.Nenhum);
                 if (taxaCartao is null)
                 {
                     return;
@@ -485,7 +484,7 @@ public static class FinalizacaoOsOrquestrador
             bool incluiu = false;
             try
             {
-                if (tipoTef != TipoCobrancaTef.SemTef)
+                if (tipoTef != TipoCobrancaTef.Nenhum)
                 {
                     // (PDV-339) O que falta cobrar considera o que a grade já recebeu.
                     decimal falta = TefDaFinalizacao.RestanteParaCobrar(RoundAbnt.Arredondar(carrinho.TotalCupom, 2), pagamentos.TotalRecebido, 0m, 0m);
@@ -1008,20 +1007,20 @@ public static class FinalizacaoOsOrquestrador
 
         var venda = new VendaParaGravar(
             Observacao: SeparacaoOrdemServico.Observacao(origem.NumOs, (observacao ?? "").Trim()),
-            CpfCnpj: (cpfCnpj ?? "").Trim(),
-            TotalDesconto: itens.Sum(i => i.ValDescontoVenda),
-            TotalAcrescimo: itens.Sum(i => i.ValAcrescimoVenda),
-            TotalVenda: itens.Sum(i => i.ValTotalItem),
+            NumCpf: (cpfCnpj ?? "").Trim(),
+            ValDesconto: itens.Sum(i => i.ValDescontoVenda),
+            ValAcrescimo: itens.Sum(i => i.ValAcrescimoVenda),
+            ValTotal: itens.Sum(i => i.ValTotalItem),
             CodCliente: codCliente,
             CodVendedor: codVendedor,
-            TotalRecebido: formas.Sum(f => f.ValRecebido),
-            Troco: troco,
+            ValTotalPagamento: formas.Sum(f => f.ValRecebido),
+            ValTroco: troco,
             Itens: itens,
             Formas: formas,
-            ValorCredito: 0m,
+            ValCashback: 0m,
             Fiscal: null,
             Vouchers: null,
-            Vinculo: new VinculoOrdemServico(origem.CodOsLocal));
+            OrdemServico: new VinculoOrdemServico(origem.CodOsLocal));
 
         // Only the invoice path cuts the sale down to what the NFC-e can carry. The plain sale
         // keeps every item.
@@ -1169,7 +1168,7 @@ public static class FinalizacaoOsOrquestrador
                 {
                     if (await Views.FiscalCaixaWindow.PedirAsync(
                             dono, fiscais, config.FlgExigeCartaoFiscal,
-                            FuncaoFiscal.ConfirmarRecibosPinpad) is { } codigoFiscal)
+                            default(FuncaoFiscal)) is { } codigoFiscal)
                     {
                         var descarte = await tef.DescartarManualAsync(pendencia.Transacao.Id, codigoFiscal);
                         // A non-null result is the reason the discard failed. It joins the final

@@ -40,11 +40,11 @@ public static class ImpressaoComprovanteTef
         var lista = vias.ToList();
         // Non-E-SiTef vias of one side are merged into a single job, so two such transactions give
         // one job with both vias separated by a blank line.
-        var chall = MontarJob(lista.Where(v => v.Provedor != ProvedorTef.ESitef).Select(v => v.Via));
+        var chall = MontarJob(lista.Where(v => v.Provedor != ProvedorTef.SiTef).Select(v => v.Via));
         // A side with no printable non-E-SiTef via yields no job at all, rather than an empty job
         // with only the dashes.
         if (chall.Count > 0) yield return new Job(chall, false);
-        foreach (var esitef in lista.Where(v => v.Provedor == ProvedorTef.ESitef))
+        foreach (var esitef in lista.Where(v => v.Provedor == ProvedorTef.SiTef))
         {
             var job = MontarViaLiteral(esitef.Via);
             if (job.Count > 0) yield return new Job(job, true);
@@ -119,7 +119,7 @@ ImprimirJobAsync(janela, fabrica, codEmpresa, codLoja, numCaixa, TituloCancelame
     internal static List<Job> JobsDoAdministrativo(TransacaoTef transacao)
     {
         ArgumentNullException.ThrowIfNull(transacao);
-        if (transacao.Provedor == ProvedorTef.ESitef)
+        if (transacao.Provedor == ProvedorTef.SiTef)
             return JobsDoLado([(transacao.Provedor, transacao.ViaCliente), (transacao.Provedor, transacao.ViaEstabelecimento)]).ToList();
         var linhas = MontarJobAdministrativo(transacao);
         // If both vias are blank, the list stays empty and nothing is printed.

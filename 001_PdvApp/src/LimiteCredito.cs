@@ -6,6 +6,8 @@ using Pdv.Sync.Api;
 
 namespace Pdv.App;
 
+internal enum DesfechoLimiteCredito { NaoConsultou, Respondeu, ErpFalhou }
+
 internal readonly record struct SaldoLimiteCredito(DesfechoLimiteCredito Desfecho, decimal Saldo)
 {
 	public bool Conhecido => Desfecho != DesfechoLimiteCredito.NaoConsultou;

@@ -159,7 +159,7 @@ public sealed class PagamentoSecaoOrquestrador
         var vencimento = LerData(_vm.VencimentoTexto)
             ?? PagamentosVenda.VencimentoPadrao(forma.TpoForma, forma.QtdDiasVencer, DateTime.Today);
         var checagem = PagamentosVenda.ValidarInclusao(valor, vencimento, DateTime.Today);
-        if (checagem.Veredicto != VeredictoRegistro.Permitido)
+        if (checagem.Veredicto != VeredictoRegistro.Ok)
         {
             // The message text decides which field gets focus: due-date messages go to the date
             // field, all others to the value.
@@ -211,7 +211,7 @@ public sealed class PagamentoSecaoOrquestrador
                             _fabrica, _usuario.CodEmpresa, _usuario.CodLoja);
                         var fiscalVencidos = await FiscalCaixaWindow.PedirAsync(
                             _dono, repo, _config.FlgExigeCartaoFiscal,
-                            FuncaoFiscal.LiberarVenctoTitulo, 0m, null);
+                            FuncaoFiscal.LiberacaoDeCliente, 0m, null);
                         if (fiscalVencidos == null)
                         {
                             return;
@@ -228,7 +228,7 @@ public sealed class PagamentoSecaoOrquestrador
                             _dono, new FiscalCaixaRepositorio(
                                 _fabrica, _usuario.CodEmpresa, _usuario.CodLoja),
                             _config.FlgExigeCartaoFiscal,
-                            FuncaoFiscal.LiberarVenctoTitulo, 0m, null))
+                            FuncaoFiscal.LiberacaoDeCliente, 0m, null))
                         != null,
                         null))
                 {

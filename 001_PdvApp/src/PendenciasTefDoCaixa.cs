@@ -35,7 +35,7 @@ public static class PendenciasTefDoCaixa
     /// <summary>
     /// Esta transação ficou para trás DEPOIS de a venda ser gravada: um provedor dedicado com a transação
     /// pendente ou aprovada, e a venda já tem código ou chave da NFC-e. Só falta confirmar o pagamento.
-    /// A cobrança <see cref="TipoCobrancaTef.PixQrCode"/> fica fora.
+    /// A cobrança <see cref="TipoCobrancaTef.Pix"/> fica fora.
     /// </summary>
     public static bool FaltaConfirmarPagamentoDaVenda(TransacaoTef transacao)
     {
@@ -44,10 +44,10 @@ public static class PendenciasTefDoCaixa
         // Only a dedicated provider in the Pendente or Aprovada state qualifies. Any other state
         // returns false even if the sale is recorded.
         var deTerminal = transacao.Provedor.EhDedicado()
-                         && transacao.Estado is EstadoTransacaoTef.Pendente or EstadoTransacaoTef.Aprovada;
+                         && transacao.Estado is EstadoTransacaoTef.Solicitada or EstadoTransacaoTef.Aprovada;
         // A PixQrCode charge never counts. A sale counts as recorded with CodVenda above zero or a
         // non-blank NFC-e key. A null or all-whitespace key does not count.
-        var quitada = deTerminal && transacao.Tipo != TipoCobrancaTef.PixQrCode
+        var quitada = deTerminal && transacao.Tipo != TipoCobrancaTef.Pix
                       && (transacao.CodVenda > 0 || (transacao.ChaveNfce ?? "").Trim().Length > 0);
 
         return quitada;
@@ -131,7 +131,7 @@ public static class PendenciasTefDoCaixa
 
         // Outside the Empresa provider the discard question is always allowed. For Empresa the TEF
         // decides.
-        if (pendencia.Transacao.Provedor != ProvedorTef.Empresa)
+        if (pendencia.Transacao.Provedor != ProvedorTef.SiTef)
         {
             return true;
         }
@@ -266,7 +266,7 @@ public static class PendenciasTefDoCaixa
             }
 
             // Fora do provedor Empresa, sem transação aberta no caixa não há o que conferir.
-            if (config.Provedor != ProvedorTef.Empresa
+            if (config.Provedor != ProvedorTef.SiTef
                 && !jornal.ExisteAbertaDoCaixa(usuario.CodEmpresa, usuario.CodLoja, numCaixa))
             {
                 return Array.Empty<TransacaoTef>();

@@ -243,7 +243,7 @@ public sealed class TelaTef : ITelaTef
 
             var cpf = await Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(
                 () => Views.FiscalCaixaWindow.PedirAsync(JanelaDeCima(), Contexto.Fiscais, porCartao,
-                    Pdv.Nucleo.Venda.FuncaoFiscal.Venda, 0m, RotuloSupervisor));
+                    Pdv.Nucleo.Venda.FuncaoFiscal.LiberacaoDeCliente, 0m, RotuloSupervisor));
             // Invariant culture keeps the number free of culture-specific formatting.
             return cpf?.ToString(System.Globalization.CultureInfo.InvariantCulture);
         }

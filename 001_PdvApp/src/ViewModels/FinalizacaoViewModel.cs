@@ -2,9 +2,6 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using CommunityToolkit.Mvvm.ComponentModel;
 using Pdv.Fiscal;
-using Pdv.Nucleo.Helpers;
-using Pdv.Nucleo.Models;
-using Pdv.Nucleo.ViewModels;
 
 namespace Pdv.App.ViewModels;
 

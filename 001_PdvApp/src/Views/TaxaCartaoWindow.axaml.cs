@@ -99,7 +99,7 @@ public partial class TaxaCartaoWindow : Window
     public static async Task<TaxaCartaoEscolhida?> ConciliarAsync(
         Window? dono, TaxaCartaoRepositorio? repo, TaxaCartaoEscolhida anterior,
         int parcelasDoTef, string bandeiraDoTef, string autorizacaoDoTef,
-        TipoCobrancaTef tipoDoTef = TipoCobrancaTef.Desconhecido)
+        TipoCobrancaTef tipoDoTef = TipoCobrancaTef.Nenhum)
     {
         // In conciliation a previous reservation is required. The fallbacks and the return value
         // depend on it.

@@ -195,7 +195,7 @@ public partial class TefCampoWindow : Window
         {
             // Cada dígito entra pela direita: "1" vira 1 centavo; "12" vira 12; ...
             e.Handled = true;
-            var digitos = CampoTef.Filtrar(e.Text, TipoEntradaCampoTef.Numerica);
+            var digitos = CampoTef.Filtrar(e.Text, TipoEntradaCampoTef.Numerico);
             foreach (var d in digitos)
             {
                 // Appending a digit is allowed only while cents ≤ 999_999_999; then cents*10+9 ≤
@@ -240,7 +240,7 @@ public partial class TefCampoWindow : Window
             // O texto mudou por fora da digitação (uma colagem, por exemplo): os dígitos
             // viram os centavos, limitados ao que o campo comporta — joga a parte que
             // não cabe fora.
-            var recente = CampoTef.Filtrar(Campo.Text, TipoEntradaCampoTef.Numerica)
+            var recente = CampoTef.Filtrar(Campo.Text, TipoEntradaCampoTef.Numerico)
                 .TrimStart('0');
             // Eleven digits can still exceed CentavosMaximos; the Math.Min below clamps
             // 12345678901 to 9999999999.
@@ -338,7 +338,7 @@ public partial class TefCampoWindow : Window
     {
         var digitacao = await ObterComVoltarAsync(dono, campo, permiteVoltar: false);
         // Both cancel and recuo map to null here, since recuo is not offered on this path.
-        return digitacao.Desfecho == DesfechoTelaTef.Respondida ? digitacao.Texto : null;
+        return digitacao.Desfecho == DesfechoTelaTef.Respondeu ? digitacao.Texto : null;
     }
 
     /// <summary>

@@ -56,7 +56,7 @@ public partial class TefMenuWindow : Window
     {
         var escolha = await MostrarAsync(dono, titulo, opcoes, itemInicial, teclasDeAtalho, false, false);
         // Anything other than a normal choice, such as a cancel or a back, is reported as -1.
-        return escolha.Desfecho == DesfechoTelaTef.Normal ? escolha.Indice : -1;
+        return escolha.Desfecho == DesfechoTelaTef.Respondeu ? escolha.Indice : -1;
     }
 
     public static Task<EscolhaMenuTef> EscolherComVoltarAsync(
