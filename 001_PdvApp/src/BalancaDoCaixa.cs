@@ -71,7 +71,7 @@ public sealed class BalancaDoCaixa
             var config = ConfigDa(maquina);
             // For an unknown brand, NoCaixa stays true, so the weight is still requested.
             // PesarAsync then answers with the unrecognized-brand message above.
-            if (config.Modelo == ModeloBalancaCaixa.Nenhuma)
+            if (config.Modelo == ModeloBalancaCaixa.Nenhum)
                 return null;
             if (string.IsNullOrEmpty(config.Porta.Porta))
             {
@@ -168,7 +168,7 @@ public sealed class BalancaDoCaixa
         // Validation happens before taking the queue. Bad screen input returns at once and never
         // interrupts the scale in use.
         var config = ConfigDa(digitada);
-        if (config.Modelo == ModeloBalancaCaixa.Nenhuma)
+        if (config.Modelo == ModeloBalancaCaixa.Nenhum)
             return ResultadoPesagem.Falha(string.IsNullOrWhiteSpace(digitada.BalancaMarca)
                 ? "Escolha a marca da balança."
                 : "A marca de balança \"" + digitada.BalancaMarca + "\" não é reconhecida. Escolha a marca na lista.");

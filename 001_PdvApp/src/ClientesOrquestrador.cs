@@ -88,24 +88,24 @@ public sealed class ClientesOrquestrador
                 if (comCabecalhoTexto)
                 {
                     IReadOnlyList<string> cab = ComprovanteCaixa.Cabecalho(loja);
-                    linhas.Add(new LinhaCupom(cab[0], Negrito: true, Centralizado: true));
-                    foreach (string extra in cab.Skip(1)) linhas.Add(new LinhaCupom(extra, Centralizado: true));
+                    linhas.Add(new LinhaCupom(cab[0], Negrito: true, Centrada: true));
+                    foreach (string extra in cab.Skip(1)) linhas.Add(new LinhaCupom(extra, Centrada: true));
                     linhas.Add(new LinhaCupom(""));
                 }
                 // Separators are 46 characters wide, matching the slip width used here.
                 linhas.Add(new LinhaCupom(new string('-', 46)));
-                linhas.Add(new LinhaCupom("CONSULTA DE SALDO", Negrito: true, Expandido: true, Centralizado: true));
+                linhas.Add(new LinhaCupom("CONSULTA DE SALDO", Negrito: true, Dupla: true, Centrada: true));
                 linhas.Add(new LinhaCupom(new string('-', 46)));
                 linhas.Add(new LinhaCupom(""));
                 // Labels are padded to 16 characters so values line up; "Haver em aberto:" is
                 // exactly 16 long.
-                linhas.Add(new LinhaCupom(nome, EtiquetaPersonalizada: "Cliente:".PadRight(16)));
-                linhas.Add(new LinhaCupom(agora.ToString("dd/MM/yyyy HH:mm"), EtiquetaPersonalizada: "Data:".PadRight(16)));
+                linhas.Add(new LinhaCupom(nome, RotuloNegrito: "Cliente:".PadRight(16)));
+                linhas.Add(new LinhaCupom(agora.ToString("dd/MM/yyyy HH:mm"), RotuloNegrito: "Data:".PadRight(16)));
                 linhas.Add(new LinhaCupom(""));
-                linhas.Add(new LinhaCupom($"R$ {liberado}", EtiquetaPersonalizada: "Saldo liberado:".PadRight(16)));
-                linhas.Add(new LinhaCupom($"R$ {haver}", EtiquetaPersonalizada: "Haver em aberto:".PadRight(16)));
+                linhas.Add(new LinhaCupom($"R$ {liberado}", RotuloNegrito: "Saldo liberado:".PadRight(16)));
+                linhas.Add(new LinhaCupom($"R$ {haver}", RotuloNegrito: "Haver em aberto:".PadRight(16)));
                 linhas.Add(new LinhaCupom(""));
-                linhas.Add(new LinhaCupom($"Nº Caixa: {_numCaixa}", Centralizado: true));
+                linhas.Add(new LinhaCupom($"Nº Caixa: {_numCaixa}", Centrada: true));
                 linhas.Add(new LinhaCupom(""));
                 linhas.Add(new LinhaCupom(new string('-', 46)));
                 return Task.FromResult<IReadOnlyList<LinhaCupom>>(linhas);
@@ -452,7 +452,7 @@ public sealed class ClientesOrquestrador
         // is fixed before the dialog opens and shown in its title.
         string numero = Nucleo.Caixa.ValePresente.GerarNumero(numCaixa, ultimo);
 
-        var valorVm = new ValorCaixaViewModel($"VALE PRESENTE — Nº {numero}");
+        var valorVm = new ValorCaixaViewModel($"VALE PRESENTE — Nº {numero}", false);
         await valorVm.CarregarFormasAsync(_fabrica, _usuario.CodEmpresa, _usuario.CodLoja);
         var janela = new ValorCaixaWindow { DataContext = valorVm };
         Task? registro = null;
@@ -470,7 +470,7 @@ public sealed class ClientesOrquestrador
                 {
                     // The movement is saved before printing; a print failure leaves the voucher
                     // registered.
-                    await Repo.RegistrarMovimentoValeAsync(valor, codForma, desForma, motivo, numCaixa);
+                    await Repo.RegistrarValePresenteAsync(numCaixa, long.Parse(numero), valor, motivo, _usuario.Id);
                     await vmFuncoes.AvisarSucessoAsync(string.Format(CultureInfo.GetCultureInfo("pt-BR"),
                         "Vale presente Nº {0} registrado: R$ {1:N2}.", numero, valor));
                     await _impressao.ImprimirAsync(dono, "VALE PRESENTE", "COMPROVANTE VALE PRESENTE",

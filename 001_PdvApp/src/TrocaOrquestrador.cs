@@ -507,9 +507,9 @@ public static class TrocaOrquestrador
 
     private static Pdv.Nucleo.Venda.TipoOperacaoTroca MapearTipo(Pdv.App.ViewModels.TipoCreditoTroca tipo) => tipo switch
     {
-        Pdv.App.ViewModels.TipoCreditoTroca.Haver => Pdv.Nucleo.Venda.TipoOperacaoTroca.DevolucaoHaver,
+        Pdv.App.ViewModels.TipoCreditoTroca.Haver => Pdv.Nucleo.Venda.TipoOperacaoTroca.Haver,
         Pdv.App.ViewModels.TipoCreditoTroca.Sangria => Pdv.Nucleo.Venda.TipoOperacaoTroca.Sangria,
-        _ => Pdv.Nucleo.Venda.TipoOperacaoTroca.DevolucaoDinheiro,
+        _ => Pdv.Nucleo.Venda.TipoOperacaoTroca.Troca,
     };
 
     /// <summary>Cabeçalho do ticket de devolução: a sangria é impressa como comprovante próprio.</summary>
@@ -518,7 +518,7 @@ public static class TrocaOrquestrador
         {
             Pdv.App.ViewModels.TipoCreditoTroca.Haver => Pdv.Perifericos.TipoComprovanteTroca.Haver,
             Pdv.App.ViewModels.TipoCreditoTroca.Sangria => Pdv.Perifericos.TipoComprovanteTroca.Sangria,
-            _ => Pdv.Perifericos.TipoComprovanteTroca.Devolucao,
+            _ => Pdv.Perifericos.TipoComprovanteTroca.Troca,
         };
 
     private static Pdv.Nucleo.Venda.ItemDevolucao MapearItem(Pdv.App.ViewModels.ItemTrocaTela tela)

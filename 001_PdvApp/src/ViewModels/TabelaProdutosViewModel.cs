@@ -311,7 +311,7 @@ public partial class TabelaProdutosViewModel : ViewModelBase, IDisposable
             // The check uses the time fixed at construction, not the current clock, so every check
             // in one modal opening sees the same moment.
             var checagem = RegistroDeItem.PrecoNaoAbaixoDoMinimo(preco, item.Produto, _agora);
-            if (checagem.Veredicto == VeredictoRegistro.Bloqueia)
+            if (checagem.Veredicto == VeredictoRegistro.Recusado)
             {
                 produto.RestaurarPrecoTexto();
                 ErroEdicao = checagem.Mensagem;

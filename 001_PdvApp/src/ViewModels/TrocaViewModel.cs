@@ -380,6 +380,9 @@ public sealed partial class TrocaViewModel : ViewModelBase
         return true;
     }
 
+    /// <summary>Verdadeiro quando a confirmação tem uma pendência; o Erro diz qual.</summary>
+    public bool ResolverErroConfirmacao() => !Validar();
+
     /// <summary>
     /// Trim throws if mensagem is null.
     /// </summary>

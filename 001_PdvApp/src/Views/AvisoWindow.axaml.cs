@@ -21,12 +21,14 @@ public partial class AvisoWindow : Window
 
 	private void AoFechar(object? r, RoutedEventArgs e) { Close(true); }
 
-	/// <summary>Mostra o aviso (centralizado no caixa) e aguarda OK / Enter / ESC / X.</summary>
-	public static async Task MostrarAsync(Window dono, string mensagem, string titulo = "ATENÇÃO", bool enterFecha = true)
+	/// <summary>Mostra o aviso (centralizado no caixa) e aguarda OK / Enter / ESC / X;
+	/// <paramref name="erro"/> pinta o cabeçalho na cor de alerta.</summary>
+	public static async Task MostrarAsync(Window dono, string mensagem, string titulo = "ATENÇÃO", bool enterFecha = true, bool erro = false)
 	{
 		var w = new AvisoWindow();
 		w.Titulo.Text = titulo;
 		w.Mensagem.Text = mensagem;
+		w.Cabecalho.Classes.Set("erro", erro);
 
 		if (!enterFecha)
 		{

@@ -110,5 +110,5 @@ public partial class BuscaTrocaWindow : Window
 
     /// <summary>Abre a busca como modal filha da janela do PDV.</summary>
     public static Task<VoucherAceito?> PedirAsync(Window dono, ServicoTroca servico, decimal restante, bool formaTrocaBloqueiaTroco) =>
-        DialogoModal.MostrarAsync(new BuscaTrocaWindow { _servico = servico, _restante = restante, _formaTrocaBloqueiaTroco = formaTrocaBloqueiaTroco }, dono);
+        DialogoModal.MostrarAsync<VoucherAceito?>(new BuscaTrocaWindow { _servico = servico, _restante = restante, _formaTrocaBloqueiaTroco = formaTrocaBloqueiaTroco }, dono);
 }

@@ -3,6 +3,7 @@ using Avalonia.Controls;
 using Avalonia.Controls.Presenters;
 using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Templates;
+using Avalonia.Data;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
@@ -10,12 +11,9 @@ using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Media;
 using Avalonia.Styling;
 using Avalonia.Threading;
-using Pdv.App.Infra;
-using Pdv.App.Perifericos;
 using Pdv.App.ViewModels;
 using Pdv.Fiscal;
 using Pdv.Nucleo;
-using Pdv.Nucleo.Entidades;
 
 namespace Pdv.App.Views;
 
@@ -28,10 +26,6 @@ public partial class ConfiguracaoWindow : Window
         // This is added after InitializeComponent, so only dynamic lookups of this key will find
         // it.
         Resources["TemaAba"] = CriarTemaAba();
-        // Deferred with Post so the rebuild runs after the window finishes attaching. It runs
-        // again on every attach, and nothing happens while DataContext is not a
-        // ConfiguracaoViewModel.
-        AttachedToVisualTree += (_, _) => Dispatcher.UIThread.Post(() => (DataContext as ConfiguracaoViewModel)?.RecompilarBlocos());
     }
 
     private static ControlTheme CriarTemaAba()

@@ -5,14 +5,21 @@ namespace Pdv.App.Views;
 public partial class ListaClientesWindow : Avalonia.Controls.Window
 {
     /// <summary>
-    /// Declared but never started or assigned in this code; the search box has no handler here, so
-    /// searching runs only when a caller invokes RecarregarAsync.
+    /// Restarted by each change of the search box, so the search runs once the typing pauses.
     /// </summary>
     private readonly Avalonia.Threading.DispatcherTimer _debounce;
     private ListaClientesViewModel? Vm => DataContext as ListaClientesViewModel;
     public System.Func<string, System.Threading.Tasks.Task<System.Collections.Generic.IReadOnlyList<ClienteGradeItem>>>? Buscador { get; set; }
     public event System.Func<System.Threading.Tasks.Task>? PediuNovo;
     public event System.Func<ClienteGradeItem, System.Threading.Tasks.Task>? PediuEditar;
+
+    public ListaClientesWindow()
+    {
+        InitializeComponent();
+        _debounce = new Avalonia.Threading.DispatcherTimer { Interval = System.TimeSpan.FromMilliseconds(350) };
+        _debounce.Tick += async (_, _) => { _debounce.Stop(); await RecarregarAsync(); };
+        CampoBusca.TextChanged += (_, _) => { _debounce.Stop(); _debounce.Start(); };
+    }
 
     public async System.Threading.Tasks.Task RecarregarAsync()
     {

@@ -23,6 +23,11 @@ public partial class ProdutosFavoritosWindow : Window
     public ProdutosFavoritosWindow()
     {
         InitializeComponent();
+        Opened += AoAbrirJanela;
+        SizeChanged += AoMudarTamanho;
+        Closed += AoFecharJanela;
+        KeyDown += AoTeclarJanela;
+        CampoBusca.KeyDown += AoTeclarBusca;
     }
 
     private void InitializeComponent()

@@ -74,14 +74,11 @@ public partial class ProdutosFavoritosWindow : Window
 		return true;
 	}
 
-	private async void AoAbrirSelecionados(object remetente, RoutedEventArgs e)
+	private void AoAbrirSelecionados(object remetente, RoutedEventArgs e)
 	{
 		e.Handled = true;
-		if (Vm == null)
-			return;
-		System.Windows.Input.ICommand comando = Vm.AbrirSelecionadosCommand;
-		if (comando.CanExecute(null))
-			await Vm.AbrirSelecionadosAsync();
+		// OnAdicionarClick opens the selected-items dialog, only when something is selected.
+		OnAdicionarClick(remetente, e);
 	}
 
 	private void AoFechar(object remetente, RoutedEventArgs e)

@@ -57,14 +57,14 @@ namespace Pdv.App.Views
             VincularRecurso(moldura, Border.BackgroundProperty, "PdvPainelInterno");
             conteudo.Children.Add(moldura);
 
-            // Photo and placeholder share one grid cell; TemImagem and SemImagem decide which is
+            // Photo and placeholder share one grid cell; TemFoto and SemFoto decide which is
             // shown, so the view model must keep them opposite or both overlap.
             var areaFoto = new Grid();
             moldura.Child = areaFoto;
 
             var foto = new Image { Stretch = Stretch.UniformToFill };
-            foto.Bind(Image.SourceProperty, new Binding("Imagem"));
-            foto.Bind(Visual.IsVisibleProperty, new Binding("TemImagem"));
+            foto.Bind(Image.SourceProperty, new Binding("Foto"));
+            foto.Bind(Visual.IsVisibleProperty, new Binding("TemFoto"));
             areaFoto.Children.Add(foto);
 
             var semFoto = new StackPanel
@@ -73,7 +73,7 @@ namespace Pdv.App.Views
                 HorizontalAlignment = HorizontalAlignment.Center,
                 Spacing = 4
             };
-            semFoto.Bind(Visual.IsVisibleProperty, new Binding("SemImagem"));
+            semFoto.Bind(Visual.IsVisibleProperty, new Binding("SemFoto"));
             areaFoto.Children.Add(semFoto);
 
             var iniciais = new TextBlock
@@ -127,9 +127,9 @@ namespace Pdv.App.Views
                 VerticalAlignment = VerticalAlignment.Center
             };
             Grid.SetRow(descricao, 2);
-            descricao.Bind(TextBlock.TextProperty, new Binding("Descricao"));
+            descricao.Bind(TextBlock.TextProperty, new Binding("Marca"));
             VincularRecurso(descricao, TextBlock.ForegroundProperty, "PdvTextoSuave");
-            descricao.Bind(Visual.IsVisibleProperty, new Binding("TemDescricao"));
+            descricao.Bind(Visual.IsVisibleProperty, new Binding("TemMarca"));
             detalhes.Children.Add(descricao);
 
             var precos = new StackPanel
@@ -146,7 +146,7 @@ namespace Pdv.App.Views
                 FontSize = 16,
                 FontWeight = FontWeight.Bold
             };
-            preco.Bind(TextBlock.TextProperty, new Binding("PrecoFormatado"));
+            preco.Bind(TextBlock.TextProperty, new Binding("PrecoTexto"));
             VincularRecurso(preco, TextBlock.ForegroundProperty, "PdvSucesso");
             precos.Children.Add(preco);
 
@@ -177,7 +177,7 @@ namespace Pdv.App.Views
                 TextDecorations = TextDecorations.Strikethrough,
                 VerticalAlignment = VerticalAlignment.Center
             };
-            precoAnterior.Bind(TextBlock.TextProperty, new Binding("PrecoOriginalFormatado"));
+            precoAnterior.Bind(TextBlock.TextProperty, new Binding("PrecoAnteriorTexto"));
             VincularRecurso(precoAnterior, TextBlock.ForegroundProperty, "PdvRotulo");
             precoAnterior.Bind(Visual.IsVisibleProperty, new Binding("EmPromocao"));
             precos.Children.Add(precoAnterior);
@@ -247,7 +247,7 @@ namespace Pdv.App.Views
             // The star column absorbs leftover width; the ellipsis trims long subtotals instead of
             // pushing the plus button out.
             Grid.SetColumn(subtotal, 2);
-            subtotal.Bind(TextBlock.TextProperty, new Binding("SubtotalFormatado"));
+            subtotal.Bind(TextBlock.TextProperty, new Binding("SubtotalTexto"));
             controles.Children.Add(subtotal);
 
             var botaoMais = new Button

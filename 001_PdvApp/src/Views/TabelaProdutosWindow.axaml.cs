@@ -27,7 +27,7 @@ public partial class TabelaProdutosWindow : Window
     {
         AtualizarClasses();
         if (DataContext is TabelaProdutosViewModel vm)
-            await vm.AtualizarAsync();
+            await vm.PesquisarAsync();
         // _aberta is set only after the first load. Text changes fired while the window is still
         // initializing then start no search.
         _aberta = true;

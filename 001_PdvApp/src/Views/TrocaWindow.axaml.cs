@@ -209,4 +209,28 @@ public partial class TrocaWindow : Window
         grade.Children.Add(painel);
         return grade;
     }
+
+    /// <summary>Um chip do produto: o rótulo esmaecido e o texto, nas cores do ChipInfo.</summary>
+    private static Control CriarChip()
+    {
+        var painel = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 5 };
+        painel.Children.Add(new TextBlock
+        {
+            FontSize = 8.5, FontWeight = FontWeight.Bold, Opacity = 0.65, VerticalAlignment = VerticalAlignment.Center,
+            [!TextBlock.TextProperty] = new Binding(nameof(ChipInfo.Rotulo)),
+            [!TextBlock.ForegroundProperty] = new Binding(nameof(ChipInfo.Frente))
+        });
+        painel.Children.Add(new TextBlock
+        {
+            FontSize = 10.5, FontWeight = FontWeight.SemiBold, VerticalAlignment = VerticalAlignment.Center,
+            [!TextBlock.TextProperty] = new Binding(nameof(ChipInfo.Texto)),
+            [!TextBlock.ForegroundProperty] = new Binding(nameof(ChipInfo.Frente))
+        });
+        return new Border
+        {
+            CornerRadius = new CornerRadius(4), Padding = new Thickness(7, 2, 7, 2), Margin = new Thickness(0, 0, 6, 3),
+            [!Border.BackgroundProperty] = new Binding(nameof(ChipInfo.Fundo)),
+            Child = painel
+        };
+    }
 }

@@ -237,13 +237,13 @@ public partial class TrocaWindow : Window
                 preparado = await PediuPrepararCodigo(codigo);
             else
             {
-                // An item picked in the combo wins; otherwise the first product whose name or any
-                // presentation code equals the text, ignoring case. A partial match is not
+                // An item picked in the combo wins; otherwise the first product the combo listed
+                // whose name or any code equals the text, ignoring case. A partial match is not
                 // accepted.
                 var produto = CampoProdutoEntrada.SelectedItem as ProdutoAmigavel ??
-                    Vm.BuscarProdutos(busca).FirstOrDefault(p =>
+                    (CampoProdutoEntrada.ItemsSource?.OfType<ProdutoAmigavel>() ?? []).FirstOrDefault(p =>
                         p.Nome.Equals(busca, StringComparison.OrdinalIgnoreCase) ||
-                        p.Apresentacoes.Any(a => (a.Codigo ?? "").Equals(
+                        new[] { p.Produto.CodInterno, p.Produto.CodEan }.Any(c => (c ?? "").Equals(
                             busca, StringComparison.OrdinalIgnoreCase)));
                 if (produto is not null)
                     await PrepararProdutoSelecionadoAsync(produto);
