@@ -49,13 +49,8 @@ public static class ImpressaoOrdemServico
     /// </summary>
     public static LeiauteOrdemServico Leiaute(int ramo) =>
         ramo == RamoOficina
-            ? LeiauteOrdemServico.OficinaA7
-            : OrdemServicoRepositorio.EquipamentoDoRamo(ramo) switch
-            {
-                EquipamentoOrdemServico.A4 => LeiauteOrdemServico.A4,
-                EquipamentoOrdemServico.EcfA11 => LeiauteOrdemServico.EcfA11,
-                _ => LeiauteOrdemServico.Termica,
-            };
+            ? LeiauteOrdemServico.Oficina
+            : (LeiauteOrdemServico)OrdemServicoRepositorio.EquipamentoDoRamo(ramo);
 
     /// <summary>Monta os dados da OS para a folha. Serve ao cabeçalho, ao texto do PDF e à impressão.</summary>
     public static DadosCupomOrdemServico Dados(
@@ -141,7 +136,7 @@ public static class ImpressaoOrdemServico
 
         // The vehicle is read only for the workshop layout and only when the order points to one
         // (CodVeiculo > 0); every other layout gets null, so the sheet carries no vehicle block.
-        VeiculoOficina? veiculo = Leiaute(ramo) == LeiauteOrdemServico.OficinaA7 && os.Resumo.CodVeiculo > 0
+        VeiculoOficina? veiculo = Leiaute(ramo) == LeiauteOrdemServico.Oficina && os.Resumo.CodVeiculo > 0
             ? await new VeiculoRepositorio(fabrica, usuario.CodEmpresa, usuario.CodLoja)
                 .PorIdAsync(os.Resumo.CodVeiculo, ct)
             : null;
@@ -164,9 +159,9 @@ public static class ImpressaoOrdemServico
         // The sheet format passed here is the one PaginasDoPdf also uses, which keeps the shared
         // PDF and the printed page on the same layout.
         return impressao.ImprimirAsync(dona, Rotina, Titulo, avisarErro,
-            montar: (loja, comCabecalho) => Task.FromResult(
+            montarAsync: (loja, comCabecalho) => Task.FromResult(
                 (IReadOnlyList<LinhaCupom>)CupomOrdemServico.Montar(dados, loja, comCabecalho)),
-            montarFolha: (loja, formato, logo) => CupomOrdemServico.MontarFolha(dados, loja, formato, logo),
+            montarFolha: (loja, formato, logo) => CupomOrdemServico.MontarFolha(dados, loja, formato, logo, 300f),
             false,
             false,
             false,
@@ -189,5 +184,5 @@ public static class ImpressaoOrdemServico
         CabecalhoLoja? loja, string? caminhoLogo) =>
         dados is null
             ? throw new ArgumentNullException(nameof(dados))
-            : CupomOrdemServico.MontarFolha(dados, loja, CupomOrdemServico.Folha(dados.Leiaute), caminhoLogo);
+            : CupomOrdemServico.MontarFolha(dados, loja, CupomOrdemServico.Folha(dados.Leiaute), caminhoLogo, 300f);
 }

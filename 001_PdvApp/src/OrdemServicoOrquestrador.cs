@@ -70,7 +70,7 @@ public sealed class OrdemServicoOrquestrador
             ObrigarVendedor = config.FlgObrigarVendedor,
             ObrigarResponsavel = config.FlgObrigaResponsavelOs,
             Equipamento = OrdemServicoRepositorio.EquipamentoDoRamo(config.RamoAtividade),
-            TeclaAbertura = config.RamoAtividade == RamoCatalogo.MarcenariaEBordados ? "F7" : "F5",
+            TeclaAbertura = config.RamoAtividade == Pdv.Nucleo.Atalhos.MapaAtalhos.RamoVestuario ? "F7" : "F5",
             FaturarDisponivel = faturamento is not null,
             BuscarClientePorCodigo = async codigo => await _clientesFinanceiros.BuscarClientePorCodigoAsync(codigo)
         };
@@ -79,8 +79,8 @@ public sealed class OrdemServicoOrquestrador
         _janela.BuscarClientes = async texto => (await _clientesFinanceiros.BuscarClientesAsync(
             long.TryParse(texto, out var codigo) ? codigo : null, texto))
             .Where(c => !string.IsNullOrWhiteSpace(c.Nome)).Select(c => (object)new ClienteAmigavel(c));
-        _janela.BuscarProdutos = async texto => (await _produtos.BuscarPorDescricaoAsync(texto, apenasAtivos: true))
-            .Select(p => (object)new ProdutoAmigavel(p, mostrarTipo: true));
+        _janela.BuscarProdutos = async texto => (await _produtos.BuscarPorDescricaoAsync(texto))
+            .Select(p => (object)new ProdutoAmigavel(p, MostrarTipo: true));
         _janela.BuscarResponsaveis = BuscarResponsaveisAsync;
         _janela.BuscarCodigo = BuscarCodigoAsync;
         _janela.SelecionarProduto = async produto =>
@@ -135,7 +135,7 @@ public sealed class OrdemServicoOrquestrador
         orquestrador._janela.Opened += async (_, _) =>
         {
             await orquestrador.ExecutarAsync(orquestrador.CarregarAsync);
-            await orquestrador._janela.MostrarErroAsync(dispensavel: true);
+            await orquestrador._janela.MostrarErroAsync(enterFecha: true);
             orquestrador._janela.FocarInicio();
         };
         await DialogoModal.MostrarAsync(orquestrador._janela, dono);
@@ -240,7 +240,7 @@ public sealed class OrdemServicoOrquestrador
         {
             preco = await PrecoVendaWindow.EscolherAsync(_janela, p.ValVenda, p.ValVendaDois, p.Descricao) ?? preco;
         }
-        _vm.PrepararEntrada(new ProdutoAmigavel(p, mostrarTipo: false), preco);
+        _vm.PrepararEntrada(new ProdutoAmigavel(p, MostrarTipo: false), preco);
         _vm.ProdutoTexto = p.Descricao;
     }
 
@@ -269,7 +269,7 @@ public sealed class OrdemServicoOrquestrador
         if (_config.FlgBloquearVendaAbaixo)
         {
             var preco = RegistroDeItem.PrecoNaoAbaixoDoMinimo(e.ValorUnitario, p, DateTime.Now);
-            if (preco.Veredicto != VeredictoRegistro.Aceito)
+            if (preco.Veredicto != VeredictoRegistro.Ok)
             {
                 _vm.InformarErro(preco.Mensagem);
                 return false;
@@ -464,7 +464,7 @@ public sealed class OrdemServicoOrquestrador
     private async Task SalvarAsync(bool whatsApp)
     {
         if (!_carregado) await CarregarAsync();
-        var documento = _vm.MontarDocumento(faturada: false);
+        var documento = _vm.MontarDocumento(faturar: false);
         _vm.Situacao = "Gravando a ordem de serviço…";
 
         OrdemServicoGravada gravada;
@@ -650,7 +650,7 @@ public sealed class OrdemServicoOrquestrador
         };
         janela.CadastrarCliente = () => new ClientesOrquestrador(_fabrica, _api, _usuario, _caixa).AbrirCadastroAsync(janela, null);
         // Fechada sem escolha, o modal devolve nulo; o contador de pendentes é atualizado de todo modo.
-        var escolhida = await DialogoModal.MostrarAsync(janela, _janela);
+        var escolhida = await DialogoModal.MostrarAsync<OrdemServicoParaEditar?>(janela, _janela);
         try { _vm.QtdPendentes = await _repo.PendentesDeEnvioAsync(); } catch (Exception erro) when (erro is not OutOfMemoryException) { }
         if (escolhida is null) return;
 
@@ -730,7 +730,7 @@ public sealed class OrdemServicoOrquestrador
         if (_faturamento is not { } caixa) return;
         if (!_carregado) await CarregarAsync();
 
-        var documento = _vm.MontarDocumento(faturada: true);
+        var documento = _vm.MontarDocumento(faturar: true);
         _vm.Situacao = "Gravando a ordem de serviço…";
         OrdemServicoGravada gravada;
         try

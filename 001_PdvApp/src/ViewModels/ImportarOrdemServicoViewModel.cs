@@ -166,6 +166,10 @@ public partial class ImportarOrdemServicoViewModel : ViewModelBase
 
     public bool TemLinhas => Ordens.Count > 0;
 
+    /// <summary>O filtro da consulta: o período, o cliente escolhido, o número e o veículo escolhido.</summary>
+    public FiltroOrdensServico Filtro => new(Inicio, Fim, Cliente?.Cliente.CodPessoa, NumeroOs,
+        CodVeiculoEscolhido > 0 ? CodVeiculoEscolhido : null);
+
     public bool TemAtual => Atual is not null;
 
     /// <summary>Cabeçalho do painel: número e total da O/S aberta.</summary>

@@ -81,9 +81,9 @@ public sealed partial class OrdemServicoViewModel : ViewModelBase
 	public bool FaturarDisponivel { get; init; }
 
 	public bool MostraAparelho => Equipamento is EquipamentoOrdemServico.Celular
-		or EquipamentoOrdemServico.Eletronicos;
+		or EquipamentoOrdemServico.Informatica;
 
-	public bool MostraVeiculo => Equipamento is EquipamentoOrdemServico.Veiculo;
+	public bool MostraVeiculo => Equipamento is EquipamentoOrdemServico.Oficina;
 
 	public string TituloEquipamento => MostraVeiculo ? "DADOS DO VEÍCULO"
 		: MostraAparelho ? "DADOS DO APARELHO" : "DEFEITO E ACESSÓRIOS";

@@ -140,7 +140,7 @@ public partial class DetalheItemOsWindow : Window
     public static async Task<DetalheItemOs?> PedirAsync(Window dono, ItemOrcamentoTela item,
         Func<string, Task<IEnumerable<object>>> buscarResponsaveis,
         bool obrigarResponsavel = false)
-        => await DialogoModal.MostrarAsync(new DetalheItemOsWindow
+        => await DialogoModal.MostrarAsync<DetalheItemOs?>(new DetalheItemOsWindow
         {
             DataContext = new DetalheItemOsViewModel(item) { ObrigarResponsavel = obrigarResponsavel },
             BuscarResponsaveis = buscarResponsaveis

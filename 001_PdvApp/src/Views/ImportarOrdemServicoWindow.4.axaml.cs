@@ -107,8 +107,8 @@ public partial class ImportarOrdemServicoWindow : Window
         if (Vm.VeiculoOrfao)
         {
             if (IsVisible)
-                await AvisoWindow.MostrarAsync(owner: this, mensagem: "Veículo informado não existe.",
-                    titulo: "ATENÇÃO", preencherTela: true);
+                await AvisoWindow.MostrarAsync(dono: this, mensagem: "Veículo informado não existe.",
+                    titulo: "ATENÇÃO", enterFecha: true);
 
             if (IsVisible)
                 CampoVeiculo.Focus();
@@ -186,7 +186,7 @@ public partial class ImportarOrdemServicoWindow : Window
             // Each await can outlive the window, so visibility is checked again before touching
             // focus.
             if (IsVisible)
-                await AvisoWindow.MostrarAsync(owner: this, mensagem: falha, titulo: "ATENÇÃO", preencherTela: true);
+                await AvisoWindow.MostrarAsync(dono: this, mensagem: falha, titulo: "ATENÇÃO", enterFecha: true);
             if (IsVisible)
                 VoltarAoFiltro(foco, anterior, CampoNumero);
             return;
@@ -194,10 +194,10 @@ public partial class ImportarOrdemServicoWindow : Window
         if (naoEncontrou && IsVisible)
         {
             await AvisoWindow.MostrarAsync(
-                owner: this, titulo: "ATENÇÃO",
+                dono: this, titulo: "ATENÇÃO",
                 mensagem: aviso.Length == 0 ? "Nenhum registro encontrado, conforme criterios de pesquisa"
                     : $"Nenhum registro encontrado, conforme criterios de pesquisa\n\n{aviso}",
-                preencherTela: true);
+                enterFecha: true);
             // An empty result clears the screen after the warning rather than leaving stale cards.
             Limpar();
         }

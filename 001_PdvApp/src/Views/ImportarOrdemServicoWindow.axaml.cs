@@ -610,6 +610,17 @@ public partial class ImportarOrdemServicoWindow : Window
 
     private void AoLimpar(object? s, RoutedEventArgs e) => Limpar();
 
+    private async void AoCadastrarCliente(object? s, RoutedEventArgs e)
+    {
+        if (Vm.Ocupado || CadastrarCliente is null)
+        {
+            return;
+        }
+
+        await CadastrarCliente();
+        CampoCliente.Focus();
+    }
+
     /// <summary>
     ///     O botão de listar leva o foco ao campo do veículo: com texto escrito, só o esvazia; em
     ///     branco, abre a lista inteira de veículos.

@@ -16,12 +16,14 @@ public partial class OrdemServicoWindow : Window
 {
     private void ConfigurarCombo(AutoCompleteBox campo, Func<Control?> proximo, Func<object?, Task<bool>> aceitar,
         bool opcional = false, Func<object?, string>? nomeDoItem = null, Func<bool>? semEscolhaValida = null,
-        Action? aoFecharSemEscolha = null)
+        Action? aoFecharSemEscolha = null, bool ativarAoEnter = true)
     {
         // Coalesces the focus request. A dropdown closing and a template being applied in the same
         // pass post only one Background callback.
         bool agendada = false;
         bool escolhendo = false;
+        // Enter that closed the list: the only Enter that confirms when ativarAoEnter is off.
+        bool enterNaLista = false;
         campo.DropDownClosed += (_, _) =>
         {
             // Enter is read and cleared before the check. A later close by focus loss or Escape
@@ -84,6 +86,7 @@ public partial class OrdemServicoWindow : Window
             {
                 // Enter com a lista aberta confirma a opcao ao fechar.
                 escolhendo = true;
+                enterNaLista = true;
                 campo.IsDropDownOpen = false;
             }
         }, RoutingStrategies.Tunnel);
@@ -91,13 +94,15 @@ public partial class OrdemServicoWindow : Window
         // handled. Shift+Tab is left to the normal backwards traversal.
         campo.AddHandler(KeyDownEvent, async (_, e) =>
         {
+            bool daLista = enterNaLista;
+            enterNaLista = false;
             if (campo.IsDropDownOpen)
             {
                 return;
             }
             if (e.Key is Key.Enter or Key.Tab)
             {
-                if (e.KeyModifiers.HasFlag(KeyModifiers.Shift))
+                if (e.KeyModifiers.HasFlag(KeyModifiers.Shift) || (e.Key == Key.Enter && !ativarAoEnter && !daLista))
                 {
                     return;
                 }
@@ -614,8 +619,8 @@ public partial class OrdemServicoWindow : Window
     private void LigarResponsavel(AutoCompleteBox campo)
     {
         campo.MinimumPopulateDelay = TimeSpan.FromMilliseconds(300);
-        campo.AsyncPopulator = (texto, _) =>
-            Task.FromResult<IEnumerable<object>>(Vm?.FiltrarResponsaveis(texto) ?? Enumerable.Empty<ResponsavelAmigavel>());
+        var celula = new avd(campo, this);
+        campo.AsyncPopulator = (texto, _) => celula.BuscarResponsaveisAsync(texto);
         EscolhaNoCombo.GuardarEscolhaAoAbrir(campo);
         campo.DropDownClosed += (_, _) =>
         {
@@ -649,8 +654,8 @@ public partial class OrdemServicoWindow : Window
         campo.AddHandler(RequestBringIntoViewEvent, (_, e) => e.Handled = true,
             RoutingStrategies.Direct | RoutingStrategies.Bubble, handledEventsToo: false);
         // O mesmo controle e reaproveitado para outras linhas: mostra o responsavel da linha atual.
-        campo.DataContextChanged += (_, _) => SincronizarResponsavel(campo, campo.DataContext as ItemOrcamentoTela);
-        SincronizarResponsavel(campo, campo.DataContext as ItemOrcamentoTela);
+        campo.DataContextChanged += celula.AoMudarDataContext;
+        celula.Religar();
     }
 
     private void AoTeclarResponsavel(AutoCompleteBox campo, KeyEventArgs e)

@@ -85,7 +85,7 @@ public partial class OrdemServicoWindow : Window
 
     /// <summary>Abre o detalhe do item e, se a janela continua visível,
     /// devolve o foco ao controle indicado.</summary>
-    private async Task AbrirDetalheItemAsync(ItemOrcamentoTela item, Control? devolverFoco)
+    private async Task AbrirDetalheDaLinhaAsync(ItemOrcamentoTela item, Control? devolverFoco)
     {
         if (Vm?.PodeEditar != true || AbrirDetalhe == null)
         {
