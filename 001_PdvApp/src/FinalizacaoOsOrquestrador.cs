@@ -97,7 +97,7 @@ public static class FinalizacaoOsOrquestrador
         {
             try
             {
-                await Views.AvisoWindow.MostrarAsync(dono, tef.AvisoSemProvedor(), "TEF", exibirIcone: true);
+                await Views.AvisoWindow.MostrarAsync(dono, tef.AvisoSemProvedor(), "TEF");
             }
             catch (Exception e) when (e is not OutOfMemoryException) { }
         }
@@ -220,19 +220,19 @@ public static class FinalizacaoOsOrquestrador
                     if (dias == 0)
                     {
                         await Views.AvisoWindow.MostrarAsync(janela,
-                            $"PARABENS, FELIZ ANIVERSÁRIO!!! {nome}", "ANIVERSÁRIO", exibirIcone: true);
+                            $"PARABENS, FELIZ ANIVERSÁRIO!!! {nome}", "ANIVERSÁRIO");
                     }
                     else if (dias is >= -3 and < 0)
                     {
                         await Views.AvisoWindow.MostrarAsync(janela,
                             $"PARABENS PELO SEU ANIVERSARIO QUE FOI DIA {dtCliente:dd/MM}!!! {nome}",
-                            "ANIVERSÁRIO", exibirIcone: true);
+                            "ANIVERSÁRIO");
                     }
                     else if (dias is > 0 and <= 3)
                     {
                         await Views.AvisoWindow.MostrarAsync(janela,
                             $"PARABENS PELO SEU ANIVERSARIO QUE SERÁ DIA {dtCliente:dd/MM}!!! {nome}",
-                            "ANIVERSÁRIO", exibirIcone: true);
+                            "ANIVERSÁRIO");
                     }
                 }
             }
@@ -879,10 +879,10 @@ public static class FinalizacaoOsOrquestrador
                 i.CodInterno, i.Descricao, i.Qtd, i.Unidade,
                 i.ValVendaBruto, i.ValDescontoItem, i.ValTotalItem, 0m,
                 i.ValDescontoVenda, ItemVenda.DescontoTotal(i.Qtd, i.ValDescontoItem, i.ValDescontoVenda))));
-            var itensRecibo = new GridCupomFiscal<ItemCupom>(itensCupom);
+            IReadOnlyList<ItemCupom> itensRecibo = itensCupom;
             var formasCupom = new List<FormaCupom>();
             formasCupom.AddRange(formas.Select(f => new FormaCupom(f.DesForma, f.ValRecebido, f.DtaVencimento)));
-            var formasRecibo = new GridCupomFiscal<FormaCupom>(formasCupom);
+            IReadOnlyList<FormaCupom> formasRecibo = formasCupom;
             return new DadosDanfe(
                 loja,
                 TextoDaTag(emissao.Xml, "IE"),
@@ -942,11 +942,11 @@ public static class FinalizacaoOsOrquestrador
                     ? RoundAbnt.Arredondar((i.ValVenda1 - i.ValVendaPromocao) * i.Qtd, 2)
                     : 0,
                 i.ValDescontoVenda, ItemVenda.DescontoTotal(i.Qtd, i.ValDescontoItem, i.ValDescontoVenda))));
-        var gridItens = new GridCupomFiscal<ItemCupom>(itensCupom);
+        IReadOnlyList<ItemCupom> gridItens = itensCupom;
 
         var formasCupom = new List<FormaCupom>();
         formasCupom.AddRange(formas.Select(f => new FormaCupom(f.DesForma, f.ValRecebido, f.DtaVencimento)));
-        var gridFormas = new GridCupomFiscal<FormaCupom>(formasCupom);
+        IReadOnlyList<FormaCupom> gridFormas = formasCupom;
 
         var dados = new DadosCupomNaoFiscal(
             gridItens, gridFormas,
@@ -969,7 +969,7 @@ public static class FinalizacaoOsOrquestrador
         await impressao.ImprimirAsync(janela, "VENDA", "CUPOM NÃO FISCAL", avisarErro,
             (loja, comCabecalhoTexto) => Task.FromResult(CupomNaoFiscal.Montar(dados, loja, comCabecalhoTexto)),
             // A mesma impressão no formato A4.
-            (loja, formato, logo) => CupomA4.Montar(dados, loja, null, formato, logo));
+            (loja, formato, logo) => CupomA4.Montar(dados, loja, null, formato, logo, 300f));
     }
 
     private static decimal Dinheiro(string texto)
@@ -1124,7 +1124,7 @@ public static class FinalizacaoOsOrquestrador
                 avisos.Add);
             if (avisos.Count > 0)
             {
-                await Views.AvisoWindow.MostrarAsync(dona, string.Join("\n\n", avisos), "TEF", exibirIcone: true);
+                await Views.AvisoWindow.MostrarAsync(dona, string.Join("\n\n", avisos), "TEF");
             }
         }
         catch (Exception e) when (e is not OutOfMemoryException) { }
@@ -1183,7 +1183,7 @@ public static class FinalizacaoOsOrquestrador
 
             if (todosAvisos.Count > 0)
             {
-                await Views.AvisoWindow.MostrarAsync(dono, string.Join("\n\n", todosAvisos), "TEF PENDENTE", exibirIcone: true);
+                await Views.AvisoWindow.MostrarAsync(dono, string.Join("\n\n", todosAvisos), "TEF PENDENTE");
             }
         }
         catch (Exception e) when (e is not OutOfMemoryException)
@@ -1193,7 +1193,7 @@ public static class FinalizacaoOsOrquestrador
             try
             {
                 await Views.AvisoWindow.MostrarAsync(dono,
-                    "Não foi possível conferir as transações TEF pendentes: " + e.Message, "TEF", exibirIcone: true);
+                    "Não foi possível conferir as transações TEF pendentes: " + e.Message, "TEF");
             }
             catch (Exception falhaAviso) when (falhaAviso is not OutOfMemoryException) { }
         }

@@ -51,7 +51,7 @@ internal sealed class ConsultaLimiteCredito
 	{
 		ArgumentNullException.ThrowIfNull(servico);
 
-		return async codigo => (await servico.SaldoCompletoAsync(codigo)).Saldo;
+		return async codigo => (await servico.SaldoCompletoAsync(codigo)).Credito;
 	}
 
 	public static string FraseSaldoInsuficiente(decimal saldo) =>
@@ -114,7 +114,7 @@ internal sealed class ConsultaLimiteCredito
 
 			var opcao = await perguntar();
 
-			if (opcao == OpcaoLimiteCredito.Conferir)
+			if (opcao == OpcaoLimiteCredito.Voltar)
 				return false;
 
 			if (opcao == OpcaoLimiteCredito.LiberarComFiscal)

@@ -139,7 +139,7 @@ public partial class FinalizacaoWindow : Window
     /// Processa o cliente escolhido no campo. Um mesmo cliente só é processado de novo quando
     /// vem de uma escolha na lista e nenhum outro fluxo de troca está em andamento.
     /// </summary>
-    private async void ProcessarClienteDaLista(bool focarFormaAoFinal)
+    private async void ProcessarClienteEscolhido(bool focarFormaAoFinal)
     {
         if (_repondoCliente) return;
         if (CampoCliente.SelectedItem is not ClienteAmigavel cliente) return;

@@ -32,7 +32,7 @@ public partial class FinalizacaoWindow : Window
         DataContextChanged += (_, _) =>
         {
             if (DataContext is not FinalizacaoViewModel vm) return;
-            vm.PropertyChanged += OnVmPropertyChanged;
+            AcompanharAvisos(vm);
         };
 
         Opened += (_, _) => FocarForma();
@@ -448,6 +448,7 @@ public partial class FinalizacaoWindow : Window
     /// <summary>O cliente do campo foi apagado.</summary>
     public event Action? ClienteApagado;
     public event Func<Task>? PediuNfe;
+    public event Action? NotificarQuebraTef;
 
     /// <summary>Foca o campo de valor recebido e seleciona seu conteúdo.</summary>
     public void FocarValor()

@@ -64,7 +64,7 @@ public partial class HaverWindow : Window
             TextoSaldo = { Text = "TOTAL: " + saldoHaver.ToString("#,##0.00", PtBr) },
             CampoValor = { Text = Math.Min(saldoHaver, totalCompra).ToString("#,##0.00", PtBr) },
         };
-        return await DialogoModal.MostrarAsync(janela, dono);
+        return await DialogoModal.MostrarAsync<decimal?>(janela, dono);
     }
 
     // "R$ 1.234,57" -> 1234,57

@@ -78,7 +78,7 @@ public partial class TaxaCartaoWindow : Window
         janela.ComboOperadora.SelectedItem = operadoras.FirstOrDefault();
         janela.ComboBandeira.SelectedItem = bandeiras.FirstOrDefault();
 
-        return await DialogoModal.MostrarAsync(janela, dono);
+        return await DialogoModal.MostrarAsync<TaxaCartaoEscolhida?>(janela, dono);
     }
 
     /// <summary>
@@ -166,7 +166,7 @@ public partial class TaxaCartaoWindow : Window
             bandeiraPega ?? bandeiras.FirstOrDefault(b => b.Id == anterior.CodBandeira) ?? bandeiras.FirstOrDefault();
 
         // Sem resultado do diálogo, fica a reserva anterior.
-        return await DialogoModal.MostrarAsync(janela, dono) ?? anterior;
+        return await DialogoModal.MostrarAsync<TaxaCartaoEscolhida?>(janela, dono) ?? anterior;
     }
 
     // Encadeamento do Enter: a tela abre no primeiro controle e o Enter avança de um para o outro
