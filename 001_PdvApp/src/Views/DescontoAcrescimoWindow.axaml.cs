@@ -23,6 +23,13 @@ public partial class DescontoAcrescimoWindow : Window
     private Func<Window, decimal, Task<bool>>? _autorizarDesconto;
     private bool _confirmandoOs;
 
+    public DescontoAcrescimoWindow()
+    {
+        InitializeComponent();
+        Opened += AoAbrir;
+        KeyDown += AoTeclar;
+    }
+
     /// Abre o modal; o resultado traz desconto e acréscimo já arredondados, ou null.
     public static async Task<DescontoAcrescimoPedido?> PedirAsync(Window dono, decimal subtotal)
     {

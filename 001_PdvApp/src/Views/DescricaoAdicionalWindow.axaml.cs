@@ -12,6 +12,13 @@ namespace Pdv.App.Views;
 /// </summary>
 public partial class DescricaoAdicionalWindow : Window
 {
+    public DescricaoAdicionalWindow()
+    {
+        InitializeComponent();
+        Opened += AoAbrir;
+        KeyDown += AoTeclar;
+    }
+
     public static async Task<string?> PedirAsync(Window? dono, string descricaoAtual)
     {
         var win = new DescricaoAdicionalWindow { CampoDescricao = { Text = descricaoAtual } };

@@ -13,6 +13,13 @@ public partial class ItensSelecionadosTabelaProdutosWindow:Window
     TextBox? _campoInvalido;
     TabelaProdutosViewModel? Vm=>DataContext as TabelaProdutosViewModel;
 
+    public ItensSelecionadosTabelaProdutosWindow()
+    {
+        InitializeComponent();
+        KeyDown+=AoTeclarJanela;
+        Opened+=(_,_)=>FocarQuantidade(0);
+    }
+
     public static async Task<bool> MostrarAsync(Window dono,TabelaProdutosViewModel vm)
     {
         var janela=new ItensSelecionadosTabelaProdutosWindow{DataContext=vm};

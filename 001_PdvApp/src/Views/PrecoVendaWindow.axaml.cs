@@ -12,6 +12,12 @@ public partial class PrecoVendaWindow : Window
 {
     private decimal _preco1, _preco2;
 
+    public PrecoVendaWindow()
+    {
+        InitializeComponent();
+        KeyDown += AoTecla;
+    }
+
     public static async Task<decimal?> EscolherAsync(Window? dono, decimal preco1, decimal preco2, string descricao = "")
     {
         var j = new PrecoVendaWindow { _preco1 = preco1, _preco2 = preco2 };

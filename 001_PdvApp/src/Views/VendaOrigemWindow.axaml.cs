@@ -16,6 +16,18 @@ public partial class VendaOrigemWindow : Window
     /// <summary>Posiciona o calendario sem que isso reescreva o campo de data.</summary>
     private bool _preparandoCalendario;
 
+    public VendaOrigemWindow()
+    {
+        InitializeComponent();
+        Opened += AoAbrirJanela;
+        KeyDown += AoTeclar;
+        BotaoCalendario.Flyout!.Opened += AoAbrirCalendario;
+        CalendarioData.SelectedDatesChanged += AoSelecionarNoCalendario;
+        // The day buttons handle the release and Enter themselves, so these listen to handled events too.
+        CalendarioData.AddHandler(PointerReleasedEvent, AoSoltarNoCalendario, RoutingStrategies.Bubble, handledEventsToo: true);
+        CalendarioData.AddHandler(KeyDownEvent, AoTeclarNoCalendario, RoutingStrategies.Bubble, handledEventsToo: true);
+    }
+
     /// <summary>
     /// This is a write-only setter, used only to prefill the register field before the dialog is
     /// shown.
