@@ -157,8 +157,7 @@ public sealed class ExtratoRecebimento
                     ExtratoFinanceiro.MontarBobina(dados, loja, comCabecalhoTexto)),
                 (loja, formato, caminhoLogo) =>
                     ExtratoFinanceiro.MontarFolha(dados, loja, ie, formato, caminhoLogo, 300f),
-                avisarSendoImpresso: false, avancarFinalNoPdf: true,
-                modoNaoFiscal: true);
+                pularPergunta: true);
         }
         catch (Exception ex) when (ex is not OutOfMemoryException)
         {

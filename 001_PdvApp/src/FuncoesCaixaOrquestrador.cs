@@ -84,7 +84,7 @@ public sealed class FuncoesCaixaOrquestrador
         {
             Pdv.Nucleo.Venda.FuncaoFiscal.Fechamento => flags.ExigeFechamento,
             Pdv.Nucleo.Venda.FuncaoFiscal.Sangria => flags.ExigeSangria,
-            Pdv.Nucleo.Venda.FuncaoFiscal.AberturaGaveta => flags.ExigeGaveta,
+            Pdv.Nucleo.Venda.FuncaoFiscal.AbrirGaveta => flags.ExigeGaveta,
             _ => false
         };
         if (!exige)
@@ -673,7 +673,7 @@ public sealed class FuncoesCaixaOrquestrador
                 break;
 
             case "Abre gaveta":
-                if (!await FiscalAutorizaAsync(dona, Pdv.Nucleo.Venda.FuncaoFiscal.AberturaGaveta))
+                if (!await FiscalAutorizaAsync(dona, Pdv.Nucleo.Venda.FuncaoFiscal.AbrirGaveta))
                 {
                     return;
                 }

@@ -151,7 +151,7 @@ public sealed class ImpressaoDeCupom
             byte[]? cabecalhoRaster = LogoEscPos.CabecalhoRaster(caminhoLogo, cabecalho, 384);
 
             var formato = FormatoEfetivo(maquina.FormatoDaRotina(rotina), folhaDaRotina);
-            var emFolha = formato != FormatoImpressao.Termica;
+            var emFolha = formato != FormatoImpressao.Bobina;
 
             // Monta as linhas antes do preview, para que o preview mostre o mesmo que o papel recebe.
             var linhas = await montarAsync(loja, !emFolha && cabecalhoRaster is null);
@@ -163,7 +163,7 @@ public sealed class ImpressaoDeCupom
                     () => montarFolha is not null
                         ? montarFolha(loja, formato, caminhoLogo)
                         : [DocumentosA4.Gerencial(tituloPreview, linhas, loja, formato, caminhoLogo, 300f, _usuario.Email)],
-                    meiaFolha: formato == FormatoImpressao.A5,
+                    meiaFolha: formato == FormatoImpressao.A4MeiaFolha,
                     nomeArquivo: NomeDeArquivo(rotina, tituloPreview), forcarPreview: forcarPreview);
                 return;
             }
@@ -287,10 +287,10 @@ public sealed class ImpressaoDeCupom
         var formato = (FormatoImpressao)gravado;
         if (folhaDaRotina is not { } informado) return formato;
 
-        // Only A5 or FolhaMeia as the saved format lets the format the screen asks for take
-        // effect. Any other saved value, including Termica, prints on the thermal printer when the
-        // screen asks for a format.
-        return formato is FormatoImpressao.A5 or FormatoImpressao.FolhaMeia ? informado : FormatoImpressao.Termica;
+        // Only a sheet (A4MeiaFolha or A4) as the saved format lets the format the screen asks for
+        // take effect. Any other saved value, including Bobina, prints on the thermal printer when
+        // the screen asks for a format.
+        return formato is FormatoImpressao.A4MeiaFolha or FormatoImpressao.A4 ? informado : FormatoImpressao.Bobina;
     }
 
     private static string NomeNaFrase(string rotina) =>
@@ -330,7 +330,7 @@ public sealed class ImpressaoDeCupom
             string caminhoLogo = Pdv.Nucleo.Marca.LogoDaLoja.Caminho(_usuario.CodEmpresa, _usuario.CodLoja);
 
             var formato = (FormatoImpressao)maquina.FormatoDaRotina("VENDA");
-            if (formato != FormatoImpressao.Termica)
+            if (formato != FormatoImpressao.Bobina)
             {
                 // O QR é desenhado de novo a cada montagem das páginas e liberado em seguida.
                 await ImprimirEmFolhaAsync(
@@ -343,7 +343,7 @@ public sealed class ImpressaoDeCupom
                         using var qr = QrEscPos.Desenhar(dados.QrCode, 600);
                         return DanfeA4.Montar(dados, formato, caminhoLogo, 300f, qr);
                     },
-                    meiaFolha: formato == FormatoImpressao.A5,
+                    meiaFolha: formato == FormatoImpressao.A4MeiaFolha,
                     nomeArquivo: "NFCe",
                     forcarPreview: forcarPreview);
                 return;

@@ -270,15 +270,15 @@ public sealed class RecebimentoAntigoOrquestrador
                 int numCaixa = (int)escolhido.Dados.NumCaixa;
 
                 await _impressao.ImprimirAsync(janela,
-                    pendente: "RECEBIMENTO", titulo: "RECIBO DE RECEBIMENTO",
-                    registrar: vm.AvisarErro,
-                    montarCupom: (loja, comCabecalhoTexto) => Task.FromResult<IReadOnlyList<LinhaCupom>>(
+                    rotina: "RECEBIMENTO", tituloPreview: "RECIBO DE RECEBIMENTO",
+                    avisarErro: vm.AvisarErro,
+                    montarAsync: (loja, comCabecalhoTexto) => Task.FromResult<IReadOnlyList<LinhaCupom>>(
                         ReciboRecebimentoAntigo.MontarReimpressao(doRecibo, desForma, totalTitulos,
                             totalPago, totalTroco, totalRestante, numCaixa, loja, quitacao, comCabecalhoTexto)),
                     montarFolha: (loja, formato, logo) => ReciboRecebimentoAntigo.MontarFolhaReimpressao(
                         doRecibo, nomeCliente, desForma, totalTitulos,
                         totalPago, totalTroco, totalRestante, numCaixa, loja,
-                        quitacao, formato, logo), false, true);
+                        quitacao, formato, logo, 300f), false, true);
                 vm.LimparPesquisa();
                 vm.AvisarSucesso($"Recibo do lote {escolhido.NumLotePdv} reimpresso.");
             }
@@ -477,14 +477,14 @@ public sealed class RecebimentoAntigoOrquestrador
             string nomeCliente = vm.Cliente.Nome;
             DateTime horaQuitacao = gravada.DtaCadastro;
             await _impressao.ImprimirAsync(janela,
-                pendente: "RECEBIMENTO", titulo: "RECIBO DE RECEBIMENTO",
-                registrar: vm.AvisarErro,
-                montarCupom: (loja, comCabecalhoTexto) => Task.FromResult<IReadOnlyList<LinhaCupom>>(
+                rotina: "RECEBIMENTO", tituloPreview: "RECIBO DE RECEBIMENTO",
+                avisarErro: vm.AvisarErro,
+                montarAsync: (loja, comCabecalhoTexto) => Task.FromResult<IReadOnlyList<LinhaCupom>>(
                     ReciboRecebimentoAntigo.Montar(doRecibo, desForma, totalTitulo, totalPago,
                         _numCaixa, loja, horaQuitacao, comCabecalhoTexto)),
                 montarFolha: (loja, formato, logo) => ReciboRecebimentoAntigo.MontarFolha(
                     doRecibo, nomeCliente, desForma, totalTitulo, totalPago, _numCaixa, loja,
-                    horaQuitacao, formato, logo));
+                    horaQuitacao, formato, logo, 300f));
             vm.LimparPesquisa();
             // VB: "Recebimento realizado com sucesso." + o LIQUIDO.
             vm.AvisarSucesso(string.Format(PtBr,

@@ -386,14 +386,14 @@ public sealed class RecebimentoOrquestrador
 
             await _impressao.ImprimirAsync(
                 janela,
-                motivoTituloFolha: "RECEBIMENTO",
-                tituloRelatorio: "RECIBO DE RECEBIMENTO",
-                mostrarAvisoErro: vm.AvisarErro,
-                termico: (loja, comCabecalhoTexto) => Task.FromResult<IReadOnlyList<LinhaCupom>>(
+                rotina: "RECEBIMENTO",
+                tituloPreview: "RECIBO DE RECEBIMENTO",
+                avisarErro: vm.AvisarErro,
+                montarAsync: (loja, comCabecalhoTexto) => Task.FromResult<IReadOnlyList<LinhaCupom>>(
                     ReciboRecebimento.Montar(
                         doRecibo, nomeCliente, desForma, totalTitulos, totalPago, _numCaixa, loja, horaQuitacao,
                         comCabecalhoTexto)),
-                folha: (loja, formato, logo) => ReciboRecebimento.MontarFolha(
+                montarFolha: (loja, formato, logo) => ReciboRecebimento.MontarFolha(
                     doRecibo, nomeCliente, desForma, totalTitulos, totalPago, _numCaixa, loja, horaQuitacao,
                     formato, logo, 300f));
 
@@ -440,8 +440,8 @@ public sealed class RecebimentoOrquestrador
         vm.Ocupado = true;
         try
         {
-            await Extrato.ImprimirAsync(janela, cliente, titulos, imprimirEmFolhaGrande: true,
-                mostrarAvisoErro: vm.AvisarErro);
+            await Extrato.ImprimirAsync(janela, cliente, titulos, financeiroNovo: true,
+                avisarErro: vm.AvisarErro);
         }
         finally
         {
@@ -471,8 +471,8 @@ public sealed class RecebimentoOrquestrador
         vm.Ocupado = true;
         try
         {
-            await Extrato.EnviarWhatsAppAsync(janela, cliente, titulos, imprimirEmFolhaGrande: true,
-                mostrarAvisoErro: vm.AvisarErro, mostrarSucesso: vm.AvisarSucesso);
+            await Extrato.EnviarWhatsAppAsync(janela, cliente, titulos, financeiroNovo: true,
+                avisarErro: vm.AvisarErro, avisarSucesso: vm.AvisarSucesso);
         }
         finally
         {

@@ -591,10 +591,8 @@ public sealed class SincronizadorAutomatico
 
     private bool HaNfeAguardandoRegistro()
     {
-        // ExistePendente is checked first so the listing is only read when something is queued;
-        // status-query items alone do not trigger a send.
+        // ExistePendente is checked first so the listing is only read when something is queued.
         return OutboxRegistroNfe.ExistePendente(_pastasNfe) &&
-            OutboxRegistroNfe.Listar(_pastasNfe, _usuario.CodEmpresa, _usuario.CodLoja)
-                .Any(item => item.Tipo != TipoOutboxNfe.ConsultaStatus);
+            OutboxRegistroNfe.Listar(_pastasNfe, _usuario.CodEmpresa, _usuario.CodLoja).Any();
     }
 }

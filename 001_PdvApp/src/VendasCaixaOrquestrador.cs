@@ -135,7 +135,7 @@ public sealed partial class VendasCaixaOrquestrador
                     return;
                 }
                 await _impressao.ImprimirDanfeAsync(_janela, e => erroImpressao = e,
-                    loja => DanfeDoXml.Montar(xml, loja), visualizar, sugerirCortar: true);
+                    loja => DanfeDoXml.Montar(xml, loja), visualizar, garantirUmaVia: true);
             }
             else if (detalhe.Resumo.Tipo == TipoVendaCaixa.Nfe)
             {
@@ -151,12 +151,13 @@ public sealed partial class VendasCaixaOrquestrador
             else
             {
                 var cupom = MontarCupom(detalhe);
+                var ie = await new LojaRepositorio(_fabrica).InscricaoEstadualAsync(_usuario.CodEmpresa, _usuario.CodLoja);
                 await _impressao.ImprimirAsync(_janela, "VENDA", "CUPOM NÃO FISCAL",
                     e => erroImpressao = e,
                     (loja, comCabecalhoTexto) =>
                         Task.FromResult(CupomNaoFiscal.Montar(cupom, loja, comCabecalhoTexto: comCabecalhoTexto)),
                     (loja, formato, logo) =>
-                        CupomA4.Montar(cupom, loja, formato: formato, caminhoLogo: logo),
+                        CupomA4.Montar(cupom, loja, ie, formato, logo, 300f),
                     visualizar, true, false);
             }
 
@@ -234,7 +235,7 @@ public sealed partial class VendasCaixaOrquestrador
             // Searching the folders runs off the UI thread. An ArgumentException from the locator
             // is treated as "not found".
             return await Task.Run(() => LocalizadorNfeAutorizada.Localizar(
-                _pastasNfe, loja.Uf, loja.Cnpj, serie, numNfe, dataVenda: dataVenda), ct);
+                _pastasNfe, loja.Uf, loja.Cnpj, serie, numNfe, dataEmissao: dataVenda), ct);
         }
         catch (ArgumentException)
         {
@@ -277,7 +278,9 @@ public sealed partial class VendasCaixaOrquestrador
         var dados = new DadosRecibo(detalhe.Resumo.CodVenda, detalhe.Resumo.NumCaixa,
             detalhe.Resumo.Operador, detalhe.NomeCliente, detalhe.DocumentoCliente.Trim(),
             detalhe.CodCliente, cliente,
-            parcelas.Select(p => new ParcelaRecibo(p.Parcela, p.QtdMeses, p.Vencimento, p.Valor)).ToList());
+            parcelas.Select(p => new ParcelaRecibo(p.Parcela, p.QtdMeses, p.Vencimento, p.Valor)).ToList(),
+            // The credit balance before the sale is not kept, so the reprint leaves out the limit lines.
+            0m, false);
 
         // Companies in EmpresasSimplificada get a single simplified note for all installments,
         // with the store's interest and fine (0 when no header is found). All other companies get
@@ -342,9 +345,9 @@ public sealed partial class VendasCaixaOrquestrador
     /// </summary>
     private static IReadOnlyList<ItemCupom> ItensDoCupom(DetalheVendaCaixa detalhe) =>
         detalhe.Itens.Select(item => new ItemCupom(item.CodInterno, item.Descricao, item.Quantidade,
-            item.Unidade, item.ValorUnitario, item.DescontoUnitario, item.Total,
-            DescontoVenda: item.DescontoVenda,
-            DescontoTotal: ItemVenda.DescontoTotal(item.Quantidade, item.DescontoUnitario, item.DescontoVenda)))
+            item.Unidade, item.ValorUnitario, item.DescontoUnitario, item.Total, 0m,
+            ValDescontoVenda: item.DescontoVenda,
+            ValDescontoLinha: ItemVenda.DescontoTotal(item.Quantidade, item.DescontoUnitario, item.DescontoVenda)))
             .ToList();
 
     /// <summary>
@@ -414,7 +417,7 @@ public sealed partial class VendasCaixaOrquestrador
             {
                 var fiscal = await FiscalCaixaWindow.PedirAsync(_janela,
                     new FiscalCaixaRepositorio(_fabrica, _usuario.CodEmpresa, _usuario.CodLoja),
-                    _config.FlgExigeCartaoFiscal, FuncaoFiscal.Cupom);
+                    _config.FlgExigeCartaoFiscal, FuncaoFiscal.CancelarCupom);
                 if (fiscal is null) return;
                 // A checked conversion throws OverflowException when the supervisor code does not
                 // fit in an int. The general catch then reports it.
@@ -666,8 +669,8 @@ public sealed partial class VendasCaixaOrquestrador
                     Contexto = ContextoTelaTef.DoCaixa(_fabrica, _usuario.CodEmpresa, _usuario.CodLoja, _numCaixa)
                 },
                 new LogTef(),
-                codEmpresa: _usuario.CodEmpresa, codLoja: _usuario.CodLoja, caixa: _numCaixa,
-                operador: _usuario.Id).EstornarAsync(codVenda, pagamentos, semInternet);
+                codEmpresa: _usuario.CodEmpresa, codLoja: _usuario.CodLoja, numCaixa: _numCaixa,
+                codUsuario: _usuario.Id).EstornarAsync(codVenda, pagamentos, semInternet);
     }
 
     /// <summary>Checagem barata e sem efeitos que roda ANTES do estorno TEF.</summary>
@@ -726,8 +729,8 @@ public sealed partial class VendasCaixaOrquestrador
 
     private async Task ImprimirEstornoAsync(VendaCaixaItemViewModel venda, EstornoCancelamento estorno)
     {
-        // A chancela reversal produces no printed voucher.
-        if (estorno.Tipo == TipoEstornoCancelamento.Chancela) return; // chancela: nao imprime
+        // A cashback reversal has no voucher number and produces no printed voucher.
+        if (estorno.Tipo == TipoEstornoCancelamento.Cashback) return;
         var numCupom = venda.Venda.NumDocumento > 0 ? venda.Venda.NumDocumento : venda.Venda.NumCupom;
         var dados = new DadosComprovanteTroca(
             estorno.Tipo == TipoEstornoCancelamento.Haver
@@ -782,6 +785,74 @@ public sealed partial class VendasCaixaOrquestrador
         }
     }
 
+    /// <summary>
+    /// Publica o PDF da venda no ERP e manda o link pelo WhatsApp, pela API quando a máquina está
+    /// configurada para isso, ou pelo navegador.
+    /// </summary>
+    private async Task CompartilharAsync(VendaCaixaItemViewModel venda)
+    {
+        if (_executandoAcao) return;
+        _executandoAcao = true;
+        _vm.DefinirAcaoEmAndamento(true);
+        try
+        {
+            var detalhe = await DetalharAsync(venda);
+            if (detalhe is null) return;
+            var celular = await ConfirmaWhatsAppWindow.PedirAsync(_janela, detalhe.CelularCliente ?? "");
+            if (celular is null) return;
+            celular = ServicoCompartilhamento.NormalizarCelular(celular);
+            if (celular.Length == 0)
+            {
+                await AvisoAsync(ServicoCompartilhamento.AvisoCelularInvalido, "WHATSAPP");
+                return;
+            }
+            // Sem conexão com o ERP não há link para enviar.
+            if (string.IsNullOrWhiteSpace(_api.Token) || !await _api.SondarAsync(DateTime.Now))
+            {
+                await AvisoAsync("SEM CONEXÃO: o comprovante precisa ser publicado no ERP para gerar o link; "
+                    + "tente novamente com internet.", "WHATSAPP");
+                return;
+            }
+            var loja = await CabecalhoDaLojaAsync();
+            var caminho = await GerarPdfAsync(detalhe, loja);
+            if (caminho is null) return;
+            var servico = new ServicoCompartilhamento(_api);
+            var link = await servico.UploadCupomAsync(_numCaixa, caminho);
+            if (link is null)
+            {
+                await AvisoAsync("Não foi possível publicar o comprovante no ERP. " + servico.UltimoErro, "WHATSAPP");
+                return;
+            }
+            var saudacao = ServicoCompartilhamento.Saudacao(detalhe.NomeCliente);
+            var fantasia = loja.Fantasia.Trim().Length > 0 ? loja.Fantasia.Trim() : loja.RazaoSocial.Trim();
+            if ((await new ConfigMaquinaRepositorio(_fabrica).LerAsync()).WhatsAppPelaApi)
+            {
+                using var whats = new ServicoWhatsAppIxbemex(ConfiguracaoWhatsApp());
+                // Sem chave configurada, cai no navegador abaixo.
+                if (whats.Configurado)
+                {
+                    var enviado = await servico.EnviarPelaApiAsync(whats, _usuario.CodEmpresa, _usuario.CodLoja,
+                        celular, saudacao, fantasia, detalhe.Resumo.CodVenda, link);
+                    await AvisoAsync(enviado ? ServicoCompartilhamento.AvisoVendaEnviada
+                        : "Não foi possível enviar pela API de WhatsApp. " + servico.UltimoErro, "WHATSAPP");
+                    return;
+                }
+            }
+            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(ServicoCompartilhamento.LinkWhatsApp(
+                celular, ServicoCompartilhamento.MensagemVendaNavegador(saudacao, fantasia, link)))
+            { UseShellExecute = true });
+        }
+        catch (Exception erro) when (erro is not OutOfMemoryException)
+        {
+            await AvisoAsync("Não foi possível compartilhar a venda. " + erro.Message, "WHATSAPP");
+        }
+        finally
+        {
+            _vm.DefinirAcaoEmAndamento(false);
+            _executandoAcao = false;
+        }
+    }
+
     private async Task<string?> GerarPdfAsync(DetalheVendaCaixa detalhe, CabecalhoLoja loja)
     {
         string caminhoLogo = LogoDaLoja.Caminho(_usuario.CodEmpresa, _usuario.CodLoja);
@@ -804,13 +875,12 @@ public sealed partial class VendasCaixaOrquestrador
             // The QR bitmap is disposed once the pages are built. The pages are disposed in
             // finally even when saving fails.
             using var qrDanfe = QrEscPos.Desenhar(danfe.QrCode, 600);
-            paginas = DanfeA4.Montar(danfe, FormatoImpressao.Automatico, caminhoLogo,
-                qrCode: qrDanfe);
+            paginas = DanfeA4.Montar(danfe, FormatoImpressao.A4, caminhoLogo, 300f, qrDanfe);
         }
         else
         {
-            paginas = CupomA4.Montar(MontarCupom(detalhe), loja,
-                formato: FormatoImpressao.Automatico, caminhoLogo: caminhoLogo);
+            var ie = await new LojaRepositorio(_fabrica).InscricaoEstadualAsync(_usuario.CodEmpresa, _usuario.CodLoja);
+            paginas = CupomA4.Montar(MontarCupom(detalhe), loja, ie, FormatoImpressao.A4, caminhoLogo, 300f);
         }
         try
         {

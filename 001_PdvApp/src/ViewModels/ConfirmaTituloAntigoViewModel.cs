@@ -4,7 +4,6 @@ using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.ComponentModel;
 using Pdv.Dados.Conexao;
 using Pdv.Dados.Repositorios;
-using Pdv.Nucleo.Fiscal;
 
 namespace Pdv.App.ViewModels;
 

@@ -1,7 +1,6 @@
 using System.Globalization;
 using Pdv.Dados;
 using Pdv.Dados.Repositorios;
-using Pdv.Nucleo.Impressao;
 using Pdv.Sync.Api;
 
 namespace Pdv.App.ViewModels;

@@ -65,9 +65,9 @@ public sealed class VendaCaixaItemViewModel : ObservableObject
     /// </summary>
     internal static string TextoChipNfe(PendenciaOutboxNfe pendencia) => pendencia.Nivel switch
     {
-        NivelRegistroNfe.FalhaTemporariaRetentar or NivelRegistroNfe.CodigoDesconhecido =>
+        NivelRegistroNfe.Critico or NivelRegistroNfe.Vencido =>
             "NF-e SEM REGISTRO HÁ " + ((long)Math.Max(0, pendencia.Idade.TotalHours)).ToString(PtBr) + "\u00A0h",
-        NivelRegistroNfe.CorrecaoDeclarada or NivelRegistroNfe.Manual => "NF-e COM ERRO NO REGISTRO",
+        NivelRegistroNfe.Intervencao => "NF-e COM ERRO NO REGISTRO",
         _ => "NF-e AGUARDANDO REGISTRO",
     };
 

@@ -76,7 +76,7 @@ public sealed class VendasCaixaViewModel : ViewModelBase, IDisposable
 
         Situacoes = Enum.GetValues<SituacaoVendaCaixa>();
         Envios = Enum.GetValues<EnvioVendaCaixa>();
-        Tipos = [TipoVendaCaixa.Todas, TipoVendaCaixa.Normal, TipoVendaCaixa.Troca];
+        Tipos = Enum.GetValues<TipoVendaCaixa>();
         _situacaoSelecionada = Situacoes.FirstOrDefault();
         _envioSelecionado = Envios.FirstOrDefault();
         _tipoSelecionado = Tipos.FirstOrDefault();
@@ -776,7 +776,7 @@ public sealed class VendasCaixaViewModel : ViewModelBase, IDisposable
         var resultado = new Dictionary<(int Serie, long Numero), PendenciaOutboxNfe>();
         foreach (var pendencia in pendencias)
         {
-            if (pendencia.AInutilizar || pendencia.Nivel == NivelRegistroNfe.AGuardarResposta ||
+            if (pendencia.AInutilizar || pendencia.Nivel == NivelRegistroNfe.Informativo ||
                 pendencia.NumNF <= 0)
             {
                 continue;
@@ -799,7 +799,7 @@ public sealed class VendasCaixaViewModel : ViewModelBase, IDisposable
     {
         // Only invoice sales that have a number are matched to a pending entry. Every other sale
         // gets null.
-        return venda.Tipo == TipoVendaCaixa.TodasNfe &&
+        return venda.Tipo == TipoVendaCaixa.Nfe &&
                venda.NumNfe > 0 &&
                porNumero.TryGetValue((venda.SerieNfe, venda.NumNfe), out var pendencia)
             ? pendencia

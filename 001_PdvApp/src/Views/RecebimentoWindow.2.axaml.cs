@@ -8,7 +8,6 @@ using Avalonia.Layout;
 using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 using Pdv.App.ViewModels;
-using Pdv.Dados.Modelos;
 using Pdv.Fiscal;
 using Pdv.Nucleo;
 using Pdv.Perifericos;

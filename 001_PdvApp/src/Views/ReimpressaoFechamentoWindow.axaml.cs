@@ -14,7 +14,7 @@ public partial class ReimpressaoFechamentoWindow : Window
         InitializeComponent();
         // Caps the height at the usable screen area so the footer buttons stay visible on small
         // displays.
-        MaxHeight = AreaUtilDaTela.Medir().util;
+        MaxHeight = AreaUtilDaTela.Medir().Altura;
         CalendarioOrcamento.Configurar(BotaoCalendarioInicial, CalendarioInicial, CampoDataInicial);
         CalendarioOrcamento.Configurar(BotaoCalendarioFinal, CalendarioFinal, CampoDataFinal);
         CalendarioOrcamento.LigarMascara(CampoDataInicial);

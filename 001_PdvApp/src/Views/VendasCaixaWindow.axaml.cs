@@ -430,7 +430,7 @@ public partial class VendasCaixaWindow : Window
                 if (controle?.VendaSelecionada == null || Equals(controle.VendaSelecionada, venda))
                 {
                     ListaVendas.SelectedItem = null;
-                    controle?.DefinirSelecao(null);
+                    if (controle is not null) controle.VendaSelecionada = null;
                 }
             }
         };
