@@ -117,6 +117,74 @@ public static partial class FinalizacaoOrquestrador
         }
     }
 
+    /// <summary>
+    /// Grava a venda. Com <paramref name="emitirNfce"/>, antes emite a NFC-e com a venda guardada no journal fiscal do
+    /// começo ao fim: uma NFC-e que não chega ao banco fica para a recuperação da próxima abertura, e não se emite outra.
+    /// Devolve a venda gravada e a emissão, ou a recusa; <c>Bloqueia</c> quando a situação fiscal ficou para conferir.
+    /// </summary>
+    internal static async Task<(VendaGravada? Gravada, ResultadoEmissao? Emissao, string Recusa, bool Bloqueia)> GravarVendaAsync(
+        FabricaConexao fabrica, UsuarioLocal usuario, int numCaixa, VendaRepositorio vendas, VendaParaGravar venda,
+        bool emitirNfce, string infoComplementar)
+    {
+        VendaRepositorio.ValidarAntesDeEmitir(venda);
+        if (!emitirNfce)
+        {
+            return (await vendas.GravarAsync(venda), null, "", false);
+        }
+        var jornal = await JornalVendaFiscal.CriarAsync(usuario.CodEmpresa, usuario.CodLoja, numCaixa, usuario.Id, venda);
+        var comFiscal = venda;
+        ResultadoEmissao emissao;
+        try
+        {
+            var fiscal = await new VendaFiscalDoCarrinho(fabrica, usuario.CodEmpresa, usuario.CodLoja)
+                .MontarAsync(venda.Itens, venda.Formas, venda.NumCpf, venda.ValTroco, infoComplementar, venda.IndPres);
+            emissao = await new EmissorNfce(fabrica, usuario.CodEmpresa, usuario.CodLoja, numCaixa).EmitirAsync(
+                fiscal, FluxoEmissaoNfe.VerProcDoPdv(VersaoDoPdv.Rotulo),
+                persistirVendaLocal: async (resultado, ct) =>
+                {
+                    // Autorizada ou em contingência: o journal guarda a NFC-e antes de o número ser confirmado.
+                    comFiscal = venda with
+                    {
+                        Fiscal = new DadosFiscaisVenda(resultado.NNf, resultado.Chave, resultado.Protocolo,
+                            resultado.CStat.ToString(CultureInfo.InvariantCulture), resultado.Contingencia, resultado.TpAmb,
+                            resultado.PisCofinsDosItens),
+                    };
+                    await jornal.AtualizarAsync(comFiscal, ct);
+                });
+        }
+        catch (SituacaoFiscalIndeterminadaException ex)
+        {
+            await jornal.RegistrarIndeterminadaAsync(ex);
+            return (null, null, "A situação da NFC-e desta venda ficou indeterminada: " + ex.Message + "\n\n" + FraseSituacaoFiscalBloqueada("NFC-e"), true);
+        }
+        catch (Exception ex) when (ex is not OutOfMemoryException && comFiscal.Fiscal == null)
+        {
+            jornal.Concluir();
+            return (null, null, "Não foi possível emitir a NFC-e: " + ex.Message, false);
+        }
+        catch (Exception ex) when (ex is not OutOfMemoryException)
+        {
+            return (null, null, "A NFC-e foi emitida, mas a venda local ainda precisa ser recuperada. NÃO TRANSMITA NOVAMENTE. Reinicie o PDV antes de iniciar outra venda. Detalhe: " + ex.Message, true);
+        }
+        if (comFiscal.Fiscal == null)
+        {
+            // Recusada: nenhum número foi usado e não há o que recuperar.
+            jornal.Concluir();
+            return (null, emissao, "NFC-e não autorizada: " + (emissao.Erro.Trim().Length > 0 ? emissao.Erro.Trim() : emissao.CStat + " - " + emissao.Motivo), false);
+        }
+        try
+        {
+            var gravada = await ChaveNfeNoTef.GravarAsync(comFiscal, usuario.CodEmpresa, usuario.CodLoja, vendas.GravarAsync);
+            // Um journal que não sai do disco só faz a próxima abertura regravar a mesma chave, o que o banco ignora.
+            jornal.Concluir();
+            return (gravada, emissao, "", false);
+        }
+        catch (Exception ex) when (ex is not OutOfMemoryException)
+        {
+            return (null, emissao, "A NFC-e foi autorizada, mas a venda local ainda precisa ser recuperada. NÃO TRANSMITA NOVAMENTE. Reinicie o PDV antes de iniciar outra venda. Detalhe: " + ex.Message, true);
+        }
+    }
+
     /// <summary>Monta o TEF do caixa; sem configuração legível, o TEF fica desligado.</summary>
     private static async Task<(TefDaFinalizacao, TelaTef)> CriarTefAsync(Window dono, FabricaConexao fabrica, UsuarioLocal usuario, int numCaixa)
     {
@@ -1908,6 +1976,240 @@ public static partial class FinalizacaoOrquestrador
                 escolhasDaTrocaDeCliente = troca.Escolhas;
                 await FinalizarNoModoAsync(ModoFinalizacao.Nfe);
             }
+        }
+
+        /// <summary>
+        /// Finaliza a venda coberta: confere vendedor, cliente e troco, grava (emitindo antes a NFC-e, ou pela tela da
+        /// NF-e), confirma o TEF, imprime e fecha a tela. Situação fiscal em aberto trava a venda no caixa.
+        /// </summary>
+        private async Task FinalizarNoModoAsync(ModoFinalizacao modo)
+        {
+            if (vm.Ocupado || finalizada)
+            {
+                return;
+            }
+            if (fiscalBloqueada)
+            {
+                vm.SaidaLiberadaComTef = true;
+                vm.AvisarErro(FraseSituacaoFiscalBloqueada(documentoBloqueado));
+                return;
+            }
+            var subtotal = Subtotal();
+            if (RoundAbnt.Arredondar(pagamentos.TotalRecebido, 2) < subtotal)
+            {
+                vm.AvisarErro("O valor recebido não cobre o total da venda: inclua as formas de pagamento que faltam.");
+                janela.FocarAposAviso(janela.FocarForma);
+                return;
+            }
+            if (vm.VendedorObrigatorio && vm.VendedorSelecionado == null)
+            {
+                vm.AvisarErro("Informe o vendedor da venda.");
+                janela.FocarAposAviso(janela.FocarVendedor);
+                return;
+            }
+            if (vm.Cliente == null && pagamentos.Formas.Any(f => f.FlgObrigaInformarCliente))
+            {
+                vm.AvisarErro("A forma de pagamento escolhida exige o cliente.");
+                janela.FocarAposAviso(janela.FocarCliente);
+                return;
+            }
+            var troco = pagamentos.TrocoPara(subtotal);
+            if (troco > 0 && pagamentos.Formas.Any(f => f.FlgBloqueiaTroco))
+            {
+                vm.AvisarErro("A forma de pagamento escolhida não permite troco.");
+                janela.FocarAposAviso(janela.FocarForma);
+                return;
+            }
+            FinalizacaoOsOrquestrador.AlocarTrocoNaGrade(pagamentos.Formas, troco);
+
+            vm.Ocupado = true;
+            try
+            {
+                var cashback = 0m;
+                if (vm.Cliente != null)
+                {
+                    var (ativo, percentual) = await vendas.ConfiguracaoCashbackAsync();
+                    cashback = ativo ? RoundAbnt.Arredondar(subtotal * percentual / 100, 2) : 0m;
+                }
+                var venda = new VendaParaGravar(
+                    Observacao: vm.Observacao.Trim(),
+                    NumCpf: vm.CpfCnpj.Trim(),
+                    ValDesconto: carrinho.TotalDescontoVenda,
+                    ValAcrescimo: carrinho.TotalAcrescimoVenda,
+                    ValTotal: carrinho.TotalCupom,
+                    CodCliente: vm.Cliente?.Cliente.CodPessoa,
+                    CodVendedor: vm.VendedorSelecionado?.Vendedor.CodVendedor,
+                    ValTotalPagamento: pagamentos.TotalRecebido,
+                    ValTroco: troco,
+                    Itens: carrinho.Itens.ToList(),
+                    Formas: pagamentos.Formas.ToList(),
+                    ValCashback: cashback,
+                    Vouchers: vouchers.Itens.Select(v => new VoucherParaVenda(v.Voucher.IdTroca, v.Voucher.NumCupom, v.Voucher.ValCupom, v.Voucher.NumCaixaOrigem)).ToList(),
+                    IndPres: IndicadorPresenca.DaVenda(pagamentos.Formas.Select(f => f.TpoForma), vm.IndicadorPresencaSelecionado.Codigo));
+
+                if (modo == ModoFinalizacao.Nfe)
+                {
+                    await FinalizarComNfeAsync(venda, troco, cashback);
+                    return;
+                }
+                if (modo == ModoFinalizacao.Nfce && TravaDoTransmitir.Recusa(config) is { } trava)
+                {
+                    vm.AvisarErro(trava);
+                    return;
+                }
+                var (gravada, emissao, recusa, bloqueia) = await GravarVendaAsync(
+                    fabrica, usuario, numCaixa, vendas, venda, modo == ModoFinalizacao.Nfce, MontarInfoComplementar(vm, config));
+                if (gravada == null)
+                {
+                    if (bloqueia)
+                    {
+                        BloquearSituacaoFiscal("NFC-e", recusa);
+                    }
+                    vm.AvisarErro(recusa);
+                    return;
+                }
+                await ConcluirVendaAsync(venda, gravada, emissao, false, null, troco, cashback);
+            }
+            catch (Exception ex) when (ex is not OutOfMemoryException)
+            {
+                vm.AvisarErro("Não foi possível finalizar a venda: " + ex.Message);
+            }
+            finally
+            {
+                vm.Ocupado = false;
+            }
+        }
+
+        /// <summary>A venda vai pela tela da NF-e, que emite e grava; o desfecho dela decide o resto.</summary>
+        private async Task FinalizarComNfeAsync(VendaParaGravar venda, decimal troco, decimal cashback)
+        {
+            var escolhas = escolhasDaTrocaDeCliente;
+            escolhasDaTrocaDeCliente = null;
+            var saida = await NfeOrquestrador.AbrirAsync(janela, fabrica, api, usuario, numCaixa, vendas, venda,
+                vm.Cliente?.Cliente.Nome ?? "", permiteNfe,
+                (completa, _, ct) => ChaveNfeNoTef.GravarAsync(completa, usuario.CodEmpresa, usuario.CodLoja, vendas.GravarAsync, ct),
+                escolhas);
+            if (saida.Recusa is { } recusa)
+            {
+                AvisarRecusaPreCondicaoNfe(recusa);
+                return;
+            }
+            var resultado = saida.Resultado;
+            switch (resultado?.Desfecho)
+            {
+                case DesfechoTelaNfe.Autorizada:
+                    nfeAutorizada?.Invoke();
+                    numeroDaNfeAutorizada?.Invoke(resultado.Resultado!.Tentativa.NumNF, resultado.NumeroAjustado);
+                    await ConcluirVendaAsync(venda, resultado.Gravada!, null, true,
+                        NfeProcAutorizadoDoJornal(saida.Jornal) ?? resultado.Resultado.NfeProc, troco, cashback);
+                    return;
+                case DesfechoTelaNfe.TrocouCliente:
+                    trocaDeClientePelaNfe = resultado;
+                    return;
+                case DesfechoTelaNfe.Voltou:
+                    // A reserva que ficou no journal fiscal trava a venda até a recuperação.
+                    if (saida.Jornal != null && File.Exists(saida.Jornal.Arquivo))
+                    {
+                        BloquearSituacaoFiscal("NF-e", resultado.Mensagem);
+                    }
+                    if (resultado.Mensagem.Trim().Length > 0)
+                    {
+                        vm.AvisarErro(resultado.Mensagem);
+                    }
+                    return;
+                case null:
+                    return;
+                default:
+                    // Denegada, indeterminada ou autorizada sem a venda gravada: o journal fica para a recuperação.
+                    if (resultado.Desfecho == DesfechoTelaNfe.AutorizadaSemGravacao)
+                    {
+                        nfeAutorizada?.Invoke();
+                        await ImprimirDanfeNfeDaVendaAsync(janela, impressao,
+                            NfeProcAutorizadoDoJornal(saida.Jornal) ?? resultado.Resultado?.NfeProc, vm.AvisarErro);
+                    }
+                    BloquearSituacaoFiscal("NF-e", resultado.Mensagem);
+                    vm.AvisarErro(resultado.Mensagem.Trim().Length > 0 ? resultado.Mensagem : FraseSituacaoFiscalBloqueada("NF-e"));
+                    return;
+            }
+        }
+
+        /// <summary>A situação fiscal da venda ficou em aberto: nada mais mexe no TEF nem transmite, e o caixa trava.</summary>
+        private void BloquearSituacaoFiscal(string documento, string motivo)
+        {
+            fiscalBloqueada = true;
+            documentoBloqueado = documento;
+            vm.SaidaLiberadaComTef = true;
+            bloquearVenda(motivo.Trim().Length > 0 ? motivo : FraseSituacaoFiscalBloqueada(documento));
+        }
+
+        /// <summary>
+        /// Venda gravada: confirma o TEF, lança o Haver, o cashback e a auditoria do fiscal, imprime o documento,
+        /// as vias do TEF e os recibos, e fecha a tela.
+        /// </summary>
+        private async Task ConcluirVendaAsync(VendaParaGravar venda, VendaGravada gravada, ResultadoEmissao? emissao, bool ehNfe, string? nfeProc, decimal troco, decimal cashback)
+        {
+            finalizada = true;
+            vm.SaidaLiberadaComTef = true;
+            var avisos = new List<string>();
+            var transacoesTef = tef.TransacoesDaGrade(pagamentos.Formas);
+            try
+            {
+                avisos.AddRange(await FinalizacaoOsOrquestrador.VincularTefAsync(tef, pagamentos.Formas, emissao?.Chave ?? "", gravada));
+            }
+            catch (Exception ex) when (ex is not OutOfMemoryException)
+            {
+                avisos.Add("O TEF não foi confirmado (" + ex.Message + "): as transações serão conferidas na próxima abertura da finalização.");
+            }
+            var haverUsado = pagamentos.Formas.Where(f => f.FlgHaver).Sum(f => f.ValRecebido);
+            long numVoucherCashback = 0;
+            try
+            {
+                if (haverUsado > 0 && venda.CodCliente is { } codHaver)
+                {
+                    await vendas.RegistrarHaverSaidaAsync(gravada.CodVenda, codHaver, haverUsado);
+                }
+                if (cashback > 0 && venda.CodCliente is { } codCashback)
+                {
+                    numVoucherCashback = await vendas.ProximoVoucherCashbackAsync();
+                    await vendas.RegistrarCashbackAsync(gravada.NumCupom, cashback, codCashback, numVoucherCashback);
+                }
+                if (codFiscalVenda > 0)
+                {
+                    await vendas.RegistrarAuditoriaAsync("LIBERAÇÃO DE CIENTE BLOQUEADO", "CIENTE LIBERADO COM SUCESSO",
+                        venda.ValTotal, gravada.NumCupom, (int)codFiscalVenda);
+                }
+            }
+            catch (Exception ex) when (ex is not OutOfMemoryException)
+            {
+                avisos.Add((NfeOrquestrador.LancamentosNaoFeitos(venda) ?? "Lançamentos desta venda que não foram feitos.") + " " + ex.Message);
+            }
+            registrarVendaConcluida();
+
+            if (ehNfe)
+            {
+                await ImprimirDanfeNfeDaVendaAsync(janela, impressao, nfeProc, avisos.Add);
+            }
+            else if (emissao != null)
+            {
+                await ImprimirDanfeAsync(janela, impressao, carrinho, pagamentos, vm, troco, emissao, avisos.Add);
+            }
+            else
+            {
+                await ImprimirCupomAsync(janela, impressao, carrinho, pagamentos, vm, gravada, troco, config, usuario, numCaixa, numVoucherCashback, avisos.Add);
+            }
+            // PayGo e SiTef imprimem as vias no PDV; a maquininha na nuvem imprime as dela.
+            var vias = transacoesTef.Where(t => t.Provedor.EhDedicado()).ToList();
+            if (vias.Count > 0)
+            {
+                await ImpressaoComprovanteTef.ImprimirAsync(janela, fabrica, usuario.CodEmpresa, usuario.CodLoja, numCaixa, vias, avisos.Add);
+            }
+            await ImprimirAcessoriosAsync(janela, impressao, fabrica, pagamentos, vm, gravada, config, usuario, numCaixa,
+                saldoCredito, Math.Max(saldoHaver - haverUsado, 0m), avisos.Add);
+            if (avisos.Count > 0)
+            {
+                await AvisarSemFalharAsync(janela, "A venda foi concluída. Ficaram pendências:\n\n" + string.Join("\n\n", avisos), "VENDA CONCLUÍDA");
+            }
+            janela.Close(true);
         }
 
         private async Task FinalizarAsync(bool emitirNfce)

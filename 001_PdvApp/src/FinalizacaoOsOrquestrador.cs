@@ -650,6 +650,127 @@ public static class FinalizacaoOsOrquestrador
             await ImprimirCancelamentosTefAsync(janela, tef, fabrica, usuario, numCaixa);
         }
 
+        // Grava a venda da OS (com a NFC-e dos produtos quando transmite), confirma o TEF, imprime e fecha a tela.
+        async Task FinalizarAsync(bool emitirNfce)
+        {
+            if (vm.Ocupado || finalizada) return;
+            if (fiscalBloqueada)
+            {
+                vm.SaidaLiberadaComTef = true;
+                vm.AvisarErro("A situação da NFC-e desta venda precisa ser conferida antes de uma nova tentativa. Feche o PDV e abra novamente para executar a recuperação fiscal.");
+                return;
+            }
+            if (emitirNfce && TravaDoTransmitir.Recusa(config) is { } trava)
+            {
+                vm.AvisarErro(trava);
+                return;
+            }
+            // Sem produto com valor o transmitir grava a venda sem NFC-e (PDV-394).
+            bool emitir = emitirNfce && transmite;
+            if (!emitir && !vm.PermiteVendaNaoFiscal)
+            {
+                vm.AvisarErro(FraseNaoFiscalDesativada);
+                return;
+            }
+            decimal subtotal = RoundAbnt.Arredondar(carrinho.TotalCupom, 2);
+            if (RoundAbnt.Arredondar(pagamentos.TotalRecebido, 2) < subtotal)
+            {
+                vm.AvisarErro("O valor recebido não cobre o total da venda: inclua as formas de pagamento que faltam.");
+                janela.FocarAposAviso(janela.FocarForma);
+                return;
+            }
+            if (vm.VendedorObrigatorio && vm.VendedorSelecionado is null)
+            {
+                vm.AvisarErro("Informe o vendedor da venda.");
+                janela.FocarAposAviso(janela.FocarVendedor);
+                return;
+            }
+            if (vm.Cliente is null && pagamentos.Formas.Any(f => f.FlgObrigaInformarCliente))
+            {
+                vm.AvisarErro("A forma de pagamento escolhida exige o cliente.");
+                janela.FocarAposAviso(janela.FocarCliente);
+                return;
+            }
+            decimal troco = pagamentos.TrocoPara(subtotal);
+            if (troco > 0 && pagamentos.Formas.Any(f => f.FlgBloqueiaTroco))
+            {
+                vm.AvisarErro("A forma de pagamento escolhida não permite troco.");
+                janela.FocarAposAviso(janela.FocarForma);
+                return;
+            }
+            AlocarTrocoNaGrade(pagamentos.Formas, troco);
+
+            vm.Ocupado = true;
+            try
+            {
+                var venda = VendaDaOs(origem, vm.Observacao, vm.CpfCnpj, vm.Cliente?.Cliente.CodPessoa,
+                    vm.VendedorSelecionado?.Vendedor.CodVendedor, carrinho.Itens.ToList(), pagamentos.Formas.ToList(), troco, emitir) with
+                {
+                    IndPres = IndicadorPresenca.DaVenda(pagamentos.Formas.Select(f => f.TpoForma), vm.IndicadorPresencaSelecionado.Codigo),
+                };
+                var repositorio = vendas ?? new VendaRepositorio(fabrica, usuario.CodEmpresa, usuario.CodLoja, numCaixa, usuario.Id);
+                var (gravada, emissao, recusa, bloqueia) = await FinalizacaoOrquestrador.GravarVendaAsync(
+                    fabrica, usuario, numCaixa, repositorio, venda, emitir, MontarInfoComplementar(vm, config));
+                if (gravada is null)
+                {
+                    if (bloqueia)
+                    {
+                        fiscalBloqueada = true;
+                        vm.SaidaLiberadaComTef = true;
+                        bloquearVenda?.Invoke(recusa);
+                    }
+                    vm.AvisarErro(recusa);
+                    return;
+                }
+
+                finalizada = true;
+                vm.SaidaLiberadaComTef = true;
+                var avisos = new List<string>();
+                var transacoesTef = tef.TransacoesDaGrade(pagamentos.Formas);
+                try { avisos.AddRange(await VincularTefAsync(tef, pagamentos.Formas, emissao?.Chave ?? "", gravada)); }
+                catch (Exception e) when (e is not OutOfMemoryException)
+                {
+                    avisos.Add($"O TEF não foi confirmado ({e.Message}): as transações serão conferidas na próxima abertura da finalização.");
+                }
+                if (codFiscalVenda > 0)
+                {
+                    try
+                    {
+                        await repositorio.RegistrarAuditoriaAsync("LIBERAÇÃO DE CIENTE BLOQUEADO", "CIENTE LIBERADO COM SUCESSO",
+                            venda.ValTotal, gravada.NumCupom, (int)codFiscalVenda);
+                    }
+                    catch (Exception e) when (e is not OutOfMemoryException) { }
+                }
+                if (emissao is not null)
+                {
+                    await ImprimirDanfeAsync(janela, impressao, venda.Itens, venda.Formas, vm, troco, emissao, avisos.Add);
+                }
+                else
+                {
+                    await ImprimirCupomAsync(janela, impressao, carrinho.Itens, pagamentos.Formas, troco, vm, gravada.NumCupom,
+                        config, usuario, numCaixa, avisos.Add);
+                }
+                // PayGo e SiTef imprimem as vias no PDV; a maquininha na nuvem imprime as dela.
+                if (transacoesTef.Where(t => t.Provedor.EhDedicado()).ToList() is { Count: > 0 } vias)
+                {
+                    await ImpressaoComprovanteTef.ImprimirAsync(janela, fabrica, usuario.CodEmpresa, usuario.CodLoja, numCaixa, vias, avisos.Add);
+                }
+                if (avisos.Count > 0)
+                {
+                    await Views.AvisoWindow.MostrarAsync(janela, "A venda foi concluída. Ficaram pendências:\n\n" + string.Join("\n\n", avisos), Titulo);
+                }
+                janela.Close(true);
+            }
+            catch (Exception e) when (e is not OutOfMemoryException)
+            {
+                vm.AvisarErro($"Não foi possível finalizar a venda: {e.Message}");
+            }
+            finally
+            {
+                vm.Ocupado = false;
+            }
+        }
+
         janela.PediuRemoverForma += async item =>
         {
             var forma = item.Forma;
