@@ -46,6 +46,20 @@ public partial class TaxaCartaoWindow : Window
     /// <summary>Depois do primeiro aviso de divergência, o mesmo CONFIRMAR passa: o operador leu.</summary>
     private bool _divergenciaAvisada;
 
+    public TaxaCartaoWindow()
+    {
+        InitializeComponent();
+        Opened += AoAbrir;
+        KeyDown += AoTeclarEnter;
+        // Esc no túnel, antes de o botão Voltar (IsCancel) fechar a janela na conciliação.
+        AddHandler(KeyDownEvent, AoTeclarEsc, Avalonia.Interactivity.RoutingStrategies.Tunnel);
+        Closing += AoFechando;
+        Encadear(ComboOperadora, ComboBandeira);
+        Encadear(ComboBandeira, ComboTipo);
+        Encadear(ComboTipo, ComboParcela);
+        Encadear(ComboParcela, CampoAutorizacao);
+    }
+
     /// <summary>Escolhe a taxa do cartão, antes de fechar a venda. Por padrão a autorização
     /// é obrigatória.</summary>
     /// <param name="dono">Janela onde a escolha é modal (a reserva, o caixa).</param>

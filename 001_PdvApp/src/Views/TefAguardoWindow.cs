@@ -20,6 +20,14 @@ public partial class TefAguardoWindow : Window
     bool _podeFechar;
     bool _fechada;
 
+    public TefAguardoWindow()
+    {
+        InitializeComponent();
+        KeyDown += AoTeclar;
+        Closing += AoFechando;
+        Closed += AoFechada;
+    }
+
     public bool CancelamentoPedido => _cancelamento;
 
     /// <summary>True quando a janela já foi fechada — aguardos que ficaram para trás não mexem na tela.</summary>
