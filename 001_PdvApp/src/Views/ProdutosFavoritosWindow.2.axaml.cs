@@ -433,7 +433,7 @@ public partial class ProdutosFavoritosWindow : Window
         escopo.Register("CampoBusca", campoBusca);
         // Two-way so each edit updates TextoBusca; filtering reacts to the view model property,
         // not to events here.
-        campoBusca.Bind(TextBox.TextProperty, new Binding("TextoBusca") { Mode = BindingMode.TwoWay });
+        campoBusca.Bind(TextBox.TextProperty, new Binding("Filtro") { Mode = BindingMode.TwoWay });
         busca.Children.Add(campoBusca);
 
         // Added after the text box in the same grid cell so it renders on top of it.
@@ -467,7 +467,7 @@ public partial class ProdutosFavoritosWindow : Window
             LetterSpacing = 0.8,
             HorizontalAlignment = HorizontalAlignment.Right
         };
-        nomeSecao.Bind(TextBlock.TextProperty, new Binding("NomeSecaoAtual"));
+        nomeSecao.Bind(TextBlock.TextProperty, new Binding("TituloResultados"));
         nomeSecao.Bind(TextBlock.ForegroundProperty, Recurso("PdvTextoSuave"));
         resumoSecao.Children.Add(nomeSecao);
 
@@ -476,7 +476,7 @@ public partial class ProdutosFavoritosWindow : Window
             FontSize = 11,
             HorizontalAlignment = HorizontalAlignment.Right
         };
-        contagemSecao.Bind(TextBlock.TextProperty, new Binding("ResumoSecaoAtual"));
+        contagemSecao.Bind(TextBlock.TextProperty, new Binding("ResultadosTexto"));
         contagemSecao.Bind(TextBlock.ForegroundProperty, Recurso("PdvRotulo"));
         resumoSecao.Children.Add(contagemSecao);
         barraBusca.Children.Add(resumoSecao);
@@ -493,7 +493,7 @@ public partial class ProdutosFavoritosWindow : Window
         };
         // Hidden rather than emptied when no products match, so the empty-state panels in the same
         // cell are not covered by it.
-        rolagem.Bind(Visual.IsVisibleProperty, new Binding("TemProdutosVisiveis"));
+        rolagem.Bind(Visual.IsVisibleProperty, new Binding("TemResultados"));
 
         var produtos = new ItemsControl
         {
@@ -510,7 +510,7 @@ public partial class ProdutosFavoritosWindow : Window
             VerticalAlignment = VerticalAlignment.Center,
             Spacing = 8
         };
-        semFavoritos.Bind(Visual.IsVisibleProperty, new Binding("SemFavoritos"));
+        semFavoritos.Bind(Visual.IsVisibleProperty, new Binding("CatalogoVazio"));
 
         var estrela = new TextBlock
         {
@@ -555,7 +555,7 @@ public partial class ProdutosFavoritosWindow : Window
             VerticalAlignment = VerticalAlignment.Center,
             Spacing = 7
         };
-        semResultados.Bind(Visual.IsVisibleProperty, new Binding("SemResultadosBusca"));
+        semResultados.Bind(Visual.IsVisibleProperty, new Binding("SemResultados"));
 
         var simboloBusca = new TextBlock
         {
@@ -688,7 +688,7 @@ public partial class ProdutosFavoritosWindow : Window
             FontWeight = FontWeight.Bold,
             VerticalAlignment = VerticalAlignment.Center
         };
-        quantidadeItens.Bind(TextBlock.TextProperty, new Binding("TextoItensSelecionados"));
+        quantidadeItens.Bind(TextBlock.TextProperty, new Binding("ItensSelecionadosTexto"));
         quantidadeItens.Bind(TextBlock.ForegroundProperty, Recurso("MarcaSecundaria"));
         linhaItens.Children.Add(quantidadeItens);
         conteudoResumo.Children.Add(linhaItens);
@@ -699,7 +699,7 @@ public partial class ProdutosFavoritosWindow : Window
             FontWeight = FontWeight.Bold,
             HorizontalAlignment = HorizontalAlignment.Center
         };
-        total.Bind(TextBlock.TextProperty, new Binding("TotalSelecionadosTexto"));
+        total.Bind(TextBlock.TextProperty, new Binding("TotalEstimadoTexto"));
         total.Bind(TextBlock.ForegroundProperty, Recurso("PdvSucesso"));
         conteudoResumo.Children.Add(total);
         resumo.Content = conteudoResumo;
@@ -742,7 +742,7 @@ public partial class ProdutosFavoritosWindow : Window
             FontWeight = FontWeight.Bold,
             VerticalAlignment = VerticalAlignment.Center
         };
-        textoConfirmar.Bind(TextBlock.TextProperty, new Binding("TextoBotaoConfirmar"));
+        textoConfirmar.Bind(TextBlock.TextProperty, new Binding("BotaoConfirmarTexto"));
         conteudoConfirmar.Children.Add(textoConfirmar);
         confirmar.Content = conteudoConfirmar;
         grade.Children.Add(confirmar);

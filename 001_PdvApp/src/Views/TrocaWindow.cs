@@ -83,7 +83,7 @@ public partial class TrocaWindow : Window
             CampoProdutoEntrada.IsDropDownOpen);
 
     /// Produto escolhido no combo é preparado para a entrada.
-    private void AoMudarTextoProduto(object? remetente, EventArgs e)
+    private void AoMudarTextoProduto(object? remetente, TextChangedEventArgs e)
     {
         if (_limpandoProdutoEntrada) return;
         // Closing the dropdown with Esc fires TextChanged; this flag, set only inside
