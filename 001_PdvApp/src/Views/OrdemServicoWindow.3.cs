@@ -111,6 +111,8 @@ public partial class OrdemServicoWindow : Window
                 // An optional field with blank text skips validation and just moves on.
                 if (!opcional || campo.Text?.Trim().Length > 0)
                 {
+                    // Tells the vehicle's acceptance whether this Enter picked from the open list.
+                    _aceiteDaLista = daLista;
                     ok = await aceitar(campo.SelectedItem);
                 }
                 if (!ok)
