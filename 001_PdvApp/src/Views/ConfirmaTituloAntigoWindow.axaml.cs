@@ -23,6 +23,14 @@ public partial class ConfirmaTituloAntigoWindow : Window
     public ConfirmaTituloAntigoWindow()
     {
         InitializeComponent();
+        Opened += CampoForma_GotFocus;
+        // Tunnel, so Enter/Esc with the list open are decided here before the box handles them.
+        CampoForma.AddHandler(KeyDownEvent, CampoForma_PreviewKeyDown, RoutingStrategies.Tunnel);
+        CampoForma.KeyDown += AoEnterNaForma;
+        CampoForma.SelectionChanged += AoAbrirListaFormas;
+        CampoForma.Populating += AoOrdenarListaForma;
+        CampoForma.TextChanged += AoDigitarFormaPagto;
+        KeyDown += AoSaltarFormaPagto;
     }
 
     private async void AoConfirmar(object? r, RoutedEventArgs e)

@@ -14,6 +14,15 @@ public partial class ConfirmaTituloWindow : Window
     public ConfirmaTituloWindow()
     {
         InitializeComponent();
+        Opened += OnWindowOpened;
+        // Tunnel, so Enter/Esc with the list open are decided here before the box handles them.
+        CampoForma.AddHandler(KeyDownEvent, AoApertarEnterForma, Avalonia.Interactivity.RoutingStrategies.Tunnel);
+        CampoForma.KeyDown += AoTerFocoForma;
+        CampoForma.KeyDown += AoApertarEscNoCampo;
+        CampoForma.SelectionChanged += ForcaSeEscolheu;
+        CampoForma.Populating += AoCarregarLista;
+        CampoForma.TextChanged += AoMudarForma;
+        CampoValorPago.KeyDown += AoApertarEscNoCampo;
     }
 
     private ConfirmaTituloViewModel? Vm => DataContext as ConfirmaTituloViewModel;

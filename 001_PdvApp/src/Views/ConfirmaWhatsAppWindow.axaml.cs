@@ -16,6 +16,16 @@ public sealed partial class ConfirmaWhatsAppWindow : Window
     const int MaximoDeDigitos = 11;   // DDD (2) + celular (9)
     const int MinimoDeDigitos = 10;   // DDD (2) + fixo (8)
 
+    public ConfirmaWhatsAppWindow()
+    {
+        InitializeComponent();
+        Opened += AoAbrir;
+        KeyDown += AoPressionarTecla;
+        // Tunnel, so the digits filter runs before the TextBox inserts the text.
+        CampoCelular.AddHandler(TextInputEvent, AoDigitar, RoutingStrategies.Tunnel);
+        CampoCelular.TextChanged += AoMudarTexto;
+    }
+
     /// <summary>
     /// Devolve o celular só com dígitos ("11999998888"), ou
     /// <c>null</c> se o operador desistiu. O celular sugerido vem pré-preenchido

@@ -33,6 +33,14 @@ public partial class PreviewCupomWindow : Window
     Func<IReadOnlyList<PaginaImpressa>>? _paginas;
     string? _nomeDoDocumento;
 
+    public PreviewCupomWindow()
+    {
+        InitializeComponent();
+        KeyDown += AoTeclarF10;
+        // Tunnel, so a held Enter is caught here before the default button prints again.
+        AddHandler(KeyDownEvent, AoTeclarEnter, RoutingStrategies.Tunnel);
+    }
+
     /// <summary>
     /// Tela que mostra a FOLHA já desenhada (a primeira página) e deixa
     /// salvar em PDF. As páginas montadas aqui são liberadas ao fim; o PDF

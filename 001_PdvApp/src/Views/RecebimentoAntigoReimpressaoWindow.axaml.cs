@@ -12,6 +12,14 @@ public partial class RecebimentoAntigoReimpressaoWindow : Window
     private RecebimentoAntigoReimpressaoViewModel? Vm => DataContext as RecebimentoAntigoReimpressaoViewModel;
 
     public Func<string, Task<IEnumerable<object>?>>? Buscador { get; set; }
+
+    public RecebimentoAntigoReimpressaoWindow()
+    {
+        InitializeComponent();
+        Opened += OnAbrirWindow;
+        KeyDown += AoInserirKeyDown;
+        CampoCliente.AsyncPopulator = OnAoInserirRetornaLista;
+    }
     
     /// <summary>
     /// Async item source for CampoCliente; throwing TaskCanceledException tells the box to drop

@@ -8,5 +8,13 @@ public partial class RecebimentoAntigoWindow : Window
     /// <summary>
     /// Loads the XAML layout and wires CampoCliente and CampoApenasVencidos fields.
     /// </summary>
-    public RecebimentoAntigoWindow() => InitializeComponent();
+    public RecebimentoAntigoWindow()
+    {
+        InitializeComponent();
+        Opened += FocarCampoCliente;
+        DataContextChanged += AoTrocarContexto;
+        KeyDown += AoTeclar;
+        CampoCliente.KeyDown += AoTeclarNoCliente;
+        CampoCliente.AsyncPopulator = BuscarClientesAsync;
+    }
 }

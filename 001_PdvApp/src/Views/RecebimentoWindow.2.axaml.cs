@@ -20,6 +20,9 @@ public partial class RecebimentoWindow : Window
     public RecebimentoWindow()
     {
         InitializeComponent();
+        Opened += AoAbrir;
+        KeyDown += AoTeclar;
+        CampoCliente.AsyncPopulator = BuscarClientesAsync;
     }
 
     private static Control CriarGrupoChips()
