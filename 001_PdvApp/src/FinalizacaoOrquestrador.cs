@@ -2028,8 +2028,15 @@ public static partial class FinalizacaoOrquestrador
                 var cashback = 0m;
                 if (vm.Cliente != null)
                 {
-                    var (ativo, percentual) = await vendas.ConfiguracaoCashbackAsync();
-                    cashback = ativo ? RoundAbnt.Arredondar(subtotal * percentual / 100, 2) : 0m;
+                    // Sem a configuração do cashback a venda segue sem ele.
+                    try
+                    {
+                        var (ativo, percentual) = await vendas.ConfiguracaoCashbackAsync();
+                        cashback = ativo ? RoundAbnt.Arredondar(subtotal * percentual / 100, 2) : 0m;
+                    }
+                    catch (Exception ex) when (ex is not OutOfMemoryException)
+                    {
+                    }
                 }
                 var venda = new VendaParaGravar(
                     Observacao: vm.Observacao.Trim(),
