@@ -99,11 +99,13 @@ public partial class OrdemServicoWindow
     }
 
     /// <summary>
-    /// A célula de responsável abre a lista inteira de funcionários ao receber o foco, se a ordem pode ser editada.
+    /// A célula de responsável de uma linha ainda sem responsável abre a lista inteira de funcionários ao receber o
+    /// foco, se a ordem pode ser editada. A linha que já tem o seu não reabre a lista ao voltar o foco depois da escolha.
     /// </summary>
     private void AbrirAutomaticoQuandoEditavel(AutoCompleteBox campo)
     {
-        if (Vm?.PodeEditar != true || _sincronizandoCelula || _cancelandoCombos || campo.IsDropDownOpen)
+        if (Vm?.PodeEditar != true || _sincronizandoCelula || _cancelandoCombos || campo.IsDropDownOpen
+            || campo.DataContext is not ItemOrcamentoTela { CodResponsavel: <= 0 })
             return;
         _listarTodosNaCelula = campo;
         campo.IsDropDownOpen = true;
