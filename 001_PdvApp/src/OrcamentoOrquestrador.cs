@@ -123,7 +123,7 @@ public sealed class OrcamentoOrquestrador
             await tela._janela.MostrarErroAsync();
             tela._janela.FocarInicio();
         };
-        return await DialogoModal.MostrarAsync(tela._janela, dono) ?? new ResultadoOrcamento(false);
+        return await DialogoModal.MostrarAsync<ResultadoOrcamento?>(tela._janela, dono) ?? new ResultadoOrcamento(false);
     }
 
     private async Task CarregarAsync()
@@ -333,7 +333,7 @@ public sealed class OrcamentoOrquestrador
         if (!_config.FlgExigeFiscalDesconto || percentual <= 0) return true;
         return (await FiscalCaixaWindow.PedirAsync(_janela,
             new FiscalCaixaRepositorio(_fabrica, _usuario.CodEmpresa, _usuario.CodLoja),
-            _config.FlgExigeCartaoFiscal, FuncaoFiscal.DescontoSuperiorMaximo, percentual, null)).HasValue;
+            _config.FlgExigeCartaoFiscal, FuncaoFiscal.Desconto, percentual, null)).HasValue;
     }
 
     private async Task DescontoAsync()
@@ -374,21 +374,25 @@ public sealed class OrcamentoOrquestrador
                 .Where(p => !string.IsNullOrWhiteSpace(p.Nome)).Cast<object>(),
             Buscar = async (f, ct) =>
             {
-                var locais = await _repo.ImportarResumoAsync(f.InicioSql, f.FimSql,
-                    f.StatusSelecionado, f.CodVendedor, f.CpfCnpj, f.CodVendaErp, f.CodCliente, ct);
-                var remotos = f.Offline
+                var locais = await _repo.ListarLocaisAsync(new FiltroOrcamentosLocais(f.Inicio, f.Fim,
+                    f.Cliente?.CodPessoa, f.Vendedor?.CodVendedor, null), ct);
+                // Sem rede ou sem sessão, só os orçamentos deste caixa.
+                var remotos = !System.Net.NetworkInformation.NetworkInterface.GetIsNetworkAvailable() || string.IsNullOrWhiteSpace(_api.Token)
                     ? (IEnumerable<OrcamentoResumo>)[]
-                    : (await _sync.ConsultarAsync(f.CodVendedor, f.StatusSelecionado, f.InicioSql, f.FimSql,
-                        f.CodOuDocumento, ct)).Select(ResumoRemoto);
+                    : (await _sync.BaixarCapasAsync(f.Cliente?.CodPessoa, f.Vendedor?.CodVendedor, ct))
+                        .Where(c => !c.Cancelado && (f.Inicio is null || c.DataOrcamento.Date >= f.Inicio.Value.Date)
+                            && (f.Fim is null || c.DataOrcamento.Date <= f.Fim.Value.Date))
+                        .Select(ResumoRemoto);
                 // Local and remote results are merged by ERP code, with the local one kept because
-                // it comes first. Newest come first. Local-only quotes share one ERP code value,
-                // so only one of them survives this step.
-                return locais.Concat(remotos).DistinctBy(r => r.CodVendaErp).OrderByDescending(r => r.DataVenda).ToList();
+                // it comes first. Newest come first. Local-only quotes (no ERP code yet) stay
+                // apart by their local code.
+                return locais.Concat(remotos).DistinctBy(r => r.CodVendaErp > 0 ? r.CodVendaErp : -r.CodOrcamento)
+                    .OrderByDescending(r => r.DataOrcamento).ToList();
             }
         };
         janela.CadastrarCliente = () => new ClientesOrquestrador(
             _fabrica, _api, _usuario, _caixa).AbrirCadastroAsync(janela);
-        var selecionados = await DialogoModal.MostrarAsync(janela, _janela);
+        var selecionados = await DialogoModal.MostrarAsync<IReadOnlyList<OrcamentoResumo>?>(janela, _janela);
         if (selecionados is null || selecionados.Count == 0) return;
         // Selecting more than one quote skips the screen and goes straight to batch invoicing.
         if (selecionados.Count > 1) { await FaturarLoteAsync(selecionados); return; }
@@ -542,10 +546,10 @@ public sealed class OrcamentoOrquestrador
             // A falha de impressão é avisada depois, com o orçamento já salvo.
             string? falha = null;
             await new ImpressaoDeCupom(_fabrica, _usuario, _caixa).ImprimirAsync(_janela, "ORCAMENTO",
-                "Orçamento", avisoRecuperacao: e => falha = e,
-                montarRecibo: (loja, cabecalho) =>
+                "Orçamento", avisarErro: e => falha = e,
+                montarAsync: (loja, cabecalho) =>
                     Task.FromResult<IReadOnlyList<LinhaCupom>>(CupomOrcamento.Montar(dados, loja, cabecalho)),
-                montarFolha: (loja, formato, logo) => CupomOrcamento.MontarFolha(dados, loja, formato, logo))
+                montarFolha: (loja, formato, logo) => CupomOrcamento.MontarFolha(dados, loja, formato, logo, 300f))
                 .ConfigureAwait(true);
             if (falha is not null) throw new InvalidOperationException(
                 "O orçamento já foi salvo. " + falha);
@@ -659,13 +663,9 @@ public sealed class OrcamentoOrquestrador
             d.Formas?.Sum(f => f.ValTroco) ?? 0);
     }
 
-    private static OrcamentoResumo ResumoRemoto(OrcamentoEspelho espelho)
-    {
-        var r = espelho.Resumo!;
-        return new OrcamentoResumo(0, r.CodVendaErp, r.NumOrcamento, r.DataVenda, r.NomeCliente,
-            r.Cpf, r.CodVendedor, r.NomeVendedor, r.Observacao, r.ValMercadoria, r.ValDesconto, r.ValAcrescimo,
-            r.ValTotal, r.Cancelado, r.Status);
-    }
+    private static OrcamentoResumo ResumoRemoto(OrcamentoEspelho r) =>
+        new(0, r.CodVendaErp, r.NumOrcamento, r.NumCaixa, r.DataOrcamento, r.ValidadeProposta, r.CodCliente,
+            "", "", r.CodVendedor, "", r.ValTotal, r.Observacao, r.ObservacaoInterna, true, r.Cancelado);
 
     private async Task<bool> CompartilharAsync(DadosCupomOrcamento dados)
     {
@@ -683,8 +683,8 @@ public sealed class OrcamentoOrquestrador
         // A unique name under the temp folder avoids collisions between concurrent shares. The
         // file is deleted in the finally block whatever the outcome.
         var arquivo = Path.Combine(Path.GetTempPath(), "IxbemexPdv", $"{Guid.NewGuid():N}.pdf");
-        var paginas = CupomOrcamento.MontarFolha(dados, cabecalho, FormatoImpressao.FolhaA4,
-            Pdv.Nucleo.Marca.LogoDaLoja.Caminho(_usuario.CodEmpresa, _usuario.CodLoja));
+        var paginas = CupomOrcamento.MontarFolha(dados, cabecalho, FormatoImpressao.A4,
+            Pdv.Nucleo.Marca.LogoDaLoja.Caminho(_usuario.CodEmpresa, _usuario.CodLoja), 300f);
         try
         {
             var erroPdf = SaidaDeImpressao.SalvarPdf(arquivo, paginas, "Orçamento");

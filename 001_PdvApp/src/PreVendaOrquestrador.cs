@@ -140,7 +140,7 @@ public sealed class PreVendaOrquestrador
             await orquestrador._janela.MostrarErroAsync(true);
             orquestrador._janela.FocarInicio();
         };
-        return await DialogoModal.MostrarAsync(orquestrador._janela, dono)
+        return await DialogoModal.MostrarAsync<ResultadoOrcamento?>(orquestrador._janela, dono)
             ?? new ResultadoOrcamento(false);
     }
 
@@ -437,14 +437,12 @@ public sealed class PreVendaOrquestrador
                 // com o espelho local e o que já existe neste caixa.
                 try
                 {
-                    long? codCliente = importar.ClienteSelecionado?.CodCliente;
-                    long? codVendedor = f.BuscarVendedorSelecionado
-                        ? importar.VendedorSelecionado?.CodVendedor : null;
-                    // An option without an integer code means "any situation", and is sent as
-                    // null.
-                    int? situacao = f.OpcoesSituacao[f.SituacaoIndice].Codigo is int cod ? cod : null;
-                    var remotos = await _sync.BuscarListaAsync(f.Ini, f.Fim, codCliente, codVendedor,
-                        f.EhPreVenda ? "P" : "O", situacao, 100, f.TextoBusca, ct);
+                    long? codCliente = f.Cliente?.CodPessoa;
+                    long? codVendedor = f.Vendedor?.CodVendedor;
+                    // Only pre-sales still open (situation 0) come from the server.
+                    var remotos = await _sync.BuscarListaAsync(f.Inicio ?? DateTime.MinValue,
+                        f.Fim ?? DateTime.MaxValue, codCliente, codVendedor,
+                        "P", 0, 100, f.NumeroPedido?.ToString(), ct);
                     foreach (var remoto in remotos)
                         await _repo.EspelharAsync(remoto, ct);
                 }
@@ -452,16 +450,13 @@ public sealed class PreVendaOrquestrador
                 catch (Exception erro) when (erro is not OutOfMemoryException) { }
                 // The local search runs even after a successful remote fetch. Remote results were
                 // mirrored into the local store and are read from there.
-                return await _repo.BuscarAsync(f.Ini, f.Fim, situacao: f.Situacao,
-                    codCliente: f.BuscarClienteSelecionado ? importar.ClienteSelecionado?.CodCliente : null,
-                    codVendedor: f.BuscarVendedorSelecionado ? importar.VendedorSelecionado?.CodVendedor : null,
-                    isPreVenda: f.EhPreVenda, somenteEmitidas: f.SomenteEmitidas,
-                    texto: f.TextoBusca, ct: ct);
+                return await _repo.ListarLocaisAsync(new FiltroOrcamentosLocais(f.Inicio, f.Fim,
+                    f.Cliente?.CodPessoa, f.Vendedor?.CodVendedor, f.NumeroPedido, f.SemCliente), ct);
             },
         };
         janela.CadastrarCliente = () => new ClientesOrquestrador(_fabrica, _api, _usuario, _caixa)
             .AbrirCadastroAsync(janela);
-        var selecionados = await DialogoModal.MostrarAsync(janela, _janela);
+        var selecionados = await DialogoModal.MostrarAsync<IReadOnlyList<OrcamentoResumo>?>(janela, _janela);
         if (selecionados == null || selecionados.Count == 0) return;
         // Selecting more than one pre-sale skips the screen and invoices them as a batch.
         if (selecionados.Count > 1)
@@ -633,7 +628,7 @@ public sealed class PreVendaOrquestrador
                     "Cliente Bloqueado, Deseja liberar com o Fiscal de Caixa?")) return false;
             var codFiscal = await FiscalCaixaWindow.PedirAsync(
                 _janela, new FiscalCaixaRepositorio(_fabrica, _usuario.CodEmpresa, _usuario.CodLoja),
-                _config.FlgExigeCartaoFiscal, FuncaoFiscal.LiberaClienteBloqueado, 0);
+                _config.FlgExigeCartaoFiscal, FuncaoFiscal.LiberacaoDeCliente, 0);
             if (codFiscal == null) return false;
             // The release is audited, but an audit failure does not block saving a customer the
             // supervisor already released.
@@ -669,7 +664,7 @@ public sealed class PreVendaOrquestrador
             await new ImpressaoDeCupom(_fabrica, _usuario, _caixa).ImprimirAsync(_janela, "PRE VENDA",
                 "Pré-venda", e => falha = e,
                 (loja, cab) => Task.FromResult<IReadOnlyList<LinhaCupom>>(CupomOrcamento.Montar(dados, loja, cab)),
-                (loja, formato, logo) => CupomOrcamento.MontarFolha(dados, loja, formato, logo));
+                (loja, formato, logo) => CupomOrcamento.MontarFolha(dados, loja, formato, logo, 300f));
             // The message says the pre-sale is already saved, so the operator does not create it
             // again.
             if (falha != null) throw new InvalidOperationException("A pré-venda já foi salva. " + falha);
@@ -808,25 +803,25 @@ public sealed class PreVendaOrquestrador
                 cliente.Telefone, cliente.Celular)
             : null;
         return new DadosCupomOrcamento(
-            NumOrcamento: _salvo.NumOrcamento, Caixa: _caixa, Data: DateTime.Now, Vencimento: null,
+            NumOrcamento: _salvo.NumOrcamento, NumCaixa: _caixa, Emissao: DateTime.Now, Validade: null,
             Vendedor: _vm.VendedorSelecionado?.Vendedor.Nome ?? "", Usuario: _usuario.Email,
-            NomeCliente: cliente?.Nome ?? _vm.ClienteTexto, CpfCliente: cliente?.Cpf ?? "",
+            NomeCliente: cliente?.Nome ?? _vm.ClienteTexto, CpfCnpjCliente: cliente?.Cpf ?? "",
             EnderecoCliente: endereco,
             Itens: o.Itens.Select(i => new ItemCupom(i.CodInterno, i.Descricao, i.Qtd, i.Unidade,
                 i.ValUnitarioBruto, i.ValDescontoItem, i.Total, 0, i.ValDescontoVenda,
                 ItemVenda.DescontoTotal(i.Qtd, i.ValDescontoItem, i.ValDescontoVenda))).ToArray(),
-            TotalBruto: o.Itens.Sum(i => i.Qtd * i.ValUnitarioBruto),
-            TotalDesconto: o.Itens.Sum(i => ItemVenda.DescontoTotal(i.Qtd, i.ValDescontoItem, i.ValDescontoVenda)),
-            TotalAcrescimo: o.Itens.Sum(i => i.ValAcrescimoVenda), TotalCoberto: o.Itens.Sum(i => i.Total),
-            ObservacaoPessoal: o.Observacao, ObservacaoCliente: _config.ObsCupom,
+            ValorBruto: o.Itens.Sum(i => i.Qtd * i.ValUnitarioBruto),
+            Desconto: o.Itens.Sum(i => ItemVenda.DescontoTotal(i.Qtd, i.ValDescontoItem, i.ValDescontoVenda)),
+            Acrescimo: o.Itens.Sum(i => i.ValAcrescimoVenda), ValorAPagar: o.Itens.Sum(i => i.Total),
+            Observacao: o.Observacao, ObsCupom: _config.ObsCupom,
             Formas: o.Formas is { Count: > 0 } ? o.Formas.Select(f =>
                 new FormaCupom(f.DesForma, f.ValPagamento, f.DtaVencimento)).ToArray() : null,
-            TotalRecebido: o.Formas?.Sum(f => f.ValPagamento) ?? 0,
-            TotalTroco: o.Formas?.Sum(f => f.ValTroco) ?? 0,
-            Titulo: "Comprovante de Pedido", PrefixoNumero: "Pedido nº ",
-            DescricaoNaoFiscal: "Comprovante de Pedido",
-            MensagemItemNulo: "A lista da pré-venda contém um item nulo.",
-            DataEmissao: detalhe.Resumo.DataOrcamento);
+            TotalPago: o.Formas?.Sum(f => f.ValPagamento) ?? 0,
+            Troco: o.Formas?.Sum(f => f.ValTroco) ?? 0,
+            TituloBobina: "Comprovante de Pedido", RotuloNumero: "Pedido nº ",
+            TituloFolha: "Comprovante de Pedido",
+            ItemNuloMsg: "A lista da pré-venda contém um item nulo.",
+            DataDocumento: detalhe.Resumo.DataOrcamento);
     }
 
     /// <summary>
@@ -848,7 +843,7 @@ public sealed class PreVendaOrquestrador
         // Caminho próprio na pasta temporária.
         string pdf = Path.Combine(Path.GetTempPath(), "IxbemexPdv", $"{Guid.NewGuid():N}.pdf");
         var paginas = CupomOrcamento.MontarFolha(dados, cabecalho,
-            FormatoImpressao.TodosJuntos, LogoDaLoja.Caminho(_usuario.CodEmpresa, _usuario.CodLoja));
+            FormatoImpressao.A4, LogoDaLoja.Caminho(_usuario.CodEmpresa, _usuario.CodLoja), 300f);
         try
         {
             string? erroPdf = SaidaDeImpressao.SalvarPdf(pdf, paginas, "Pré-venda");

@@ -1,5 +1,3 @@
-using Pdv.Fiscal.NFe;
-
 namespace Pdv.App.ViewModels;
 
 /// <summary>

@@ -182,6 +182,25 @@ public partial class ImportarOrcamentoViewModel : ViewModelBase
         Atual = selecionado is not null && Orcamentos.Contains(selecionado) ? selecionado : Orcamentos.FirstOrDefault();
     }
 
+    /// <summary>"Ordenar por" do cabeçalho, pela chave da coluna.</summary>
+    public void Ordenar(string chave)
+    {
+        switch (chave)
+        {
+            case "data": Ordenar(o => o.DataOrcamento); break;
+            case "cupom": Ordenar(o => o.NumOrcamento); break;
+            case "cpf": Ordenar(o => o.CpfCliente); break;
+            case "cliente": Ordenar(o => o.NomeCliente); break;
+            case "total": Ordenar(o => o.ValTotal); break;
+            case "obs": Ordenar(o => o.Observacao); break;
+            case "obsInterna": Ordenar(o => o.ObservacaoInterna); break;
+            case "validade": Ordenar(o => o.ValidadeProposta); break;
+        }
+    }
+
+    /// <summary>O Enter na grade confirma quando há marcados ou um orçamento aberto.</summary>
+    public bool PodeConfirmar() => !Ocupado && (QtdSelecionados > 0 || Atual is not null);
+
     private void Trocar(IReadOnlyList<LinhaOrcamentoImportar> linhas)
     {
         // Rows that leave the list are detached, so a stale row can no longer refresh this screen.

@@ -1,6 +1,5 @@
 using System.Collections.ObjectModel;
 using CommunityToolkit.Mvvm.ComponentModel;
-using Pdv.App.ViewModels.Pagamento;
 using Pdv.Nucleo.Venda;
 
 namespace Pdv.App.ViewModels
@@ -443,10 +442,10 @@ namespace Pdv.App.ViewModels
                 return false;
             }
             // The payments are checked against the current product total and against whether a
-            // customer is chosen. Any verdict other than Permitido blocks the quote and shows the
+            // customer is chosen. Any verdict other than Ok blocks the quote and shows the
             // returned message.
             var forma = Pagamento.Pagamentos.ValidarParaDocumento(Total, Cliente is not null, ObrigarForma);
-            if (forma.Veredicto != VeredictoRegistro.Permitido)
+            if (forma.Veredicto != VeredictoRegistro.Ok)
             {
                 Erro = forma.Mensagem;
                 return false;

@@ -447,7 +447,7 @@ public sealed partial class PreVendaViewModel : ViewModelBase
             // most one message is shown, in this order.
             var checagem = Pagamento.Pagamentos.ValidarParaDocumento(
                 Total, Cliente is not null, ObrigarForma);
-            if (checagem.Veredicto != VeredictoRegistro.Aceito)
+            if (checagem.Veredicto != VeredictoRegistro.Ok)
                 Erro = checagem.Mensagem;
         }
         // Validity is decided solely by whether some branch above set Erro.

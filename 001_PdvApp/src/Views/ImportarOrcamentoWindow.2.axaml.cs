@@ -11,7 +11,6 @@ using Avalonia.Media;
 using Avalonia.Media.Immutable;
 using Avalonia.Styling;
 using Pdv.App.ViewModels;
-using Pdv.Nucleo.Numeros;
 using System;
 using Forma = Avalonia.Controls.Shapes.Path;
 
@@ -42,9 +41,13 @@ public partial class ImportarOrcamentoWindow : Window
     private CheckBox MarcarTudo = null!;
     private ListBox ListaOrcamentos = null!;
 
-    public ImportarOrcamentoWindow() => MontarLayout();
+    public ImportarOrcamentoWindow()
+    {
+        MontarLayout();
+        LigarFiltros();
+    }
 
-    private void AoBuscar(object? sender, RoutedEventArgs e) => Buscar();
+    private void AoBuscar(object? sender, RoutedEventArgs e) => _ = BuscarAsync();
 
     private void AoLimpar(object? sender, RoutedEventArgs e) => Limpar();
 
@@ -59,25 +62,20 @@ public partial class ImportarOrcamentoWindow : Window
             Vm.Ordenar(Convert.ToString(botao.Tag) ?? "");
     }
 
-    private void AoListarVendedores(object? sender, RoutedEventArgs e) => Vm.ListarVendedores();
+    private void AoListarVendedores(object? sender, RoutedEventArgs e)
+    {
+        CampoVendedor.Focus();
+        CampoVendedor.IsDropDownOpen = true;
+    }
 
-    private void AoCadastrarCliente(object? sender, RoutedEventArgs e) => Vm.CadastrarCliente();
+    private void AoCadastrarCliente(object? sender, RoutedEventArgs e) => _ = CadastrarCliente?.Invoke();
 
-    /// <summary>
-    /// A janela abre maximizada, então a grade já nasce medida: aqui, na primeira passada do
-    /// layout, com uma casa de folga (1,2 caractere) para a letra ampliar sem a rolagem horizontal
-    /// entrar. Casca só de medição.
-    /// </summary>
+    /// <summary>Cabeçalho e linhas da grade com as mesmas colunas, ao carregar.</summary>
     private void AoCarregarColunas(object? sender, RoutedEventArgs e)
     {
-        // One width serves as both the column width unit and the right margin, so the header and
-        // the rows keep the same spare space at the right edge.
-        var largura = Doses.Rem(1.2);
-        Vm.Colunas.LarguraColunaDe(largura);
-        Vm.Colunas.MargemDireitaDe(largura);
-        // This measures against the window content, not the header grid. The whole available width
-        // drives the column split.
-        Vm.Colunas.Resolver(TamanhoParaMedicao(Content as Control));
+        // Header and rows share the same nine columns.
+        if (sender is Grid grade)
+            grade.ColumnDefinitions = new ColumnDefinitions(Colunas);
     }
 
     #region Layout
@@ -254,11 +252,11 @@ public partial class ImportarOrcamentoWindow : Window
             MinimumPrefixLength = 2,
             ValueMemberBinding = new Binding("Nome"),
             FilterMode = AutoCompleteFilterMode.None,
-            ItemTemplate = ModeloPessoa()
+            ItemTemplate = ModeloPessoa
         };
         // The binding is two-way, so picking a suggestion writes the chosen person back to the
         // bound property, and clearing that property empties the field.
-        Ligar(CampoCliente, AutoCompleteBox.SelectedItemProperty, "ClienteSelecionado", BindingMode.TwoWay);
+        Ligar(CampoCliente, AutoCompleteBox.SelectedItemProperty, "Cliente", BindingMode.TwoWay);
 
         // The button sits in the same Panel as the field, aligned left with a 6-pixel margin. The
         // field's 36-pixel left padding keeps the typed text clear of it.
@@ -291,7 +289,7 @@ public partial class ImportarOrcamentoWindow : Window
         BotaoCadastrarCliente.Click += AoCadastrarCliente;
 
         // The client block is disabled whenever PodeFiltrar is false. The vendedor block has no
-        // such binding and follows only the panel-wide Carregando switch.
+        // such binding and follows only the panel-wide Ocupado switch.
         var cliente = Ligar(new StackPanel
         {
             Spacing = 5,
@@ -312,10 +310,10 @@ public partial class ImportarOrcamentoWindow : Window
             MinimumPrefixLength = 0,
             FilterMode = AutoCompleteFilterMode.Contains,
             PlaceholderText = "Todos os vendedores",
-            ItemTemplate = ModeloVendedor()
+            ItemTemplate = ModeloVendedor
         };
         Ligar(CampoVendedor, AutoCompleteBox.ItemsSourceProperty, "Vendedores");
-        Ligar(CampoVendedor, AutoCompleteBox.SelectedItemProperty, "VendedorSelecionado", BindingMode.TwoWay);
+        Ligar(CampoVendedor, AutoCompleteBox.SelectedItemProperty, "Vendedor", BindingMode.TwoWay);
 
         var listarVendedores = new Button
         {
@@ -351,7 +349,7 @@ public partial class ImportarOrcamentoWindow : Window
             Children =
             {
                 Rotulo("PERÍODO · DE"),
-                CampoData("CampoDataInicial", "DataInicial", "BotaoCalendarioInicial", "Escolher a data inicial",
+                CampoData("CampoDataInicial", "Inicio", "BotaoCalendarioInicial", "Escolher a data inicial",
                     "CalendarioInicial", out CampoDataInicial, out BotaoCalendarioInicial, out CalendarioInicial)
             }
         }, IsEnabledProperty, "PodeFiltrar");
@@ -363,7 +361,7 @@ public partial class ImportarOrcamentoWindow : Window
             Children =
             {
                 Rotulo("ATÉ"),
-                CampoData("CampoDataFinal", "DataFinal", "BotaoCalendarioFinal", "Escolher a data final",
+                CampoData("CampoDataFinal", "Fim", "BotaoCalendarioFinal", "Escolher a data final",
                     "CalendarioFinal", out CampoDataFinal, out BotaoCalendarioFinal, out CalendarioFinal)
             }
         }, IsEnabledProperty, "PodeFiltrar");
@@ -416,9 +414,9 @@ public partial class ImportarOrcamentoWindow : Window
                 }
             }
         };
-        // The whole filter panel is disabled while Carregando is true. This adds to the
+        // The whole filter panel is disabled while Ocupado is true. This adds to the
         // PodeFiltrar bindings on the inner blocks.
-        return Ligar(painel, IsEnabledProperty, "!Carregando");
+        return Ligar(painel, IsEnabledProperty, "!Ocupado");
     }
 
     private static Grid CampoData(string nomeCampo, string caminho, string nomeBotao, string dica, string nomeCalendario,
@@ -477,9 +475,9 @@ public partial class ImportarOrcamentoWindow : Window
             VerticalAlignment = VerticalAlignment.Center,
             [ToolTip.TipProperty] = "Marcar / desmarcar todos os orçamentos da grade"
         };
-        Ligar(MarcarTudo, CheckBox.IsCheckedProperty, "MarcarTodos", BindingMode.TwoWay);
+        Ligar(MarcarTudo, CheckBox.IsCheckedProperty, "MarcacaoGeral", BindingMode.TwoWay);
         // The box is disabled while the grid has no quotes, so it cannot toggle an empty list.
-        Ligar(MarcarTudo, IsEnabledProperty, "TemOrcamentos");
+        Ligar(MarcarTudo, IsEnabledProperty, "TemLinhas");
 
         // The nine column definitions map to indices 0 to 8: index 0 holds the check box, and 1 to
         // 8 hold the sort buttons below. The item template's columns need to match this layout, or
@@ -487,7 +485,7 @@ public partial class ImportarOrcamentoWindow : Window
         var colunas = new Grid
         {
             Classes = { "colunas" },
-            ColumnDefinitions = new ColumnDefinitions("34,125,80,135,*,110,*,*,95"),
+            ColumnDefinitions = new ColumnDefinitions(Colunas),
             ColumnSpacing = 12,
             Margin = new Thickness(14, 0, 32, 0),
             Children =
@@ -526,8 +524,8 @@ public partial class ImportarOrcamentoWindow : Window
             ItemTemplate = ModeloOrcamento()
         };
         Ligar(ListaOrcamentos, ItemsControl.ItemsSourceProperty, "Orcamentos");
-        Ligar(ListaOrcamentos, ListBox.SelectedItemProperty, "OrcamentoSelecionado", BindingMode.TwoWay);
-        Ligar(ListaOrcamentos, IsEnabledProperty, "!Carregando");
+        Ligar(ListaOrcamentos, ListBox.SelectedItemProperty, "Atual", BindingMode.TwoWay);
+        Ligar(ListaOrcamentos, IsEnabledProperty, "!Ocupado");
 
         // The empty and loading panels share the grid cell with the list and overlay it. Only
         // their visibility bindings decide which one shows.
@@ -569,7 +567,7 @@ public partial class ImportarOrcamentoWindow : Window
                     HorizontalAlignment = HorizontalAlignment.Center
                 }, TextBlock.ForegroundProperty, "PdvRotulo")
             }
-        }, IsVisibleProperty, "GradeVazia");
+        }, IsVisibleProperty, "SemResultados");
 
         var carregando = Ligar(new StackPanel
         {
@@ -595,7 +593,7 @@ public partial class ImportarOrcamentoWindow : Window
                     FontSize = 12
                 }, TextBlock.ForegroundProperty, "PdvRotulo")
             }
-        }, IsVisibleProperty, "Carregando");
+        }, IsVisibleProperty, "Ocupado");
 
         // The rows are the section title, the 36-pixel header strip, and the remaining space for
         // the list.
@@ -630,11 +628,11 @@ public partial class ImportarOrcamentoWindow : Window
         voltar.Click += AoVoltar;
 
         var status = new TextBlock { FontSize = 11.5, VerticalAlignment = VerticalAlignment.Center };
-        Ligar(status, TextBlock.TextProperty, "Status");
+        Ligar(status, TextBlock.TextProperty, "Situacao");
         Recurso(status, TextBlock.ForegroundProperty, "PdvRotulo");
 
         var resumo = new TextBlock { FontSize = 11.5, FontWeight = FontWeight.SemiBold };
-        Ligar(resumo, TextBlock.TextProperty, "ResumoMarcados");
+        Ligar(resumo, TextBlock.TextProperty, "SelecaoTexto");
         Recurso(resumo, TextBlock.ForegroundProperty, "MarcaSecundaria");
 
         var selo = new Border
@@ -646,7 +644,7 @@ public partial class ImportarOrcamentoWindow : Window
         };
         Recurso(selo, Border.BackgroundProperty, "MarcaSuave");
         // The tick summary and the total are hidden while the grid has no quotes.
-        Ligar(selo, IsVisibleProperty, "TemOrcamentos");
+        Ligar(selo, IsVisibleProperty, "TemLinhas");
 
         var total = new TextBlock
         {
@@ -654,9 +652,9 @@ public partial class ImportarOrcamentoWindow : Window
             FontWeight = FontWeight.Bold,
             VerticalAlignment = VerticalAlignment.Center
         };
-        Ligar(total, TextBlock.TextProperty, "TotalMarcados");
+        Ligar(total, TextBlock.TextProperty, "TotalSelecionadoTexto");
         Recurso(total, TextBlock.ForegroundProperty, "PdvTotalNumero");
-        Ligar(total, IsVisibleProperty, "TemOrcamentos");
+        Ligar(total, IsVisibleProperty, "TemLinhas");
 
         // Confirm is blocked only during loading. Whether a confirmation is valid is left to
         // Confirmar.
@@ -667,7 +665,7 @@ public partial class ImportarOrcamentoWindow : Window
             Height = 48,
             MinWidth = 200,
             Content = ConteudoAcao("M5 12l5 5L20 7", "CONFIRMAR (F10)")
-        }, IsEnabledProperty, "!Carregando");
+        }, IsEnabledProperty, "!Ocupado");
         confirmar.Click += AoConfirmar;
 
         var rodape = new Border
@@ -793,7 +791,7 @@ public partial class ImportarOrcamentoWindow : Window
                 if (ListaOrcamentos.IsKeyboardFocusWithin && Vm.PodeConfirmar())
                     Confirmar();
                 else
-                    Buscar();
+                    _ = BuscarAsync();
                 evento.Handled = true;
                 break;
         }

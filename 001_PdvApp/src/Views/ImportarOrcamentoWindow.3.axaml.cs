@@ -4,7 +4,7 @@ using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Layout;
 using Avalonia.Media;
-using Pdv.App.Services;
+using Pdv.App.ViewModels;
 using Pdv.Dados.Repositorios;
 
 namespace Pdv.App.Views;
@@ -85,6 +85,49 @@ public partial class ImportarOrcamentoWindow : Window
         detalhe.Bind(TextBlock.ForegroundProperty, detalhe.GetResourceObservable("PdvRotulo"));
         return detalhe;
     }
+
+    /// <summary>As nove colunas da grade: marca, data, cupom, CPF/CNPJ, cliente, total, observações e validade.</summary>
+    private const string Colunas = "34,125,80,135,*,110,*,*,95";
+
+    private static Avalonia.Styling.IStyle EstilosCompartilhados() =>
+        new Avalonia.Markup.Xaml.Styling.StyleInclude(new System.Uri("avares://Pdv.App/Views/ImportarOrcamentoWindow.axaml"))
+        {
+            Source = new System.Uri("avares://Pdv.App/Estilos/EstilosFormulario.axaml")
+        };
+
+    /// <summary>Uma linha da grade: a marcação e os dados do orçamento nas colunas do cabeçalho.</summary>
+    private static FuncDataTemplate<LinhaOrcamentoImportar> ModeloOrcamento() => new((_, _) =>
+    {
+        var grade = new Grid { ColumnDefinitions = new ColumnDefinitions(Colunas), ColumnSpacing = 12 };
+        grade.Children.Add(new CheckBox
+        {
+            Focusable = false,
+            MinWidth = 0,
+            Padding = new Thickness(0),
+            VerticalAlignment = VerticalAlignment.Center,
+            [!CheckBox.IsCheckedProperty] = new Binding("Selecionado") { Mode = BindingMode.TwoWay }
+        });
+        string[] caminhos = ["DataOrcamento", "NumOrcamento", "CpfCliente", "NomeCliente", "ValTotal", "Observacao",
+            "ObservacaoInterna", "ValidadeProposta"];
+        string?[] formatos = ["{0:dd/MM/yyyy HH:mm}", null, null, null, "R$ {0:N2}", null, null, "{0:dd/MM/yyyy}"];
+        for (var i = 0; i < caminhos.Length; i++)
+        {
+            var texto = new TextBlock
+            {
+                FontSize = 11.5,
+                VerticalAlignment = VerticalAlignment.Center,
+                TextTrimming = TextTrimming.CharacterEllipsis,
+                [!TextBlock.TextProperty] = new Binding("Orcamento." + caminhos[i]) { StringFormat = formatos[i] }
+            };
+            if (caminhos[i] == "ValTotal")
+                texto.Classes.Add("numero");
+            Grid.SetColumn(texto, i + 1);
+            grade.Children.Add(texto);
+        }
+        var linha = new Border { Child = grade };
+        linha.Classes.Add("linha");
+        return linha;
+    });
 
     private static Control CriarItemVendedor()
     {

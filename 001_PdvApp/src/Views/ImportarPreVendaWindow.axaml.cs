@@ -322,7 +322,7 @@ public partial class ImportarPreVendaWindow : Window
             // window that is gone.
             if (!IsVisible)
                 return;
-            await AvisoWindow.MostrarAsync(this, erro, "ATENÇÃO", rodape: true);
+            await AvisoWindow.MostrarAsync(this, erro, "ATENÇÃO", true);
             // O foco volta ao campo que causou o erro ou ao que estava em uso antes da busca.
             if (IsVisible)
                 FocarDepoisDoErro(problema ?? origem);
@@ -330,7 +330,7 @@ public partial class ImportarPreVendaWindow : Window
         else if (vazio && IsVisible)
         {
             await AvisoWindow.MostrarAsync(this,
-                "Nenhum registro encontrado, conforme criterios de pesquisa", "ATENÇÃO", rodape: true);
+                "Nenhum registro encontrado, conforme criterios de pesquisa", "ATENÇÃO", true);
             // An empty result clears every criterion and returns to the customer field for a new
             // search.
             Limpar();

@@ -62,7 +62,6 @@ public partial class OrcamentoWindow : Window
                     // The flag stays set only until the dispatcher drains to Background priority.
                     // This suppresses the cleanup for the Up press that is already in flight.
                     await Dispatcher.UIThread.InvokeAsync(() => agendada = false, DispatcherPriority.Background);
-                    Vm?.RecolherByPass();
                     return;
                 }
                 if (e.Key != Key.Back || !campo.IsDropDownOpen) return;
@@ -74,6 +73,9 @@ public partial class OrcamentoWindow : Window
             agendada = false;
         }, RoutingStrategies.Bubble, handledEventsToo: true);
     }
+
+    /// <summary>A escolha do combo não foi aceita: mostra o erro que a aceitação deixou na VM.</summary>
+    private async void MostrarErroFiltro() => await MostrarErroAsync();
 
     private static void FocarSelecionando(Control campo)
     {
@@ -102,17 +104,8 @@ public partial class OrcamentoWindow : Window
         CalendarioOrcamento.LigarMascara(CampoValidade, () => Vm?.PodeEditar == true);
     }
 
-    private Task ConfirmarOrcamentoAsync(bool whatsApp)
-    {
-        return ComCelulaAplicadaAsync(async () =>
-        {
-            if (Vm?.PodeEditar != true) return;
-            var resultado = await Vm.ConfirmarAsync(whatsApp);
-            if (resultado.Ok) Dispatcher.UIThread.Post(FecharDepois);
-            else
-            { InformarErro(resultado.Erro); await MostrarErroAsync(); FocarPeloErro(); }
-        });
-    }
+    private Task ConfirmarOrcamentoAsync(bool whatsApp) =>
+        ComCelulaAplicadaAsync(() => ConfirmarAsync(whatsApp));
 
     private void FocarPeloErro()
     {

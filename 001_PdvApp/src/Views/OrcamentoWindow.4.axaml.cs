@@ -80,7 +80,7 @@ public partial class OrcamentoWindow : Window
         };
     }
 
-    private async Task ConfirmarAsync(bool whatsApp)
+    public async Task ConfirmarAsync(bool whatsApp)
     {
         await Executar(() => Confirmar?.Invoke(whatsApp) ?? Task.CompletedTask);
         // Runs after every confirmation, whatever the result, so focus lands on the field tied to
@@ -90,8 +90,12 @@ public partial class OrcamentoWindow : Window
 
     private async void AoClicarAcao(object? sender, RoutedEventArgs e)
     {
-        await ComCelulaAplicadaAsync(ExecutarAcaoAsync);
+        await ComCelulaAplicadaAsync(() => ExecutarAcaoAsync(sender));
     }
+
+    /// <summary>A ação do botão do topo clicado: importar ou sincronizar.</summary>
+    private Task ExecutarAcaoAsync(object? botao) =>
+        Executar(botao == BotaoImportar ? Importar : botao == BotaoSincronizar ? Sincronizar : null);
 
     /// <summary>
     /// Remove o item da linha do botão e devolve o foco ao campo do produto.

@@ -23,6 +23,7 @@ namespace Pdv.App.Views
         /// </summary>
         private bool _permitirFechar;
         private bool _processandoCodigo;
+        private bool _codigoNaFila;
         // Marca uma mensagem da VM que ainda não foi mostrada.
         private bool _erroNovo;
         /// <summary>
@@ -184,15 +185,18 @@ namespace Pdv.App.Views
         private async Task ProcessarCodigoAsync(bool incluir)
         {
             // Enter repetido ou o F9 em cima de um Enter lento não pode
-            // mandar dois códigos ao mesmo tempo.
-            if (_processandoCodigo) return;
+            // mandar dois códigos ao mesmo tempo: o Enter que chega no meio fica na fila.
+            if (_processandoCodigo) { _codigoNaFila |= incluir; return; }
+            if (string.IsNullOrWhiteSpace(CampoCodigo.Text)) return;
             _processandoCodigo = true;
             try
             {
                 // Yields first so the pending key event finishes before the lookup starts; the
                 // flag set above already blocks a second Enter or F9 during that gap.
                 await Task.Yield();
-                if (await BuscarCodigo!(CampoCodigo.Text ?? "") && incluir) await IncluirEntradaAsync();
+                // Código que não acha produto: o erro aparece e o foco volta ao código.
+                if (!await BuscarCodigo!(CampoCodigo.Text ?? "")) { await MostrarErroAsync(); FocarCodigo(); }
+                else if (incluir) await IncluirEntradaAsync();
             }
             finally
             {
@@ -201,6 +205,14 @@ namespace Pdv.App.Views
                 // Concluir, so nothing is processed on a screen about to close.
                 if (IsVisible && !_permitirFechar) await ProcessarFila();
             }
+        }
+
+        /// <summary>O Enter que chegou durante a busca de um código roda agora, uma vez, com o código que estiver no campo.</summary>
+        private async Task ProcessarFila()
+        {
+            if (!_codigoNaFila) return;
+            _codigoNaFila = false;
+            if (!string.IsNullOrWhiteSpace(CampoCodigo.Text)) await ProcessarCodigoAsync(true);
         }
 
         // -- despacho: operações assíncronas e exceções -----------------
@@ -245,11 +257,9 @@ namespace Pdv.App.Views
         private async void AoTabela2(object? s, RoutedEventArgs e) => await AplicarTabelaAsync(Tabela2);
         private async void AoCadastrarCliente(object? s, RoutedEventArgs e) => await Executar(CadastrarCliente);
 
-        private async void AoConfirmar(object? s, RoutedEventArgs e) => await ConfirmarOrcamentoAsync();
+        private async void AoConfirmar(object? s, RoutedEventArgs e) => await ConfirmarOrcamentoAsync(false);
         private async void AoWhatsApp(object? s, RoutedEventArgs e) => await ConfirmarOrcamentoAsync(true);
         private async void AoFaturar(object? s, RoutedEventArgs e) => await FaturarAsync();
-
-        public Task ConfirmarAsync(bool whatsApp) => ConfirmarOrcamentoAsync(whatsApp);
 
         private Task FaturarAsync()
         {
@@ -468,7 +478,7 @@ namespace Pdv.App.Views
                 e.Handled = true;
                 // Enter reaches this only when editing is allowed and there are items, so Itens[0]
                 // is never read on an empty list.
-                FocarCelula(Vm.ItemSelecionado ?? Vm.Itens[0]);
+                FocarCelula(Vm.ItemSelecionado ?? Vm.Itens[0], false);
             };
         }
     }

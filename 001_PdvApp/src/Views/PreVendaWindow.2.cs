@@ -11,7 +11,6 @@ using Avalonia.Interactivity;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Pdv.App.ViewModels;
-using Pdv.Dados.Entidades;
 
 namespace Pdv.App.Views;
 

@@ -247,7 +247,11 @@ public partial class PreVendaWindow : Window
         await FaturarAsync();
     }
 
-    public Task ConfirmarAsync(bool whatsApp) => ConfirmarPreVendaAsync(whatsApp);
+    public async Task ConfirmarAsync(bool whatsApp)
+    {
+        await Executar(() => Confirmar(whatsApp));
+        FocarPeloErro();
+    }
 
     private Task FaturarAsync()
     {
@@ -554,5 +558,39 @@ public partial class PreVendaWindow : Window
                 return;
             Alcancar(e);
         }, RoutingStrategies.Bubble, handledEventsToo: true);
+    }
+
+    /// <summary>
+    /// Caixa vazia na escolha: num campo opcional a escolha é limpa e o foco segue; num
+    /// obrigatório o foco fica.
+    /// </summary>
+    private async Task Escolher(AutoCompleteBox campo, bool opcional, Func<object, Task<bool>> aceitar, Control proximo)
+    {
+        campo.IsDropDownOpen = false;
+        if (opcional && Vm?.PodeEditar == true && await aceitar(null!))
+            FocarSelecionando(proximo);
+    }
+
+    /// <summary>
+    /// Busca o código digitado ou lido (Enter, Tab com texto, saída do campo); com
+    /// <paramref name="incluir"/>, o produto achado já entra. Um Enter repetido durante a busca
+    /// não manda o código de novo.
+    /// </summary>
+    private async Task ProcessarCodigoAsync(bool incluir)
+    {
+        if (_processandoCodigo || BuscarCodigo == null || string.IsNullOrWhiteSpace(CampoCodigo.Text)) return;
+        _processandoCodigo = true;
+        try
+        {
+            // Deixa o evento de tecla terminar antes da busca começar.
+            await Task.Yield();
+            // Código que não acha produto: o erro aparece e o foco volta ao código.
+            if (!await BuscarCodigo(CampoCodigo.Text ?? "")) { await MostrarErroAsync(true); FocarCodigo(); }
+            else if (incluir) await IncluirEntradaAsync();
+        }
+        finally
+        {
+            _processandoCodigo = false;
+        }
     }
 }
