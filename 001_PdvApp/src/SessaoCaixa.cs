@@ -481,14 +481,14 @@ public sealed class SessaoCaixa
         var resultado = await NfeOrquestrador.RetomarAsync(
             _principal, _fabrica, _api, _usuario, NumCaixa,
             new ImpressaoDeCupom(_fabrica, _usuario, NumCaixa), jornal, Venda.ExigeCartaoFiscal);
-        if (resultado.Desfecho == OrquestracaoFiscalCaixa.Resultado.Concluiu)
+        if (resultado.Desfecho == DesfechoRetomadaNfe.Concluida)
         {
             await Venda.ConcluirVendaRetomadaAsync();
         }
         // TEF is checked again when the journal was resolved or the sale completed. Only a
         // resolved journal clears the warning.
         if (resultado.JornalResolvido || resultado.Desfecho ==
-            OrquestracaoFiscalCaixa.Resultado.Concluiu)
+            DesfechoRetomadaNfe.Concluida)
         {
             await ConferirTefNoBootAsync();
         }
@@ -499,7 +499,7 @@ public sealed class SessaoCaixa
     {
         var funcao = await FiscalCaixaWindow.PedirAsync(_principal,
             new FiscalCaixaRepositorio(_fabrica, _usuario.CodEmpresa, _usuario.CodLoja),
-            Venda.ExigeCartaoFiscal, FuncaoFiscal.NaoFiscal, 0m);
+            Venda.ExigeCartaoFiscal, FuncaoFiscal.CancelarCupom, 0m);
         // Giving up needs a fiscal function. Cancelling here keeps the warning.
         if (funcao is null) return false;  // o aviso segue no boot
 

@@ -2,9 +2,7 @@ using Avalonia.Media.Imaging;
 using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using Pdv.App.Servicos;
 using Pdv.Dados;
-using Pdv.Dados.Entidades;
 using Pdv.Fiscal;
 using Pdv.Nucleo;
 

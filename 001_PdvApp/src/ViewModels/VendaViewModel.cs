@@ -20,21 +20,21 @@ public partial class VendaViewModel : ViewModelBase
     /// </summary>
     private static readonly HashSet<AcaoPdv> Implementadas =
     [
-        AcaoPdv.DescontoItem,
-        AcaoPdv.DefinirQuantidadeOuFechar,
-        AcaoPdv.PreVenda,
-        AcaoPdv.CancelarItem,
+        AcaoPdv.ClienteFidelidade,
+        AcaoPdv.Finalizar,
+        AcaoPdv.FinalizarPreVenda,
+        AcaoPdv.LimpaCampos,
         AcaoPdv.Consignado,
         AcaoPdv.OrdemServico,
-        AcaoPdv.VendaEmEspera,
-        AcaoPdv.BuscarProduto,
-        AcaoPdv.TabelaProdutos,
-        AcaoPdv.Favoritos,
+        AcaoPdv.SalvarVendaEmEspera,
+        AcaoPdv.CampoAnterior,
+        AcaoPdv.ListarProdutos,
+        AcaoPdv.ListaProdutosFavoritos,
         AcaoPdv.Vendas,
-        AcaoPdv.CancelarVenda,
-        AcaoPdv.Orcamento,
-        AcaoPdv.FechamentoCaixa,
-        AcaoPdv.Kit,
+        AcaoPdv.CancelarCupom,
+        AcaoPdv.SalvarOrcamento,
+        AcaoPdv.FuncoesCaixa,
+        AcaoPdv.PreVenda,
         AcaoPdv.Troca,
     ];
 
@@ -433,7 +433,7 @@ public partial class VendaViewModel : ViewModelBase
     private static IReadOnlyList<BotaoComando> MontarBotoes(int ramoAtividade)
     {
         // This array sets the order of the buttons on the bar, not their key order. Keys for which
-        // the map returns SemAcao are dropped rather than shown as blank buttons.
+        // the map returns Nenhuma are dropped rather than shown as blank buttons.
         var atalhos = new[]
         {
             TeclaFisica.F4, TeclaFisica.F8, TeclaFisica.F9, TeclaFisica.F11, TeclaFisica.F10,
@@ -445,7 +445,7 @@ public partial class VendaViewModel : ViewModelBase
         foreach (var atalho in atalhos)
         {
             var acao = MapaAtalhos.Resolver(new TeclaPdv(atalho, false), estado);
-            if (acao != AcaoPdv.SemAcao)
+            if (acao != AcaoPdv.Nenhuma)
             {
                 resultado.Add(Criar(atalho.ToString(), acao));
             }
@@ -453,7 +453,7 @@ public partial class VendaViewModel : ViewModelBase
 
         // F2 is always added last and is never run through the map, so it appears for every
         // business line.
-        resultado.Add(Criar("F2", AcaoPdv.DefinirQuantidadeOuFechar));
+        resultado.Add(Criar("F2", AcaoPdv.Finalizar));
         return resultado;
     }
 
@@ -485,7 +485,7 @@ public partial class VendaViewModel : ViewModelBase
     {
         var estado = new EstadoTela(ContextoTela.Venda, RamoAtividade, TemItensNaVenda, BuscaProdutoAberta || CelulaDaGradeEmFoco);
         var acao = MapaAtalhos.Resolver(tecla, estado);
-        if (acao != AcaoPdv.SemAcao)
+        if (acao != AcaoPdv.Nenhuma)
         {
             RegistrarAcao(Rotulo(tecla), acao);
         }

@@ -324,7 +324,7 @@ public partial class MainWindow : Window
         }
     }
 
-    /// <summary>Mesma ação da tecla F9, via o botão do rodapé.</summary>
+    /// <summary>Mesma ação da tecla F11, via o botão do rodapé.</summary>
     private void AoAbrirFavoritos(object? remetente, RoutedEventArgs e)
     {
         if (DataContext is not VendaViewModel venda)
@@ -332,14 +332,14 @@ public partial class MainWindow : Window
             return;
         }
 
-        var acao = venda.Processar(new TeclaPdv(TeclaFisica.F9));
+        var acao = venda.Processar(new TeclaPdv(TeclaFisica.F11));
         if (acao != AcaoPdv.Nenhuma)
         {
             AplicarPendenteEDespachar(acao);
         }
     }
 
-    /// <summary>Mesma ação da tecla F8, via o botão do rodapé.</summary>
+    /// <summary>Mesma ação da tecla F12, via o botão do rodapé.</summary>
     private void AoAbrirTabelaProdutos(object? remetente, RoutedEventArgs e)
     {
         if (DataContext is not VendaViewModel venda)
@@ -347,7 +347,7 @@ public partial class MainWindow : Window
             return;
         }
 
-        var acao = venda.Processar(new TeclaPdv(TeclaFisica.F8));
+        var acao = venda.Processar(new TeclaPdv(TeclaFisica.F12));
         if (acao != AcaoPdv.Nenhuma)
         {
             AplicarPendenteEDespachar(acao);
@@ -361,8 +361,8 @@ public partial class MainWindow : Window
         {
             // Records the action as if Ctrl+F had been pressed, so the footer button and the
             // shortcut leave the same trace.
-            vm.RegistrarAcao("Ctrl+F", AcaoPdv.AbrirCliente);
-            AplicarPendenteEDespachar(AcaoPdv.AbrirCliente);
+            vm.RegistrarAcao("Ctrl+F", AcaoPdv.ClienteFidelidade);
+            AplicarPendenteEDespachar(AcaoPdv.ClienteFidelidade);
         }
     }
 
@@ -555,7 +555,7 @@ public partial class MainWindow : Window
             && (texto.Length <= 1 || CampoCodigo.SelectedText == texto))
         {
             e.Handled = true;
-            Despachar(AcaoPdv.LimparEntrada);
+            Despachar(AcaoPdv.LimpaCampos);
         }
     }
 
@@ -586,7 +586,7 @@ public partial class MainWindow : Window
             && string.IsNullOrEmpty(CampoDescricao.Text)
             && Venda is null or { InteracaoVendaBloqueada: false })
         {
-            Despachar(AcaoPdv.LimparEntrada);
+            Despachar(AcaoPdv.LimpaCampos);
             // O foco volta à caixa: o operador segue digitando nela.
             CampoDescricao.Focus();
         }

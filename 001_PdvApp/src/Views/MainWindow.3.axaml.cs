@@ -3,7 +3,6 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Media.Imaging;
-using Pdv.App.Derivados;
 using Pdv.App.Marca;
 using Pdv.App.Teclado;
 using Pdv.App.ViewModels;

@@ -7,7 +7,6 @@ using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
-using Pdv.App.Services;
 using Pdv.App.ViewModels;
 using Pdv.Nucleo.Atalhos;
 

@@ -541,11 +541,11 @@ public partial class MainWindow : Window
     {
         if (DataContext is VendaViewModel vm)
         {
-            vm.RegistrarAcao("F6", AcaoPdv.SalvarEmEspera);
+            vm.RegistrarAcao("F6", AcaoPdv.SalvarVendaEmEspera);
         }
         // F6 is logged as if pressed, and the same path as the key is followed, including applying
         // a pending cell.
-        AplicarPendenteEDespachar(AcaoPdv.SalvarEmEspera);
+        AplicarPendenteEDespachar(AcaoPdv.SalvarVendaEmEspera);
     }
 
     private async void AoExcluirItem(object? remetente, RoutedEventArgs e)

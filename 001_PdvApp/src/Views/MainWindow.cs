@@ -203,7 +203,7 @@ public partial class MainWindow : Window
                 || (digitado.Length > 1 && CampoCodigo.SelectedText != digitado))
                 return;
             e.Handled = true;
-            Despachar(AcaoPdv.Codigo);
+            Despachar(AcaoPdv.LimpaCampos);
         }, RoutingStrategies.Tunnel, handledEventsToo: false);
 
         // Sair do campo com um código digitado carrega o produto; não achou,
@@ -272,7 +272,7 @@ public partial class MainWindow : Window
             // focus is kept in the description.
             if (e.Key != Key.Back || !string.IsNullOrEmpty(CampoDescricao.Text)
                 || Venda?.InteracaoVendaBloqueada == true) return;
-            Despachar(AcaoPdv.Codigo);
+            Despachar(AcaoPdv.LimpaCampos);
             CampoDescricao.Focus();
         }, RoutingStrategies.Bubble, handledEventsToo: true);
 

@@ -5,11 +5,7 @@ using Avalonia.Interactivity;
 using Avalonia.Media;
 using Avalonia.Styling;
 using Avalonia.Threading;
-using Pdv.App.Services;
 using Pdv.App.ViewModels;
-using Pdv.Dados.Entidades;
-using Pdv.Dados.Servicos;
-using Pdv.Nucleo.Servicos;
 using System;
 
 namespace Pdv.App.Views;
