@@ -446,7 +446,7 @@ public sealed class ConsignadoOrquestrador
                     await _repo.EspelharAsync(capa, ct);
                 escolha.Aviso = "";
             }
-            catch (Exception ex) when (ex is not OperationCanceledException and not OutOfMemoryException) { }
+            catch (Exception ex) when (ex is not OutOfMemoryException && !ct.IsCancellationRequested) { }
         }
         return await _repo.ListarLocaisAsync(filtro, ct);
     }
