@@ -122,13 +122,16 @@ namespace Pdv.App
             }
         }
 
-        private static Window MontarJanelaInicial(IClassicDesktopStyleApplicationLifetime desktop)
+        /// <summary>A primeira janela: o erro de configuração ou de banco, ou o login. A configuração é
+        /// procurada a partir de <paramref name="pastaDaConfiguracao"/> (a pasta do programa quando nula).</summary>
+        internal static Window MontarJanelaInicial(IClassicDesktopStyleApplicationLifetime desktop,
+            string? pastaDaConfiguracao = null)
         {
             // Banco primeiro: sem banco preparado, não há login.
             ConfiguracaoPdv config;
             try
             {
-                config = ConfiguracaoPdv.CarregarProcurandoAcima();
+                config = ConfiguracaoPdv.CarregarProcurandoAcima(pastaDaConfiguracao);
             }
             catch (Exception ex) when (ex is ConfiguracaoAusenteException or ConfiguracaoInvalidaException)
             {
