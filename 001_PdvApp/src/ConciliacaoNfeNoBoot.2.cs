@@ -159,7 +159,7 @@ internal sealed class ConciliacaoNfeNoBoot(DependenciasConciliacaoNfe dependenci
                     // A SEFAZ answer that requires a new reservation sends the sale to the
                     // operator even though every reservation is abandoned. Without this check, the
                     // journal would be deleted as abandoned and the sale lost from the retry flow.
-                    if (daSefaz != null && daSefaz.PrecisaNovaReserva)
+                    if (daSefaz is { Desfecho: DesfechoNfe.NumeroJaUsado or DesfechoNfe.NumeroInutilizado })
                         return DesfechoDoJornal.ParaRetomar(DadosDaRetomada(jornal, pendente, daSefaz));
                     return Concluir(jornal, TextoSoAbandonadas(jornal.CriadoEm), numero);
                 case SituacaoNfeNoBoot.SemReserva:
@@ -205,14 +205,14 @@ internal sealed class ConciliacaoNfeNoBoot(DependenciasConciliacaoNfe dependenci
         {
             var t = tentativas[i];
             var resultado = t.Resultado;
-            if (resultado?.Desfecho != DesfechoNfe.Duplicidade || string.IsNullOrWhiteSpace(resultado.NfeProc)) continue;
+            if (resultado?.Desfecho != DesfechoNfe.Indeterminada || string.IsNullOrWhiteSpace(resultado.NfeProc)) continue;
             var oficial = conferirNfeProc(t.Tentativa, resultado.NfeProc);
             if (oficial == DesfechoNfe.Autorizada) return (SituacaoNfeNoBoot.AutorizadaSoNoJournal, t);
             if (oficial == DesfechoNfe.Denegada) return (SituacaoNfeNoBoot.DenegadaSoNoJournal, t);
         }
         // 4. Tentativa sem desfecho: conciliar com a SEFAZ.
         var ultima = tentativas.LastOrDefault(t =>
-            t.Tentativa.Estado is EstadoTentativaNfe.DadosMontados or EstadoTentativaNfe.Assinada);
+            t.Tentativa.Estado is EstadoTentativaNfe.Enviando or EstadoTentativaNfe.Indeterminada);
         if (ultima != null) return (SituacaoNfeNoBoot.Conciliar, ultima);
         // 5./6. Reserva ativa a retomar; sem tentativa nem reserva; ou abandonada.
         if (jornal.ReservaAtiva != null)
@@ -310,7 +310,7 @@ internal sealed class ConciliacaoNfeNoBoot(DependenciasConciliacaoNfe dependenci
         await jornal.RegistrarResultadoNfeAsync(resultado with
         {
             Desfecho = desfecho, Tentativa = t with { Estado = estado }, Protocolo = protocolo,
-            CaminhoNfeProc = caminho, Mensagem = Resumo(resultado),
+            Caminho = caminho, Mensagem = Resumo(resultado),
         }, ct).ConfigureAwait(false);
     }
 
@@ -339,7 +339,7 @@ internal sealed class ConciliacaoNfeNoBoot(DependenciasConciliacaoNfe dependenci
             throw new InvalidOperationException(
                 "A NF-e desta venda já foi autorizada: reinicie o PDV para recuperá-la.");
         // Tentativa ainda sem desfecho precisa ser conferida antes de desistir.
-        if (jornal.TentativasNfe.Any(t => t.Estado is EstadoTentativaNfe.DadosMontados or EstadoTentativaNfe.Assinada))
+        if (jornal.TentativasNfe.Any(t => t.Estado is EstadoTentativaNfe.Enviando or EstadoTentativaNfe.Indeterminada))
             throw new InvalidOperationException(
                 "A NF-e desta venda ainda precisa ser conferida com a SEFAZ: conecte a internet e reinicie o PDV.");
         var reserva = jornal.ReservaAtiva;
@@ -561,8 +561,8 @@ internal sealed class ConciliacaoNfeNoBoot(DependenciasConciliacaoNfe dependenci
         var resumo = Resumo(resultado).TrimEnd('.');
         return (resultado.Desfecho) switch
         {
-            DesfechoNfe.Inconclusiva => "a SEFAZ não respondeu à transmissão",
-            DesfechoNfe.Rejeitada or DesfechoNfe.Inutilizada =>
+            DesfechoNfe.Indeterminada => "a SEFAZ não respondeu à transmissão",
+            DesfechoNfe.NumeroJaUsado or DesfechoNfe.NumeroInutilizado =>
                 $"a SEFAZ recusou o número {resultado.Tentativa.NumNF.ToString(Inv)} ({resumo})",
             _ => "a SEFAZ recusou a NF-e (" + resumo + ")",
         };

@@ -269,7 +269,7 @@ internal sealed class FluxoEmissaoNfe
     }
 
     /// <summary>A rodada de transmissão: reserva (quando preciso), grava e transmite, conciliando até um
-    /// desfecho. Rejeitada ou recusada: nova reserva e novo número (até três seguidos); qualquer outro
+    /// desfecho. Número já usado ou inutilizado: nova reserva e novo número (até três seguidos); qualquer outro
     /// desfecho volta para a tela.</summary>
     private async Task<EmissaoTelaNfe> TransmitirAsync(
         JornalVendaFiscal jornal, NfeRascunho rascunho, CertificadoErpNfe certificado,
@@ -278,8 +278,8 @@ internal sealed class FluxoEmissaoNfe
         var recusados = new List<string>();
         var ajustado = false;
         NfeResultado resultado;
-        // Each pass either reuses the pending reservation or reserves a new number; only Rejeitada
-        // and Recusada loop back, and every other outcome returns.
+        // Each pass either reuses the pending reservation or reserves a new number; only NumeroJaUsado
+        // and NumeroInutilizado loop back, and every other outcome returns.
         while (true)
         {
             NumeracaoNfe numeracao;
@@ -413,14 +413,14 @@ internal sealed class FluxoEmissaoNfe
                     return await ConcluirAutorizadaAsync(jornal, resultado, ajustado, progresso, ct);
                 case DesfechoNfe.Denegada:
                     return await ConcluirDenegadaAsync(jornal, resultado, ct);
-                case DesfechoNfe.AutorizadaSemXml:
+                case DesfechoNfe.Indeterminada:
                     return Fechar(ResultadoTelaNfe.Indeterminada(
                         string.IsNullOrWhiteSpace(resultado.NfeProc)
                             ? TextoIndeterminada(resultado.Mensagem)
                             : TextoAutorizadaSemXml(resultado.Tentativa.NumNF),
                         resultado));
-                case DesfechoNfe.Rejeitada:
-                case DesfechoNfe.Recusada:
+                case DesfechoNfe.NumeroJaUsado:
+                case DesfechoNfe.NumeroInutilizado:
                     // The count is of rejected numbers in this call only; it starts empty on every
                     // EmitirAsync.
                     recusados.Add("nº " + resultado.Tentativa.NumNF.ToString(Inv) + ": " + Resumo(resultado));
@@ -435,7 +435,7 @@ internal sealed class FluxoEmissaoNfe
                     return EmissaoTelaNfe.Rejeitada(
                         string.IsNullOrWhiteSpace(resultado.Mensagem) ? Resumo(resultado) : resultado.Mensagem,
                         ReservaAtual ?? numeracao, ajustado,
-                        resultado.Desfecho == DesfechoNfe.DuplicidadeComprobando && resultado.CStat > 0);
+                        resultado.Desfecho == DesfechoNfe.Rejeitada && resultado.CStat > 0);
             }
         }
     }
@@ -522,10 +522,10 @@ internal sealed class FluxoEmissaoNfe
             return Fechamento;
         }
 
-        // AEnviar and Transmitindo mean SEFAZ may still have received the note; voiding that
+        // Enviando means SEFAZ may still have received the note; voiding that
         // number could contradict an authorization.
         if (jornal.TentativasNfe.Any(t =>
-                t.Estado is EstadoTentativaNfe.AEnviar or EstadoTentativaNfe.Transmitindo))
+                t.Estado is EstadoTentativaNfe.Enviando))
         {
             Fechamento = ResultadoTelaNfe.Indeterminada(TextoIndeterminada(
                 "a última transmissão desta NF-e ficou sem desfecho conhecido; a desistência não foi registrada."));
@@ -566,10 +566,10 @@ internal sealed class FluxoEmissaoNfe
     {
         var jornal = _jornal;
         if (jornal is null || Encerrado) return null;
-        // EncerrarAoVoltar also counts EnviadaAguardandoResultado as unresolved, unlike
+        // EncerrarAoVoltar also counts Indeterminada as unresolved, unlike
         // DesistirAsync and ImpedimentoDoJornal.
-        var temTentativaSemDesfecho = jornal.TentativasNfe.Any(t => t.Estado is EstadoTentativaNfe.AEnviar
-            or EstadoTentativaNfe.EnviadaAguardandoResultado or EstadoTentativaNfe.Transmitindo);
+        var temTentativaSemDesfecho = jornal.TentativasNfe.Any(t => t.Estado is EstadoTentativaNfe.Enviando
+            or EstadoTentativaNfe.Indeterminada);
         var reserva = ReservaAtual;
         // A pending reservation is reported before an unresolved attempt, so the operator sees the
         // number itself.
@@ -794,7 +794,7 @@ internal sealed class FluxoEmissaoNfe
         if (_jornal is null) return null;
         if (ResultadoFiscalPreservado) return TextoJaAutorizada;
         var aguardandoDecisao = _jornal.TentativasNfe.Any(t =>
-            t.Estado is EstadoTentativaNfe.AEnviar or EstadoTentativaNfe.Transmitindo);
+            t.Estado is EstadoTentativaNfe.Enviando);
         return aguardandoDecisao
             ? TextoIndeterminada("a última transmissão desta NF-e ficou sem desfecho conhecido.")
             : null;

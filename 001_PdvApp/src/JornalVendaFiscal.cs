@@ -341,7 +341,7 @@ internal sealed class JornalVendaFiscal
             autorizada.RegistroSemProtocolo?.Capa?.CodNaturezaOperacao ?? estado.Escolhas.CodNatureza,
             tentativa.TpAmb,
             estado.NumCupom,
-            ItensFiscais: [.. autorizada.ItensFiscais ?? []]);
+            Itens: [.. autorizada.ItensFiscais ?? []]);
     }
 
     /// <summary>
@@ -645,11 +645,11 @@ internal sealed class JornalVendaFiscal
         var ultima = reservas[^1];
         if (ultima is null || ultima.Descarte is not null) return null;
         // A reservation stops being live once an attempt with the same number and series reaches
-        // Autorizada, Rejeitada, Denegada or Liberada. Any other state keeps the reservation live.
+        // Autorizada, Denegada or Abandonada (the number was used or voided). Any other state keeps the reservation live.
         var consumida = TentativasDe(estado).Any(t =>
             t.Tentativa.NumNF == ultima.NumNF && t.Tentativa.Serie == ultima.Serie &&
-            t.Tentativa.Estado is EstadoTentativaNfe.Autorizada or EstadoTentativaNfe.Rejeitada or
-            EstadoTentativaNfe.Denegada or EstadoTentativaNfe.Liberada);
+            t.Tentativa.Estado is EstadoTentativaNfe.Autorizada or
+            EstadoTentativaNfe.Denegada or EstadoTentativaNfe.Abandonada);
         return consumida ? null : ultima;
     }
 

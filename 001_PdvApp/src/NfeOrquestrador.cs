@@ -251,7 +251,7 @@ internal static class NfeOrquestrador
                     if (fluxo.Encerrado)
                         return Retomada(DesfechoRetomadaNfe.Desistiu, resultado.Mensagem, jornal);
                     return Retomada(DesfechoRetomadaNfe.Pendente,
-                        fluxo.EncerrarAoVoltar(veracidadeConcluida: false)
+                        fluxo.EncerrarAoVoltar(concluirSemPendencia: false)
                             ?? "A NF-e desta venda não foi concluída. A venda continua bloqueada até reiniciar o PDV.",
                         jornal);
                 default:
@@ -303,7 +303,7 @@ internal static class NfeOrquestrador
             return "A NF-e desta venda já foi autorizada: reinicie o PDV para a venda ser recuperada.";
         // These attempts stopped before or during sending, so their state at SEFAZ is unknown.
         // Resuming now could issue a second invoice for the same sale.
-        if (jornal.TentativasNfe.Any(t => t.Estado is EstadoTentativaNfe.Montando or EstadoTentativaNfe.IndisponivelAntesEnvio))
+        if (jornal.TentativasNfe.Any(t => t.Estado is EstadoTentativaNfe.Enviando or EstadoTentativaNfe.Indeterminada))
             return "A NF-e desta venda ainda precisa ser conferida com a SEFAZ: conecte a internet e reinicie o PDV.";
         return null;
     }
@@ -466,7 +466,7 @@ internal static class NfeOrquestrador
             (_, ct) => TransportadorasAsync(fabrica, servico, ct),
             sessao.IdCliente > 0 ? () => EditarCadastroAsync(janela, clientes, fabrica, api, usuario, numCaixa, sessao.IdCliente) : null,
             desistir,
-            permiteTrocarCliente: permiteTrocarCliente
+            buscarClientes: permiteTrocarCliente
                 ? (texto, ct) => BuscarClientesAsync(buscaDeClientes, texto, ct)
                 : null,
             buscarCep: (cep, ct) => BuscarCepAsync(clientes, cep, ct));
@@ -497,7 +497,7 @@ internal static class NfeOrquestrador
         // Indeterminada. Resumption passes false, so the journal stays pending and is not closed
         // as undetermined.
         if (voltouPendenteViraIndeterminada && resultado.Desfecho is DesfechoTelaNfe.Voltou or DesfechoTelaNfe.TrocouCliente)
-            if (fluxo.EncerrarAoVoltar(veracidadeConcluida: true) is { } texto)
+            if (fluxo.EncerrarAoVoltar(concluirSemPendencia: true) is { } texto)
                 resultado = ResultadoTelaNfe.Indeterminada(texto, null);
         return resultado;
     }
@@ -941,7 +941,7 @@ internal static class NfeOrquestrador
             ProximoCupom = vendas.ProximoCupomAsync,
             ReservarCupom = vendas.ReservarNumeroCupomAsync,
             CriarJornal = (venda, numCupom, escolhas, ct) => JornalVendaFiscal.CriarNfeAsync(usuario.CodEmpresa,
-                usuario.CodLoja, numCaixa, codUsuarioDaVenda, venda, numCupom, escolhas, cancellationToken: ct),
+                usuario.CodLoja, numCaixa, codUsuarioDaVenda, venda, numCupom, escolhas, ct: ct),
             Pastas = PastasNfe.Padrao,
             Gravar = gravar,
             Auditar = (tipo, obs, valor, numCupom, ct) => vendas.RegistrarAuditoriaAsync(tipo, obs, valor, numCupom,

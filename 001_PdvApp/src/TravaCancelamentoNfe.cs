@@ -54,7 +54,7 @@ internal sealed class TravaCancelamentoNfe
 
         // Na fila local: ainda não foi registrada no ERP.
         PendenciaOutboxNfe? pendencia = (await _pendencias(ct))
-            .Where(p => !p.AInutilizar && p.Nivel is not NivelRegistroNfe.NaoAutorizada && p.Serie == serieNfe && p.NumNF == numNfe)
+            .Where(p => !p.AInutilizar && p.Nivel is not NivelRegistroNfe.Denegada && p.Serie == serieNfe && p.NumNF == numNfe)
             .OrderByDescending(p => p.Idade)
             .FirstOrDefault();
         if (pendencia is not null)

@@ -1161,6 +1161,31 @@ public sealed partial class NfeViewModel : ViewModelBase
         }
     }
 
+    /// <summary>Os totais, o troco e as duplicatas do rascunho calculado.</summary>
+    private void AtualizarTotais(NfeRascunho rascunho)
+    {
+        var t = rascunho.Totais;
+        ProdutosTexto = Moeda(t.VProd);
+        DescontoTexto = Moeda(t.VDesc);
+        OutrasTexto = Moeda(t.VOutro);
+        BaseIcmsTexto = Moeda(t.ValVbc);
+        IcmsTexto = Moeda(t.ValIcms);
+        PisTexto = Moeda(t.ValPis);
+        CofinsTexto = Moeda(t.ValCofins);
+        // IBS/CBS only show when some item carries the group (vNFTot present).
+        MostraIbsCbs = t.VNfTot is not null;
+        IbsTexto = Moeda(t.VIbs);
+        CbsTexto = Moeda(t.VCbs);
+        TributosTexto = Moeda(t.VTotTrib);
+        TotalNfeTexto = "R$ " + Moeda(t.ValVnf);
+        TotalPagoTexto = t.ValTotalPago > 0 ? "Pago R$ " + Moeda(t.ValTotalPago) : "";
+        TrocoTexto = rascunho.VTroco > 0 ? "R$ " + Moeda(rascunho.VTroco) : "";
+        Duplicatas.Clear();
+        foreach (var d in rascunho.Cobranca?.Duplicatas ?? [])
+            Duplicatas.Add(new DuplicataNfeTela(d.NDup, d.DVenc.ToString("dd/MM/yyyy", PtBr), Moeda(d.VDup)));
+        TemDuplicatas = Duplicatas.Count > 0;
+    }
+
     /// <summary>Quando a UF efetiva das escolhas muda, atualiza o contexto fiscal no ERP
     /// para a UF nova.</summary>
     private void ConferirUf()

@@ -29,7 +29,7 @@ public sealed record PendenciaTela(TipoPendencia Tipo, string Codigo, string Tex
         aviso.Mensagem,
         CamposNfeTela.AlvoDe(aviso.Codigo, aviso.Campo, aviso.NItem));
 
-    public static PendenciaTela DaTela(string codigo, string texto, AlvoPendencia alvo, bool bloqueia) => new(
+    public static PendenciaTela DaTela(string codigo, string texto, AlvoPendencia? alvo = null, bool bloqueia = false) => new(
         TipoPendencia.Tela,
         codigo,
         texto,

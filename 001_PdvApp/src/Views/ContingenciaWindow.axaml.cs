@@ -29,9 +29,6 @@ public partial class ContingenciaWindow : Window
         Opened += AoAbrir;
         KeyDown += AoTeclar;
         Closing += AoFechando;
-#if DEBUG
-        this.AttachDevTools();
-#endif
     }
 
     private void AoAbrir(object? a, EventArgs b)

@@ -27,6 +27,7 @@ public partial class CorrigirNfceWindow: Window
     public CorrigirNfceWindow()
     {
         InitializeComponent();
+        AddHandler(KeyDownEvent, AoPressionarTecla, RoutingStrategies.Tunnel);
     }
 
     /// <summary>

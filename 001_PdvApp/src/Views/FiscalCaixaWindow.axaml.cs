@@ -130,7 +130,7 @@ public partial class FiscalCaixaWindow : Window
     /// <param name="percentualDesconto">O percentual de desconto a autorizar.</param>
     /// <param name="rotulo">O motivo mostrado; nulo usa o rotulo da funcao.</param>
     public static async Task<long?> PedirAsync(Window dono, FiscalCaixaRepositorio fiscais, bool porCartao,
-        FuncaoFiscal funcao, decimal percentualDesconto = 0m, string? rotulo = null)
+        FuncaoFiscal funcao = default, decimal percentualDesconto = 0m, string? rotulo = null)
     {
         // The fields are set before the window opens, so the Opened handler already sees
         // _porCartao when it picks the field to focus.

@@ -15,10 +15,9 @@ namespace Pdv.App.Views;
 /// Tela de NF-e: a mesma tela de venda. F9 emite a nota.</summary>
 public partial class NfeWindow : Window
 {
-    public NfeWindow(NfeViewModel vm)
+    public NfeWindow()
     {
         InitializeComponent();
-        DataContext = vm;
         // Caixa de texto sem foco não puxa a lista de itens para a vista.
         ListaItens.AddHandler(RequestBringIntoViewEvent, (_, e) =>
         {
@@ -128,6 +127,25 @@ public partial class NfeWindow : Window
             MostrarClienteDaNota();
             Focar(ProximoNaCadeia(CampoCliente));
         };
+
+        _ordemTab = [CampoNatureza, CampoSaida, ParRetirada, CampoCliente, CampoTipoPessoa, CampoDocumento,
+            CampoIndicadorIe, CampoIe, ParConsumidorFinal, CampoCep, CampoEndereco, CampoNumero, CampoBairro,
+            CampoComplemento, CampoCidade, CampoEmail, CampoSuframa, ParEntrega, CampoEntregaNome, CampoEntregaCep,
+            CampoEntregaDocumento, CampoEntregaEndereco, CampoEntregaNumero, CampoEntregaBairro,
+            CampoEntregaComplemento, CampoEntregaCidade, CampoModalidade, CampoTransportadora, CampoPlaca,
+            CampoUfVeiculo, CampoQtdVolumes, CampoNumVolumes, CampoPesoLiquido, CampoPesoBruto, CampoObservacao,
+            CampoCfopTodos, ListaItens, BotaoEmitir];
+        // O Enter anda pelos campos até a observação, o último da cadeia.
+        _cadeiaEnter = _ordemTab[..(Array.IndexOf(_ordemTab, CampoObservacao) + 1)];
+        ConfigurarCombo(CampoCidade, false, CampoEmail);
+        ConfigurarCombo(CampoEntregaCidade, false, CampoModalidade);
+        ConfigurarCombo(CampoTransportadora, true, CampoPlaca);
+        ConfigurarSaida();
+        ConfigurarBuscas();
+        MostrarPendencias = EscolherOndeResolver;
+        // Tab e Enter são decididos antes dos campos; no botão de emitir, Enter e Espaço não emitem.
+        AddHandler(KeyDownEvent, AoTeclarAntes, RoutingStrategies.Tunnel);
+        BotaoEmitir.AddHandler(KeyDownEvent, SegurarTeclaNoBotaoEmitir, RoutingStrategies.Tunnel);
     }
 
     /// Liga a escolha numa lista com busca: escolher (ou Enter num campo
@@ -138,14 +156,14 @@ public partial class NfeWindow : Window
         void Confirmar(bool permitirVazio = false, Control? destino = null)
         {
             if (agendada || _fechandoComEsc) return;
-            if (Vm is not { Estado: EstadoTelaNfe.Editando or EstadoTelaNfe.ConferindoEncerrando }) return;
+            if (Vm is not { Estado: EstadoTelaNfe.Editando }) return;
             agendada = true;
             Dispatcher.UIThread.Post(() =>
             {
                 try
                 {
                     var atual = Vm;
-                    if (!IsVisible || atual is not { Estado: EstadoTelaNfe.Editando or EstadoTelaNfe.ConferindoEncerrando }) return;
+                    if (!IsVisible || atual is not { Estado: EstadoTelaNfe.Editando }) return;
                     // With nothing chosen, totals are recalculated; focus only advances if the
                     // field is optional, the Enter came through permitirVazio, and the text is
                     // blank.
@@ -191,20 +209,6 @@ public partial class NfeWindow : Window
         };
     }
 
-    /// Foca a célula editável da linha do item.
-    private void FocarCelula(ItemNfeTela item)
-    {
-        Dispatcher.UIThread.Post(() =>
-        {
-            if (Vm?.PodeEditar != true) return;
-            var caixa = ListaItens.GetVisualDescendants().OfType<TextBox>()
-                .FirstOrDefault(t => t.DataContext == (object)item && t.Classes.Contains("celula"));
-            if (caixa == null) return;
-            caixa.Focus(NavigationMethod.Tab);
-            caixa.SelectAll();
-        });
-    }
-
     /// Foca a linha do item pelo número (ou a lista, se a linha não existe).
     private void FocarLinha(int numero)
     {
@@ -233,7 +237,7 @@ public partial class NfeWindow : Window
     }
 
     /// Emite a nota: confere as pendências e pergunta antes de transmitir.
-    private async Task ConferirEFechar()
+    private async Task EmitirAsync()
     {
         // _emitindo blocks a second F9 while the first one is still awaiting; the finally clears
         // it on every path, including early returns.

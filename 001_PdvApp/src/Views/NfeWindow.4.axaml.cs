@@ -11,7 +11,7 @@ public partial class NfeWindow : Window {
     /// Escape is resolved in priority order: screen state first, then the open calendar popup, then
     /// per-field undo, and only when nothing consumes it does the screen go back.
     /// </summary>
-    private async Task TratarEscapeAsync(NfeViewModel vm) {
+    private async Task EscAsync(NfeViewModel vm) {
         if (_esperandoCepNoF9) {
             // Records the Escape even when a state case below returns early, so the pending F9
             // lookup can see it was pressed.

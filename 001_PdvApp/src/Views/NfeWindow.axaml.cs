@@ -38,8 +38,6 @@ public partial class NfeWindow : Window
 	internal const string OrientacaoDoF9 =
 		"Corrija antes de emitir. ENTER leva ao campo da pendência marcada; ESC, ao da primeira.";
 
-	internal Func<string, string, Task<bool>> Perguntar { get; set; }
-	internal Func<string, string, Task> Avisar { get; set; }
 	internal Func<string, string, IReadOnlyList<PendenciaTela>, PendenciaTela, Task<AlvoPendencia>> MostrarPendencias { get; set; }
 
 	public ResultadoTelaNfe Resultado { get; private set; }
@@ -72,6 +70,7 @@ public partial class NfeWindow : Window
 			return;
 
 		_abriu = true;
+		LigarVm();
 		AtualizarLargura(Bounds.Width);
 		FocarJanela();
 		await CarregarAsync();
