@@ -1,5 +1,6 @@
 using System.Globalization;
 using Avalonia.Controls;
+using Avalonia.Threading;
 using Pdv.App.ViewModels;
 using Pdv.App.Views;
 using Pdv.Dados.Conexao;
@@ -274,6 +275,11 @@ public sealed partial class VendaOrquestrador
         {
             (ocupar ?? (v => _tela.ProcessandoOperacaoVenda = v))(false);
             _emAndamento--;
+            // A entrada desabilitada durante a operação perdeu o foco: ele volta quando ela reabilita.
+            Dispatcher.UIThread.Post(() =>
+            {
+                if (_principal?.FocusManager?.GetFocusedElement() is null) _principal?.FocarDeVolta();
+            });
         }
     }
 
