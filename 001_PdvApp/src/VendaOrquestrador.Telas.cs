@@ -19,15 +19,18 @@ public sealed partial class VendaOrquestrador
         if (!VendaLiberada() || !TemItens()) return;
         await ExecutarAsync(async () =>
         {
-            var concluida = await FinalizacaoOrquestrador.AbrirAsync(Dono, _fabrica, _api, _usuario, _numCaixa, _carrinho, _config,
-                new ImpressaoDeCupom(_fabrica, _usuario, _numCaixa), _vendas, BloquearPorPendenciaFiscal, RegistrarVendaConcluida,
+            // Só a venda gravada (a finalização avisa) esvazia o cupom.
+            var gravada = false;
+            await FinalizacaoOrquestrador.AbrirAsync(Dono, _fabrica, _api, _usuario, _numCaixa, _carrinho, _config,
+                new ImpressaoDeCupom(_fabrica, _usuario, _numCaixa), _vendas, BloquearPorPendenciaFiscal,
+                () => { gravada = true; RegistrarVendaConcluida(); },
                 _duplicada, _cliente, AplicarCliente, _config.FlgModuloSatNfceNfe, () => PedirRodadaNfe?.Invoke(),
                 (numero, ajustado) =>
                 {
                     _tela.MensagemEhErro = false;
                     _tela.Mensagem = $"NF-e {numero} autorizada" + (ajustado ? " (número ajustado)." : ".");
                 });
-            if (concluida)
+            if (gravada)
             {
                 await ConcluirVendaAsync();
                 await AtualizarAvisoContingenciaAsync();
@@ -151,8 +154,11 @@ public sealed partial class VendaOrquestrador
     {
         await ExecutarAsync(async () =>
         {
-            if (await VendasCaixaOrquestrador.AbrirAsync(dono, _fabrica, _api, _usuario, _numCaixa, _config, () => _carrinho.Vazio)
-                is not { } duplicada) return;
+            var duplicada = await VendasCaixaOrquestrador.AbrirAsync(dono, _fabrica, _api, _usuario, _numCaixa, _config,
+                () => _carrinho.Vazio);
+            // As NF-e conferidas ou canceladas na tela mudam a faixa.
+            await AtualizarAvisoNfeAsync();
+            if (duplicada is null) return;
             var semCadastro = 0;
             var agora = DateTime.Now;
             foreach (var i in duplicada.Itens)
@@ -175,7 +181,6 @@ public sealed partial class VendaOrquestrador
                 ? $"Venda duplicada: {semCadastro} item(ns) sem cadastro ativo ficaram de fora."
                 : "Venda duplicada: confira os itens e finalize (F2).";
         }, v => _tela.ProcessandoVendas = v);
-        await AtualizarAvisoNfeAsync();
     }
 
     /// <summary>F11: os produtos favoritos escolhidos entram com a quantidade escolhida.</summary>
@@ -325,8 +330,11 @@ public sealed partial class VendaOrquestrador
     /// <summary>Abre a fila das NFC-e em contingência e atualiza a faixa ao fechar.</summary>
     public async Task AbrirContingenciaAsync()
     {
-        await ExecutarAsync(() => new ContingenciaOrquestrador(_fabrica, _api, _usuario, _numCaixa).AbrirAsync(Dono));
-        await AtualizarAvisoContingenciaAsync();
+        await ExecutarAsync(async () =>
+        {
+            await new ContingenciaOrquestrador(_fabrica, _api, _usuario, _numCaixa).AbrirAsync(Dono);
+            await AtualizarAvisoContingenciaAsync();
+        });
     }
 
     /// <summary>A auditoria local do ato e o aviso ao gerente.</summary>

@@ -74,7 +74,7 @@ public sealed partial class VendaOrquestrador
     public bool ExigeCartaoFiscal => _config.FlgExigeCartaoFiscal;
 
     /// <summary>Uma janela ou operação da venda está em andamento: a tela não aceita teclas.</summary>
-    public bool InteracaoVendaBloqueada => _encerrada || !_tela.InteracaoVendaHabilitada;
+    public bool InteracaoVendaBloqueada => !_tela.InteracaoVendaHabilitada;
 
     public bool OperacaoEmAndamento => _emAndamento > 0 || !_tela.InteracaoVendaHabilitada;
 
