@@ -77,13 +77,11 @@ public sealed record BancoConfig
 /// <summary>A seção Api: o endereço do ERP e o tempo de espera das chamadas.</summary>
 public sealed record ApiConfig
 {
-    public const string EnderecoPadrao = "https://api.ixbemex.com.br";
-
     public string Endereco { get; init; } = "";
     public int TimeoutMs { get; init; } = 30000;
 
-    /// <summary>O endereço configurado ou, sem ele, o oficial.</summary>
-    public string EnderecoEfetivo => string.IsNullOrWhiteSpace(Endereco) ? EnderecoPadrao : Endereco.Trim();
+    /// <summary>O endereço configurado, sem espaços nas pontas.</summary>
+    public string EnderecoEfetivo => Endereco.Trim();
 }
 
 /// <summary>O envio de WhatsApp pela API (nome antigo do serviço).</summary>
