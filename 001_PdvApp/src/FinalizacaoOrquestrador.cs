@@ -1995,32 +1995,10 @@ public static partial class FinalizacaoOrquestrador
                 return;
             }
             var subtotal = Subtotal();
-            if (RoundAbnt.Arredondar(pagamentos.TotalRecebido, 2) < subtotal)
+            if (FinalizacaoOsOrquestrador.ConferirRecebimento(vm, janela, pagamentos, subtotal) is not { } troco)
             {
-                vm.AvisarErro("O valor recebido não cobre o total da venda: inclua as formas de pagamento que faltam.");
-                janela.FocarAposAviso(janela.FocarForma);
                 return;
             }
-            if (vm.VendedorObrigatorio && vm.VendedorSelecionado == null)
-            {
-                vm.AvisarErro("Informe o vendedor da venda.");
-                janela.FocarAposAviso(janela.FocarVendedor);
-                return;
-            }
-            if (vm.Cliente == null && pagamentos.Formas.Any(f => f.FlgObrigaInformarCliente))
-            {
-                vm.AvisarErro("A forma de pagamento escolhida exige o cliente.");
-                janela.FocarAposAviso(janela.FocarCliente);
-                return;
-            }
-            var troco = pagamentos.TrocoPara(subtotal);
-            if (troco > 0 && pagamentos.Formas.Any(f => f.FlgBloqueiaTroco))
-            {
-                vm.AvisarErro("A forma de pagamento escolhida não permite troco.");
-                janela.FocarAposAviso(janela.FocarForma);
-                return;
-            }
-            FinalizacaoOsOrquestrador.AlocarTrocoNaGrade(pagamentos.Formas, troco);
 
             vm.Ocupado = true;
             try

@@ -673,32 +673,10 @@ public static class FinalizacaoOsOrquestrador
                 return;
             }
             decimal subtotal = RoundAbnt.Arredondar(carrinho.TotalCupom, 2);
-            if (RoundAbnt.Arredondar(pagamentos.TotalRecebido, 2) < subtotal)
+            if (ConferirRecebimento(vm, janela, pagamentos, subtotal) is not { } troco)
             {
-                vm.AvisarErro("O valor recebido não cobre o total da venda: inclua as formas de pagamento que faltam.");
-                janela.FocarAposAviso(janela.FocarForma);
                 return;
             }
-            if (vm.VendedorObrigatorio && vm.VendedorSelecionado is null)
-            {
-                vm.AvisarErro("Informe o vendedor da venda.");
-                janela.FocarAposAviso(janela.FocarVendedor);
-                return;
-            }
-            if (vm.Cliente is null && pagamentos.Formas.Any(f => f.FlgObrigaInformarCliente))
-            {
-                vm.AvisarErro("A forma de pagamento escolhida exige o cliente.");
-                janela.FocarAposAviso(janela.FocarCliente);
-                return;
-            }
-            decimal troco = pagamentos.TrocoPara(subtotal);
-            if (troco > 0 && pagamentos.Formas.Any(f => f.FlgBloqueiaTroco))
-            {
-                vm.AvisarErro("A forma de pagamento escolhida não permite troco.");
-                janela.FocarAposAviso(janela.FocarForma);
-                return;
-            }
-            AlocarTrocoNaGrade(pagamentos.Formas, troco);
 
             vm.Ocupado = true;
             try
@@ -889,6 +867,33 @@ public static class FinalizacaoOsOrquestrador
     /// <summary>(PDV-136) O vencimento padrão que uma forma pede.</summary>
     public static DateTime VencimentoDaForma(int tpoForma, DateTime hoje)
         => PagamentosVenda.VencimentoPadrao(tpoForma, -1, hoje);
+
+    /// <summary>
+    /// Confere o recebido antes de gravar (cobre o total, vendedor, cliente exigido pela forma,
+    /// forma que não aceita troco), avisando e focando o campo da falha; aceito, distribui o troco
+    /// pela grade e o devolve. Nulo quando a venda não pode seguir.
+    /// </summary>
+    internal static decimal? ConferirRecebimento(FinalizacaoViewModel vm, Views.FinalizacaoWindow janela,
+        PagamentosVenda pagamentos, decimal subtotal)
+    {
+        decimal? Recusar(string erro, Action foco)
+        {
+            vm.AvisarErro(erro);
+            janela.FocarAposAviso(foco);
+            return null;
+        }
+        if (RoundAbnt.Arredondar(pagamentos.TotalRecebido, 2) < subtotal)
+            return Recusar("O valor recebido não cobre o total da venda: inclua as formas de pagamento que faltam.", janela.FocarForma);
+        if (vm.VendedorObrigatorio && vm.VendedorSelecionado is null)
+            return Recusar("Informe o vendedor da venda.", janela.FocarVendedor);
+        if (vm.Cliente is null && pagamentos.Formas.Any(f => f.FlgObrigaInformarCliente))
+            return Recusar("A forma de pagamento escolhida exige o cliente.", janela.FocarCliente);
+        decimal troco = pagamentos.TrocoPara(subtotal);
+        if (troco > 0 && pagamentos.Formas.Any(f => f.FlgBloqueiaTroco))
+            return Recusar("A forma de pagamento escolhida não permite troco.", janela.FocarForma);
+        AlocarTrocoNaGrade(pagamentos.Formas, troco);
+        return troco;
+    }
 
     /// <summary>
     /// Distribui o troco pela grade, da última linha para a primeira: primeiro pelas formas em
