@@ -34,6 +34,8 @@ public static class EnderecosSefaz
         "NFeRecepcaoEvento4/NFeRecepcaoEvento4.asmx"
     ];
     private static readonly string[] CaminhosPlanos = Enum.GetNames<ServicoSefaz>();
+    private static readonly string[] CaminhosAmMt =
+        ["NfeAutorizacao4", "NfeRetAutorizacao4", "NfeConsulta4", "NfeStatusServico4", "RecepcaoEvento4"];
 
     private static readonly Autorizador SvrsNfe = new("https://nfe.svrs.rs.gov.br/ws/", "https://nfe-homologacao.svrs.rs.gov.br/ws/", CaminhosSvrs);
     private static readonly Autorizador SvrsNfce = new("https://nfce.svrs.rs.gov.br/ws/", "https://nfce-homologacao.svrs.rs.gov.br/ws/", CaminhosSvrs);
@@ -50,23 +52,30 @@ public static class EnderecosSefaz
         ["PR"] = new("https://nfe.sefa.pr.gov.br/nfe/", "https://homologacao.nfe.sefa.pr.gov.br/nfe/", CaminhosPlanos),
         ["MG"] = new("https://nfe.fazenda.mg.gov.br/nfe2/services/", "https://hnfe.fazenda.mg.gov.br/nfe2/services/", CaminhosPlanos),
         ["MA"] = new("https://www.sefazvirtual.fazenda.gov.br/", "https://hom.sefazvirtual.fazenda.gov.br/", CaminhosAsmxEmPasta),
+        ["AM"] = new("https://nfe.sefaz.am.gov.br/services2/services/", "https://homnfe.sefaz.am.gov.br/services2/services/", CaminhosAmMt),
+        ["MT"] = new("https://nfe.sefaz.mt.gov.br/nfews/v2/services/", "https://homologacao.sefaz.mt.gov.br/nfews/v2/services/", CaminhosAmMt),
+        ["MS"] = new("https://nfe.sefaz.ms.gov.br/ws/", "https://hom.nfe.sefaz.ms.gov.br/ws/", CaminhosPlanos),
+        ["PE"] = new("https://nfe.sefaz.pe.gov.br/nfe-service/services/", "https://nfehomolog.sefaz.pe.gov.br/nfe-service/services/", CaminhosPlanos),
         ["AC"] = SvrsNfe, ["AL"] = SvrsNfe, ["AP"] = SvrsNfe, ["DF"] = SvrsNfe, ["ES"] = SvrsNfe, ["PA"] = SvrsNfe,
         ["PB"] = SvrsNfe, ["PI"] = SvrsNfe, ["RJ"] = SvrsNfe, ["RN"] = SvrsNfe, ["RO"] = SvrsNfe, ["RR"] = SvrsNfe,
-        ["SC"] = SvrsNfe, ["SE"] = SvrsNfe, ["TO"] = SvrsNfe,
+        ["SC"] = SvrsNfe, ["SE"] = SvrsNfe, ["TO"] = SvrsNfe, ["CE"] = SvrsNfe,
     };
 
     private static readonly Dictionary<string, Autorizador> Nfce = new(StringComparer.Ordinal)
     {
         ["SP"] = new("https://nfce.fazenda.sp.gov.br/ws/", "https://homologacao.nfce.fazenda.sp.gov.br/ws/",
             [.. CaminhosPlanos.Select(s => s + ".asmx")]),
-        ["BA"] = Ba,
         ["GO"] = Go,
         ["RS"] = new("https://nfce.sefazrs.rs.gov.br/ws/", "https://nfce-homologacao.sefazrs.rs.gov.br/ws/", CaminhosSvrs),
         ["PR"] = new("https://nfce.sefa.pr.gov.br/nfce/", "https://homologacao.nfce.sefa.pr.gov.br/nfce/", CaminhosPlanos),
         ["MG"] = new("https://nfce.fazenda.mg.gov.br/nfce/services/", "https://hnfce.fazenda.mg.gov.br/nfce/services/", CaminhosPlanos),
+        ["AM"] = new("https://nfce.sefaz.am.gov.br/nfce-services/services/", "https://homnfce.sefaz.am.gov.br/nfce-services-nac/services/", CaminhosAmMt),
+        ["MT"] = new("https://nfce.sefaz.mt.gov.br/nfcews/services/", "https://homologacao.sefaz.mt.gov.br/nfcews/services/", CaminhosAmMt),
+        ["MS"] = new("https://nfce.sefaz.ms.gov.br/ws/", "https://hom.nfce.sefaz.ms.gov.br/ws/", CaminhosPlanos),
         ["AC"] = SvrsNfce, ["AL"] = SvrsNfce, ["AP"] = SvrsNfce, ["DF"] = SvrsNfce, ["ES"] = SvrsNfce, ["MA"] = SvrsNfce,
         ["PA"] = SvrsNfce, ["PB"] = SvrsNfce, ["PI"] = SvrsNfce, ["RJ"] = SvrsNfce, ["RN"] = SvrsNfce, ["RO"] = SvrsNfce,
         ["RR"] = SvrsNfce, ["SC"] = SvrsNfce, ["SE"] = SvrsNfce, ["TO"] = SvrsNfce,
+        ["BA"] = SvrsNfce, ["CE"] = SvrsNfce, ["PE"] = SvrsNfce,
     };
 
     /// <summary>O endereço do serviço; InvalidOperationException para uma UF sem autorizador conhecido.</summary>
