@@ -20,11 +20,13 @@ public sealed class ErpDeTeste : IAsyncDisposable
     private ErpDeTeste(WebApplication app, string endereco)
     {
         App = app;
+        Endereco = endereco;
         Api = new ClienteApi(new ApiConfig { Endereco = endereco, TimeoutMs = 30000 });
         ServicoCarga.PastaImagensProdutos = Path.Combine(Path.GetTempPath(), "pdv-teste-imagens");
     }
 
     public WebApplication App { get; }
+    public string Endereco { get; }
     public EstadoErp Estado => EstadoErp.De(App);
     public ClienteApi Api { get; }
     public BancoDeTeste Banco { get; } = new();

@@ -1,0 +1,209 @@
+using System.Runtime.CompilerServices;
+using System.Text.Json;
+using Avalonia.Controls;
+using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Headless;
+using Avalonia.Input;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using Pdv.App;
+using Pdv.App.ViewModels;
+using Pdv.App.Views;
+using Pdv.Dados.Configuracao;
+using Pdv.Nucleo.Login;
+using Pdv.Tests.Sync;
+using Xunit;
+
+namespace Pdv.Tests.App;
+
+/// <summary>
+/// O caixa como o cliente o usa, atrás da licença: o ERP, a SEFAZ, o TEF e o CEP de mentira num servidor
+/// só, um banco do teste, o login (que o ERP recusa pela licença, mas grava o perfil), a carga e a sessão
+/// montada como o Entrou a monta, com a MainWindow na tela e o boot concluído.
+/// </summary>
+public sealed class SessaoDeTeste : IAsyncDisposable
+{
+    public const string Email = ErpDeTeste.Email;
+    public const string Senha = "1234";
+
+    private readonly DirectoryInfo _pasta = Directory.CreateTempSubdirectory("pdv-sessao");
+
+    private SessaoDeTeste(ErpDeTeste erp) => Erp = erp;
+
+    public ErpDeTeste Erp { get; }
+    public ClassicDesktopStyleApplicationLifetime Desktop { get; } = new();
+    public MainWindow Principal { get; private set; } = null!;
+    public SessaoCaixa Sessao { get; private set; } = null!;
+    public VendaViewModel Tela => Sessao.Tela;
+    public string Endereco { get; private set; } = "";
+    /// <summary>A pasta onde o lp de mentira grava cada impressão.</summary>
+    public DirectoryInfo Impressoes { get; } = Directory.CreateTempSubdirectory("pdv-lp-sessao");
+
+    /// <summary>
+    /// Monta a sessão; <paramref name="semear"/> mexe no ERP de mentira (chamada do próprio teste) antes da
+    /// carga, e <paramref name="abrirCaixa"/> abre o caixa com R$ 100,00 por F1 → F1.
+    /// </summary>
+    public static async Task<SessaoDeTeste> AbrirAsync(bool abrirCaixa = true, Action<ErpDeTeste>? semear = null)
+    {
+        var erp = await ErpDeTeste.IniciarAsync();
+        var s = new SessaoDeTeste(erp);
+        var bin = Path.GetFullPath(Path.Combine(Pasta(), "..", "..", "..", "stubs", "bin"));
+        var path = Environment.GetEnvironmentVariable("PATH") ?? "";
+        if (!path.StartsWith(bin + ":", StringComparison.Ordinal)) Environment.SetEnvironmentVariable("PATH", bin + ":" + path);
+        Environment.SetEnvironmentVariable("PDV_LP_PASTA", s.Impressoes.FullName);
+        // O jornal fiscal do caixa fica na LocalApplicationData: a de cada sessão é só sua.
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", s._pasta.CreateSubdirectory("dados").FullName);
+        semear?.Invoke(erp);
+        await s.EntrarAsync();
+        if (abrirCaixa) await s.AbrirCaixaAsync();
+        return s;
+    }
+
+    private async Task EntrarAsync()
+    {
+        Endereco = Erp.Endereco;
+        var banco = Erp.Banco.Configuracao.Banco;
+        await File.WriteAllTextAsync(Path.Combine(_pasta.FullName, ConfiguracaoPdv.NomeArquivo), JsonSerializer.Serialize(new
+        {
+            Banco = new { banco.Host, banco.Porta, banco.Nome, banco.Usuario, banco.Senha },
+            Api = new { Endereco, TimeoutMs = 30000 },
+            WhatsAppIxbemex = new { Endereco = Endereco + "/whatsapp", ApiKey = "local" },
+            Enderecos = new { Sefaz = Endereco + "/sefaz", Cep = Endereco + "/cep", TefNuvem = Endereco + "/tef" },
+        }));
+
+        // O login de verdade: a licença recusa, mas o cadastro e o perfil do operador ficam gravados.
+        var login = Assert.IsType<LoginWindow>(Pdv.App.App.MontarJanelaInicial(Desktop, _pasta.FullName));
+        Desktop.MainWindow = login;
+        login.Show();
+        login.FindControl<TextBox>("CampoEmail")!.Text = Email;
+        login.FindControl<TextBox>("CampoSenha")!.Text = Senha;
+        await Assert.IsType<LoginViewModel>(login.DataContext).EntrarCommand.ExecuteAsync(null);
+        await AppDeTeste.EsperarAsync(() => login.OwnedWindows.OfType<AvisoWindow>().Any());
+        Assert.Equal(PoliticaLogin.MsgSistemaBloqueado,
+            login.OwnedWindows.OfType<AvisoWindow>().Single().FindControl<TextBlock>("Mensagem")!.Text);
+        login.OwnedWindows.OfType<AvisoWindow>().Single().Close();
+        await AppDeTeste.EsperarAsync(() => !login.IsVisible);
+
+        await Erp.CarregarTudoAsync();
+
+        // Atrás da licença, como o Entrou monta a sessão.
+        var usuario = new UsuarioLocal(1, Email, HashSenha.Md5(Senha), 1, 1, 1, 0, false, false, false, true);
+        Principal = new MainWindow();
+        Sessao = SessaoCaixa.Montar(Erp.Banco.Fabrica, Erp.Api, usuario, 1, Principal, Desktop,
+            await SessaoCaixa.LerDadosDaTelaAsync(Erp.Banco.Fabrica, usuario, 1), null, () => { });
+        Sessao.AplicarNa(Principal);
+        Principal.Opened += Sessao.AoAbrirPrincipal;
+        Desktop.MainWindow = Principal;
+        Principal.Show();
+        await AppDeTeste.EsperarAsync(() => Sessao.Boot is { IsCompleted: true });
+        await Sessao.Boot!;
+    }
+
+    /// <summary>F1 → F1 e o fundo de troco digitado, como o caixa abre o turno.</summary>
+    public async Task AbrirCaixaAsync(string valor = "100,00")
+    {
+        var funcoes = await TeclarEEsperarAsync<FuncoesCaixaWindow>(Principal, Key.F1);
+        var valorCaixa = await TeclarEEsperarAsync<ValorCaixaWindow>(funcoes, Key.F1);
+        Digitar(valorCaixa, "CampoValor", valor);
+        Teclar(valorCaixa, Key.Enter);
+        await AppDeTeste.EsperarAsync(() => !valorCaixa.IsVisible);
+        await FecharAvisoAsync("Caixa aberto");
+        await AppDeTeste.EsperarAsync(() => funcoes.DataContext is FuncoesCaixaViewModel { Ocupado: false });
+        Teclar(funcoes, Key.Escape);
+        await AppDeTeste.EsperarAsync(() => !funcoes.IsVisible);
+        Assert.False(Tela.CaixaFechado);
+    }
+
+    /// <summary>Espera o aviso, confere o começo do texto e o fecha com Esc; devolve o texto.</summary>
+    public async Task<string> FecharAvisoAsync(string comeco)
+    {
+        var aviso = await JanelaAsync<AvisoWindow>();
+        var texto = aviso.FindControl<TextBlock>("Mensagem")!.Text ?? "";
+        Assert.StartsWith(comeco, texto);
+        Teclar(aviso, Key.Escape);
+        await AppDeTeste.EsperarAsync(() => !aviso.IsVisible);
+        return texto;
+    }
+
+    /// <summary>Aperta e solta a tecla (a regra da tecla presa engole a repetição sem a soltura).</summary>
+    public void Teclar(Window janela, Key tecla, RawInputModifiers mod = RawInputModifiers.None)
+    {
+        var fisica = Enum.TryParse<PhysicalKey>(tecla.ToString(), out var f) ? f : PhysicalKey.None;
+        if (!janela.IsActive) janela.Activate();
+        Dispatcher.UIThread.RunJobs();
+        if (janela.FocusManager?.GetFocusedElement() is not Avalonia.Visual foco || TopLevel.GetTopLevel(foco) != janela)
+        {
+            // Fechado um diálogo, o headless deixa o teclado no botão da janela que se foi; o sistema
+            // mandaria a tecla à janela que voltou para a frente: é a ela que a tecla vai.
+            foreach (var evento in new[] { InputElement.KeyDownEvent, InputElement.KeyUpEvent })
+                janela.RaiseEvent(new KeyEventArgs
+                {
+                    RoutedEvent = evento, Key = tecla, PhysicalKey = fisica, KeyModifiers = (KeyModifiers)mod, Source = janela,
+                });
+            Dispatcher.UIThread.RunJobs();
+            return;
+        }
+        janela.KeyPress(tecla, mod, fisica, null);
+        Dispatcher.UIThread.RunJobs();
+        // Janela fechada pela tecla: a soltura vai para a que ficou na frente.
+        (janela.IsVisible ? janela : Abertas().Last()).KeyRelease(tecla, mod, fisica, null);
+        Dispatcher.UIThread.RunJobs();
+    }
+
+    /// <summary>Escreve no campo como o teclado escreveria (foco e texto).</summary>
+    public static TextBox Digitar(Window janela, string campo, string texto)
+    {
+        var caixa = janela.FindControl<TextBox>(campo) ?? janela.GetVisualDescendants().OfType<TextBox>().Single(t => t.Name == campo);
+        caixa.Focus();
+        caixa.Text = "";
+        janela.KeyTextInput(texto);
+        Dispatcher.UIThread.RunJobs();
+        return caixa;
+    }
+
+    /// <summary>A janela do tipo pedido que estiver aberta (de qualquer dono), esperando que apareça.</summary>
+    public async Task<T> JanelaAsync<T>(int segundos = 30) where T : Window
+    {
+        T? achada = null;
+        await AppDeTeste.EsperarAsync(() => (achada = Abertas().OfType<T>().LastOrDefault()) is not null, segundos);
+        return achada!;
+    }
+
+    public async Task<T> TeclarEEsperarAsync<T>(Window janela, Key tecla, RawInputModifiers mod = RawInputModifiers.None)
+        where T : Window
+    {
+        var antes = Abertas().OfType<T>().ToHashSet();
+        Teclar(janela, tecla, mod);
+        T? nova = null;
+        await AppDeTeste.EsperarAsync(() => (nova = Abertas().OfType<T>().FirstOrDefault(j => !antes.Contains(j))) is not null);
+        return nova!;
+    }
+
+    /// <summary>Todas as janelas visíveis, as de cima por último.</summary>
+    public IEnumerable<Window> Abertas()
+    {
+        static IEnumerable<Window> ComAsDeCima(Window w) => w.OwnedWindows.SelectMany(ComAsDeCima).Prepend(w);
+        return Desktop.Windows.Append(Principal).Where(w => w is { Owner: null }).Distinct()
+            .SelectMany(ComAsDeCima).Where(w => w.IsVisible);
+    }
+
+    /// <summary>As impressões que o lp de mentira recebeu, em texto (o ESC/POS lido como Latin-1).</summary>
+    public string[] Impresso() => Impressoes.GetFiles().OrderBy(f => f.CreationTimeUtc)
+        .Select(f => System.Text.Encoding.Latin1.GetString(File.ReadAllBytes(f.FullName))).ToArray();
+
+    public async ValueTask DisposeAsync()
+    {
+        foreach (var janela in Abertas().Reverse().ToList())
+        {
+            if (janela is MainWindow m) m.DispensarPerguntaDeFechar();
+            janela.Close();
+        }
+        Dispatcher.UIThread.RunJobs();
+        await Sessao.Sincronizador.EncerrarAsync(TimeSpan.FromSeconds(5), "teste");
+        await Erp.DisposeAsync();
+        _pasta.Delete(true);
+        Impressoes.Delete(true);
+    }
+
+    private static string Pasta([CallerFilePath] string arquivo = "") => Path.GetDirectoryName(arquivo)!;
+}
