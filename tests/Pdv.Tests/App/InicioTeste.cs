@@ -44,8 +44,8 @@ public sealed class InicioTeste : IAsyncDisposable
         if (_erp is not null) await _erp.DisposeAsync();
         _banco.Dispose();
         _pasta.Delete(true);
-        File.Delete(ArquivoMarcadores.EscopoMaquina(1).Caminho);
-        File.Delete(ArquivoMarcadores.EscopoUsuario(1).Caminho);
+        foreach (var marcador in new[] { ArquivoMarcadores.EscopoMaquina(1), ArquivoMarcadores.EscopoUsuario(1) })
+            if (File.Exists(marcador.Caminho)) File.Delete(marcador.Caminho);
     }
 
     /// <summary>O appsettings.Local.json do caixa apontando para o banco do teste e para o ERP de mentira.</summary>

@@ -30,6 +30,11 @@ public sealed class SessaoDeTeste : IAsyncDisposable
 
     private SessaoDeTeste(ErpDeTeste erp) => Erp = erp;
 
+    /// <summary>Os dados locais do PDV (jornais, NFC-e gravadas, logos) ficam numa pasta só deste processo de teste.</summary>
+    [System.Runtime.CompilerServices.ModuleInitializer]
+    internal static void DadosLocaisDoProcesso() =>
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateTempSubdirectory("pdv-testes-dados").FullName);
+
     public ErpDeTeste Erp { get; }
     public ClassicDesktopStyleApplicationLifetime Desktop { get; } = new();
     public MainWindow Principal { get; private set; } = null!;
@@ -51,8 +56,10 @@ public sealed class SessaoDeTeste : IAsyncDisposable
         var path = Environment.GetEnvironmentVariable("PATH") ?? "";
         if (!path.StartsWith(bin + ":", StringComparison.Ordinal)) Environment.SetEnvironmentVariable("PATH", bin + ":" + path);
         Environment.SetEnvironmentVariable("PDV_LP_PASTA", s.Impressoes.FullName);
-        // O jornal fiscal do caixa fica na LocalApplicationData: a de cada sessão é só sua.
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", s._pasta.CreateSubdirectory("dados").FullName);
+        // Os jornais fiscal e do TEF (na LocalApplicationData, que é só deste processo) começam vazios.
+        foreach (var jornal in new[] { Pdv.Tef.JornalTef.PastaPadrao, Path.Combine(
+            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "SolnoLio") })
+            if (Directory.Exists(jornal)) Directory.Delete(jornal, true);
         semear?.Invoke(erp);
         await s.EntrarAsync();
         if (abrirCaixa) await s.AbrirCaixaAsync();
