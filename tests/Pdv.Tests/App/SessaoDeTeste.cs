@@ -121,6 +121,19 @@ public sealed class SessaoDeTeste : IAsyncDisposable
         Assert.False(Tela.CaixaFechado);
     }
 
+    /// <summary>Registra os itens pelo código (Enter a cada um) e abre a finalização com F2.</summary>
+    public async Task<FinalizacaoWindow> FinalizarAsync(params string[] codigos)
+    {
+        foreach (var codigo in codigos)
+        {
+            var antes = Tela.Linhas.Count;
+            Digitar(Principal, "CampoCodigo", codigo);
+            Teclar(Principal, Key.Enter);
+            await AppDeTeste.EsperarAsync(() => Tela.Linhas.Count > antes);
+        }
+        return await TeclarEEsperarAsync<FinalizacaoWindow>(Principal, Key.F2);
+    }
+
     /// <summary>Espera o aviso, confere o começo do texto e o fecha com Esc; devolve o texto.</summary>
     public async Task<string> FecharAvisoAsync(string comeco)
     {
