@@ -41,6 +41,8 @@ public sealed class SessaoDeTeste : IAsyncDisposable
     public SessaoCaixa Sessao { get; private set; } = null!;
     public VendaViewModel Tela => Sessao.Tela;
     public string Endereco { get; private set; } = "";
+    /// <summary>A sessão chamou a volta ao login (o Sair concluído), que o App liga à tela de acesso nova.</summary>
+    public bool VoltouAoLogin { get; private set; }
     /// <summary>A pasta onde o lp de mentira grava cada impressão.</summary>
     public DirectoryInfo Impressoes { get; } = Directory.CreateTempSubdirectory("pdv-lp-sessao");
 
@@ -97,7 +99,7 @@ public sealed class SessaoDeTeste : IAsyncDisposable
         var usuario = new UsuarioLocal(1, Email, HashSenha.Md5(Senha), 1, 1, 1, 0, false, false, false, true);
         Principal = new MainWindow();
         Sessao = SessaoCaixa.Montar(Erp.Banco.Fabrica, Erp.Api, usuario, 1, Principal, Desktop,
-            await SessaoCaixa.LerDadosDaTelaAsync(Erp.Banco.Fabrica, usuario, 1), null, () => { });
+            await SessaoCaixa.LerDadosDaTelaAsync(Erp.Banco.Fabrica, usuario, 1), null, () => VoltouAoLogin = true);
         Sessao.AplicarNa(Principal);
         Principal.Opened += Sessao.AoAbrirPrincipal;
         Desktop.MainWindow = Principal;
