@@ -126,6 +126,13 @@ public sealed class SessaoDeTeste : IAsyncDisposable
     /// <summary>Registra os itens pelo código (Enter a cada um) e abre a finalização com F2.</summary>
     public async Task<FinalizacaoWindow> FinalizarAsync(params string[] codigos)
     {
+        await RegistrarAsync(codigos);
+        return await TeclarEEsperarAsync<FinalizacaoWindow>(Principal, Key.F2);
+    }
+
+    /// <summary>Registra os itens pelo código no cupom, Enter a cada um.</summary>
+    public async Task RegistrarAsync(params string[] codigos)
+    {
         foreach (var codigo in codigos)
         {
             var antes = Tela.Linhas.Count;
@@ -133,7 +140,6 @@ public sealed class SessaoDeTeste : IAsyncDisposable
             Teclar(Principal, Key.Enter);
             await AppDeTeste.EsperarAsync(() => Tela.Linhas.Count > antes);
         }
-        return await TeclarEEsperarAsync<FinalizacaoWindow>(Principal, Key.F2);
     }
 
     /// <summary>Espera o aviso, confere o começo do texto e o fecha com Esc; devolve o texto.</summary>
