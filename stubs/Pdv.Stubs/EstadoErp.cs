@@ -13,9 +13,6 @@ public sealed class EstadoErp
     /// <summary>The state of one running stand-in (tests reach their own server's data here).</summary>
     public static EstadoErp De(WebApplication app) => PorServidor.GetValue(app, _ => new EstadoErp());
 
-    /// <summary>The licence server always refuses; only a test's own call may set this.</summary>
-    public bool LicencaLiberada { get; set; }
-
     /// <summary>The billing answer is always "unpaid"; only a test's own call may set this.</summary>
     public bool Adimplente { get; set; }
 

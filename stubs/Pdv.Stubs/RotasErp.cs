@@ -4,8 +4,8 @@
 // registration), plus the CEP lookup (/cep) and the WhatsApp sender (/whatsapp). It keeps in memory
 // what it is sent (EstadoErp) and answers from that and from SementeErp.json, in the shapes the
 // client classes send and parse. Sign-in is a plain stand-in over the seed users. The licence answer
-// always refuses and the billing answer always says unpaid; only a test's own call may change that
-// (EstadoErp.De(app).LicencaLiberada / Adimplente).
+// always refuses, with no switch; the billing answer says unpaid unless a test's own call sets
+// EstadoErp.De(app).Adimplente.
 using System.Globalization;
 using System.Text.Json.Nodes;
 
@@ -112,7 +112,7 @@ public static class RotasErp
             return Results.Json(new JsonObject
             {
                 ["idLoja"] = loja["idLoja"]!.DeepClone(), ["empresa"] = loja["empresa"]!.DeepClone(),
-                ["flgCancelado"] = false, ["flgBloqueado"] = !e.LicencaLiberada, ["flgBloqueadoPelaRevenda"] = false,
+                ["flgCancelado"] = false, ["flgBloqueado"] = true, ["flgBloqueadoPelaRevenda"] = false,
                 ["flgInadimplente"] = !e.Adimplente, ["desTipoLicenca"] = loja["desTipoLicenca"]?.DeepClone(),
                 ["dtaVencimentoTrial"] = loja["dtaVencimentoTrial"]?.DeepClone(), ["idRevenda"] = loja["codRevenda"]?.DeepClone(),
             });

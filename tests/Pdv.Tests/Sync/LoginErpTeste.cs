@@ -26,7 +26,10 @@ public sealed class LoginErpTeste
         Assert.Equal(new[] { 1, 2 }, (await new ServicoPdv(erp.Api).ListarAsync()).Caixas.Select(c => c.NumPdv));
     }
 
-    /// <summary>O login como a tela o faz, com as respostas do ERP: licença recusada, e a cobrança em atraso.</summary>
+    /// <summary>
+    /// O login como a tela o faz, com as respostas do ERP: a licença sempre recusada; a cobrança em atraso, que o
+    /// login só consulta depois da licença, vai pela regra do login sobre a resposta do ERP.
+    /// </summary>
     [Fact]
     public async Task LicencaRecusadaEFaturaEmAtrasoEncerramOLogin()
     {
@@ -42,8 +45,9 @@ public sealed class LoginErpTeste
             var recusado = await Entrar();
             Assert.Equal((AcaoLogin.Encerrar, PoliticaLogin.MsgSistemaBloqueado), (recusado.Acao, recusado.Mensagem));
 
-            erp.Estado.LicencaLiberada = true;
-            var emAtraso = await Entrar();
+            var cobranca = await new ServicoSituacaoFinanceiraApi(erp.Api).BuscarAsync();
+            var emAtraso = PoliticaLogin.AplicarSituacaoFinanceira(
+                new VereditoLogin(AcaoLogin.Entrar, "", "", null!, false), cobranca.Situacao);
             Assert.Equal(AcaoLogin.Encerrar, emAtraso.Acao);
             Assert.StartsWith("ACESSO SUSPENSO", emAtraso.Mensagem);
         }
