@@ -2,22 +2,27 @@
 // it is the key of the note's own fields) and its XML-DSig signature (digest and signature value), numbers
 // the protocols and receipts, remembers every authorised key and number, and answers a repeat with 204,
 // the same number under another key with 539, a query by key (100/150, 101 after cancellation, 217 unknown),
-// the status (107) and the cancellation event (128 with retEvento 135). Kept in memory.
+// the status (107) and the cancellation event (128 with retEvento 135). Kept in memory, one state per server.
+using System.Runtime.CompilerServices;
 using System.Security.Cryptography.Xml;
 using System.Xml;
 using System.Xml.Linq;
 
 namespace Pdv.Stubs;
 
-public static class EstadoSefaz
+public sealed class EstadoSefaz
 {
     private const string NsNfe = "http://www.portalfiscal.inf.br/nfe";
     private static readonly XNamespace N = NsNfe;
-    private static readonly object Trava = new();
-    private static readonly Dictionary<string, Nota> Notas = new();
-    private static readonly Dictionary<string, string> ChavePorNumero = new();
-    private static readonly Dictionary<string, List<XElement>> Recibos = new();
-    private static long _protocolo, _recibo;
+    private static readonly ConditionalWeakTable<WebApplication, EstadoSefaz> PorServidor = new();
+    private readonly object Trava = new();
+    private readonly Dictionary<string, Nota> Notas = new();
+    private readonly Dictionary<string, string> ChavePorNumero = new();
+    private readonly Dictionary<string, List<XElement>> Recibos = new();
+    private long _protocolo, _recibo;
+
+    /// <summary>The state of one running stand-in: servers of one test process don't share keys or numbers.</summary>
+    public static EstadoSefaz De(WebApplication app) => PorServidor.GetValue(app, _ => new EstadoSefaz());
 
     private sealed class Nota
     {
@@ -28,7 +33,7 @@ public static class EstadoSefaz
         public XElement? ProcEvento { get; set; }
     }
 
-    public static string Autorizar(XmlElement enviNfe)
+    public string Autorizar(XmlElement enviNfe)
     {
         var protocolos = enviNfe.ChildNodes.OfType<XmlElement>().Where(e => e.LocalName == "NFe")
             .Select(Processar).ToList();
@@ -56,7 +61,7 @@ public static class EstadoSefaz
         return Xml(ret);
     }
 
-    public static string ConsultarRecibo(XmlElement consReci)
+    public string ConsultarRecibo(XmlElement consReci)
     {
         var nRec = Texto(consReci, "nRec");
         List<XElement>? protocolos;
@@ -70,7 +75,7 @@ public static class EstadoSefaz
         return Xml(ret);
     }
 
-    public static string Consultar(XmlElement consSit)
+    public string Consultar(XmlElement consSit)
     {
         var chave = Texto(consSit, "chNFe");
         Nota? nota = null;
@@ -92,7 +97,7 @@ public static class EstadoSefaz
         new XElement(N + "cStat", "107"), new XElement(N + "xMotivo", "Serviço em Operação"),
         new XElement(N + "cUF", Texto(consStat, "cUF")), new XElement(N + "dhRecbto", Agora()), new XElement(N + "tMed", "1")));
 
-    public static string Evento(XmlElement envEvento)
+    public string Evento(XmlElement envEvento)
     {
         var retornos = new List<XElement>();
         string tpAmb = "2", cOrgao = "";
@@ -130,7 +135,7 @@ public static class EstadoSefaz
             retornos));
     }
 
-    private static XElement Processar(XmlElement nfe)
+    private XElement Processar(XmlElement nfe)
     {
         var inf = Filho(nfe, "infNFe");
         var ide = inf is null ? null : Filho(inf, "ide");
@@ -224,7 +229,7 @@ public static class EstadoSefaz
         _ => "Rejeição",
     };
 
-    private static string NovoProtocolo(string chave) =>
+    private string NovoProtocolo(string chave) =>
         "1" + chave[..2] + DateTime.Now.ToString("yy") + Interlocked.Increment(ref _protocolo).ToString("D10");
 
     private static bool DvConfere(string chave)

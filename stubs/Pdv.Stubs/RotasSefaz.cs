@@ -1,7 +1,7 @@
 // Stand-in for the SEFAZ web services (NF-e/NFC-e layout 4.00, SOAP 1.2), at /sefaz/{nfe|nfce}/{service}:
 // NFeAutorizacao4, NFeRetAutorizacao4, NFeConsultaProtocolo4, NFeStatusServico4, NFeRecepcaoEvento4.
 // The PDV is pointed here by EnderecosSefaz.EnderecoLocal (appsettings Enderecos:Sefaz). The state
-// (keys, protocols, receipts, events) lives in EstadoSefaz, in memory.
+// (keys, protocols, receipts, events) lives in EstadoSefaz.De(app), in memory, one per server.
 using System.Xml;
 
 namespace Pdv.Stubs;
@@ -10,6 +10,7 @@ public static class RotasSefaz
 {
     public static void Mapear(WebApplication app)
     {
+        var e = EstadoSefaz.De(app);
         app.MapPost("/sefaz/{modelo}/{servico}", async (string servico, HttpRequest pedido) =>
         {
             using var leitor = new StreamReader(pedido.Body);
@@ -23,11 +24,11 @@ public static class RotasSefaz
 
             string? retorno = (servico, dados.LocalName) switch
             {
-                ("NFeAutorizacao4", "enviNFe") => EstadoSefaz.Autorizar(dados),
-                ("NFeRetAutorizacao4", "consReciNFe") => EstadoSefaz.ConsultarRecibo(dados),
-                ("NFeConsultaProtocolo4", "consSitNFe") => EstadoSefaz.Consultar(dados),
+                ("NFeAutorizacao4", "enviNFe") => e.Autorizar(dados),
+                ("NFeRetAutorizacao4", "consReciNFe") => e.ConsultarRecibo(dados),
+                ("NFeConsultaProtocolo4", "consSitNFe") => e.Consultar(dados),
                 ("NFeStatusServico4", "consStatServ") => EstadoSefaz.Status(dados),
-                ("NFeRecepcaoEvento4", "envEvento") => EstadoSefaz.Evento(dados),
+                ("NFeRecepcaoEvento4", "envEvento") => e.Evento(dados),
                 _ => null,
             };
             if (retorno is null) return Results.NotFound();
