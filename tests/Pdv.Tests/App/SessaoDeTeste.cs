@@ -174,7 +174,7 @@ public sealed class SessaoDeTeste : IAsyncDisposable
         janela.KeyPress(tecla, mod, fisica, null);
         Dispatcher.UIThread.RunJobs();
         // Janela fechada pela tecla: a soltura vai para a que ficou na frente.
-        (janela.IsVisible ? janela : Abertas().Last()).KeyRelease(tecla, mod, fisica, null);
+        (janela.IsVisible ? janela : Abertas().LastOrDefault())?.KeyRelease(tecla, mod, fisica, null);
         Dispatcher.UIThread.RunJobs();
     }
 
