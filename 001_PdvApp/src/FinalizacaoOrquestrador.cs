@@ -138,8 +138,10 @@ public static partial class FinalizacaoOrquestrador
         {
             var fiscal = await new VendaFiscalDoCarrinho(fabrica, usuario.CodEmpresa, usuario.CodLoja)
                 .MontarAsync(venda.Itens, venda.Formas, venda.NumCpf, venda.ValTroco, infoComplementar, venda.IndPres);
+            // SEFAZ fora do alcance: a NFC-e sai direto em contingência off-line (a loja que não a permite recusa).
+            var semSefaz = !await SefazNfceOperandoAsync(fabrica, usuario, numCaixa, fiscal.Loja.Uf);
             emissao = await new EmissorNfce(fabrica, usuario.CodEmpresa, usuario.CodLoja, numCaixa).EmitirAsync(
-                fiscal, FluxoEmissaoNfe.VerProcDoPdv(VersaoDoPdv.Rotulo),
+                fiscal, FluxoEmissaoNfe.VerProcDoPdv(VersaoDoPdv.Rotulo), semSefaz,
                 persistirVendaLocal: async (resultado, ct) =>
                 {
                     // Autorizada ou em contingência: o journal guarda a NFC-e antes de o número ser confirmado.
@@ -182,6 +184,29 @@ public static partial class FinalizacaoOrquestrador
         catch (Exception ex) when (ex is not OutOfMemoryException)
         {
             return (null, emissao, "A NFC-e foi autorizada, mas a venda local ainda precisa ser recuperada. NÃO TRANSMITA NOVAMENTE. Reinicie o PDV antes de iniciar outra venda. Detalhe: " + ex.Message, true);
+        }
+    }
+
+    /// <summary>
+    /// O status do serviço da NFC-e (NFeStatusServico4) responde "em operação" (107). Sem certificado não há o que
+    /// consultar: a emissão diz o que falta.
+    /// </summary>
+    private static async Task<bool> SefazNfceOperandoAsync(FabricaConexao fabrica, UsuarioLocal usuario, int numCaixa, string uf)
+    {
+        var local = await new ConfiguracaoFiscalRepositorio(fabrica, usuario.CodEmpresa, usuario.CodLoja, numCaixa).CarregarCertificadoAsync();
+        if (local == null)
+        {
+            return true;
+        }
+        using var certificado = local.Abrir();
+        try
+        {
+            var transporte = new TransporteSefaz(certificado) { Timeout = TimeSpan.FromSeconds(15) };
+            return (await transporte.StatusServicoAsync(uf.Trim(), local.TpAmb)).CStat == 107;
+        }
+        catch (SefazIndisponivelException)
+        {
+            return false;
         }
     }
 

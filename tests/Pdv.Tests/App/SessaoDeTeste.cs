@@ -41,6 +41,8 @@ public sealed class SessaoDeTeste : IAsyncDisposable
     public SessaoCaixa Sessao { get; private set; } = null!;
     public VendaViewModel Tela => Sessao.Tela;
     public string Endereco { get; private set; } = "";
+    /// <summary>Onde o PDV procura a SEFAZ: o servidor de mentira, ou (sefazForaDoAr) uma porta do loopback onde nada escuta.</summary>
+    public string EnderecoSefaz { get; private set; } = "";
     /// <summary>A sessão chamou a volta ao login (o Sair concluído), que o App liga à tela de acesso nova.</summary>
     public bool VoltouAoLogin { get; private set; }
     /// <summary>A pasta onde o lp de mentira grava cada impressão.</summary>
@@ -48,12 +50,21 @@ public sealed class SessaoDeTeste : IAsyncDisposable
 
     /// <summary>
     /// Monta a sessão; <paramref name="semear"/> mexe no ERP de mentira (chamada do próprio teste) antes da
-    /// carga, e <paramref name="abrirCaixa"/> abre o caixa com R$ 100,00 por F1 → F1.
+    /// carga, e <paramref name="abrirCaixa"/> abre o caixa com R$ 100,00 por F1 → F1; com <paramref name="sefazForaDoAr"/>
+    /// o endereço da SEFAZ aponta para uma porta fechada.
     /// </summary>
-    public static async Task<SessaoDeTeste> AbrirAsync(bool abrirCaixa = true, Action<ErpDeTeste>? semear = null)
+    public static async Task<SessaoDeTeste> AbrirAsync(bool abrirCaixa = true, Action<ErpDeTeste>? semear = null,
+        bool sefazForaDoAr = false)
     {
         var erp = await ErpDeTeste.IniciarAsync();
-        var s = new SessaoDeTeste(erp);
+        var s = new SessaoDeTeste(erp) { EnderecoSefaz = erp.Endereco };
+        if (sefazForaDoAr)
+        {
+            var escuta = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            escuta.Start();
+            s.EnderecoSefaz = "http://127.0.0.1:" + ((System.Net.IPEndPoint)escuta.LocalEndpoint).Port;
+            escuta.Stop();
+        }
         var bin = Path.GetFullPath(Path.Combine(Pasta(), "..", "..", "..", "stubs", "bin"));
         var path = Environment.GetEnvironmentVariable("PATH") ?? "";
         if (!path.StartsWith(bin + ":", StringComparison.Ordinal)) Environment.SetEnvironmentVariable("PATH", bin + ":" + path);
@@ -77,7 +88,7 @@ public sealed class SessaoDeTeste : IAsyncDisposable
             Banco = new { banco.Host, banco.Porta, banco.Nome, banco.Usuario, banco.Senha },
             Api = new { Endereco, TimeoutMs = 30000 },
             WhatsAppIxbemex = new { Endereco = Endereco + "/whatsapp", ApiKey = "local" },
-            Enderecos = new { Sefaz = Endereco + "/sefaz", Cep = Endereco + "/cep", TefNuvem = Endereco + "/tef" },
+            Enderecos = new { Sefaz = EnderecoSefaz + "/sefaz", Cep = Endereco + "/cep", TefNuvem = Endereco + "/tef" },
         }));
 
         // O login de verdade: a licença recusa, mas o cadastro e o perfil do operador ficam gravados.
@@ -142,6 +153,26 @@ public sealed class SessaoDeTeste : IAsyncDisposable
         }
     }
 
+    /// <summary>A térmica desta máquina passa a ser a do lp de mentira.</summary>
+    public Task ConfigurarImpressoraAsync() => new Pdv.Dados.Repositorios.ConfigMaquinaRepositorio(Erp.Banco.Fabrica)
+        .GravarAsync(new Pdv.Dados.Repositorios.ConfigMaquina { NumCaixa = 1, Impressora1 = "Termica" });
+
+    /// <summary>Na finalização, escolhe a forma pelo nome e inclui o valor com Enter.</summary>
+    public async Task IncluirFormaAsync(FinalizacaoWindow fin, string forma, string valor)
+    {
+        var campo = fin.FindControl<AutoCompleteBox>("CampoForma")!;
+        campo.Focus();
+        fin.KeyTextInput(forma);
+        Dispatcher.UIThread.RunJobs();
+        await AppDeTeste.EsperarAsync(() => campo.SelectedItem is FormaAmigavel);
+        Teclar(fin, Key.Enter);
+        var vm = (FinalizacaoViewModel)fin.DataContext!;
+        var antes = vm.Formas.Count;
+        Digitar(fin, "CampoValRecebido", valor);
+        Teclar(fin, Key.Enter);
+        await AppDeTeste.EsperarAsync(() => vm.Formas.Count > antes);
+    }
+
     /// <summary>Espera o aviso, confere o começo do texto e o fecha com Esc; devolve o texto.</summary>
     public async Task<string> FecharAvisoAsync(string comeco)
     {
@@ -187,6 +218,17 @@ public sealed class SessaoDeTeste : IAsyncDisposable
         janela.KeyTextInput(texto);
         Dispatcher.UIThread.RunJobs();
         return caixa;
+    }
+
+    /// <summary>Clica com o mouse no botão da janela que mostra o texto.</summary>
+    public static void Clicar(Window janela, string texto)
+    {
+        var botao = janela.GetVisualDescendants().OfType<Button>().First(b => b.IsEffectivelyVisible
+            && (b.Content as string == texto || b.GetVisualDescendants().OfType<TextBlock>().Any(t => t.Text == texto)));
+        var meio = Avalonia.VisualExtensions.TranslatePoint(botao, new Avalonia.Point(botao.Bounds.Width / 2, botao.Bounds.Height / 2), janela)!.Value;
+        janela.MouseDown(meio, MouseButton.Left);
+        janela.MouseUp(meio, MouseButton.Left);
+        Dispatcher.UIThread.RunJobs();
     }
 
     /// <summary>A janela do tipo pedido que estiver aberta (de qualquer dono), esperando que apareça.</summary>
