@@ -270,6 +270,9 @@ public sealed partial class VendaOrquestrador
         if (_config.FlgValidarEstoqueVenda && produto.TpoRegistro.Trim() == "P")
             Exigir(RegistroDeItem.EstoqueSuficiente(qtd + _carrinho.QtdJaLancada(produto.CodPlu),
                 await _produtos.EstoqueLocalAsync(produto.CodPlu)));
+        // Como na célula da grade: o produto com faixa de preço por quantidade tem só o desconto da faixa.
+        if (desconto > 0 && (await _produtos.FaixasPrecoQuantidadeAsync(produto.CodPai > 0 ? produto.CodPai : produto.CodPlu)).Count > 0)
+            throw new InvalidOperationException("Desconto da faixa de preço por quantidade.");
         var percentual = tipo == TipoDesconto.Percentual ? desconto : desconto / preco * 100m;
         if (desconto > 0 && !await AutorizarAsync(FuncaoFiscal.Desconto, _config.FlgExigeFiscalDesconto, percentual)) return false;
         string? descricaoAdicional = null;

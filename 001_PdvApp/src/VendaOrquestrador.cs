@@ -211,6 +211,7 @@ public sealed partial class VendaOrquestrador
     public async Task RecarregarConfiguracaoAsync()
     {
         _config = await new ConfiguracaoVendaRepositorio(_fabrica, _usuario.CodEmpresa, _usuario.CodLoja, _numCaixa).CarregarAsync();
+        FotosDeProduto.Ativas = _config.FlgBaixarImagemProduto;
     }
 
     public async Task RelerAberturaDoCaixaAsync()

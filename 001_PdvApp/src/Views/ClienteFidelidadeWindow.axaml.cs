@@ -84,14 +84,14 @@ public partial class ClienteFidelidadeWindow : Window
         CampoCliente.AddHandler(KeyDownEvent, (_, e) =>
         {
             // ENTER com a lista aberta: fecha a lista (ver
-            // EscolhaNoCombo.FecharSemEscolher) e fica com o item selecionado.
+            // EscolhaNoCombo.Recolher) e fica com o item selecionado.
             if (e.Key != Key.Enter || !CampoCliente.IsDropDownOpen) return;
             // Marking the key handled here, during tunneling, keeps this ENTER from reaching the
             // IsDefault Confirmar button while the list is open.
             e.Handled = true;
-            EscolhaNoCombo.FecharSemEscolher(CampoCliente);
-            // SelectedItem is read only after FecharSemEscolher, so the customer kept is whatever
-            // that call leaves selected; a null there clears the sale's customer too.
+            EscolhaNoCombo.Recolher(CampoCliente, CampoCliente.Text);
+            // SelectedItem is read only after Recolher, so the customer kept is the one the arrows
+            // selected; with none selected, the sale's customer is cleared too.
             _escolhido = CampoCliente.SelectedItem as ClienteFidelidadeAmigavel;
             var vm = Vm;
             if (vm is not null) vm.Cliente = _escolhido?.Cliente;

@@ -21,7 +21,12 @@ public partial class TabelaProdutosWindow : Window
 
     private TabelaProdutosViewModel? Vm => DataContext as TabelaProdutosViewModel;
 
-    public TabelaProdutosWindow() => InitializeComponent();
+    public TabelaProdutosWindow()
+    {
+        InitializeComponent();
+        // Em túnel: o ENTER chega antes de o item da lista o tratar.
+        ListaProdutos.AddHandler(KeyDownEvent, AoTeclarLista, RoutingStrategies.Tunnel);
+    }
 
     private async void AoAbrir(object? remetente, EventArgs e)
     {
