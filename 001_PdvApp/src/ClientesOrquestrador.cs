@@ -462,15 +462,15 @@ public sealed class ClientesOrquestrador
             if (valor <= 0) { valorVm.Erro = "Valor inválido"; return; }
             string desForma = valorVm.FormaSelecionada?.Descricao ?? "";
             string motivo = $"VALE PRESENTE Nº {numero}";
-            // Saving and printing run in the background so the dialog can close at once; errors
-            // are reported through the register functions view model instead of this dialog.
-            registro = Task.Run(async () =>
+            // Saving runs in the background so the dialog can close at once; notices and printing
+            // stay on the UI thread, and errors are reported through the register functions view model.
+            registro = Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(async () =>
             {
                 try
                 {
                     // The movement is saved before printing; a print failure leaves the voucher
                     // registered.
-                    await Repo.RegistrarValePresenteAsync(numCaixa, long.Parse(numero), valor, motivo, _usuario.Id);
+                    await Task.Run(() => Repo.RegistrarValePresenteAsync(numCaixa, long.Parse(numero), valor, motivo, _usuario.Id));
                     await vmFuncoes.AvisarSucessoAsync(string.Format(CultureInfo.GetCultureInfo("pt-BR"),
                         "Vale presente Nº {0} registrado: R$ {1:N2}.", numero, valor));
                     await _impressao.ImprimirAsync(dono, "VALE PRESENTE", "COMPROVANTE VALE PRESENTE",

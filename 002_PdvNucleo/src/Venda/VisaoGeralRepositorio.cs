@@ -12,7 +12,7 @@ public sealed class VisaoGeralRepositorio
     // NFC-e, SAT and NF-e are fiscal, anything else (an exchange 'T') is another document.
     private const string SqlPagamentos = """
         select f.dta_venda as Dia,
-               extract(hour from f.dta_venda)::int as Hora,
+               extract(hour from f.dta_cadastro)::int as Hora,
                f.flg_cancelado as Cancelada,
                case when upper(coalesce(f.tpo_venda, 'V')) = 'V' and coalesce(v.flg_nfe, false) then 2
                     when upper(coalesce(f.tpo_venda, 'V')) = 'V' then 1
