@@ -3,7 +3,6 @@ using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
-using Avalonia.Interactivity;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Dapper;
@@ -205,7 +204,7 @@ public sealed class VendaTelaTeste
         var os = await s.TeclarEEsperarAsync<OrdemServicoWindow>(s.Principal, Key.F5);
         await AppDeTeste.EsperarAsync(() => os.IsActive);
 
-        Clicar(os, "Cadastrar veículo");
+        SessaoDeTeste.Clicar(os, "Cadastrar veículo");
         var veiculo = await s.JanelaAsync<CadVeiculoWindow>();
         AssertCamposNaAlturaDoFormulario(veiculo);
         s.Teclar(veiculo, Key.Escape);
@@ -219,7 +218,7 @@ public sealed class VendaTelaTeste
     public async Task SairVoltaAoLogin()
     {
         await using var s = await SessaoDeTeste.AbrirAsync();
-        Clicar(s.Principal, "SAIR");
+        SessaoDeTeste.Clicar(s.Principal, "SAIR");
         Assert.StartsWith("Sair e voltar para a tela de acesso?", await ConfirmarAsync(s));
 
         await AppDeTeste.EsperarAsync(() => s.VoltouAoLogin && !s.Principal.IsVisible);
@@ -273,14 +272,6 @@ public sealed class VendaTelaTeste
             .Where(c => c.Classes.Contains("campo") && c.IsEffectivelyVisible).ToList();
         Assert.NotEmpty(campos);
         Assert.All(campos, c => Assert.Equal(38, c.Bounds.Height));
-    }
-
-    private static void Clicar(Window janela, string botao)
-    {
-        janela.GetVisualDescendants().OfType<Button>().First(b => b.IsEffectivelyVisible &&
-            (b.Content as string == botao || ToolTip.GetTip(b) as string == botao))
-            .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-        Dispatcher.UIThread.RunJobs();
     }
 
     private static async Task<long> ContarAsync(SessaoDeTeste s, string tabela) =>
