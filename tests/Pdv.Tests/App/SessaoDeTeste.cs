@@ -157,8 +157,11 @@ public sealed class SessaoDeTeste : IAsyncDisposable
     public Task ConfigurarImpressoraAsync() => new Pdv.Dados.Repositorios.ConfigMaquinaRepositorio(Erp.Banco.Fabrica)
         .GravarAsync(new Pdv.Dados.Repositorios.ConfigMaquina { NumCaixa = 1, Impressora1 = "Termica" });
 
-    /// <summary>Na finalização, escolhe a forma pelo nome e inclui o valor com Enter.</summary>
-    public async Task IncluirFormaAsync(FinalizacaoWindow fin, string forma, string valor)
+    /// <summary>
+    /// Na finalização, escolhe a forma pelo nome e inclui o valor com Enter; com <paramref name="esperar"/> espera o
+    /// total pago mudar (o dinheiro soma na mesma linha), sem ele deixa a resposta (TEF, limite, aviso) ao teste.
+    /// </summary>
+    public async Task IncluirFormaAsync(FinalizacaoWindow fin, string forma, string valor, bool esperar = true)
     {
         var campo = fin.FindControl<AutoCompleteBox>("CampoForma")!;
         campo.Focus();
@@ -167,10 +170,10 @@ public sealed class SessaoDeTeste : IAsyncDisposable
         await AppDeTeste.EsperarAsync(() => campo.SelectedItem is FormaAmigavel);
         Teclar(fin, Key.Enter);
         var vm = (FinalizacaoViewModel)fin.DataContext!;
-        var antes = vm.Formas.Count;
+        var pago = vm.TotalPagoTexto;
         Digitar(fin, "CampoValRecebido", valor);
         Teclar(fin, Key.Enter);
-        await AppDeTeste.EsperarAsync(() => vm.Formas.Count > antes);
+        if (esperar) await AppDeTeste.EsperarAsync(() => vm.TotalPagoTexto != pago);
     }
 
     /// <summary>Espera o aviso, confere o começo do texto e o fecha com Esc; devolve o texto.</summary>
