@@ -176,6 +176,19 @@ public sealed class SessaoDeTeste : IAsyncDisposable
         if (esperar) await AppDeTeste.EsperarAsync(() => vm.TotalPagoTexto != pago);
     }
 
+    /// <summary>Digita o nome no campo de cliente da janela e escolhe da lista com ↓ e Enter.</summary>
+    public async Task EscolherClienteAsync(Window janela, string nome)
+    {
+        var campo = janela.GetVisualDescendants().OfType<AutoCompleteBox>().First(c => c.Name == "CampoCliente");
+        campo.Focus();
+        janela.KeyTextInput(nome);
+        Dispatcher.UIThread.RunJobs();
+        await AppDeTeste.EsperarAsync(() => campo.IsDropDownOpen && campo.ItemsSource?.Cast<object>().Any() == true);
+        Teclar(janela, Key.Down);
+        Teclar(janela, Key.Enter);
+        await AppDeTeste.EsperarAsync(() => campo.SelectedItem is not null && !campo.IsDropDownOpen);
+    }
+
     /// <summary>Espera o aviso, confere o começo do texto e o fecha com Esc; devolve o texto.</summary>
     public async Task<string> FecharAvisoAsync(string comeco)
     {
@@ -207,8 +220,10 @@ public sealed class SessaoDeTeste : IAsyncDisposable
         }
         janela.KeyPress(tecla, mod, fisica, null);
         Dispatcher.UIThread.RunJobs();
-        // Janela fechada pela tecla: a soltura vai para a que ficou na frente.
-        (janela.IsVisible ? janela : Abertas().LastOrDefault())?.KeyRelease(tecla, mod, fisica, null);
+        // Janela fechada pela tecla: a soltura vai para a que ficou na frente (perde-se se esta também fechou
+        // enquanto a soltura corria a fila da interface).
+        try { (janela.IsVisible ? janela : Abertas().LastOrDefault())?.KeyRelease(tecla, mod, fisica, null); }
+        catch (ObjectDisposedException) { }
         Dispatcher.UIThread.RunJobs();
     }
 
@@ -223,11 +238,11 @@ public sealed class SessaoDeTeste : IAsyncDisposable
         return caixa;
     }
 
-    /// <summary>Clica com o mouse no botão da janela que mostra o texto.</summary>
+    /// <summary>Clica com o mouse no botão da janela que mostra o texto, ou no controle que tem o texto por dica.</summary>
     public static void Clicar(Window janela, string texto)
     {
-        var botao = janela.GetVisualDescendants().OfType<Button>().First(b => b.IsEffectivelyVisible
-            && (b.Content as string == texto || b.GetVisualDescendants().OfType<TextBlock>().Any(t => t.Text == texto)));
+        var botao = janela.GetVisualDescendants().OfType<Control>().First(c => c.IsEffectivelyVisible && (ToolTip.GetTip(c) as string == texto
+            || c is Button b && (b.Content as string == texto || b.GetVisualDescendants().OfType<TextBlock>().Any(t => t.Text == texto))));
         var meio = Avalonia.VisualExtensions.TranslatePoint(botao, new Avalonia.Point(botao.Bounds.Width / 2, botao.Bounds.Height / 2), janela)!.Value;
         janela.MouseDown(meio, MouseButton.Left);
         janela.MouseUp(meio, MouseButton.Left);
@@ -264,7 +279,14 @@ public sealed class SessaoDeTeste : IAsyncDisposable
     public string[] Impresso() => Impressoes.GetFiles().OrderBy(f => f.CreationTimeUtc)
         .Select(f => System.Text.Encoding.Latin1.GetString(File.ReadAllBytes(f.FullName))).ToArray();
 
-    public async ValueTask DisposeAsync()
+    /// <summary>Fecha o PDV e o abre de novo (login, carga, partida) no mesmo banco, com os jornais como ficaram.</summary>
+    public async Task ReiniciarAsync()
+    {
+        await FecharAsync();
+        await EntrarAsync();
+    }
+
+    private async Task FecharAsync()
     {
         foreach (var janela in Abertas().Reverse().ToList())
         {
@@ -273,6 +295,11 @@ public sealed class SessaoDeTeste : IAsyncDisposable
         }
         Dispatcher.UIThread.RunJobs();
         await Sessao.Sincronizador.EncerrarAsync(TimeSpan.FromSeconds(5), "teste");
+    }
+
+    public async ValueTask DisposeAsync()
+    {
+        await FecharAsync();
         await Erp.DisposeAsync();
         _pasta.Delete(true);
         Impressoes.Delete(true);
