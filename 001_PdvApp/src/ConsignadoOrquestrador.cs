@@ -32,6 +32,8 @@ public sealed class ConsignadoOrquestrador
     private OrcamentoParaGravar? _documentoSalvo;
     private bool _imprimeEnderecoCliente;
     private bool _carregado;
+    // Algum consignado foi salvo nesta tela (a tela segue para o próximo): os itens do cupom já foram nele.
+    private bool _salvouNaTela;
 
     private ConsignadoOrquestrador(FabricaConexao fabrica, ClienteApi api, UsuarioLocal usuario, int caixa, ConfiguracaoVenda config)
     {
@@ -581,6 +583,7 @@ public sealed class ConsignadoOrquestrador
         }
         var gravado = await _repo.GravarAsync(documento);
         _salvo = gravado;
+        _salvouNaTela = true;
         _documentoSalvo = documento;
         _vm.Salvo = true;
         _vm.Situacao = $"Consignado nº {_salvo.NumOrcamento} salvo neste caixa";
@@ -762,7 +765,7 @@ public sealed class ConsignadoOrquestrador
         // sale.
         ItensDocumentoTela.DesfazerTabelaPreco(_vm.Itens);
         _vm.TabelaUmAtiva = true;
-        _janela.Concluir(new ResultadoOrcamento(false));
+        _janela.Concluir(new ResultadoOrcamento(_salvouNaTela));
     }
 
     private async Task<DadosCupomConsignado> DadosImpressaoAsync()
