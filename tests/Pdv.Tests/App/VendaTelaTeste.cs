@@ -39,7 +39,7 @@ public sealed class VendaTelaTeste
         s.Teclar(s.Principal, Key.Down);
         s.Teclar(s.Principal, Key.Enter);
 
-        await AppDeTeste.EsperarAsync(() => s.Tela.Linhas.Count == 1);
+        await AppDeTeste.EsperarAsync(() => s.Tela.Linhas.Count == 1 && s.Tela.InteracaoVendaHabilitada);
         Assert.Equal("REFRIGERANTE COLA 2L", s.Tela.Linhas[0].Descricao);
         Assert.Equal([4L], await ConsultarAsync<long>(s, "select cod_plu from tb_venda_temp"));
     }
@@ -75,7 +75,7 @@ public sealed class VendaTelaTeste
             await AppDeTeste.EsperarAsync(() => s.Tela.DescricaoAtual.Length > 0);
             SessaoDeTeste.Digitar(s.Principal, "CampoDesconto", "1,50");
             s.Teclar(s.Principal, Key.Enter);
-            await AppDeTeste.EsperarAsync(() => !s.Tela.ProcessandoOperacaoVenda);
+            await AppDeTeste.EsperarAsync(() => s.Tela.InteracaoVendaHabilitada);
         }
 
         Assert.Equal(["ARROZ TIPO 1 5KG|1,50|23,40"], s.Tela.Linhas.Select(l => $"{l.Descricao}|{l.Desconto}|{l.ValorTotal}"));
@@ -96,7 +96,7 @@ public sealed class VendaTelaTeste
         var esperas = await s.TeclarEEsperarAsync<VendasEmEsperaWindow>(s.Principal, Key.F6);
         await AppDeTeste.EsperarAsync(() => esperas.DataContext is Pdv.App.ViewModels.VendasEmEsperaViewModel { Atual: not null });
         s.Teclar(esperas, Key.F6);
-        await AppDeTeste.EsperarAsync(() => s.Tela.Linhas.Count == 1);
+        await AppDeTeste.EsperarAsync(() => s.Tela.Linhas.Count == 1 && s.Tela.InteracaoVendaHabilitada);
         Assert.Equal(0L, await ContarAsync(s, "tb_venda_espera"));
 
         s.Teclar(s.Principal, Key.F6);
@@ -137,7 +137,7 @@ public sealed class VendaTelaTeste
         SessaoDeTeste.Digitar(favoritos, "CampoBusca", "ARROZ");
         s.Teclar(favoritos, Key.Enter);
         s.Teclar(favoritos, Key.F2);
-        await AppDeTeste.EsperarAsync(() => s.Tela.Linhas.Count == 1);
+        await AppDeTeste.EsperarAsync(() => s.Tela.Linhas.Count == 1 && s.Tela.InteracaoVendaHabilitada);
 
         var tabela = await s.TeclarEEsperarAsync<TabelaProdutosWindow>(s.Principal, Key.F12);
         SessaoDeTeste.Digitar(tabela, "CampoBusca", "REFRI");
@@ -146,7 +146,7 @@ public sealed class VendaTelaTeste
         await AppDeTeste.EsperarAsync(() => lista.ContainerFromIndex(0)?.IsFocused == true);
         s.Teclar(tabela, Key.Enter);
         s.Teclar(tabela, Key.F2);
-        await AppDeTeste.EsperarAsync(() => s.Tela.Linhas.Count == 2);
+        await AppDeTeste.EsperarAsync(() => s.Tela.Linhas.Count == 2 && s.Tela.InteracaoVendaHabilitada);
 
         Assert.Equal(["ARROZ TIPO 1 5KG", "REFRIGERANTE COLA 2L"], s.Tela.Linhas.Select(l => l.Descricao));
         Assert.Equal([1L, 4], await ConsultarAsync<long>(s, "select cod_plu from tb_venda_temp order by seq"));
@@ -168,7 +168,7 @@ public sealed class VendaTelaTeste
         s.Teclar(janela, Key.Enter);
         Assert.Equal("O desconto de fidelidade muda o total do cupom. Confirmar?", await ConfirmarAsync(s));
 
-        await AppDeTeste.EsperarAsync(() => s.Tela.ChipClienteFidelidadeTexto == "MARIA DA SILVA · 5,00% DESC");
+        await AppDeTeste.EsperarAsync(() => s.Tela.ChipClienteFidelidadeTexto == "MARIA DA SILVA · 5,00% DESC" && s.Tela.InteracaoVendaHabilitada);
         Assert.Equal("0,50|9,49", $"{s.Tela.Linhas[0].Desconto}|{s.Tela.Linhas[0].ValorTotal}");
         Assert.Equal([0.50m], await ConsultarAsync<decimal>(s, "select val_desconto_item from tb_venda_temp"));
     }
@@ -229,7 +229,7 @@ public sealed class VendaTelaTeste
         var antes = s.Tela.Linhas.Count;
         SessaoDeTeste.Digitar(s.Principal, "CampoCodigo", codigo);
         s.Teclar(s.Principal, Key.Enter);
-        await AppDeTeste.EsperarAsync(() => s.Tela.Linhas.Count > antes && !s.Tela.ProcessandoOperacaoVenda);
+        await AppDeTeste.EsperarAsync(() => s.Tela.Linhas.Count > antes && s.Tela.InteracaoVendaHabilitada);
     }
 
     /// <summary>Digita na célula da linha e confirma com Enter, esperando a grade refazer.</summary>
@@ -242,7 +242,7 @@ public sealed class VendaTelaTeste
         celula.SelectAll();
         s.Principal.KeyTextInput(texto);
         s.Teclar(s.Principal, Key.Enter);
-        await AppDeTeste.EsperarAsync(() => !ReferenceEquals(s.Tela.Linhas[linha], antes) && !s.Tela.ProcessandoOperacaoVenda);
+        await AppDeTeste.EsperarAsync(() => !ReferenceEquals(s.Tela.Linhas[linha], antes) && s.Tela.InteracaoVendaHabilitada);
     }
 
     /// <summary>Enter na confirmação que abrir; devolve a pergunta.</summary>
