@@ -241,6 +241,8 @@ public sealed class SessaoDeTeste : IAsyncDisposable
     /// <summary>Clica com o mouse no botão da janela que mostra o texto, ou no controle que tem o texto por dica.</summary>
     public static void Clicar(Window janela, string texto)
     {
+        // O que acabou de aparecer (uma faixa) só tem lugar na tela depois de um passo de layout.
+        janela.UpdateLayout();
         var botao = janela.GetVisualDescendants().OfType<Control>().First(c => c.IsEffectivelyVisible && (ToolTip.GetTip(c) as string == texto
             || c is Button b && (b.Content as string == texto || b.GetVisualDescendants().OfType<TextBlock>().Any(t => t.Text == texto))));
         var meio = Avalonia.VisualExtensions.TranslatePoint(botao, new Avalonia.Point(botao.Bounds.Width / 2, botao.Bounds.Height / 2), janela)!.Value;
