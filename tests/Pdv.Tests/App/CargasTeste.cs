@@ -39,7 +39,7 @@ public sealed class CargasTeste
         Assert.StartsWith("Carga completa", await Carregar(Key.F10, "clientes", "idCliente", "desNome", "MARIA SANTOS", "select des_nome from tb_pessoa where cod_pessoa = 2"));
         Assert.StartsWith("Carga parcial", await Carregar(Key.F8, "produtos", "codPlu", "desProduto", "FEIJAO PRETO 1KG", "select des_produto from tb_produto where cod_plu = 2"));
         Assert.StartsWith("Carga completa", await Carregar(Key.F9, "produtos", "codPlu", "desProduto", "FEIJAO FRADINHO 1KG", "select des_produto from tb_produto where cod_plu = 2"));
-        Assert.StartsWith("Carga", await Carregar(Key.F11, "parametros", null, "obsCupom", "VOLTE SEMPRE", "select obs_cupom from tb_pdv_parametros_gerais"));
+        Assert.StartsWith("Carga completa", await Carregar(Key.F11, "parametros", null, "obsCupom", "VOLTE SEMPRE", "select obs_cupom from tb_pdv_parametros_gerais"));
 
         // A balança: a marca e o produto pesado da loja viram o arquivo do modelo.
         var pergunta = await s.TeclarEEsperarAsync<ConfirmacaoWindow>(funcoes, Key.F12);
