@@ -95,11 +95,20 @@ public sealed class CadastrosTeste
         Assert.Equal((2, "Laser"), (gravada.NumCaixa, gravada.Impressora1));
     }
 
-    /// <summary>Um toque no número do caixa, no alto da tela de venda, abre a configuração.</summary>
+    /// <summary>
+    /// Um toque no número do caixa, no alto da tela de venda, abre a configuração. O toque dado enquanto a anterior
+    /// ainda termina (depois de fechada a janela) não conta: o caixa toca de novo.
+    /// </summary>
     private static async Task<ConfiguracaoWindow> AbrirConfiguracaoAsync(SessaoDeTeste s)
     {
-        SessaoDeTeste.Clicar(s.Principal, "Configuração do caixa");
-        await AppDeTeste.EsperarAsync(() => s.Abertas().OfType<ConfiguracaoWindow>().Any());
+        var limite = DateTime.UtcNow.AddSeconds(30);
+        while (!s.Abertas().OfType<ConfiguracaoWindow>().Any())
+        {
+            Assert.True(DateTime.UtcNow < limite, "A configuração não abriu.");
+            SessaoDeTeste.Clicar(s.Principal, "Configuração do caixa");
+            await Task.Delay(100);
+            Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+        }
         return s.Abertas().OfType<ConfiguracaoWindow>().Single();
     }
 
