@@ -149,8 +149,21 @@ public sealed class SessaoDeTeste : IAsyncDisposable
             var antes = Tela.Linhas.Count;
             Digitar(Principal, "CampoCodigo", codigo);
             Teclar(Principal, Key.Enter);
-            await AppDeTeste.EsperarAsync(() => Tela.Linhas.Count > antes);
+            // A venda segue ocupada (o rascunho) depois de a linha aparecer, e ocupada não aceita tecla.
+            await AppDeTeste.EsperarAsync(() => Tela.Linhas.Count > antes && Tela.InteracaoVendaHabilitada);
         }
+    }
+
+    /// <summary>
+    /// Uma venda como o caixa a faz: os itens pelo código, F2, o dinheiro recebido e a tecla que a conclui (F8 não
+    /// fiscal, F9 NFC-e); espera a finalização fechada e a venda livre. Sem aviso no fim (a térmica configurada).
+    /// </summary>
+    public async Task VenderAsync(string dinheiro, Key concluir, params string[] codigos)
+    {
+        var fin = await FinalizarAsync(codigos);
+        await IncluirFormaAsync(fin, "DINHEIRO", dinheiro);
+        Teclar(fin, concluir);
+        await AppDeTeste.EsperarAsync(() => !fin.IsVisible && Tela.InteracaoVendaHabilitada);
     }
 
     /// <summary>A térmica desta máquina passa a ser a do lp de mentira.</summary>
