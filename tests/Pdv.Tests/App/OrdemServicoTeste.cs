@@ -86,5 +86,10 @@ public sealed class OrdemServicoTeste
         var venda = await db.QuerySingleAsync<(long CodOs, decimal Total, decimal Troco)>(
             "select cod_os, val_total, val_troco from tb_venda");
         Assert.Equal(((long)noErp["idOs"]!, 34.89m, 5.11m), venda);
+
+        // Esc pergunta antes de fechar a tela; Enter confirma.
+        s.Teclar(os, Key.Escape);
+        s.Teclar(await s.JanelaAsync<ConfirmacaoWindow>(), Key.Enter);
+        await AppDeTeste.EsperarAsync(() => !os.IsVisible);
     }
 }
