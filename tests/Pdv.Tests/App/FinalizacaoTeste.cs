@@ -1,6 +1,5 @@
 using System.Text.Json.Nodes;
 using Avalonia.Controls;
-using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Dapper;
@@ -103,7 +102,7 @@ public sealed class FinalizacaoTeste
         var fin = await s.FinalizarAsync("1", "2");
         var vm = (FinalizacaoViewModel)fin.DataContext!;
 
-        await EscolherCliente(s, fin, "MARIA");
+        await s.EscolherClienteAsync(fin, "MARIA");
         var pergunta = await s.JanelaAsync<ConfirmacaoWindow>();
         Assert.StartsWith("Cliente tem valor em Haver", pergunta.FindControl<TextBlock>("Mensagem")!.Text);
         s.Teclar(pergunta, Key.Enter);
@@ -133,7 +132,7 @@ public sealed class FinalizacaoTeste
             erp.Estado.Alterar("parametros", _ => true, p => p["flgValidarLimiteCredito"] = true));
         await s.ConfigurarImpressoraAsync();
         var fin = await s.FinalizarAsync("1");
-        await EscolherCliente(s, fin, "MARIA");
+        await s.EscolherClienteAsync(fin, "MARIA");
         // A sessão do ERP caiu: o limite não pode ser consultado.
         lock (s.Erp.Estado.Trava) s.Erp.Estado.Sessoes.Clear();
 
@@ -155,16 +154,5 @@ public sealed class FinalizacaoTeste
     {
         await using var db = await s.Erp.Banco.Fabrica.AbrirAsync();
         return await db.QuerySingleAsync<T>(sql);
-    }
-
-    /// <summary>Digita o nome do cliente, desce à lista e escolhe com Enter.</summary>
-    private static async Task EscolherCliente(SessaoDeTeste s, FinalizacaoWindow fin, string nome)
-    {
-        var campo = fin.FindControl<AutoCompleteBox>("CampoCliente")!;
-        campo.Focus();
-        fin.KeyTextInput(nome);
-        await AppDeTeste.EsperarAsync(() => campo.IsDropDownOpen);
-        s.Teclar(fin, Key.Down);
-        s.Teclar(fin, Key.Enter);
     }
 }
