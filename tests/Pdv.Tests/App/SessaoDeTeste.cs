@@ -233,10 +233,10 @@ public sealed class SessaoDeTeste : IAsyncDisposable
         }
         janela.KeyPress(tecla, mod, fisica, null);
         Dispatcher.UIThread.RunJobs();
-        // Janela fechada pela tecla: a soltura vai para a que ficou na frente (perde-se se esta também fechou
-        // enquanto a soltura corria a fila da interface).
+        // Janela fechada pela tecla: a soltura vai para a que ficou na frente (ou, se esta também fechou
+        // enquanto a soltura corria a fila da interface, para a que ficou depois dela).
         try { (janela.IsVisible ? janela : Abertas().LastOrDefault())?.KeyRelease(tecla, mod, fisica, null); }
-        catch (ObjectDisposedException) { }
+        catch (ObjectDisposedException) { Abertas().LastOrDefault()?.KeyRelease(tecla, mod, fisica, null); }
         Dispatcher.UIThread.RunJobs();
     }
 
