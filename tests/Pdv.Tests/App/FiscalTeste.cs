@@ -14,16 +14,6 @@ namespace Pdv.Tests.App;
 [Collection(nameof(InicioTeste))]
 public sealed class FiscalTeste
 {
-    /// <summary>F2, o pagamento do total em dinheiro e F9 (Transmitir): a tela fecha com a venda gravada.</summary>
-    private static async Task TransmitirAsync(SessaoDeTeste s)
-    {
-        await s.ConfigurarImpressoraAsync();
-        var fin = await s.FinalizarAsync("1");
-        await s.IncluirFormaAsync(fin, "DINHEIRO", ((FinalizacaoViewModel)fin.DataContext!).SubtotalTexto);
-        s.Teclar(fin, Key.F9);
-        await AppDeTeste.EsperarAsync(() => !fin.IsVisible);
-    }
-
     private static async Task<(bool Contingencia, string Status, string Protocolo)> NfceAsync(SessaoDeTeste s)
     {
         await using var db = await s.Erp.Banco.Fabrica.AbrirAsync();
@@ -99,7 +89,8 @@ public sealed class FiscalTeste
     {
         await using var s = await SessaoDeTeste.AbrirAsync();
 
-        await TransmitirAsync(s);
+        await s.ConfigurarImpressoraAsync();
+        await s.VenderAsync("50,00", Key.F9, "1");
 
         var (contingencia, status, protocolo) = await NfceAsync(s);
         Assert.Equal((false, "100"), (contingencia, status));
@@ -111,7 +102,8 @@ public sealed class FiscalTeste
     {
         await using var s = await SessaoDeTeste.AbrirAsync(sefazForaDoAr: true);
 
-        await TransmitirAsync(s);
+        await s.ConfigurarImpressoraAsync();
+        await s.VenderAsync("50,00", Key.F9, "1");
 
         var (contingencia, _, protocolo) = await NfceAsync(s);
         Assert.Equal((true, ""), (contingencia, protocolo));
