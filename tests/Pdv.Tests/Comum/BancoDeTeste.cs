@@ -31,7 +31,25 @@ public sealed class BancoDeTeste : IDisposable
             throw new InvalidOperationException(resultado.Mensagem);
     }
 
-    public void Dispose() => NoPrincipal($"drop database if exists {Nome} with (force)");
+    /// <summary>
+    /// Apaga o banco; um processo de outro papel (o autovacuum do servidor) que o esteja lendo não pode ser
+    /// encerrado pelo papel do teste, então a tentativa se repete até ele sair.
+    /// </summary>
+    public void Dispose()
+    {
+        for (var tentativa = 1; ; tentativa++)
+        {
+            try
+            {
+                NoPrincipal($"drop database if exists {Nome} with (force)");
+                return;
+            }
+            catch (PostgresException e) when (e.SqlState == PostgresErrorCodes.InsufficientPrivilege && tentativa < 50)
+            {
+                Thread.Sleep(200);
+            }
+        }
+    }
 
     /// <summary>Roda SQL no banco do teste (para semear as tabelas que a carga do ERP preencheria).</summary>
     public int Executar(string sql, object? parametros = null)
