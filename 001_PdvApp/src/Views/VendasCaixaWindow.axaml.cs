@@ -56,6 +56,9 @@ public partial class VendasCaixaWindow : Window
     public VendasCaixaWindow()
     {
         InitializeComponent();
+        // The focused row (ListBoxItem) handles Enter itself, so the window's KeyDown never sees it;
+        // the list takes it on the tunnel pass, before the row does.
+        ListaVendas.AddHandler(KeyDownEvent, AoTeclarNaLista, RoutingStrategies.Tunnel);
         ConfigurarCalendario(BotaoCalendarioInicial, CalendarioInicial, CampoDataInicial);
         ConfigurarCalendario(BotaoCalendarioFinal, CalendarioFinal, CampoDataFinal);
     }
@@ -206,9 +209,7 @@ public partial class VendasCaixaWindow : Window
             }
             else if (e.Key == Key.F10)
             {
-                // The menu is closed first; its Closed handler may clear the selection, and then
-                // the cancel does nothing.
-                _menuAcoes.Close();
+                FecharMenuParaAcao();
                 e.Handled = true;
                 await CancelarSelecionadaAsync();
             }
@@ -253,6 +254,26 @@ public partial class VendasCaixaWindow : Window
                 }
                 break;
         }
+    }
+
+    private async void AoTeclarNaLista(object? remetente, KeyEventArgs e)
+    {
+        if (e.Key != Key.Enter || _menuAcoes?.IsOpen == true || OrigemEmBotaoOuMenu(e.Source)
+            || ListaVendas.SelectedItem is not VendaCaixaItemViewModel)
+            return;
+        e.Handled = true;
+        await VisualizarSelecionadaAsync();
+    }
+
+    /// <summary>
+    /// Closes the action menu for an action chosen on its row. The menu is let go first, so its
+    /// Closed handler keeps the row selected for ExecutarAcaoAsync.
+    /// </summary>
+    private void FecharMenuParaAcao()
+    {
+        var menu = _menuAcoes;
+        _menuAcoes = null;
+        menu?.Close();
     }
 
     private async void AoBuscar(object? remetente, RoutedEventArgs e)
@@ -367,7 +388,7 @@ public partial class VendasCaixaWindow : Window
             {
                 e.Handled = true;
                 item.IsSelected = false;
-                menu.Close();
+                FecharMenuParaAcao();
                 await ExecutarAcaoAsync(venda, acao);
             };
             menu.Items.Add(item);
@@ -399,21 +420,16 @@ public partial class VendasCaixaWindow : Window
                     default: return;
                 }
                 e.Handled = true;
-                menu.Close();
+                FecharMenuParaAcao();
                 await ExecutarAcaoAsync(venda, acao);
             },
             RoutingStrategies.Tunnel);
 
-        // A change of selection or of any permission flag closes the menu so it never acts on
-        // stale state.
+        // A change of selection closes the menu so it never acts on another row; a change of a
+        // permission flag only turns its item on or off (the bindings above).
         void AoMudarSelecao(object? _, PropertyChangedEventArgs e)
         {
-            if (e.PropertyName is not (nameof(VendasCaixaViewModel.VendaSelecionada)
-                or nameof(VendasCaixaViewModel.PodeReimprimir)
-                or nameof(VendasCaixaViewModel.PodeCompartilhar)
-                or nameof(VendasCaixaViewModel.PodeDuplicar)
-                or nameof(VendasCaixaViewModel.PodeValeTroca)
-                or nameof(VendasCaixaViewModel.PodeCancelar)))
+            if (e.PropertyName != nameof(VendasCaixaViewModel.VendaSelecionada))
                 return;
             menu.Close();
         }
