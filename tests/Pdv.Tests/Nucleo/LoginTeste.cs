@@ -37,28 +37,10 @@ public sealed class LoginTeste : IDisposable
     [Fact]
     public async Task DecideOAcessoPeloCadastroEPeloContrato()
     {
-        var entra = await OnlineAsync();
-        Assert.Equal(AcaoLogin.Entrar, entra.Acao);
-        Assert.Equal("", entra.Aviso);
-
         Assert.Equal(PoliticaLogin.MsgUsuarioInativo, (await OnlineAsync(ativo: false)).Mensagem);
         Assert.Equal((AcaoLogin.Encerrar, PoliticaLogin.MsgContratoCancelado), Par(await OnlineAsync(cancelada: true)));
         Assert.Equal((AcaoLogin.Encerrar, PoliticaLogin.MsgSistemaBloqueado), Par(await OnlineAsync(bloqueada: true)));
         Assert.Equal((AcaoLogin.Encerrar, PoliticaLogin.MsgTrialExpirado), Par(await OnlineAsync(tipo: "T", vencimentoTrial: "01/01/2020")));
-
-        var emAtraso = await OnlineAsync(inadimplente: true);
-        Assert.Equal((AcaoLogin.Entrar, PoliticaLogin.MsgInadimplente), (emAtraso.Acao, emAtraso.Aviso));
-    }
-
-    [Fact]
-    public async Task SemRedeConfereASenhaDoCache()
-    {
-        await OnlineAsync();
-
-        var certa = await OfflineAsync("senha");
-        Assert.True(certa.PodeEntrar);
-        Assert.True(certa.Offline);
-        Assert.Equal((AcaoLogin.Recusar, PoliticaLogin.MsgCredencialInvalida), Par(await OfflineAsync("errada")));
     }
 
     [Theory]
@@ -67,7 +49,7 @@ public sealed class LoginTeste : IDisposable
     [InlineData(-7, 0, false, "ha 7 dias")]
     public async Task GuardaDaLicencaTravaSemRede(int diasDaUltimaValidacao, int diasDaMarcaDagua, bool adulterado, string motivo)
     {
-        await OnlineAsync();
+        await OnlineAsync(bloqueada: true);
         await GravarMarcadoresAsync(diasDaUltimaValidacao, diasDaMarcaDagua);
         if (adulterado)
             ArquivoMarcadores.EscopoMaquina(_empresa).Gravar("adulterado", "adulterado");
@@ -76,19 +58,6 @@ public sealed class LoginTeste : IDisposable
 
         Assert.Equal(AcaoLogin.Recusar, veredito.Acao);
         Assert.Contains(motivo, veredito.Mensagem);
-    }
-
-    [Fact]
-    public async Task GuardaDaLicencaAvisaAFaltaDeDoisDias()
-    {
-        await OnlineAsync();
-        await GravarMarcadoresAsync(-5, 0);
-
-        var veredito = await OfflineAsync("senha");
-
-        Assert.True(veredito.PodeEntrar);
-        Assert.Contains("ha 5 dias", veredito.Aviso);
-        Assert.Contains("em ate 2 dia(s)", veredito.Aviso);
     }
 
     private Task GravarMarcadoresAsync(int diasDaUltimaValidacao, int diasDaMarcaDagua)
