@@ -43,7 +43,8 @@ public sealed class DocumentosTeste
         await AppDeTeste.EsperarAsync(() => !orcamento.IsVisible && s.Tela.Linhas.Count == 2);
         Assert.Equal(["ARROZ TIPO 1 5KG", "FEIJAO CARIOCA 1KG"], s.Tela.Linhas.Select(l => l.Descricao));
         Assert.All(s.Tela.Linhas, l => Assert.True(l.TemDocumento));
-        Assert.StartsWith("1 orçamento carregado para faturar: 2 item(ns) no cupom", s.Tela.Mensagem);
+        // A mensagem chega depois dos itens, quando a importação termina.
+        await AppDeTeste.EsperarAsync(() => s.Tela.Mensagem?.StartsWith("1 orçamento carregado para faturar: 2 item(ns) no cupom") == true);
     }
 
     [AvaloniaFact]
@@ -75,7 +76,8 @@ public sealed class DocumentosTeste
         s.Teclar(lote, Key.Enter);
         await AppDeTeste.EsperarAsync(() => !preVenda.IsVisible && s.Tela.Linhas.Count == 2);
         Assert.Equal(["ARROZ TIPO 1 5KG", "FEIJAO CARIOCA 1KG"], s.Tela.Linhas.Select(l => l.Descricao).Order());
-        Assert.StartsWith("2 pré-vendas carregadas para faturar: 2 item(ns) no cupom", s.Tela.Mensagem);
+        // A mensagem chega depois dos itens, quando a importação termina.
+        await AppDeTeste.EsperarAsync(() => s.Tela.Mensagem?.StartsWith("2 pré-vendas carregadas para faturar: 2 item(ns) no cupom") == true);
     }
 
     [AvaloniaFact]

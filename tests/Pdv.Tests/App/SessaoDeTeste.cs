@@ -115,6 +115,9 @@ public sealed class SessaoDeTeste : IAsyncDisposable
         Principal.Opened += Sessao.AoAbrirPrincipal;
         Desktop.MainWindow = Principal;
         Principal.Show();
+        // A tecla que fechou a última janela do teste anterior não teve soltura: o teclado começa solto.
+        foreach (var tecla in new[] { Key.Enter, Key.Escape })
+            Principal.KeyRelease(tecla, RawInputModifiers.None, PhysicalKey.None, null);
         await AppDeTeste.EsperarAsync(() => Sessao.Boot is { IsCompleted: true });
         await Sessao.Boot!;
     }
