@@ -43,7 +43,7 @@ public sealed class CaixaTeste
             erp.Estado.Alterar("parametros", _ => true, p => p["flgExigeFiscalSangria"] = true));
         var funcoes = await s.TeclarEEsperarAsync<FuncoesCaixaWindow>(s.Principal, Key.F1);
 
-        await FiscalAutorizaAsync(s, await s.TeclarEEsperarAsync<FiscalCaixaWindow>(funcoes, Key.F3));
+        await s.AutorizarFiscalAsync(await s.TeclarEEsperarAsync<FiscalCaixaWindow>(funcoes, Key.F3));
         var valor = await s.JanelaAsync<ValorCaixaWindow>();
         // Mais do que a gaveta tem (o fundo de R$ 100,00) é recusado na própria tela.
         ValorEMotivo(s, valor, "500,00", "DEPOSITO");
@@ -62,7 +62,7 @@ public sealed class CaixaTeste
             erp.Estado.Alterar("parametros", _ => true, p => p["flgExigeFiscalAbrirGaveta"] = true));
         var funcoes = await s.TeclarEEsperarAsync<FuncoesCaixaWindow>(s.Principal, Key.F1);
 
-        await FiscalAutorizaAsync(s, await s.TeclarEEsperarAsync<FiscalCaixaWindow>(funcoes, Key.F6));
+        await s.AutorizarFiscalAsync(await s.TeclarEEsperarAsync<FiscalCaixaWindow>(funcoes, Key.F6));
 
         await s.FecharAvisoAsync("Comando enviado à gaveta.");
         await AppDeTeste.EsperarAsync(() => s.Impresso().Length == 2);
@@ -170,16 +170,6 @@ public sealed class CaixaTeste
         s.Teclar(valor, Key.Tab);
         valor.KeyTextInput(motivo);
         s.Teclar(valor, Key.Enter);
-    }
-
-    /// <summary>O fiscal de caixa (código 1, senha 4321 da semente) autoriza.</summary>
-    private static async Task FiscalAutorizaAsync(SessaoDeTeste s, FiscalCaixaWindow fiscal)
-    {
-        SessaoDeTeste.Digitar(fiscal, "CampoCodigo", "1");
-        s.Teclar(fiscal, Key.Enter);
-        SessaoDeTeste.Digitar(fiscal, "CampoSenha", "4321");
-        s.Teclar(fiscal, Key.Enter);
-        await AppDeTeste.EsperarAsync(() => !fiscal.IsVisible);
     }
 
     /// <summary>O movimento gravado, enviado ao ERP e o comprovante impresso.</summary>

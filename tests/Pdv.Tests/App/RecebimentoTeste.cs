@@ -68,7 +68,7 @@ public sealed class RecebimentoTeste
         SessaoDeTeste.Clicar(funcoes, "Consulta saldo");
         var janela = await s.JanelaAsync<ConsultaSaldoWindow>();
         var vm = Assert.IsType<ConsultaSaldoViewModel>(janela.DataContext);
-        await EscolherClienteAsync(s, janela);
+        await s.EscolherClienteAsync(janela, "MARIA");
         await AppDeTeste.EsperarAsync(() => vm.TemSaldoCarregado);
         Assert.Equal(("321,50", "0,00"), (vm.SaldoLiberadoTexto, vm.HaverTexto));
 
@@ -84,21 +84,8 @@ public sealed class RecebimentoTeste
         await s.ConfigurarImpressoraAsync();
         var funcoes = await s.TeclarEEsperarAsync<FuncoesCaixaWindow>(s.Principal, Key.F1);
         var janela = await s.TeclarEEsperarAsync<T>(funcoes, Key.F5);
-        await EscolherClienteAsync(s, janela);
+        await s.EscolherClienteAsync(janela, "MARIA");
         return janela;
-    }
-
-    /// <summary>Digita "MARIA" no campo de cliente e escolhe da lista com ↓ e Enter.</summary>
-    private static async Task EscolherClienteAsync(SessaoDeTeste s, Window janela)
-    {
-        var campo = janela.FindControl<AutoCompleteBox>("CampoCliente")!;
-        campo.Focus();
-        janela.KeyTextInput("MARIA");
-        Dispatcher.UIThread.RunJobs();
-        await AppDeTeste.EsperarAsync(() => campo.IsDropDownOpen && campo.ItemsSource?.Cast<object>().Any() == true);
-        s.Teclar(janela, Key.Down);
-        s.Teclar(janela, Key.Enter);
-        await AppDeTeste.EsperarAsync(() => campo.SelectedItem is not null && !campo.IsDropDownOpen);
     }
 
     /// <summary>F5: o extrato dos títulos da tela sai na impressora.</summary>

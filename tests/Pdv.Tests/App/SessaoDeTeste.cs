@@ -205,6 +205,17 @@ public sealed class SessaoDeTeste : IAsyncDisposable
         await AppDeTeste.EsperarAsync(() => campo.SelectedItem is not null && !campo.IsDropDownOpen);
     }
 
+    /// <summary>O fiscal de caixa da semente (código 1, senha 4321) autoriza na janela que pediu.</summary>
+    public async Task AutorizarFiscalAsync(FiscalCaixaWindow? fiscal = null)
+    {
+        fiscal ??= await JanelaAsync<FiscalCaixaWindow>();
+        Digitar(fiscal, "CampoCodigo", "1");
+        Teclar(fiscal, Key.Enter);
+        Digitar(fiscal, "CampoSenha", "4321");
+        Teclar(fiscal, Key.Enter);
+        await AppDeTeste.EsperarAsync(() => !fiscal.IsVisible);
+    }
+
     /// <summary>Espera o aviso, confere o começo do texto e o fecha com Esc; devolve o texto.</summary>
     public async Task<string> FecharAvisoAsync(string comeco)
     {

@@ -20,7 +20,7 @@ public sealed class VendaTelaTeste
     {
         await using var s = await SessaoDeTeste.AbrirAsync();
         // Código interno, EAN (em promoção), etiqueta 2+00003+0+01500 (1,5 kg de banana) e o kit (entram os componentes).
-        foreach (var codigo in new[] { "1", "7891000000021", "2000030015003", "5" }) await RegistrarAsync(s, codigo);
+        foreach (var codigo in new[] { "1", "7891000000021", "2000030015003", "5" }) await s.RegistrarAsync(codigo);
 
         Assert.Equal(["ARROZ TIPO 1 5KG|1,000|24,90", "FEIJAO CARIOCA 1KG|1,000|7,99", "BANANA PRATA KG|1,500|6,99",
             "ARROZ TIPO 1 5KG|1,000|22,00", "FEIJAO CARIOCA 1KG|1,000|8,00"],
@@ -48,8 +48,8 @@ public sealed class VendaTelaTeste
     public async Task QuantidadeEDescontoNaGrade()
     {
         await using var s = await SessaoDeTeste.AbrirAsync();
-        await RegistrarAsync(s, "1");
-        await RegistrarAsync(s, "4");
+        await s.RegistrarAsync("1");
+        await s.RegistrarAsync("4");
 
         await EditarCelulaAsync(s, 0, "quantidadeItem", "3");
         await EditarCelulaAsync(s, 0, "descontoItem", "1,00");
@@ -88,7 +88,7 @@ public sealed class VendaTelaTeste
     public async Task VendaEmEsperaGuardadaRetomadaEApagada()
     {
         await using var s = await SessaoDeTeste.AbrirAsync();
-        await RegistrarAsync(s, "1");
+        await s.RegistrarAsync("1");
         s.Teclar(s.Principal, Key.F6);
         await AppDeTeste.EsperarAsync(() => s.Tela.Mensagem == "Venda guardada em espera.");
         Assert.Empty(s.Tela.Linhas);
@@ -105,7 +105,7 @@ public sealed class VendaTelaTeste
         await AppDeTeste.EsperarAsync(() => esperas.DataContext is Pdv.App.ViewModels.VendasEmEsperaViewModel { Atual: not null });
         s.Teclar(esperas, Key.F5);
         Assert.StartsWith("Apagar a venda em espera de 24,90", await ConfirmarAsync(s));
-        await AutorizarFiscalAsync(s);
+        await s.AutorizarFiscalAsync();
         await AppDeTeste.EsperarAsync(() => esperas.DataContext is Pdv.App.ViewModels.VendasEmEsperaViewModel { Atual: null, Ocupado: false });
         s.Teclar(esperas, Key.Escape);
 
@@ -117,10 +117,10 @@ public sealed class VendaTelaTeste
     public async Task CancelamentoDoCupom()
     {
         await using var s = await SessaoDeTeste.AbrirAsync();
-        await RegistrarAsync(s, "1");
+        await s.RegistrarAsync("1");
         s.Teclar(s.Principal, Key.F8);
         Assert.Equal("Cancelar o cupom em digitação?", await ConfirmarAsync(s));
-        await AutorizarFiscalAsync(s);
+        await s.AutorizarFiscalAsync();
 
         await AppDeTeste.EsperarAsync(() => s.Tela.Mensagem == "Cupom cancelado.");
         Assert.Empty(s.Tela.Linhas);
@@ -157,7 +157,7 @@ public sealed class VendaTelaTeste
     public async Task ClienteFidelidadePeloTeclado()
     {
         await using var s = await SessaoDeTeste.AbrirAsync();
-        await RegistrarAsync(s, "4");
+        await s.RegistrarAsync("4");
         var janela = await s.TeclarEEsperarAsync<ClienteFidelidadeWindow>(s.Principal, Key.F, RawInputModifiers.Control);
         var campo = janela.FindControl<AutoCompleteBox>("CampoCliente")!;
         await AppDeTeste.EsperarAsync(() => campo.IsKeyboardFocusWithin);
@@ -178,7 +178,7 @@ public sealed class VendaTelaTeste
     public async Task FotoDoProdutoNoDuploClique()
     {
         await using var s = await SessaoDeTeste.AbrirAsync();
-        await RegistrarAsync(s, "1");
+        await s.RegistrarAsync("1");
         Assert.True(s.Tela.Linhas[0].TemFoto);
 
         var descricao = s.Principal.FindControl<ListBox>("ListaItens")!.GetVisualDescendants().OfType<TextBlock>()
@@ -224,14 +224,6 @@ public sealed class VendaTelaTeste
         await AppDeTeste.EsperarAsync(() => s.VoltouAoLogin && !s.Principal.IsVisible);
     }
 
-    private static async Task RegistrarAsync(SessaoDeTeste s, string codigo)
-    {
-        var antes = s.Tela.Linhas.Count;
-        SessaoDeTeste.Digitar(s.Principal, "CampoCodigo", codigo);
-        s.Teclar(s.Principal, Key.Enter);
-        await AppDeTeste.EsperarAsync(() => s.Tela.Linhas.Count > antes && s.Tela.InteracaoVendaHabilitada);
-    }
-
     /// <summary>Digita na célula da linha e confirma com Enter, esperando a grade refazer.</summary>
     private static async Task EditarCelulaAsync(SessaoDeTeste s, int linha, string classe, string texto)
     {
@@ -253,17 +245,6 @@ public sealed class VendaTelaTeste
         s.Teclar(confirmacao, Key.Enter);
         await AppDeTeste.EsperarAsync(() => !confirmacao.IsVisible);
         return texto;
-    }
-
-    /// <summary>O fiscal de caixa da semente (código 1, senha 4321) autoriza.</summary>
-    private static async Task AutorizarFiscalAsync(SessaoDeTeste s)
-    {
-        var fiscal = await s.JanelaAsync<FiscalCaixaWindow>();
-        SessaoDeTeste.Digitar(fiscal, "CampoCodigo", "1");
-        s.Teclar(fiscal, Key.Enter);
-        SessaoDeTeste.Digitar(fiscal, "CampoSenha", "4321");
-        s.Teclar(fiscal, Key.Enter);
-        await AppDeTeste.EsperarAsync(() => !fiscal.IsVisible);
     }
 
     private static void AssertCamposNaAlturaDoFormulario(Window janela)

@@ -68,10 +68,7 @@ public sealed class VendasCaixaTeste
 
         ClicarNaLinha(vendas);
         var fiscal = await s.TeclarEEsperarAsync<FiscalCaixaWindow>(vendas, Key.F10);
-        SessaoDeTeste.Digitar(fiscal, "CampoCodigo", "1");
-        s.Teclar(fiscal, Key.Enter);
-        SessaoDeTeste.Digitar(fiscal, "CampoSenha", "4321");
-        s.Teclar(fiscal, Key.Enter);
+        await s.AutorizarFiscalAsync(fiscal);
         var certeza = await s.JanelaAsync<ConfirmacaoWindow>();
         Assert.Equal("Você tem certeza que deseja cancelar o cupom 1?", certeza.FindControl<TextBlock>("Mensagem")!.Text);
         s.Teclar(certeza, Key.Enter);
