@@ -1,11 +1,9 @@
 using System.Text.Json;
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
-using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Microsoft.AspNetCore.Builder;
-using Pdv.App;
 using Pdv.App.ViewModels;
 using Pdv.App.Views;
 using Pdv.Dados.Configuracao;
@@ -13,7 +11,6 @@ using Pdv.Nucleo.Atalhos;
 using Pdv.Nucleo.Licenca;
 using Pdv.Nucleo.Login;
 using Pdv.Stubs;
-using Pdv.Sync.Api;
 using Pdv.Tests.Comum;
 using Xunit;
 
@@ -49,7 +46,7 @@ public sealed class InicioTeste : IAsyncDisposable
     }
 
     /// <summary>O appsettings.Local.json do caixa apontando para o banco do teste e para o ERP de mentira.</summary>
-    private async Task<string> ConfigurarAsync()
+    private async Task ConfigurarAsync()
     {
         var (erp, endereco) = await Servidor.IniciarAsync();
         _erp = erp;
@@ -59,7 +56,6 @@ public sealed class InicioTeste : IAsyncDisposable
             Banco = new { banco.Host, banco.Porta, banco.Nome, banco.Usuario, banco.Senha },
             Api = new { Endereco = endereco, TimeoutMs = 30000 },
         }));
-        return endereco;
     }
 
     private async Task<(LoginWindow Janela, LoginViewModel Vm)> EntrarAsync(string senha)
@@ -110,32 +106,17 @@ public sealed class InicioTeste : IAsyncDisposable
     [AvaloniaFact]
     public async Task SessaoDoCaixaAbreNaTelaDeVenda()
     {
-        var endereco = await ConfigurarAsync();
-        Assert.IsType<LoginWindow>(Pdv.App.App.MontarJanelaInicial(_desktop, _pasta.FullName)).Close();
-        using var api = new ClienteApi(new ApiConfig { Endereco = endereco, TimeoutMs = 30000 });
-        api.Token = (await new ServicoAutenticacao(api).AutenticarAsync(Email, HashSenha.Md5(Senha))).Token;
-        var usuario = new UsuarioLocal(1, Email, HashSenha.Md5(Senha), 1, 1, 1, 0, false, false, false, true);
+        await using var s = await SessaoDeTeste.AbrirAsync(abrirCaixa: false);
 
-        var principal = new MainWindow();
-        var sessao = SessaoCaixa.Montar(_banco.Fabrica, api, usuario, 1, principal, _desktop,
-            await SessaoCaixa.LerDadosDaTelaAsync(_banco.Fabrica, usuario, 1), null, () => { });
-        sessao.AplicarNa(principal);
-        principal.Opened += sessao.AoAbrirPrincipal;
-        _desktop.MainWindow = principal;
-        principal.Show();
-        await AppDeTeste.EsperarAsync(() => sessao.Boot is { IsCompleted: true });
-        await sessao.Boot!;
-
-        Assert.Same(sessao.Tela, principal.DataContext);
-        Assert.Equal(("CAIXA 1", Email), (sessao.Tela.Caixa, sessao.Tela.Operador));
-        Assert.False(sessao.Venda.FalhouAoPreparar);
-        Assert.Contains(sessao.Tela.Botoes, b => b.Acao == AcaoPdv.Finalizar && !b.NaoImplementado);
-        Assert.Same(principal.FindControl<TextBox>("CampoCodigo"), principal.FocusManager?.GetFocusedElement());
+        Assert.Same(s.Tela, s.Principal.DataContext);
+        Assert.Equal(("CAIXA 1", Email), (s.Tela.Caixa, s.Tela.Operador));
+        Assert.False(s.Sessao.Venda.FalhouAoPreparar);
+        Assert.Contains(s.Tela.Botoes, b => b.Acao == AcaoPdv.Finalizar && !b.NaoImplementado);
+        Assert.Same(s.Principal.FindControl<TextBox>("CampoCodigo"), s.Principal.FocusManager?.GetFocusedElement());
 
         // F2 chega à venda: com o caixa ainda fechado, ela não finaliza e diz por quê.
-        principal.KeyPress(Key.F2, RawInputModifiers.None, PhysicalKey.F2, null);
-        await AppDeTeste.EsperarAsync(() => sessao.Tela.MensagemEhErro);
-        Assert.StartsWith("O caixa está fechado", sessao.Tela.Mensagem);
-        principal.DispensarPerguntaDeFechar();
+        s.Teclar(s.Principal, Key.F2);
+        await AppDeTeste.EsperarAsync(() => s.Tela.MensagemEhErro);
+        Assert.StartsWith("O caixa está fechado", s.Tela.Mensagem);
     }
 }

@@ -31,7 +31,7 @@ public sealed class SessaoDeTeste : IAsyncDisposable
     private SessaoDeTeste(ErpDeTeste erp) => Erp = erp;
 
     /// <summary>Os dados locais do PDV (jornais, NFC-e gravadas, logos) ficam numa pasta só deste processo de teste.</summary>
-    [System.Runtime.CompilerServices.ModuleInitializer]
+    [ModuleInitializer]
     internal static void DadosLocaisDoProcesso() =>
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateTempSubdirectory("pdv-testes-dados").FullName);
 
@@ -40,7 +40,7 @@ public sealed class SessaoDeTeste : IAsyncDisposable
     public MainWindow Principal { get; private set; } = null!;
     public SessaoCaixa Sessao { get; private set; } = null!;
     public VendaViewModel Tela => Sessao.Tela;
-    public string Endereco { get; private set; } = "";
+    public string Endereco => Erp.Endereco;
     /// <summary>Onde o PDV procura a SEFAZ: o servidor de mentira, ou (sefazForaDoAr) uma porta do loopback onde nada escuta.</summary>
     public string EnderecoSefaz { get; private set; } = "";
     /// <summary>A sessão chamou a volta ao login (o Sair concluído), que o App liga à tela de acesso nova.</summary>
@@ -65,10 +65,7 @@ public sealed class SessaoDeTeste : IAsyncDisposable
             s.EnderecoSefaz = "http://127.0.0.1:" + ((System.Net.IPEndPoint)escuta.LocalEndpoint).Port;
             escuta.Stop();
         }
-        var bin = Path.GetFullPath(Path.Combine(Pasta(), "..", "..", "..", "stubs", "bin"));
-        var path = Environment.GetEnvironmentVariable("PATH") ?? "";
-        if (!path.StartsWith(bin + ":", StringComparison.Ordinal)) Environment.SetEnvironmentVariable("PATH", bin + ":" + path);
-        Environment.SetEnvironmentVariable("PDV_LP_PASTA", s.Impressoes.FullName);
+        Pdv.Tests.Perifericos.ImpressaoTeste.ImprimirNoLpDeMentira(s.Impressoes);
         // Os jornais fiscal e do TEF (na LocalApplicationData, que é só deste processo) começam vazios.
         foreach (var jornal in new[] { Pdv.Tef.JornalTef.PastaPadrao, Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "SolnoLio") })
@@ -81,7 +78,6 @@ public sealed class SessaoDeTeste : IAsyncDisposable
 
     private async Task EntrarAsync()
     {
-        Endereco = Erp.Endereco;
         var banco = Erp.Banco.Configuracao.Banco;
         await File.WriteAllTextAsync(Path.Combine(_pasta.FullName, ConfiguracaoPdv.NomeArquivo), JsonSerializer.Serialize(new
         {
@@ -333,6 +329,4 @@ public sealed class SessaoDeTeste : IAsyncDisposable
         _pasta.Delete(true);
         Impressoes.Delete(true);
     }
-
-    private static string Pasta([CallerFilePath] string arquivo = "") => Path.GetDirectoryName(arquivo)!;
 }

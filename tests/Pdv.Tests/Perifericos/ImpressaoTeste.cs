@@ -10,12 +10,15 @@ public class ImpressaoTeste : IDisposable
 {
     private readonly DirectoryInfo _pasta = Directory.CreateTempSubdirectory("pdv-lp-");
 
-    public ImpressaoTeste()
+    public ImpressaoTeste() => ImprimirNoLpDeMentira(_pasta);
+
+    /// <summary>O stubs/bin primeiro no PATH: cada trabalho do lp de mentira vai para <paramref name="pasta"/>.</summary>
+    internal static void ImprimirNoLpDeMentira(DirectoryInfo pasta)
     {
         var bin = Path.GetFullPath(Path.Combine(Pasta(), "..", "..", "..", "stubs", "bin"));
         var path = Environment.GetEnvironmentVariable("PATH") ?? "";
         if (!path.StartsWith(bin + ":", StringComparison.Ordinal)) Environment.SetEnvironmentVariable("PATH", bin + ":" + path);
-        Environment.SetEnvironmentVariable("PDV_LP_PASTA", _pasta.FullName);
+        Environment.SetEnvironmentVariable("PDV_LP_PASTA", pasta.FullName);
     }
 
     public void Dispose() => _pasta.Delete(recursive: true);
