@@ -374,7 +374,9 @@ public sealed class ClientesOrquestrador
             var carga = new ServicoCarga(_api, _fabrica, _numCaixa, _usuario.CodEmpresa, _usuario.CodLoja);
             // Reloads customers from the server so the local list and edit screen reflect what the
             // back office saved; runs only after a confirmed success.
-            await carga.CargaClienteAsync(forcar: true);
+            // A failed reload does not undo the save the server already confirmed.
+            try { await carga.CargaClienteAsync(forcar: true); }
+            catch (Exception ex) when (ex is not OutOfMemoryException) { }
 
             vm.AvisarSucesso(vm.CodPessoaEdicao > 0
                 ? "Cliente atualizado com sucesso."
