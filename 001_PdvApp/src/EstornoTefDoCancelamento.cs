@@ -211,9 +211,9 @@ public sealed class EstornoTefDoCancelamento
                 // closed in the finally block whatever the outcome.
                 resultado = await _provider.EstornarPorIdAsync(transacao, _tela, ct);
             }
-            catch (Exception ex) when (ex is not OutOfMemoryException)
+            catch (Exception ex) when (ex is not OutOfMemoryException && !(ex is OperationCanceledException && ct.IsCancellationRequested))
             {
-                // Any exception except out-of-memory becomes a failed result, so the loop still
+                // Any exception except out-of-memory or the caller's cancellation becomes a failed result, so the loop still
                 // tries the remaining ids. Only the message of the most recent exception is kept.
                 resultado = new ResultadoOperacaoTef(false, ex.Message);
                 erroInesperado = ex.Message;
