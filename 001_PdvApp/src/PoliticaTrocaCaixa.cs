@@ -152,10 +152,9 @@ public static class PoliticaTrocaCaixa
             return TransacaoTefPendente;
         }
 
-        // Returning null here permits the switch even when the cart or the temporary store still
-        // holds items, because the checks for those come after this one. Every refusal above it
-        // still applies.
-        if (e.FiscalPendenteDoDestino)
+        // Returning null here permits the switch only when the cart and the temporary store are
+        // empty; otherwise the checks below still refuse it. Every refusal above it still applies.
+        if (e.FiscalPendenteDoDestino && !e.CarrinhoComItens && e.ItensNoTemporario <= 0)
         {
             return null;
         }
