@@ -32,7 +32,7 @@ internal static class CalendarioOrcamento
             var digito = e.Text;
             // Typing at the end right after the day (2 chars) or the month (5 chars) prefixes a
             // slash, so "12" then "3" becomes "12/3".
-            if (inicio == atual.Length && atual.Length is 2 or 5) digito = $"/{digito}";
+            if (inicio == atual.Length && atual.Length is 2 or 5 && !atual.EndsWith('/') && atual.Count(c => c == '/') < 2) digito = $"/{digito}";
             var texto = atual[..inicio] + digito + atual[fim..];
             // Eight pasted digits without slashes become a date: "25122024" turns into
             // "25/12/2024"; inserting at 4 first keeps index 2 valid.
