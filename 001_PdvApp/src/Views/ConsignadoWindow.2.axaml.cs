@@ -284,7 +284,7 @@ private void ConfigurarCombo(AutoCompleteBox campo, Control proximo, Func<object
     // Tab while a deferred lookup is queued, and cancelando makes the Enter or Tab that follows an
     // Escape do nothing.
     bool agendada = false, cancelando = false;
-    campo.AddHandler(KeyDownEvent, (_, e) =>
+    campo.AddHandler(KeyDownEvent, async (_, e) =>
     {
         if (e.Key == Key.Escape && limparComEsc)
             cancelando = true;
@@ -294,25 +294,38 @@ private void ConfigurarCombo(AutoCompleteBox campo, Control proximo, Func<object
 
         if (agendada) { e.Handled = true; return; }
 
+        bool cancelado = cancelando;
+        cancelando = false;
+
         if (EscolhaNoCombo.FoiEscolha(campo, texto))
         {
             e.Handled = true;
-            aceitar(campo.SelectedItem);
+            bool aceito;
+            try
+            {
+                aceito = await aceitar(campo.SelectedItem);
+            }
+            catch (Exception erro) when (erro is not OutOfMemoryException)
+            {
+                InformarErro(erro.Message);
+                aceito = false;
+            }
+            if (!aceito) { await MostrarErroAsync(e.Key != Key.Enter); return; }
             campo.Text = EscolhaNoCombo.TextoConsolidado(campo, texto);
             FocarSelecionando(proximo);
         }
-        else if (cancelando)
+        else if (cancelado)
         {
             e.Handled = true;
         }
         else if (EscolhaNoCombo.TextoAutomatico(campo, texto))
         {
             e.Handled = true;
-            Dispatcher.UIThread.Post(() =>
+            Dispatcher.UIThread.Post(async () =>
             {
                 if (campo.IsKeyboardFocusWithin && EscolhaNoCombo.FoiEscolha(campo, campo.Text ?? ""))
                 {
-                    aceitar(campo.SelectedItem);
+                    if (!await aceitar(campo.SelectedItem)) { await MostrarErroAsync(e.Key != Key.Enter); return; }
                     campo.Text = EscolhaNoCombo.TextoConsolidado(campo, campo.Text ?? "");
                 }
                 FocarSelecionando(proximo);
@@ -374,13 +387,12 @@ private void ConfigurarCombo(AutoCompleteBox campo, Control proximo, Func<object
         }
     }, RoutingStrategies.Tunnel);
 
-    // Bubble with handledEventsToo so Escape is seen even after the box handles it; it always
-    // clears cancelando, and while a lookup is queued the key is swallowed.
+    // Bubble with handledEventsToo so Escape is seen even after the box handles it; while a
+    // lookup is queued the key is swallowed.
     campo.AddHandler(KeyDownEvent, (_, e) =>
     {
         if (e.Key != Key.Escape) return;
 
-        cancelando = false;
         if (agendada)
         {
             e.Handled = true;
