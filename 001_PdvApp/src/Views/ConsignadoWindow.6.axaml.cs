@@ -60,23 +60,29 @@ public partial class ConsignadoWindow : Window
     }
 
     /// <summary>
-    /// Enter and Down are marked handled so the box does not act on them itself. Enter commits
-    /// through EditarQuantidade and Down through EditarDesconto, whichever of the three boxes has
-    /// focus, because all three share this handler.
+    /// Enter and Down are marked handled so the box does not act on them itself. Both commit
+    /// through the edit method of the focused box, told apart by its class, because all three
+    /// boxes share this handler.
     /// </summary>
     private void AoTeclarEdicao(object? sender, AvInput.KeyEventArgs e)
     {
         if (sender is TextBox caixa)
         {
-            if (e.Key == Key.Enter)
+            if (e.Key == Key.Enter || e.Key == Key.Down)
             {
                 e.Handled = true;
-                ViewModel?.EditarQuantidade(caixa);
-            }
-            else if (e.Key == Key.Down)
-            {
-                e.Handled = true;
-                ViewModel?.EditarDesconto(caixa);
+                if (caixa.Classes.Contains("quantidadeDevolvida"))
+                {
+                    ViewModel?.EditarDevolvida(caixa);
+                }
+                else if (caixa.Classes.Contains("descontoItem"))
+                {
+                    ViewModel?.EditarDesconto(caixa);
+                }
+                else
+                {
+                    ViewModel?.EditarQuantidade(caixa);
+                }
             }
         }
     }
