@@ -74,9 +74,9 @@ public partial class OrcamentoWindow : Window
         // A null save result closes the window without attaching anything to the checkout.
         if (salvo is null) { Close(); return; }
 
-        // Dots and hyphens are stripped, so "123.456.789-09" becomes "12345678909"; a null box or
+        // Dots, hyphens and slashes are stripped, so "123.456.789-09" becomes "12345678909"; a null box or
         // text gives "".
-        var vincCliente = TxtCpfCnpj?.Text?.Replace(".", "").Replace("-", "").Trim() ?? "";
+        var vincCliente = TxtCpfCnpj?.Text?.Replace(".", "").Replace("-", "").Replace("/", "").Trim() ?? "";
         await _vm.AmarrarNaCaixaAsync(salvo.Value, vincCliente);
         Close();
     }
