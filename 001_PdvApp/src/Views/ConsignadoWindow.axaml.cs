@@ -139,6 +139,13 @@ public partial class ConsignadoWindow : Window
         };
         AddHandler(KeyDownEvent, async (_, e) =>
         {
+            // Auto-repeat of a held F-key or Escape is swallowed so one press never fires an
+            // action twice.
+            if (e.Key is >= Key.F1 and <= Key.F24 or Key.Escape && TeclasPresas.EhRepeticao(e))
+            {
+                e.Handled = true;
+                return;
+            }
             if (Travada)
                 return;
             if (e.Key == Key.Escape && Vm?.PodeEditar == true)
@@ -216,13 +223,6 @@ public partial class ConsignadoWindow : Window
                 await DescontoAsync();
             else
                 await ComCelulaAplicadaAsync(() => Executar(acao));
-        }, RoutingStrategies.Tunnel);
-        AddHandler(KeyDownEvent, (_, e) =>
-        {
-            // Auto-repeat of a held F-key or Escape is swallowed so one press never fires an
-            // action twice.
-            if (e.Key is >= Key.F1 and <= Key.F24 or Key.Escape && TeclasPresas.EhRepeticao(e))
-                e.Handled = true;
         }, RoutingStrategies.Tunnel);
     }
     public void Concluir(ResultadoOrcamento resultado)

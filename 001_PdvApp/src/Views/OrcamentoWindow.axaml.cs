@@ -71,6 +71,7 @@ namespace Pdv.App.Views
             CampoProduto.AsyncPopulator = PopularProdutosAsync;
             CalendarioOrcamento.Configurar(BotaoCalendario, CalendarioValidade, CampoValidade);
             ConfigurarNavegacao();
+            AddHandler(KeyDownEvent, IgnorarAtalhoRepetido, RoutingStrategies.Tunnel);
         }
 
         // Nada roda com uma ação em andamento nem com o pagamento

@@ -172,6 +172,13 @@ public partial class OrdemServicoWindow : Window
 
         AddHandler(KeyDownEvent, async (_, e) =>
         {
+            // A held function key or Escape runs its action once; repeats are swallowed here.
+            if (e.Key is (>= Key.F1 and <= Key.F24) or Key.Escape &&
+                Pdv.App.Teclado.TeclasPresas.EhRepeticao(e))
+            {
+                e.Handled = true;
+                return;
+            }
             // While the view model is busy, no shortcut or Escape reaches the tunnel handlers.
             if (Travada) return;
             // célula de responsável em edição: Escape desfaz sem fechar a tela
@@ -243,16 +250,6 @@ public partial class OrdemServicoWindow : Window
                 await SincronizarAsync();
             else
                 await Executar(acao);
-        }, RoutingStrategies.Tunnel);
-
-        // manter pressionada uma tecla de função / Escape repete a ação uma vez só
-        AddHandler(KeyDownEvent, (_, e) =>
-        {
-            // A held key sends repeated KeyDown events. Only repeats are swallowed, so the first
-            // press runs once and a long press cannot save or bill twice.
-            if (e.Key is (>= Key.F1 and <= Key.F24) or Key.Escape &&
-                Pdv.App.Teclado.TeclasPresas.EhRepeticao(e))
-                e.Handled = true;
         }, RoutingStrategies.Tunnel);
     }
 
