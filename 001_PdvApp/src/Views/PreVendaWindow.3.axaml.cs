@@ -41,7 +41,9 @@ public partial class PreVendaWindow : Window
         if(sender is TextBox tb&&!tb.IsReadOnly&&!string.IsNullOrEmpty(e.Text)){e.Text=e.Text.ToUpperInvariant();
             // The caret is clamped because it can sit past the end of the current text; with text
             // "AB" and caret 5, insertion goes at 2.
-            var atual=tb.Text??"";var pos=Math.Clamp(tb.CaretIndex,0,atual.Length);tb.Text=atual.Insert(pos,e.Text);tb.CaretIndex=pos+e.Text.Length;e.Handled=true;}
+            var atual=tb.Text??"";var ini=Math.Clamp(Math.Min(tb.SelectionStart,tb.SelectionEnd),0,atual.Length);var fim=Math.Clamp(Math.Max(tb.SelectionStart,tb.SelectionEnd),0,atual.Length);
+            var pos=fim>ini?ini:Math.Clamp(tb.CaretIndex,0,atual.Length);if(fim>ini)atual=atual.Remove(ini,fim-ini);
+            tb.Text=atual.Insert(pos,e.Text);tb.SelectionStart=tb.SelectionEnd=pos+e.Text.Length;tb.CaretIndex=pos+e.Text.Length;e.Handled=true;}
     }
     private Button MakeBtn(string key,string label) => BtnFactory(key,label,false);
     private Button MakeHdrBtn(string key,string label) => BtnFactory(key,label,true);
