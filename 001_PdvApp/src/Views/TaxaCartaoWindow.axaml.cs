@@ -212,6 +212,8 @@ public partial class TaxaCartaoWindow : Window
         if (_carregando || _repo == null) return;
         if (ComboOperadora.SelectedItem is not ItemCartao operadora) return;
         if (ComboBandeira.SelectedItem is not ItemCartao bandeira) return;
+        ComboTipo.ItemsSource = null;
+        ComboParcela.ItemsSource = null;
         try
         {
             var tipos = await _repo.TiposTransacaoAsync(operadora.Id, bandeira.Id);
