@@ -217,8 +217,8 @@ public partial class TrocaWindow : Window
             return false;
 
         string codigo = CampoCodigoEntrada.Text?.Trim() ?? "";
-        // Enter uses the typed code; Tab searches by the product combo text instead, so either
-        // field alone is enough to continue.
+        // Enter uses the typed code; Tab searches by the product combo text, or by the code when
+        // the combo is empty, so either field alone is enough to continue.
         string busca = incluirAutomaticamente ? codigo : CampoProdutoEntrada.Text?.Trim() ?? "";
         if (codigo.Length == 0 && busca.Length == 0)
         {
@@ -233,7 +233,7 @@ public partial class TrocaWindow : Window
         try
         {
             bool preparado;
-            if (incluirAutomaticamente)
+            if (incluirAutomaticamente || busca.Length == 0)
                 preparado = await PediuPrepararCodigo(codigo);
             else
             {
@@ -259,7 +259,10 @@ public partial class TrocaWindow : Window
 
             // Enter inclui direto; Tab só prepara e leva à quantidade.
             if (incluirAutomaticamente)
+            {
+                _processandoEntrada = false;
                 return await IncluirEntradaAsync();
+            }
 
             FocarESelecionar(CampoQuantidadeEntrada);
             return true;
