@@ -119,11 +119,12 @@ public partial class VendasCaixaWindow : Window
             });
         }
 
-        // F10 cancels the sale straight from the open menu without checking PodeCancelarVenda or
-        // whether the Cancelar item was added.
+        // F10 cancels the sale straight from the open menu when the Cancelar item was added and
+        // PodeCancelarVenda allows it.
         menu.KeyDown += async (_, args) =>
         {
             if (args.Key != Key.F10) return;
+            if (venda.Cupom is not null || venda.TemCupom == true || venda.Status == StatusVenda.Cancelada || vm.PodeCancelarVenda != true) return;
             args.Handled = true;
             menu.Close();
             await ExecutarAcaoAsync(venda, AcaoVenda.Cancelar);
