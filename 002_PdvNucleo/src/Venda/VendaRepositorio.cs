@@ -535,7 +535,7 @@ where cod_empresa = @codEmpresa and cod_loja = @codLoja and num_pdv = @numCaixa"
       string sequencia = ((maximo ?? 0) + 1).ToString();
       string prefixo = _numCaixa.ToString();
       string numero = sequencia.Length > 1 && sequencia.StartsWith(prefixo, StringComparison.Ordinal)
-        ? prefixo + sequencia[1..]
+        ? prefixo + sequencia[prefixo.Length..]
         : prefixo + sequencia;
       // The string is digits only, so Parse succeeds unless the value exceeds the range of long.
       return long.Parse(numero);
