@@ -1157,7 +1157,7 @@ public sealed class VendasCaixaRepositorio
         switch (consulta.Tipo)
         {
             case TipoVendaCaixa.NaoFiscal:
-                clausulas.Add("upper(coalesce(v.tpo_venda, 'V')) = 'V'");
+                clausulas.Add("upper(coalesce(v.tpo_venda, 'V')) = 'V' and not coalesce(v.flg_nfe, false)");
                 break;
             case TipoVendaCaixa.Nfce:
                 clausulas.Add("upper(coalesce(v.tpo_venda, 'V')) = 'NFCE'");
