@@ -58,10 +58,11 @@ public static class ImpressoraRaw
                 return "O spooler recusou o envio.";
             }
 
+            var gravou = false;
             try
             {
-                // The return values of StartPagePrinter, WritePrinter and EndPagePrinter are not
-                // checked, so null here means only that the spooler opened the document.
+                // The return values of StartPagePrinter and EndPagePrinter are not checked;
+                // null here requires WritePrinter to have accepted every byte.
                 StartPagePrinter(handle);
                 // WritePrinter needs an unmanaged pointer, so the bytes are copied into HGlobal
                 // memory, which is freed right after.
@@ -69,7 +70,7 @@ public static class ImpressoraRaw
                 try
                 {
                     Marshal.Copy(dados, 0, buffer, dados.Length);
-                    WritePrinter(handle, buffer, dados.Length, out _);
+                    gravou = WritePrinter(handle, buffer, dados.Length, out var escritos) && escritos == dados.Length;
                 }
                 finally
                 {
@@ -85,7 +86,7 @@ public static class ImpressoraRaw
                 EndDocPrinter(handle);
             }
 
-            return null;
+            return gravou ? null : "A impressora não recebeu todos os dados.";
         }
         finally
         {
