@@ -247,9 +247,9 @@ public static class InterpretacaoPeso
         string str = resposta;
         int lPesoF = Pos(':', str);
         if (lPesoF == 0) lPesoF = Pos("N0", str);
-        // When "PESO" is absent, Pos gives 0 and position -2 yields an empty string, so this test
-        // never fires by accident.
-        if (Copiar(str, (Pos("PESO", str) - 2), 1) == " ") str = "I";
+        // When "PESO" is absent or sits before position 3, the test is skipped, since Copiar would
+        // clamp the position to the start and read the first character.
+        if (Pos("PESO", str) > 2 && Copiar(str, (Pos("PESO", str) - 2), 1) == " ") str = "I";
         else if (Copiar(str, (lPesoF + 1), 1) == "-") str = "N";
         else if (str.Length > 1)
         {
