@@ -206,7 +206,7 @@ public sealed class ConfiguracaoFiscalRepositorio
             // duplicated in tb_pdv.
             if (await conexao.ExecuteAsync(new CommandDefinition(
                     """
-                    update tb_pdv set num_ultimo_cupom_nfce = coalesce(num_ultimo_cupom_nfce, 0) + 1
+                    update tb_pdv set num_ultimo_cupom_nfce = coalesce(num_ultimo_cupom_nfce, 1) + 1
                     where cod_empresa = @codEmpresa and cod_loja = @codLoja and num_pdv = @numCaixa
                     """,
                     new { codEmpresa = _codEmpresa, codLoja = _codLoja, numCaixa = _numCaixa },
