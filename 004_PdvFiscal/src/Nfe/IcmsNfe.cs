@@ -254,7 +254,7 @@ internal static class IcmsNfe
         return item with
         {
             ValVbc = Truncado(item.Subtotal + IpiNaBase(item, regra)),
-            ValIcms = Truncado(item.AliqIcms * item.Subtotal / 100),
+            ValIcms = Truncado(item.AliqIcms * Truncado(item.Subtotal + IpiNaBase(item, regra)) / 100),
         };
     }
 
