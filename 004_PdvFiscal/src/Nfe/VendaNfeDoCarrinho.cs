@@ -51,11 +51,12 @@ public sealed class VendaNfeDoCarrinho
             // the cart item.
             cadastro.Produtos.TryGetValue(item.CodPlu, out var produto);
             var itemNota = Item(item, produto);
-            itensNota.Add(itemNota);
-            // A service item stays in the invoice items and is also listed in servicos, in cart
+            // A service item is left out of the invoice items and listed in servicos, in cart
             // order, for the service invoice batch.
             if (EhServico(itemNota.TpoRegistro))
                 servicos.Add(new ServicoVendaNfe(item.Seq, item.CodPlu, itemNota.Descricao));
+            else
+                itensNota.Add(itemNota);
         }
 
         var emitente = cadastro.Emitente;
@@ -74,8 +75,8 @@ public sealed class VendaNfeDoCarrinho
             itensComPromocao,
             [.. pagamentos],
             ArredondamentoErp.ParaDouble(produtos.Sum(i => DuasCasas(i.ValDescontoVenda))),
-            Envio(itens.Sum(i => i.ValAcrescimoVenda)),
-            Envio(itens.Sum(i => i.ValTotalItem)),
+            Envio(produtos.Sum(i => i.ValAcrescimoVenda)),
+            Envio(produtos.Sum(i => i.ValTotalItem)),
             observacao ?? "",
             cadastro.ClassesTributarias,
             numCaixa,
