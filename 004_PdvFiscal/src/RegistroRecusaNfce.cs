@@ -27,7 +27,7 @@ public static class RegistroRecusaNfce
             return;
 
         // Erro takes precedence. The cStat prefix appears only when it is nonzero.
-        var motivo = resultado.Erro ?? (resultado.CStat != 0
+        var motivo = !string.IsNullOrEmpty(resultado.Erro) ? resultado.Erro : (resultado.CStat != 0
             ? $"{resultado.CStat} - {resultado.Motivo}"
             : resultado.Motivo);
         Escrever(pasta ?? PastaRejeitadas, numCaixa, resultado.Chave,
