@@ -254,6 +254,8 @@ public sealed class ServicoConsignado
             // cupom. Nunca importar esse documento como consignado.
             if (Texto(j, "tpoVenda") != "C" || Numero(j, "idVenda") <= 0)
                 continue;
+            if (codVendedor is { } vendedor && vendedor > 0 && Numero(j, "codVendedor") != vendedor)
+                continue;
             var data = Data(j, "dtaVenda");
             if (data is not { } dataVenda)
                 continue;
@@ -367,6 +369,8 @@ public sealed class ServicoConsignado
                 $"{recurso}?page={pagina}&limit=10",
                 Timeout,
                 ct).ConfigureAwait(false);
+            if (NaoListavel(r))
+                return resultado;
             ExigirOk(r);
             // A body that is not a HAL list is read as an empty result, unless it contains
             // _embedded. In that case it was a list that could not be read, and that is an error.

@@ -240,6 +240,7 @@ public sealed class ServicoPreVenda
         for (int pagina = 0; pagina < 1_000; pagina++)
         {
             var r = await api.ObterAsync($"{recurso}?page={pagina}&limit=10", Timeout, ct).ConfigureAwait(false);
+            if (NaoListavel(r)) return resultado;
             ExigirOk(r);
             // A body without the HAL list means an empty result, unless it contains _embedded,
             // which means a list that failed to parse.
