@@ -91,7 +91,9 @@ public sealed class JornalTef
         {
             // Checked under the lock so a concluded transaction can never be rewritten into the
             // pending folder and then look open again.
-            if (transacao.Estado == EstadoTransacaoTef.Concluida)
+            if (transacao.Estado == EstadoTransacaoTef.Concluida
+                || File.Exists(ArquivoHistorico(transacao))
+                || await ConcluidaNoDiscoAsync(ArquivoPendente(transacao), ct).ConfigureAwait(false))
                 throw new InvalidOperationException(
                     "Transação TEF concluída não volta para os pendentes; use Concluir.");
             ReporMarcas(transacao);
@@ -187,6 +189,8 @@ public sealed class JornalTef
         }
         try
         {
+            if (!File.Exists(ArquivoPendente(transacao)) && File.Exists(ArquivoHistorico(transacao)))
+                return "Transação TEF já concluída e arquivada no histórico.";
             // Saved first so that a failed write restores the caller's object to its earlier state
             // instead of leaving it marked concluded.
             var estadoAnterior = transacao.Estado;
@@ -353,6 +357,10 @@ public sealed class JornalTef
     private string ArquivoPendente(TransacaoTef t) =>
         Path.Combine(PastaPendentes,
             $"tef-{t.CodEmpresa}-{t.CodLoja}-{t.NumCaixa}-{t.Id:N}.json");
+
+    private string ArquivoHistorico(TransacaoTef t) =>
+        Path.Combine(PastaHistorico, t.CriadaEm.LocalDateTime.ToString("yyyyMM"),
+            Path.GetFileName(ArquivoPendente(t)));
 
     /// <summary>Devolve o erro de E/S, se houver — o pendente fica para a próxima varredura.</summary>
     private string? MoverParaHistorico(string pendente, DateTimeOffset criadaEm)
