@@ -699,6 +699,11 @@ public sealed class CapturaPgWeb
 
                 confere = string.Equals(valor, primeiraEntrada, StringComparison.Ordinal);
                 mensagemConfirmacao = confere ? "" : TextoDeTela(campo.MsgValidacao);
+                if (!confere)
+                {
+                    primeiraEntrada = "";
+                    tela = campo.Tela;
+                }
             }
             else
             {
