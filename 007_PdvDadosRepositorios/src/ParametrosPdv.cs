@@ -46,6 +46,7 @@ public sealed class ParametrosPdv
         bool b   => b,
         string s => s == "t" || s == "T" || s == "true" || s == "TRUE" || s == "1",
         int i    => i != 0,
+        long l   => l != 0,
         _        => padrao,
     };
 
