@@ -61,6 +61,18 @@ public sealed class VendaTeste
         Assert.Equal(117m, lida.Itens.Sum(i => i.Total));
     }
 
+    [Fact]
+    public async Task VoucherDeCaixaComDoisDigitosSegueOContador()
+    {
+        using var banco = new BancoDeTeste();
+        banco.Executar("insert into tb_pdv (cod_empresa, cod_loja, num_pdv, num_ultimo_cupom_troca) values (1, 1, 12, 121)");
+
+        // O caixa 12 já emitiu o 121: o cashback e o vale presente seguem 122, 123.
+        var vendas = new VendaRepositorio(banco.Fabrica, 1, 1, 12, 1);
+        Assert.Equal(122, await vendas.ProximoVoucherCashbackAsync());
+        Assert.Equal("123", Pdv.Nucleo.Caixa.ValePresente.GerarNumero(12, 122));
+    }
+
     private static ItemVenda Registrar(CarrinhoVenda carrinho, ProdutoParaVenda produto, decimal qtd, decimal preco, DateTime agora) =>
         ItemVenda.Registrar(carrinho.ProximaSeq, produto, qtd, preco, 0m, TipoDesconto.Valor,
             PrecificacaoItem.TotalDoItem(qtd, preco, 0m, TipoDesconto.Valor),
