@@ -95,6 +95,11 @@ public sealed class CadastrosTeste
         Assert.Equal((2, "Laser"), (gravada.NumCaixa, gravada.Impressora1));
     }
 
+    [Fact]
+    public void TrocaDeCaixaComVendaEmAndamentoERecusadaMesmoComFiscalPendenteNoDestino() =>
+        Assert.Equal(Pdv.App.PoliticaTrocaCaixa.VendaEmAndamento, Pdv.App.PoliticaTrocaCaixa.MotivoParaRecusar(new(
+            false, true, false, false, false, false, FiscalPendenteDoDestino: true, false, CarrinhoComItens: true, 0)));
+
     /// <summary>
     /// Um toque no número do caixa, no alto da tela de venda, abre a configuração. O toque dado enquanto a anterior
     /// ainda termina (depois de fechada a janela) não conta: o caixa toca de novo.
