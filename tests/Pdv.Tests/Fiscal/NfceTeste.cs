@@ -72,4 +72,12 @@ public sealed class NfceTeste(SefazDeTeste sefaz)
         var repetido = await cancelador.CancelarAsync(autorizada.Chave, autorizada.Protocolo, DateTimeOffset.Now);
         Assert.False(repetido.Cancelada);
     }
+
+    [Fact]
+    public void NFCe_rejeitada_vai_para_o_log_com_o_cStat_e_o_motivo()
+    {
+        var pasta = Directory.CreateTempSubdirectory("pdv-rejeitadas-").FullName;
+        RegistroRecusaNfce.Registrar(new ResultadoEmissao(false, false, "", 7, 1, "", 539, "Duplicidade de NF-e", ""), 1, pasta);
+        Assert.Contains("NAO AUTORIZADA: 539 - Duplicidade de NF-e", File.ReadAllText(Path.Combine(pasta, RegistroRecusaNfce.NomeLog)));
+    }
 }
