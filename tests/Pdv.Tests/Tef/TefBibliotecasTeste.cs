@@ -69,6 +69,22 @@ public sealed class TefBibliotecasTeste : IDisposable
     }
 
     [Fact]
+    public async Task JornalNaoReabreNemRegravaATransacaoJaArquivada()
+    {
+        var jornal = new JornalTef(_pasta);
+        var antiga = TefNuvemTeste.Transacao(ProvedorTef.SiTef, TipoCobrancaTef.Debito, 15.00m);
+        await jornal.GravarAsync(antiga, Ct);
+        var lida = Assert.Single((await jornal.ListarAbertasAsync(1, 1, Ct)).Transacoes);
+        Assert.Null(await jornal.ConcluirAsync(lida, DesfechoTef.VinculadaVenda, Ct));
+
+        // A cópia de antes da conclusão não volta aos pendentes nem troca o desfecho arquivado.
+        await Assert.ThrowsAsync<InvalidOperationException>(() => jornal.GravarAsync(antiga, Ct));
+        Assert.NotNull(await jornal.ConcluirAsync(antiga, DesfechoTef.Desfeita, Ct));
+        Assert.Empty((await jornal.ListarAbertasAsync(1, 1, Ct)).Transacoes);
+        Assert.Equal(DesfechoTef.VinculadaVenda, Assert.Single(await jornal.ListarHistoricoAsync(1, 1, 1, Ct)).Desfecho);
+    }
+
+    [Fact]
     public async Task PayGoCapturaPelaLinhaPgWebEConfirma()
     {
         var lib = new PgWebLibSimulada();
