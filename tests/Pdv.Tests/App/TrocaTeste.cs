@@ -46,4 +46,20 @@ public sealed class TrocaTeste
                      "ARROZ TIPO 1 5KG", "FEIJAO CARIOCA 1KG", "R$ 32,89", "TAMANHO ERRADO" })
             Assert.Contains(texto, ticket);
     }
+
+    /// <summary>O código lido: o Tab (sem produto no combo) prepara pelo código; o Enter inclui.</summary>
+    [AvaloniaFact]
+    public async Task CodigoDigitadoPreparaNoTabEIncluiNoEnter()
+    {
+        await using var s = await SessaoDeTeste.AbrirAsync();
+        var troca = await s.TeclarEEsperarAsync<TrocaWindow>(s.Principal, Key.F9);
+        var vm = Assert.IsType<TrocaViewModel>(troca.DataContext);
+        SessaoDeTeste.Digitar(troca, "CampoCodigoEntrada", "1");
+        s.Teclar(troca, Key.Tab);
+        await AppDeTeste.EsperarAsync(() => !vm.Ocupado && vm.ProdutoEntrada is not null);
+        SessaoDeTeste.Digitar(troca, "CampoCodigoEntrada", "2");
+        s.Teclar(troca, Key.Enter);
+        await AppDeTeste.EsperarAsync(() => !vm.Ocupado && vm.Itens.Count == 1);
+        Assert.Equal("FEIJAO CARIOCA 1KG", vm.Itens[0].Descricao);
+    }
 }
