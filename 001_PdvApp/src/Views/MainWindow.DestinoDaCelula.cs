@@ -4,7 +4,7 @@ namespace Pdv.App.Views;
 
 public partial class MainWindow : Window
 {
-    /// <summary>Para onde o foco vai ao sair de uma célula da grade (MainWindow.7, fora da compilação, tinha a mesma).</summary>
+    /// <summary>Para onde o foco vai ao sair de uma célula da grade (MainWindow.ConstrutorMainViewModel, fora da compilação, tinha a mesma).</summary>
     private enum DestinoDaCelula
     {
         Padrao = 0,
