@@ -3,7 +3,7 @@ using Avalonia.Controls;
 namespace Pdv.App.Views;
 
 /// <summary>
-/// Os controles que ImportarConsignadoWindow.3 monta em código e registra pelo nome na janela.
+/// Os controles que ImportarConsignadoWindow.Construtor monta em código e registra pelo nome na janela.
 /// </summary>
 public partial class ImportarConsignadoWindow
 {
