@@ -1,7 +1,0 @@
-using Avalonia.Controls;
-
-namespace Pdv.App.Views;
-
-public partial class MainWindow : Window
-{
-}
