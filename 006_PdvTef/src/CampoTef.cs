@@ -74,24 +74,24 @@ public static class CampoTef
 	public static (int Minimo, int Maximo) Tamanhos(DefinicaoCampoTef campo)
 	{
 		ArgumentNullException.ThrowIfNull(campo, "campo");
-		int num = Math.Max(0, campo.TamanhoMinimo);
-		int num2 = Math.Max(0, campo.TamanhoMaximo);
-		string text = MascaraDeDigitacao(campo.Mascara);
+		int minimo = Math.Max(0, campo.TamanhoMinimo);
+		int maximo = Math.Max(0, campo.TamanhoMaximo);
+		string mascara = MascaraDeDigitacao(campo.Mascara);
 		// Currency masks keep the given limits. Otherwise a limit of zero or less falls back to
 		// the placeholder count: "@@/@@" gives 4 and 4.
-		if (!campo.Moeda && text.Length > 0)
+		if (!campo.Moeda && mascara.Length > 0)
 		{
-			int num3 = text.Count((char c) => c == '*');
-			if (num2 == 0)
+			int posicoes = mascara.Count((char c) => c == '*');
+			if (maximo == 0)
 			{
-				num2 = num3;
+				maximo = posicoes;
 			}
-			if (num == 0)
+			if (minimo == 0)
 			{
-				num = num3;
+				minimo = posicoes;
 			}
 		}
-		return (Minimo: num, Maximo: num2);
+		return (Minimo: minimo, Maximo: maximo);
 	}
 
 	public static string FormatarMoeda(long centavos)
@@ -112,11 +112,10 @@ public static class CampoTef
 		{
 			return "";
 		}
-		StringBuilder stringBuilder = new StringBuilder(texto.Length);
-		string text = texto;
-		for (int i = 0; i < text.Length; i++)
+		StringBuilder saida = new StringBuilder(texto.Length);
+		for (int i = 0; i < texto.Length; i++)
 		{
-			char c = text[i];
+			char c = texto[i];
 			switch (tipo)
 			{
 			case TipoEntradaCampoTef.Numerico:
@@ -124,70 +123,70 @@ public static class CampoTef
 				{
 					continue;
 				}
-				stringBuilder.Append(c);
+				saida.Append(c);
 				continue;
 			case TipoEntradaCampoTef.Alfabetico:
 				if (!char.IsLetter(c))
 				{
 					continue;
 				}
-				stringBuilder.Append(char.ToUpperInvariant(c));
+				saida.Append(char.ToUpperInvariant(c));
 				continue;
 			case TipoEntradaCampoTef.AlfaNumerico:
 				if (char.IsAsciiDigit(c))
 				{
-					stringBuilder.Append(c);
+					saida.Append(c);
 					continue;
 				}
 				if (!char.IsLetter(c))
 				{
 					continue;
 				}
-				stringBuilder.Append(char.ToUpperInvariant(c));
+				saida.Append(char.ToUpperInvariant(c));
 				continue;
 			}
 			// Read-only and free fields pass every character through unchanged.
-			stringBuilder.Append(c);
+			saida.Append(c);
 		}
-		return stringBuilder.ToString();
+		return saida.ToString();
 	}
 
 	public static string AplicarMascara(string digitado, string mascaraDeDigitacao)
 	{
-		string text = (digitado ?? "").Trim();
-		string text2 = mascaraDeDigitacao ?? "";
-		StringBuilder stringBuilder = new StringBuilder();
-		int num = 0;
-		int num2 = 0;
-		while (num2 < text2.Length && num < text.Length)
+		string digitos = (digitado ?? "").Trim();
+		string mascara = mascaraDeDigitacao ?? "";
+		StringBuilder saida = new StringBuilder();
+		int posDigito = 0;
+		int posMascara = 0;
+		while (posMascara < mascara.Length && posDigito < digitos.Length)
 		{
-			if (text2[num2] == '*')
+			if (mascara[posMascara] == '*')
 			{
-				stringBuilder.Append(text[num++]);
+				saida.Append(digitos[posDigito++]);
 			}
 			else
 			{
-				stringBuilder.Append(text2[num2]);
+				saida.Append(mascara[posMascara]);
 			}
-			num2++;
+			posMascara++;
 		}
-		return stringBuilder.ToString();
+		return saida.ToString();
 	}
 
 	public static string RemoverMascara(string texto, string mascaraDeDigitacao)
 	{
-		string text = (texto ?? "").Trim();
-		string text2 = mascaraDeDigitacao ?? "";
-		StringBuilder stringBuilder = new StringBuilder();
-		int num = Math.Min(text2.Length, text.Length);
-		for (int i = 0; i < num; i++)
+		string mascarado = (texto ?? "").Trim();
+		string mascara = mascaraDeDigitacao ?? "";
+		StringBuilder saida = new StringBuilder();
+		int tamanho = Math.Min(mascara.Length, mascarado.Length);
+		for (int i = 0; i < tamanho; i++)
 		{
-			if (text2[i] == '*' || text2[i] != text[i])
+			if (mascara[i] == '*' || mascara[i] != mascarado[i])
 			{
-				stringBuilder.Append(text[i]);
+				saida.Append(mascarado[i]);
 			}
 		}
-		return stringBuilder.ToString();
+		return saida.ToString();
 	}
 
 	/// <summary>
