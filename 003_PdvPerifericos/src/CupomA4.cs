@@ -186,15 +186,15 @@ public static class CupomA4
     float altura)
     {
         // The baseline sits at 70% of the row height so the text sits inside its row.
-        float text = y + altura * 0.7f;
+        float linhaBase = y + altura * 0.7f;
 
-        doc.Em(item.CodInterno.Trim(), ColCodigo, text, 6.75f, false, false, false);
-        doc.EmCortado(item.Descricao.Trim(), ColDescricao, text, 82f, 8.25f, false);
-        doc.EmDireita(Quantidade(item.Qtd), ColQtd, text, 6.75f, false, false);
-        doc.Em(item.Unidade.Trim(), ColUnidade, text, 6.75f, false, false, false);
-        doc.EmDireita(Moeda(item.ValUnitario), ColUnitario, text, 6.75f, false, false);
-        doc.EmDireita(Moeda(item.DescontoImpresso), ColDesconto, text, 6.75f, false, false);
-        doc.EmDireita(Moeda(item.ValTotal), ColTotal, text, 6.75f, true, false);
+        doc.Em(item.CodInterno.Trim(), ColCodigo, linhaBase, 6.75f, false, false, false);
+        doc.EmCortado(item.Descricao.Trim(), ColDescricao, linhaBase, 82f, 8.25f, false);
+        doc.EmDireita(Quantidade(item.Qtd), ColQtd, linhaBase, 6.75f, false, false);
+        doc.Em(item.Unidade.Trim(), ColUnidade, linhaBase, 6.75f, false, false, false);
+        doc.EmDireita(Moeda(item.ValUnitario), ColUnitario, linhaBase, 6.75f, false, false);
+        doc.EmDireita(Moeda(item.DescontoImpresso), ColDesconto, linhaBase, 6.75f, false, false);
+        doc.EmDireita(Moeda(item.ValTotal), ColTotal, linhaBase, 6.75f, true, false);
     }
 
     // Bloco financeiro com os totais da venda, os dados do cliente
@@ -276,9 +276,9 @@ public static class CupomA4
     // Cada forma de pagamento com seu vencimento e o valor pago
     private static void Pagamento(DocumentoA4 doc, FormaCupom forma, float y)
     {
-        float text = y + 3.5f;
+        float linhaBase = y + 3.5f;
 
-        doc.EmCortado(forma.DesForma.Trim(), M + 9.3f, text, 137f, 8.25f, false);
+        doc.EmCortado(forma.DesForma.Trim(), M + 9.3f, linhaBase, 137f, 8.25f, false);
 
         // DateTime.MinValue means there is no due date, so the column is left blank.
         if (forma.DtaVencimento > DateTime.MinValue)
@@ -286,13 +286,13 @@ public static class CupomA4
             doc.EmDireita(
                 forma.DtaVencimento.ToString("dd/MM/yyyy", PtBr),
                 M + 175.3f,
-                text,
+                linhaBase,
                 8.25f,
                 false,
                 false);
         }
 
-        doc.EmDireita(Moeda(forma.ValRecebido), M + 196.3f, text, 8.25f, true, false);
+        doc.EmDireita(Moeda(forma.ValRecebido), M + 196.3f, linhaBase, 8.25f, true, false);
     }
 
     // Rodapé da página traz a confirmação do valor pago em vendas que pode ser
