@@ -39,7 +39,7 @@ internal static class InformacoesAdicionaisNfe
     {
         var loja = contexto.Loja;
         var destinatario = escolhas.Destinatario;
-        var teste = (contexto.Naturezas
+        var foraDeRemessa = (contexto.Naturezas
             .FirstOrDefault(n => n.CodNatureza == escolhas.CodNatureza)?.TpoOperacao ?? "") != "Remessa";
         var pfNaoContribuinte = destinatario.FlgConsumidorFinal;
         var ieNaoContribuinte = (destinatario.TpoInscricaoEstadual ?? "").Trim() == "9";
@@ -63,11 +63,11 @@ internal static class InformacoesAdicionaisNfe
                 sb.Append(TextoDifalAdi);
             if (totais.ValTotalSimplesNacional > 0)
                 sb.Append(CreditoSimples(totais.ValTotalSimplesNacional, loja.ValAliqSimples));
-            if (teste && !pfNaoContribuinte && !ieNaoContribuinte) sb.Append(TextoDifalZerado);
+            if (foraDeRemessa && !pfNaoContribuinte && !ieNaoContribuinte) sb.Append(TextoDifalZerado);
         }
         else
         {
-            if (teste && pfNaoContribuinte) sb.Append(TextoDifalZerado);
+            if (foraDeRemessa && pfNaoContribuinte) sb.Append(TextoDifalZerado);
             // Órgão público com retenção de IR.
             if (destinatario.FlgOrgaoPublico && loja.ValAliqRetencaoIr > 0)
                 sb.Append(RetencaoIr(loja.ValAliqRetencaoIr, totais.ValTotal));
