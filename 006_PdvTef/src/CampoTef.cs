@@ -97,13 +97,13 @@ public static class CampoTef
 	public static string FormatarMoeda(long centavos)
 	{
 		// 123456 centavos gives "R$ 1.234,56".
-		return "R$ " + ((decimal)centavos / 100m).ToString("#,##0.00", PtBr);
+		return "R$ " + (centavos / 100m).ToString("#,##0.00", PtBr);
 	}
 
 	public static string RespostaMoeda(long centavos)
 	{
 		// Digits only, with at least three: 5 centavos gives "005", 1234 gives "1234".
-		return ((decimal)centavos / 100m).ToString("0.00", CultureInfo.InvariantCulture).Replace(".", "", StringComparison.Ordinal);
+		return (centavos / 100m).ToString("0.00", CultureInfo.InvariantCulture).Replace(".", "", StringComparison.Ordinal);
 	}
 
 	public static string Filtrar(string texto, TipoEntradaCampoTef tipo)
