@@ -51,7 +51,7 @@ public static class LogoEscPos
             var destino = SKRect.Create(6, (altura - h) / 2f, w, h);
             tela.DrawBitmap(original, destino, new SKSamplingOptions(SKFilterMode.Linear, SKMipmapMode.Linear), new SKPaint { IsAntialias = true });
             const float x = 104, fonteTitulo = 15, fonteResto = 12.5f, passo = 17;
-            var diluicao = largura - x - 6;
+            var larguraDisponivel = largura - x - 6;
             // This is the baseline of the first line, so the block of lines is centred. With a
             // height of 100 and 3 lines: (100−51)/2+17−4 = 37.5.
             var topo = (altura - linhas.Count * passo) / 2f + passo - 4;
@@ -60,10 +60,10 @@ public static class LogoEscPos
             {
                 // Título 15 / resto 12,5; linha maior que o disponível é encolhida em vez de cortada.
                 using var fonte = new SKFont(SKTypeface.FromFamilyName(null, i == 0 ? SKFontStyle.Bold : SKFontStyle.Normal), i == 0 ? fonteTitulo : fonteResto);
-                var largura2 = fonte.MeasureText(linhas[i]);
+                var larguraTexto = fonte.MeasureText(linhas[i]);
                 // The size shrinks in proportion, so the measured width equals the available
                 // space.
-                if (largura2 > diluicao) fonte.Size *= diluicao / largura2;
+                if (larguraTexto > larguraDisponivel) fonte.Size *= larguraDisponivel / larguraTexto;
                 tela.DrawText(linhas[i], x, topo + i * passo, SKTextAlign.Left, fonte, tinta);
             }
             return Converter(bitmap);
