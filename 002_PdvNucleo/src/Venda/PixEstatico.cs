@@ -25,7 +25,7 @@ public static class PixEstatico
 
         string add = "05" + codTransferencia.Length.ToString("00") + codTransferencia;
 
-        string ct2 = "000201"
+        string semCrc = "000201"
                    + "26" + mai.Length.ToString() + mai
                    + "52" + "04" + "0000"
                    + "53" + "03"  + "986"
@@ -38,8 +38,8 @@ public static class PixEstatico
 
         // The CRC covers the text including the "6304" id and length, then four uppercase hex
         // digits are appended.
-        string cr16 = Crc16Ccitt(ct2).ToString("X4");
-        return ct2 + cr16;
+        string crc = Crc16Ccitt(semCrc).ToString("X4");
+        return semCrc + crc;
     }
 
     // Polinomio 0x1021 (CRC-16/CCITT-FALSE), init 0xFFFF.
