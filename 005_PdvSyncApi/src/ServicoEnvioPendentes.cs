@@ -440,8 +440,8 @@ public sealed class ServicoEnvioPendentes
             {
                 // The mark uses its own connection per credit, so credits already marked stay
                 // marked even if a later one fails.
-                await using var conexao2 = await _fabrica.AbrirAsync(ct).ConfigureAwait(false);
-                await conexao2.ExecuteAsync(new CommandDefinition(
+                await using var conexao = await _fabrica.AbrirAsync(ct).ConfigureAwait(false);
+                await conexao.ExecuteAsync(new CommandDefinition(
                     """
                     update tb_haver_cliente set flg_enviado = true
                     where id = @id and cod_empresa = @codEmpresa and cod_loja = @codLoja
@@ -471,9 +471,9 @@ public sealed class ServicoEnvioPendentes
         CancellationToken ct)
     {
         List<TrocaPendente> pendentes;
-        await using (var conexao0 = await _fabrica.AbrirAsync(ct).ConfigureAwait(false))
+        await using (var conexao = await _fabrica.AbrirAsync(ct).ConfigureAwait(false))
         {
-            pendentes = (await conexao0.QueryAsync<TrocaPendente>(new CommandDefinition(
+            pendentes = (await conexao.QueryAsync<TrocaPendente>(new CommandDefinition(
                 """
                 select coalesce(num_cupom, '')                            as NumCupom,
                        cast(coalesce(num_caixa, 0) as bigint)             as NumCaixa,
@@ -591,15 +591,15 @@ public sealed class ServicoEnvioPendentes
             // or the voucher check above marks it as sent.
             if (respOk || (criar && EhDuplicado(resp)))
             {
-                await using var conexao1 = await _fabrica.AbrirAsync(ct).ConfigureAwait(false);
-                await using var tx = await conexao1.BeginTransactionAsync(ct).ConfigureAwait(false);
+                await using var conexao = await _fabrica.AbrirAsync(ct).ConfigureAwait(false);
+                await using var tx = await conexao.BeginTransactionAsync(ct).ConfigureAwait(false);
                 int marcadas;
                 if (quitar)
                 {
                     // Settlement marking: the row is found by origin id, trimmed coupon text, till
                     // and value rounded to 2 places, and only a settled row still pending is
                     // touched.
-                    marcadas = await conexao1.ExecuteAsync(new CommandDefinition(
+                    marcadas = await conexao.ExecuteAsync(new CommandDefinition(
                         """
                         update tb_comprovante_troca
                         set flg_enviado = true
@@ -628,7 +628,7 @@ public sealed class ServicoEnvioPendentes
                     // A settled voucher with no origin id is matched by the "TROCA F9 - SANGRIA:"
                     // prefix of des_motivo. The same prefix is tested in
                     // DependenciasDaDevolucaoEnviadasAsync, so both strings must stay equal.
-                    marcadas = await conexao1.ExecuteAsync(new CommandDefinition(
+                    marcadas = await conexao.ExecuteAsync(new CommandDefinition(
                         """
                         update tb_comprovante_troca
                         set flg_enviado = true
@@ -656,7 +656,7 @@ public sealed class ServicoEnvioPendentes
                 else
                 {
                     // A plain creation marks only an unsettled row with no origin.
-                    marcadas = await conexao1.ExecuteAsync(new CommandDefinition(
+                    marcadas = await conexao.ExecuteAsync(new CommandDefinition(
                         """
                         update tb_comprovante_troca set flg_enviado = true
                         where num_cupom = @numCupom and num_caixa = @numCaixa
@@ -751,9 +751,9 @@ public sealed class ServicoEnvioPendentes
         CancellationToken ct)
     {
         List<AudPendente> pendentes;
-        await using (var conexao0 = await _fabrica.AbrirAsync(ct).ConfigureAwait(false))
+        await using (var conexao = await _fabrica.AbrirAsync(ct).ConfigureAwait(false))
         {
-            pendentes = (await conexao0.QueryAsync<AudPendente>(new CommandDefinition(
+            pendentes = (await conexao.QueryAsync<AudPendente>(new CommandDefinition(
                 """
                 select id,
                        cast(cod_empresa as bigint)                        as CodEmpresa,
