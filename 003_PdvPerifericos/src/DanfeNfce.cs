@@ -168,8 +168,8 @@ public static class DanfeNfce
             if (it.DescontoImpresso > 0)
             {
                 var rot = "    desconto item";
-                var dir2 = "-" + it.DescontoImpresso.ToString("#,##0.00", PtBr);
-                l.Add(new LinhaCupom(rot + dir2.PadLeft(Largura - rot.Length), false, false, false));
+                var valorDesconto = "-" + it.DescontoImpresso.ToString("#,##0.00", PtBr);
+                l.Add(new LinhaCupom(rot + valorDesconto.PadLeft(Largura - rot.Length), false, false, false));
             }
         }
         l.Add(new LinhaCupom(Tracos(), false, false, false));
@@ -241,25 +241,25 @@ public static class DanfeNfce
 
     private static void Renderizar(List<byte> bytes, Encoding pc850, IReadOnlyList<LinhaCupom> linhas)
     {
-        bool b = false, dupla = false, centro = false;
+        bool negrito = false, dupla = false, centro = false;
         foreach (var linha in linhas)
         {
             // Style commands are sent only when a line differs from the current state, which keeps
             // the byte stream short; the state starts as all-off, matching the reset emitted at
             // the end of each block.
             if (linha.Centrada != centro) { bytes.AddRange([0x1B, 0x61, (byte)(linha.Centrada ? 1 : 0)]); centro = linha.Centrada; }
-            if (linha.Negrito != b) { bytes.AddRange([0x1B, 0x45, (byte)(linha.Negrito ? 1 : 0)]); b = linha.Negrito; }
+            if (linha.Negrito != negrito) { bytes.AddRange([0x1B, 0x45, (byte)(linha.Negrito ? 1 : 0)]); negrito = linha.Negrito; }
             if (linha.Dupla != dupla) { bytes.AddRange([0x1D, 0x21, (byte)(linha.Dupla ? 1 : 0)]); dupla = linha.Dupla; }
             // rótulo em negrito (Valor a pagar), valor em fonte normal
             if (linha.RotuloNegrito is { } rot)
             {
                 // The label is forced bold and bold is then switched off, so the value after it
-                // prints in normal weight; b is cleared so the next line re-sends bold if it needs
+                // prints in normal weight; negrito is cleared so the next line re-sends bold if it needs
                 // it.
-                if (!b) bytes.AddRange([0x1B, 0x45, 0x01]);
+                if (!negrito) bytes.AddRange([0x1B, 0x45, 0x01]);
                 bytes.AddRange(pc850.GetBytes(rot));
                 bytes.AddRange([0x1B, 0x45, 0x00]);
-                b = false;
+                negrito = false;
             }
             bytes.AddRange(pc850.GetBytes(linha.Texto));
             bytes.Add(0x0A);
