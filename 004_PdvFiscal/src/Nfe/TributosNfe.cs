@@ -99,11 +99,11 @@ internal static class TributosNfe
         // Returns the item unchanged when there is no rule, the flag is off, or the ICMS is zero
         // or below.
         if (regra is null || !regra.FlgExclusaoIcmsBasePisCofins || item.ValIcms <= 0) return item;
-        double base0 = ArredondamentoErp.Trunc(2, ArredondamentoErp.BaseCalculoPisCofins(item.Subtotal, item.ValIcms, true));
+        double baseSemIcms = ArredondamentoErp.Trunc(2, ArredondamentoErp.BaseCalculoPisCofins(item.Subtotal, item.ValIcms, true));
         if (item.CodPisSituacaoTributaria != 8)
-            item = item with { ValPisVbc = base0, ValPis = ArredondamentoErp.Trunc(2, item.ValAliqPis * base0 / 100) };
+            item = item with { ValPisVbc = baseSemIcms, ValPis = ArredondamentoErp.Trunc(2, item.ValAliqPis * baseSemIcms / 100) };
         if (item.CodCofinsSituacaoTributaria != 8)
-            item = item with { ValCofinsVbc = base0, ValCofins = ArredondamentoErp.Trunc(2, item.ValAliqCofins * base0 / 100) };
+            item = item with { ValCofinsVbc = baseSemIcms, ValCofins = ArredondamentoErp.Trunc(2, item.ValAliqCofins * baseSemIcms / 100) };
         return item;
     }
 
