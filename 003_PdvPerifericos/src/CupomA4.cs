@@ -12,8 +12,8 @@ public static class CupomA4
     private const float M = 4f;
     private const float AlturaCabecalho = 38f;
     private const float InicioDosItens = 30f;
-    private const float AlturaRodape1 = 40f;
-    private const float AlturaRodape2 = 27f;
+    private const float AlturaRodapeFinanceiro = 40f;
+    private const float AlturaRodapePagamento = 27f;
 
     // Posição X das colunas dos itens
     private const float ColCodigo = M + 9.26f; // Código Produto
@@ -74,7 +74,7 @@ public static class CupomA4
 
             // Items start at the same 40 mm offset as the first footer block height, just below
             // the column headers drawn at 34.4–36 mm.
-            float y = AlturaRodape1;
+            float y = AlturaRodapeFinanceiro;
 
             foreach (var item in paginasDeItens[p - 1])
             {
@@ -87,21 +87,21 @@ public static class CupomA4
             if (p == totalPaginas)
             {
                 float yFinanceiro = y + 3f;
-                Rodape1(doc, d, yFinanceiro);
+                RodapeFinanceiro(doc, d, yFinanceiro);
 
                 // Payment rows start one footer block below the financial section, after the
                 // "FORMA PAGTO" headers at y + 37.
-                float y2 = yFinanceiro + AlturaRodape1;
+                float yPagamentos = yFinanceiro + AlturaRodapeFinanceiro;
 
                 foreach (var forma in d.Formas)
                 {
-                    Pagamento(doc, forma, y2);
+                    Pagamento(doc, forma, yPagamentos);
                     // 5 mm per payment row, matching the per-payment reserve in
                     // AlturaDosPagamentos.
-                    y2 += 5f;
+                    yPagamentos += 5f;
                 }
 
-                Rodape2(doc, d, y2);
+                RodapePagamento(doc, d, yPagamentos);
             }
 
             paginasImpressao.Add(pagina);
@@ -199,7 +199,7 @@ public static class CupomA4
 
     // Bloco financeiro com os totais da venda, os dados do cliente
     // e o título das formas de pagamento
-    private static void Rodape1(DocumentoA4 doc, DadosCupomNaoFiscal d, float y)
+    private static void RodapeFinanceiro(DocumentoA4 doc, DadosCupomNaoFiscal d, float y)
     {
         doc.ReguaEm(y, 0.25f);
 
@@ -297,7 +297,7 @@ public static class CupomA4
 
     // Rodapé da página traz a confirmação do valor pago em vendas que pode ser
     // diferente do valor a pagar
-    private static void Rodape2(
+    private static void RodapePagamento(
         DocumentoA4 doc,
         DadosCupomNaoFiscal d,
         float y)
