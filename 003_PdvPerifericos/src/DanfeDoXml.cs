@@ -64,11 +64,11 @@ public static class DanfeDoXml
             decimal vProd = Dec(prod, "vProd");
             decimal vDesc = Dec(prod, "vDesc");
             decimal vOutro = Dec(prod, "vOutro");
-            decimal acres = qCom == 0 ? 0 : vDesc / qCom;
+            decimal descontoUnitario = qCom == 0 ? 0 : vDesc / qCom;
             itens.Add(new ItemCupom(
                 CodInterno: Texto(prod, "cProd"), Descricao: Texto(prod, "xProd"),
                 Qtd: qCom, Unidade: Texto(prod, "uCom"),
-                ValUnitario: Dec(prod, "vUnCom"), ValDesconto: acres,
+                ValUnitario: Dec(prod, "vUnCom"), ValDesconto: descontoUnitario,
                 ValTotal: vProd - vDesc + vOutro, Economizou: 0,
                 ValDescontoLinha: vDesc));
         }
