@@ -20,7 +20,7 @@ using Pdv.Tef.SiTef;
 namespace Pdv.App;
 
 /// <summary>
-/// Finalização da venda de uma ordem de serviço (PDV-217): abre sobre o caixa, guiada pelo config,
+/// Finalização da venda de uma ordem de serviço: abre sobre o caixa, guiada pelo config,
 /// cobra o TEF e registra a venda.
 /// </summary>
 public static class FinalizacaoOsOrquestrador
@@ -28,7 +28,7 @@ public static class FinalizacaoOsOrquestrador
     public const string Titulo = "FINALIZAÇÃO DA OS";
 
     /// <summary>
-    /// (PDV-236) A frase da tarja quando o caixa é não fiscal: venda não se faz aqui e o botão
+    /// A frase da tarja quando o caixa é não fiscal: venda não se faz aqui e o botão
     /// PARA NFC-E não é exibido. Mesma frase do Delphi.
     /// </summary>
     public const string FraseNaoFiscalDesativada = "Este caixa não faz venda sem NFC-e. Use TRANSMITIR (F9) para finalizar.";
@@ -57,11 +57,11 @@ public static class FinalizacaoOsOrquestrador
         ArgumentNullException.ThrowIfNull(config);
         ArgumentNullException.ThrowIfNull(origem);
 
-        // PDV-394: a venda da OS separa os itens — o produto segue para o ERP, reposto pela NFC-e,
+        // A venda da OS separa os itens — o produto segue para o ERP, reposto pela NFC-e,
         // e os serviços vão embutidos na observação da venda (o ERP não aceita misturar).
         bool temProduto = SeparacaoOrdemServico.TemProduto(carrinho.Itens);
 
-        // PDV-246: equivale ao `btnTransmitir.Enabled := true;` do Delphi (Form1.pas:16337-16338).
+        // Equivale ao `btnTransmitir.Enabled := true;` do Delphi (Form1.pas:16337-16338).
         // O efeito nem é condicionado ao fiscal: num caixa NÃO fiscal o F9 cai em PARA NFC-E, e no
         // TEF monta a venda e cobra (FormFinalizacao.pas:522).
         // E SÓ se esta finalização transmite de fato: com um serviço no bolo a venda vai sem
@@ -71,7 +71,7 @@ public static class FinalizacaoOsOrquestrador
 
         var vm = new FinalizacaoViewModel
         {
-            // PDV-206 I: vendedor obrigatório também na finalização (FormFinalizacao.pas:1472-1473).
+            // Vendedor obrigatório também na finalização (FormFinalizacao.pas:1472-1473).
             VendedorObrigatorio = config.FlgObrigarVendedor,
             PermiteVendaNaoFiscal = !config.FlgDesativarNaoFiscal || !transmite,
             // MostraDescontoETroca=false esconde os chips de desconto/troco no rodapé.
@@ -84,7 +84,7 @@ public static class FinalizacaoOsOrquestrador
         var fiscais = new FiscalCaixaRepositorio(fabrica, usuario.CodEmpresa, usuario.CodLoja);
         var servicoCliente = new ServicoCliente(api);
         var limiteCredito = ConsultaLimiteCredito.DoErp(api, servicoCliente);
-        // (PDV-132) O fiscal que liberou a venda acima do limite de crédito — grava em tb_EquivFiscalXVen.
+        // O fiscal que liberou a venda acima do limite de crédito — grava em tb_EquivFiscalXVen.
         long codFiscalVenda = 0;
         bool finalizada = false;
         bool fiscalBloqueada = false;
@@ -102,23 +102,23 @@ public static class FinalizacaoOsOrquestrador
             catch (Exception e) when (e is not OutOfMemoryException) { }
         }
         await ResolverPendenciasTefAsync(dono, tef, fiscais, config);
-        // (PDV-433) Por último: depois da recuperação das pendências, as cartas de cancelamento
+        // Por último: depois da recuperação das pendências, as cartas de cancelamento
         // que ela deixou saem antes de a tela abrir.
         await ImprimirCancelamentosTefAsync(dono, tef, fabrica, usuario, numCaixa);
         // Dono da janela de comando ao vivo do SiTef: herda também o tema da finalização.
         telaTef.Dono = janela;
         var prefs = PreferenciasLocais.Ler();
-        // (PDV-135) Opção local "Arredondar parcelas ao valor inteiro" — no TEF não arredonda.
+        // Opção local "Arredondar parcelas ao valor inteiro" — no TEF não arredonda.
         vm.ArredondarParcelas = !tef.Ativo && prefs.ArredondarParcelas;
         vm.IndicadorPresencaSelecionado = IndicadorPresenca.DoCodigo(prefs.IndicadorPresenca);
         decimal saldoCredito = 0;
-        // (PDV-130) O saldo só vale como decisão de venda quando veio do ERP. Um caixa que chegou
+        // O saldo só vale como decisão de venda quando veio do ERP. Um caixa que chegou
         // sem o Painel ligado não pode ser tratado como sem dívida; a falha fica registrada na
         // venda para a administração saber que o limite de crédito não foi consultado.
         bool saldoCreditoConhecido = false;
         bool saldoCreditoPorFalha = false;
 
-        // (PDV-206 I) A lista já vem aberta: sem escolher o vendedor não se finaliza a venda.
+        // A lista já vem aberta: sem escolher o vendedor não se finaliza a venda.
         // Vem em seguida do TEF para subir sobre o PINpad no modo sem janelas.
         if (config.FlgObrigarVendedor)
         {
@@ -148,7 +148,7 @@ public static class FinalizacaoOsOrquestrador
             try
             {
                 // Código puro acha código da tb_cad_pessoa; se o texto não for número, o
-                // repositório busca pela razão social (LIKE), como o Painel faz (PDV-131).
+                // repositório busca pela razão social (LIKE), como o Painel faz.
                 long? codigo = long.TryParse(texto.Trim(), out var c) && c > 0 ? c : null;
                 return (await clientes.BuscarClientesAsync(codigo, texto)).Select(cf => new ClienteAmigavel(cf));
             }
@@ -173,7 +173,7 @@ public static class FinalizacaoOsOrquestrador
             vm.Cliente = cliente;
             saldoCreditoConhecido = false;
             saldoCreditoPorFalha = false;
-            // (PDV-131) CPF vem do cadastro — só limpa se o cliente não tiver.
+            // CPF vem do cadastro — só limpa se o cliente não tiver.
             vm.CpfCnpj = cliente.Cliente.Cpf.Trim();
 
             bool porFalha = false;
@@ -186,7 +186,7 @@ public static class FinalizacaoOsOrquestrador
             }
             catch (Exception e) when (e is not OutOfMemoryException)
             {
-                // (PDV-130) Sem a consulta o crédito ficaria errado. Só quando o limite é validado
+                // Sem a consulta o crédito ficaria errado. Só quando o limite é validado
                 // e o caixa está sem internet a venda segue sem consultar, marcada como falha.
                 if (!config.FlgValidarLimiteCredito || e is SessaoDoErpRecusadaException ||
                     !await limiteCredito.TemInternetAsync())
@@ -210,7 +210,7 @@ public static class FinalizacaoOsOrquestrador
             saldoCreditoConhecido = true;
             saldoCreditoPorFalha = porFalha;
 
-            // (PDV-133) Aniversariante no caixa: até três dias antes ou depois do DTANASC do
+            // Aniversariante no caixa: até três dias antes ou depois do DTANASC do
             // cliente a tela dá os parabéns. Cliente vindo da OS não recebe o aviso.
             if (!pelaOs && nascimento is {} dtCliente)
             {
@@ -242,7 +242,7 @@ public static class FinalizacaoOsOrquestrador
         {
             if (args.PropertyName == nameof(FinalizacaoViewModel.FormaSelecionada))
             {
-                // (PDV-226) Só forma tipo 0 (Dinheiro) digita o valor direto: as do TEF cobram
+                // Só forma tipo 0 (Dinheiro) digita o valor direto: as do TEF cobram
                 // pelo PinPad mesmo quando a NFC-e está desativada (Form1.pas:2062-2084).
                 vm.FormaSelecionadaVaiAoTef = vm.FormaSelecionada is { } sel && tef.TipoDaForma(sel.Forma.TpoForma) != TipoCobrancaTef.Nenhum;
             }
@@ -256,7 +256,7 @@ public static class FinalizacaoOsOrquestrador
                 decimal bruto = valor + pagamentos.TotalRecebido - RoundAbnt.Arredondar(carrinho.TotalCupom, 2);
                 vm.TrocoTexto = (bruto > 0 ? bruto : 0m).ToString("#,##0.00", PtBr);
             }
-            // (PDV-136) Vencimento acompanha a forma escolhida, a cada escolha.
+            // Vencimento acompanha a forma escolhida, a cada escolha.
             else if (args.PropertyName == nameof(FinalizacaoViewModel.FormaSelecionada) &&
                      vm.FormaSelecionada is { } formaEscolhida)
             {
@@ -282,9 +282,9 @@ public static class FinalizacaoOsOrquestrador
 
             decimal recebido = pagamentos.TotalRecebido;
             decimal subtotal = RoundAbnt.Arredondar(carrinho.TotalCupom, 2);
-            // (PDV-329) A tela nunca poderia começar mostrando prestação ou troco negativo.
+            // A tela nunca poderia começar mostrando prestação ou troco negativo.
             vm.TotalPagoTexto = recebido.ToString("#,##0.00", PtBr);
-            // (PDV-329) Troco e restante na casa de baixo nunca se somam — se somassem num único
+            // Troco e restante na casa de baixo nunca se somam — se somassem num único
             // indicador, um pagamento a mais apagaria o que ainda falta cobrar.
             vm.TrocoTexto = pagamentos.TrocoPara(subtotal).ToString("#,##0.00", PtBr);
             // O restante vive no Valor: é o que a próxima forma precisa cobrir para a venda fechar.
@@ -293,7 +293,7 @@ public static class FinalizacaoOsOrquestrador
                 : "0,00";
         }
 
-        // Venda duplicada (PDV-205): a observação do cupom original preenche a da venda nova.
+        // Venda duplicada: a observação do cupom original preenche a da venda nova.
         if (duplicada is not null)
         {
             // Only a non-blank original observation replaces what the screen has.
@@ -313,7 +313,7 @@ public static class FinalizacaoOsOrquestrador
                 {
                     if (duplicada.CodVendedor > 0)
                     {
-                        // (PDV-306) a lista carregada do banco É a fonte do vendedor.
+                        // A lista carregada do banco É a fonte do vendedor.
                         vm.VendedorSelecionado = vm.Vendedores.FirstOrDefault(v => v.Vendedor.CodVendedor == duplicada.CodVendedor) ?? vm.VendedorSelecionado;
                     }
                     if (duplicada.CodCliente > 0 && await clientes.BuscarClientePorCodigoAsync(duplicada.CodCliente) is { } cf)
@@ -352,7 +352,7 @@ public static class FinalizacaoOsOrquestrador
             // Type 8 is refused outright because this screen has no voucher number to attach.
             if (forma.TpoForma == 8)
             {
-                // (PDV-136) Troca precisa do nº de voucher, que este passo ainda não coleta
+                // Troca precisa do nº de voucher, que este passo ainda não coleta
                 // (FormFinalizacao.pas:941-946).
                 vm.AvisarErro("Não permitido inserir Forma de Pagto tipo Troca sem um nº de Voucher.");
                 janela.FocarAposAviso(janela.FocarForma);
@@ -400,7 +400,7 @@ public static class FinalizacaoOsOrquestrador
                     }
                     catch (Exception e) when (e is not OutOfMemoryException)
                     {
-                        // (PDV-130) Sem a consulta o bloqueio não se aplica.
+                        // Sem a consulta o bloqueio não se aplica.
                     }
                     // A failed query leaves temVencido null, which does not block. Only a
                     // confirmed overdue title asks for release.
@@ -460,7 +460,7 @@ public static class FinalizacaoOsOrquestrador
                 return;
             }
 
-            // (PDV-341) Cartão abre a tela de taxa; o percentual precede o PinPad.
+            // Cartão abre a tela de taxa; o percentual precede o PinPad.
             Views.TaxaCartaoEscolhida? taxaCartao = null;
             if (forma.FlgObrigaInformarTaxaCartao)
             {
@@ -486,7 +486,7 @@ public static class FinalizacaoOsOrquestrador
             {
                 if (tipoTef != TipoCobrancaTef.Nenhum)
                 {
-                    // (PDV-339) O que falta cobrar considera o que a grade já recebeu.
+                    // O que falta cobrar considera o que a grade já recebeu.
                     decimal falta = TefDaFinalizacao.RestanteParaCobrar(RoundAbnt.Arredondar(carrinho.TotalCupom, 2), pagamentos.TotalRecebido, 0m, 0m);
                     vm.Ocupado = true;
                     ocupadoPelaCobranca = true;
@@ -512,10 +512,10 @@ public static class FinalizacaoOsOrquestrador
                     // From here on the amount is what the terminal registered, not what was typed.
                     // Installments and the grade line use the approved value.
                     valor = cobranca.ValorRegistrado;
-                    // (PDV-339) A aprovação guarda qtd e bandeira da mesma transação antes da tela
+                    // A aprovação guarda qtd e bandeira da mesma transação antes da tela
                     // avaliar a taxa.
                     quantidadeParcelas = TefDaFinalizacao.ParcelasNaGrade(tipoTef, quantidadeParcelas, transacaoTef.ParcelasAprovadas);
-                    // (PDV-348) A taxa escolhida antes do PinPad é conferida com a aprovação do SiTef.
+                    // A taxa escolhida antes do PinPad é conferida com a aprovação do SiTef.
                     if (taxaCartao is not null && TefDaFinalizacao.TaxaDivergeDoTef(
                             taxaCartao.QtdParcela, taxaCartao.DesBandeira, quantidadeParcelas, transacaoTef.Bandeira))
                     {
@@ -580,7 +580,7 @@ public static class FinalizacaoOsOrquestrador
                 vm.QtdParcelasTexto = "1";
                 vm.VencimentoTexto = DateTime.Today.ToString("dd/MM/yyyy");
                 Atualizar();
-                // (PDV-220) A operação TEF já está aprovada: falha local posterior não abandona
+                // A operação TEF já está aprovada: falha local posterior não abandona
                 // o pagamento na grade.
                 incluiu = true;
             }
@@ -665,7 +665,7 @@ public static class FinalizacaoOsOrquestrador
                 vm.AvisarErro(trava);
                 return;
             }
-            // Sem produto com valor o transmitir grava a venda sem NFC-e (PDV-394).
+            // Sem produto com valor o transmitir grava a venda sem NFC-e.
             bool emitir = emitirNfce && transmite;
             if (!emitir && !vm.PermiteVendaNaoFiscal)
             {
@@ -754,10 +754,10 @@ public static class FinalizacaoOsOrquestrador
             var forma = item.Forma;
             if (forma.TefTransacao is { } idTef)
             {
-                // (PDV-238) Um estorno por vez: enquanto o SiTef responde as linhas da operação
+                // Um estorno por vez: enquanto o SiTef responde as linhas da operação
                 // ficam bloqueadas.
                 if (vm.Ocupado) return;
-                // (PDV-427) Operação bloqueada: o estorno é o mesmo tipo de mexida no TEF que a
+                // Operação bloqueada: o estorno é o mesmo tipo de mexida no TEF que a
                 // recuperação fiscal protege.
                 if (fiscalBloqueada)
                 {
@@ -846,7 +846,7 @@ public static class FinalizacaoOsOrquestrador
 
         janela.PediuFinalizar += async () =>
         {
-            // PDV-246: o F6 segue como NÃO FISCAL (Delphi: F6 com btnTransmitir.Enabled=false
+            // O F6 segue como NÃO FISCAL (Delphi: F6 com btnTransmitir.Enabled=false
             // gravava não fiscal — Form1.pas:15207-15222).
             await FinalizarAsync(emitirNfce: false);
         };
@@ -864,7 +864,7 @@ public static class FinalizacaoOsOrquestrador
         return vendeu || finalizada;
     }
 
-    /// <summary>(PDV-136) O vencimento padrão que uma forma pede.</summary>
+    /// <summary>O vencimento padrão que uma forma pede.</summary>
     public static DateTime VencimentoDaForma(int tpoForma, DateTime hoje)
         => PagamentosVenda.VencimentoPadrao(tpoForma, -1, hoje);
 
@@ -1042,7 +1042,7 @@ public static class FinalizacaoOsOrquestrador
     /// </summary>
     internal static string TextoDaTag(string xml, string nome) => Regex.Match(xml, $"<{nome}>([^<]*)</{nome}>").Groups[1].Value;
 
-    /// <summary>Endereço do cliente para a DANFE (PDV-227); null sem cliente vinculado.</summary>
+    /// <summary>Endereço do cliente para a DANFE; null sem cliente vinculado.</summary>
     private static EnderecoClienteCupom? EnderecoDoCliente(FinalizacaoViewModel vm) => vm.Cliente is { } c
         ? new EnderecoClienteCupom(c.Cliente.Fantasia, c.Cliente.Endereco, "", c.Cliente.Complemento,
                                    c.Cliente.Bairro, c.Cliente.Cep, c.Cliente.Cidade, c.Cliente.Uf,
@@ -1106,7 +1106,7 @@ public static class FinalizacaoOsOrquestrador
         => DateTime.TryParseExact(texto.Trim(), ["dd/MM/yyyy", "d/M/yyyy"], PtBr, DateTimeStyles.None, out var d) ? d : null;
 
     /// <summary>
-    /// (PDV-133) Dias entre o aniversário da cliente e hoje — <c>0</c> no dia, negativo nos dias
+    /// Dias entre o aniversário da cliente e hoje — <c>0</c> no dia, negativo nos dias
     /// já passados, positivo nos próximos. 29/02 num ano sem 29/02 não tem aniversário.
     /// </summary>
     public static int? DiasAteOAniversario(DateTime nascimento, DateTime hoje)
@@ -1120,8 +1120,8 @@ public static class FinalizacaoOsOrquestrador
     }
 
     /// <summary>
-    /// (PDV-139) Venda da ordem de serviço: a observação leva o número da OS e a venda carrega o
-    /// vínculo com a OS. (PDV-394) Quando emite NFC-e, o corte do transmitir repõe só os produtos.
+    /// Venda da ordem de serviço: a observação leva o número da OS e a venda carrega o
+    /// vínculo com a OS. Quando emite NFC-e, o corte do transmitir repõe só os produtos.
     /// </summary>
     public static VendaParaGravar VendaDaOs(
         OrigemOrdemServico origem, string observacao, string cpfCnpj, long? codCliente, long? codVendedor,
@@ -1227,7 +1227,7 @@ public static class FinalizacaoOsOrquestrador
     }
 
     /// <summary>
-    /// (PDV-433) Imprime as cartas de cancelamento TEF pendentes. Pode rodar mais de uma vez:
+    /// Imprime as cartas de cancelamento TEF pendentes. Pode rodar mais de uma vez:
     /// <c>RetirarComprovantesDeCancelamento</c> entrega cada carta uma única vez. As falhas de
     /// impressão aparecem num aviso sobre a janela dona.
     /// </summary>
