@@ -14,7 +14,7 @@ public partial class OrdemServicoWindow : Window
 {
     /// <summary>Estado da célula de responsável de uma linha: acompanha o
     /// item ligado ao campo e alimenta as sugestões da busca.</summary>
-    private sealed partial class avd
+    private sealed partial class EstadoCelulaResponsavel
     {
         internal void Religar()
         {
@@ -22,16 +22,16 @@ public partial class OrdemServicoWindow : Window
             {
                 // Unsubscribe from the previous item first, or it keeps calling this cell's
                 // handler after the field is bound to another row.
-                ligada.PropertyChanged -= mrd;
+                ligada.PropertyChanged -= AoMudarItemLigado;
             }
 
             ligada = campo.DataContext as ItemOrcamentoTela;
             if (ligada != null)
             {
-                ligada.PropertyChanged += mrd;
+                ligada.PropertyChanged += AoMudarItemLigado;
             }
 
-            mqp.SincronizarResponsavel(campo, ligada);
+            janela.SincronizarResponsavel(campo, ligada);
         }
 
         internal void AoMudarDataContext(object? sender, EventArgs e)
@@ -41,7 +41,7 @@ public partial class OrdemServicoWindow : Window
 
         internal async Task<IEnumerable<object>> BuscarResponsaveisAsync(string? texto)
         {
-            if (mqp.BuscarResponsaveis == null)
+            if (janela.BuscarResponsaveis == null)
             {
                 return Array.Empty<object>();
             }
@@ -68,11 +68,11 @@ public partial class OrdemServicoWindow : Window
             // Listing everything applies only to the next search from this cell, and only while
             // the text still equals the row's name. The flag is cleared right away so later
             // searches filter normally.
-            var listarTodos = ReferenceEquals(mqp._listarTodosNaCelula, campo)
+            var listarTodos = ReferenceEquals(janela._listarTodosNaCelula, campo)
                 && (texto ?? "").Trim() == NomeDaLinha(campo.DataContext as ItemOrcamentoTela);
-            mqp._listarTodosNaCelula = null;
+            janela._listarTodosNaCelula = null;
 
-            var resultado = await mqp.BuscarResponsaveis(listarTodos ? "" : texto ?? "");
+            var resultado = await janela.BuscarResponsaveis(listarTodos ? "" : texto ?? "");
             // Drop the result if the text or selection changed while the search was awaited.
             if (EscolhaNoCombo.BuscaChegouDepois(texto, campo.Text, campo.SelectedItem))
             {

@@ -621,7 +621,7 @@ public partial class OrdemServicoWindow : Window
     private void LigarResponsavel(AutoCompleteBox campo)
     {
         campo.MinimumPopulateDelay = TimeSpan.FromMilliseconds(300);
-        var celula = new avd(campo, this);
+        var celula = new EstadoCelulaResponsavel(campo, this);
         campo.AsyncPopulator = (texto, _) => celula.BuscarResponsaveisAsync(texto);
         EscolhaNoCombo.GuardarEscolhaAoAbrir(campo);
         campo.DropDownClosed += (_, _) =>

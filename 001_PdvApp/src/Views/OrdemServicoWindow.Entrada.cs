@@ -111,23 +111,23 @@ public partial class OrdemServicoWindow
         campo.IsDropDownOpen = true;
     }
 
-    private sealed partial class avd
+    private sealed partial class EstadoCelulaResponsavel
     {
         private readonly AutoCompleteBox campo;
-        private readonly OrdemServicoWindow mqp;
+        private readonly OrdemServicoWindow janela;
         private ItemOrcamentoTela? ligada;
 
-        internal avd(AutoCompleteBox campo, OrdemServicoWindow mqp)
+        internal EstadoCelulaResponsavel(AutoCompleteBox campo, OrdemServicoWindow janela)
         {
             this.campo = campo;
-            this.mqp = mqp;
+            this.janela = janela;
         }
 
         // O responsável da linha mudou por fora da célula (pelo detalhe do item): a célula mostra o novo.
-        private void mrd(object? sender, PropertyChangedEventArgs e)
+        private void AoMudarItemLigado(object? sender, PropertyChangedEventArgs e)
         {
             if (e.PropertyName is nameof(ItemOrcamentoTela.CodResponsavel) or nameof(ItemOrcamentoTela.NomeResponsavel))
-                mqp.SincronizarResponsavel(campo, ligada);
+                janela.SincronizarResponsavel(campo, ligada);
         }
     }
 }
