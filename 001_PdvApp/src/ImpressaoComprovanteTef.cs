@@ -40,10 +40,10 @@ public static class ImpressaoComprovanteTef
         var lista = vias.ToList();
         // Non-E-SiTef vias of one side are merged into a single job, so two such transactions give
         // one job with both vias separated by a blank line.
-        var chall = MontarJob(lista.Where(v => v.Provedor != ProvedorTef.SiTef).Select(v => v.Via));
+        var linhasJuntas = MontarJob(lista.Where(v => v.Provedor != ProvedorTef.SiTef).Select(v => v.Via));
         // A side with no printable non-E-SiTef via yields no job at all, rather than an empty job
         // with only the dashes.
-        if (chall.Count > 0) yield return new Job(chall, false);
+        if (linhasJuntas.Count > 0) yield return new Job(linhasJuntas, false);
         foreach (var esitef in lista.Where(v => v.Provedor == ProvedorTef.SiTef))
         {
             var job = MontarViaLiteral(esitef.Via);

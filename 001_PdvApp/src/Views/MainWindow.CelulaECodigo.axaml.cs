@@ -46,8 +46,8 @@ public partial class MainWindow : Window
 
         // Foco fora da janela ou num botão clicado: a confirmação fica guardada para depois.
         if (ForaDaJanela(novoFoco) ||
-            (novoFoco is Button && e is FocusChangedEventArgs fmudo
-             && fmudo.NavigationMethod == NavigationMethod.Pointer))
+            (novoFoco is Button && e is FocusChangedEventArgs mudanca
+             && mudanca.NavigationMethod == NavigationMethod.Pointer))
         {
             // This replaces any edit already waiting. AguardandoClique is true only when the new
             // focus is a button.
