@@ -15,7 +15,7 @@ public partial class OrdemServicoWindow : Window
     /// Enter em qualquer ponto da janela — devolve o foco ao item em edição
     /// (sem item selecionado: cai no primeiro da lista).
     /// </summary>
-    private void mmf(object? sender, KeyEventArgs e)
+    private void AoEnterNaJanela(object? sender, KeyEventArgs e)
     {
         // Only acts when editing is allowed and there are items, so Itens[0] below is never read
         // on an empty list; otherwise Enter is left unhandled for other controls.
@@ -24,7 +24,7 @@ public partial class OrdemServicoWindow : Window
         FocarCelula(Vm.ItemSelecionado ?? Vm.Itens[0], 0);
     }
 
-    private void mmg(object? sender, TextChangedEventArgs e)
+    private void AoMudarTextoKm(object? sender, TextChangedEventArgs e)
     {
         // O movimento só aceita inteiro. O guard de igualdade evita reentrância.
         var texto = CampoKm.Text ?? "";
@@ -34,7 +34,7 @@ public partial class OrdemServicoWindow : Window
         if (numerico != texto) CampoKm.Text = numerico;
     }
 
-    private void mmh(object? sender, AvaloniaPropertyChangedEventArgs e)
+    private void AoAbrirListaDeVeiculos(object? sender, AvaloniaPropertyChangedEventArgs e)
     {
         if (e.Property != AutoCompleteBox.IsDropDownOpenProperty) return;
         // Remembers the vehicle only when a vehicle code above zero is chosen; otherwise null.
