@@ -12,7 +12,7 @@ using Avalonia.Media.Immutable;
 using Avalonia.Styling;
 using Pdv.App.ViewModels;
 using System;
-using Forma = Avalonia.Controls.Shapes.Path;
+using Path = Avalonia.Controls.Shapes.Path;
 
 namespace Pdv.App.Views;
 
@@ -171,7 +171,7 @@ public partial class ImportarOrcamentoWindow : Window
                         CornerRadius = new CornerRadius(10),
                         Background = new ImmutableSolidColorBrush(0x26FFFFFFu),
                         VerticalAlignment = VerticalAlignment.Center,
-                        Child = new Forma
+                        Child = new Path
                         {
                             Width = 22,
                             Height = 22,
@@ -319,14 +319,14 @@ public partial class ImportarOrcamentoWindow : Window
         {
             Classes = { "lista" },
             [ToolTip.TipProperty] = "Listar vendedores",
-            Content = Recurso(new Forma
+            Content = Recurso(new Path
             {
                 Width = 12,
                 Height = 12,
                 Stretch = Stretch.Uniform,
                 StrokeThickness = 1.8,
                 Data = Geometry.Parse("M6 9l6 6 6-6")
-            }, Forma.StrokeProperty, "PdvRotulo")
+            }, Path.StrokeProperty, "PdvRotulo")
         };
         listarVendedores.Click += AoListarVendedores;
 
@@ -448,14 +448,14 @@ public partial class ImportarOrcamentoWindow : Window
             Classes = { "calendario" },
             [ToolTip.TipProperty] = dica,
             Flyout = new Flyout { Placement = PlacementMode.BottomEdgeAlignedRight, Content = calendario },
-            Content = Recurso(new Forma
+            Content = Recurso(new Path
             {
                 Width = 17,
                 Height = 17,
                 Stretch = Stretch.Uniform,
                 StrokeThickness = 1.7,
                 Data = Geometry.Parse(IconeCalendario)
-            }, Forma.StrokeProperty, "MarcaSecundaria")
+            }, Path.StrokeProperty, "MarcaSecundaria")
         };
 
         return new Grid { Children = { campo, botao } };
@@ -541,7 +541,7 @@ public partial class ImportarOrcamentoWindow : Window
                     Width = 58,
                     Height = 58,
                     CornerRadius = new CornerRadius(29),
-                    Child = Recurso(new Forma
+                    Child = Recurso(new Path
                     {
                         Width = 26,
                         Height = 26,
@@ -551,7 +551,7 @@ public partial class ImportarOrcamentoWindow : Window
                         StrokeThickness = 1.7,
                         StrokeLineCap = PenLineCap.Round,
                         Data = Geometry.Parse(IconeBusca)
-                    }, Forma.StrokeProperty, "MarcaSecundaria")
+                    }, Path.StrokeProperty, "MarcaSecundaria")
                 }, Border.BackgroundProperty, "MarcaSuave"),
                 new TextBlock
                 {
@@ -576,7 +576,7 @@ public partial class ImportarOrcamentoWindow : Window
             Spacing = 12,
             Children =
             {
-                Recurso(new Forma
+                Recurso(new Path
                 {
                     Classes = { "girando" },
                     Data = Geometry.Parse("M12 2a10 10 0 0 1 10 10"),
@@ -586,7 +586,7 @@ public partial class ImportarOrcamentoWindow : Window
                     Width = 26,
                     Height = 26,
                     HorizontalAlignment = HorizontalAlignment.Center
-                }, Forma.StrokeProperty, "MarcaSecundaria"),
+                }, Path.StrokeProperty, "MarcaSecundaria"),
                 Recurso(new TextBlock
                 {
                     Text = "Consultando os orçamentos no ERP…",
@@ -724,7 +724,7 @@ public partial class ImportarOrcamentoWindow : Window
             Spacing = 9,
             Children =
             {
-                new Border { Classes = { "iconeSecao" }, Child = new Forma { Data = Geometry.Parse(icone) } },
+                new Border { Classes = { "iconeSecao" }, Child = new Path { Data = Geometry.Parse(icone) } },
                 new TextBlock { Classes = { "secao" }, Text = texto }
             }
         }
@@ -734,7 +734,7 @@ public partial class ImportarOrcamentoWindow : Window
     {
         Children =
         {
-            new Forma { Data = Geometry.Parse(icone) },
+            new Path { Data = Geometry.Parse(icone) },
             new TextBlock { Text = texto }
         }
     };
