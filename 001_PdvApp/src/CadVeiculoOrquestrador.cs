@@ -56,7 +56,7 @@ public sealed class CadVeiculoOrquestrador {
       BuscarProprietarios: async texto => {
         // Text that parses as a positive number is also tried as a customer code; zero, negatives
         // and non-numeric text search by name only.
-        long? cod = long.TryParse(texto, out var n) && n > 0 ? n : (long?)null;
+        long? cod = long.TryParse(texto, out var n) && n > 0 ? n : null;
         System.Collections.Generic.IReadOnlyList<ClienteFinanceiro> lista =
           await clientes.BuscarClientesAsync(cod, texto);
         // Customers without a name are dropped from the list, and ProprietarioPorCodigo rejects

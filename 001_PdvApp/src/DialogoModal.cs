@@ -104,7 +104,7 @@ public static class DialogoModal
     {
         // Returns null when nothing is focused, when the window itself holds focus, or when the
         // focused control sits in another top level, such as the dialog.
-        if (((TopLevel)janela).FocusManager?.GetFocusedElement() is not Control foco ||
+        if (janela.FocusManager?.GetFocusedElement() is not Control foco ||
             ReferenceEquals(foco, janela) ||
             !ReferenceEquals(TopLevel.GetTopLevel(foco), janela))
         {

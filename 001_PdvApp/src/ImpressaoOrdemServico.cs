@@ -160,7 +160,7 @@ public static class ImpressaoOrdemServico
         // PDF and the printed page on the same layout.
         return impressao.ImprimirAsync(dona, Rotina, Titulo, avisarErro,
             montarAsync: (loja, comCabecalho) => Task.FromResult(
-                (IReadOnlyList<LinhaCupom>)CupomOrdemServico.Montar(dados, loja, comCabecalho)),
+                CupomOrdemServico.Montar(dados, loja, comCabecalho)),
             montarFolha: (loja, formato, logo) => CupomOrdemServico.MontarFolha(dados, loja, formato, logo, 300f),
             false,
             false,

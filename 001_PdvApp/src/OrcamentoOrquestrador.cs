@@ -378,7 +378,7 @@ public sealed class OrcamentoOrquestrador
                     f.Cliente?.CodPessoa, f.Vendedor?.CodVendedor, null), ct);
                 // Sem rede ou sem sessão, só os orçamentos deste caixa.
                 var remotos = !System.Net.NetworkInformation.NetworkInterface.GetIsNetworkAvailable() || string.IsNullOrWhiteSpace(_api.Token)
-                    ? (IEnumerable<OrcamentoResumo>)[]
+                    ? []
                     : (await _sync.BaixarCapasAsync(f.Cliente?.CodPessoa, f.Vendedor?.CodVendedor, ct))
                         .Where(c => !c.Cancelado && (f.Inicio is null || c.DataOrcamento.Date >= f.Inicio.Value.Date)
                             && (f.Fim is null || c.DataOrcamento.Date <= f.Fim.Value.Date))

@@ -98,7 +98,7 @@ public partial class ConfiguracaoViewModel : ViewModelBase
         // The system printer and port lists are filled before any Carregar call. Carregar only
         // adds stored entries that are missing from them.
         CarregarListasDoSistema();
-        ((INotifyPropertyChanged)ConfirmarCommand).PropertyChanged += AoMudarConfirmar;
+        ConfirmarCommand.PropertyChanged += AoMudarConfirmar;
     }
 
     /// <summary>

@@ -189,7 +189,7 @@ public partial class CadVeiculoWindow : Window
         CampoCadVeiculo.Cor => CampoCor,
         CampoCadVeiculo.Chassi => CampoChassi,
         CampoCadVeiculo.AnoModelo => CampoAnoModelo,
-        _ => (Control)CampoKm,
+        _ => CampoKm,
     });
 
     private static void Focar(Control campo)

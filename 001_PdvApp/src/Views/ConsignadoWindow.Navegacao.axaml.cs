@@ -707,7 +707,7 @@ private void FocarPeloErro()
             if (!IsVisible || Vm?.PodeEditar != true) return;
 
             var alvo = ListaItens.GetVisualDescendants().OfType<TextBox>()
-                .FirstOrDefault(t => t.DataContext == (object)destino && t.Classes.Contains(classe));
+                .FirstOrDefault(t => t.DataContext == destino && t.Classes.Contains(classe));
 
             if (alvo != null) FocarSelecionando(alvo);
         }, DispatcherPriority.Background);

@@ -66,7 +66,7 @@ public partial class ImportarPreVendaWindow : Window
         Closing += (_, _) => _consulta?.Cancel();
 
         // Enter com o dropdown fechado passa ao campo seguinte.
-        ((InputElement)CampoCliente).KeyDown += (_, e) =>
+        CampoCliente.KeyDown += (_, e) =>
         {
             if (e.Key == Key.Enter && !CampoCliente.IsDropDownOpen)
             {
@@ -87,7 +87,7 @@ public partial class ImportarPreVendaWindow : Window
             if (!string.IsNullOrEmpty(e.Text) && !e.Text.All(char.IsDigit))
                 e.Handled = true;
         }, RoutingStrategies.Tunnel);
-        ((InputElement)CampoPedido).KeyDown += async (_, e) =>
+        CampoPedido.KeyDown += async (_, e) =>
         {
             // Enter: com o número do pedido preenchido, busca; sem ele, passa à data inicial.
             if (e.Key != Key.Enter)
@@ -101,7 +101,7 @@ public partial class ImportarPreVendaWindow : Window
                 FocarTexto(CampoDataInicial);
         };
 
-        ((InputElement)CampoVendedor).KeyDown += (_, e) =>
+        CampoVendedor.KeyDown += (_, e) =>
         {
             if (e.Key == Key.Enter && !CampoVendedor.IsDropDownOpen)
             {
@@ -117,7 +117,7 @@ public partial class ImportarPreVendaWindow : Window
         EscolhaNoCombo.GuardarEscolhaAoAbrir(CampoCliente, item => (item as PessoaLinha)?.Nome);
         EscolhaNoCombo.GuardarEscolhaAoAbrir(CampoVendedor, item => (item as PessoaLinha)?.Nome);
 
-        ((InputElement)CampoDataInicial).KeyDown += (_, e) =>
+        CampoDataInicial.KeyDown += (_, e) =>
         {
             if (e.Key == Key.Enter)
             {
@@ -125,7 +125,7 @@ public partial class ImportarPreVendaWindow : Window
                 FocarTexto(CampoDataFinal);
             }
         };
-        ((InputElement)CampoDataFinal).KeyDown += async (_, e) =>
+        CampoDataFinal.KeyDown += async (_, e) =>
         {
             if (e.Key == Key.Enter)
             {

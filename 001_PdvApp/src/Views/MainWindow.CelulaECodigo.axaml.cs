@@ -166,7 +166,7 @@ public partial class MainWindow : Window
                 destino.Focus();
                 // Focus may be refused, for example by a disabled or hidden control. Comparing
                 // with the focused element catches that case.
-                if (FocusManager?.GetFocusedElement() != (object)destino)
+                if (FocusManager?.GetFocusedElement() != destino)
                     CampoCodigo.Focus();
             }
         });

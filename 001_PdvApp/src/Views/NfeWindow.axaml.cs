@@ -106,7 +106,7 @@ public partial class NfeWindow : Window
 		if (vm == null)
 			return;
 
-		((System.ComponentModel.CancelEventArgs)e).Cancel = true;
+		e.Cancel = true;
 
 		// The close is already cancelled here, so during loading or emission the request is simply
 		// dropped rather than deferred.
@@ -448,7 +448,7 @@ public partial class NfeWindow : Window
 						return;
 
 					// Falls back to the list itself when the row has no realized container.
-					Control container = ListaItens.ContainerFromItem(item) ?? (Control)ListaItens;
+					Control container = ListaItens.ContainerFromItem(item) ?? ListaItens;
 					container.Focus(NavigationMethod.Tab);
 				}, DispatcherPriority.Background);
 

@@ -395,7 +395,7 @@ namespace Pdv.App.Views
                 {
                     // Only the field holding keyboard focus writes back, so the programmatic
                     // updates made by the recalculations do not feed back into each other.
-                    if (!(((InputElement)campo).IsKeyboardFocusWithin && Vm is { PodeEditar: true, TemProdutoEntrada: true } v)) return;
+                    if (!(campo.IsKeyboardFocusWithin && Vm is { PodeEditar: true, TemProdutoEntrada: true } v)) return;
                     // Quantity and unit price drive the total; typing in the total drives the unit
                     // price instead.
                     if (campo == CampoQtd)            { v.QuantidadeEntrada = campo.Text ?? ""; v.RecalcularTotalEntrada(); }

@@ -421,7 +421,7 @@ public partial class OrdemServicoWindow
         AoEnter(CampoObs, () => CampoObsInterna);
         AoEnter(CampoObsInterna, () => CampoCodigo);
 
-        ((InputElement)CampoQtd).KeyDown += (_, e) =>
+        CampoQtd.KeyDown += (_, e) =>
         {
             // Quantity and unit price recompute the total before focus moves on, so the total
             // field shows the current value.
@@ -430,14 +430,14 @@ public partial class OrdemServicoWindow
             Vm.RecalcularTotalEntrada();
             FocarSelecionando(CampoUnitario);
         };
-        ((InputElement)CampoUnitario).KeyDown += (_, e) =>
+        CampoUnitario.KeyDown += (_, e) =>
         {
             if (e.Key != Key.Enter || Vm?.PodeEditar != true) { return; }
             e.Handled = true;
             Vm.RecalcularTotalEntrada();
             FocarSelecionando(CampoTotal);
         };
-        ((InputElement)CampoTotal).KeyDown += async (_, e) =>
+        CampoTotal.KeyDown += async (_, e) =>
         {
             if (e.Key != Key.Enter || Vm?.PodeEditar != true) { return; }
             e.Handled = true;
@@ -527,7 +527,7 @@ public partial class OrdemServicoWindow
         }, RoutingStrategies.Tunnel, handledEventsToo: false);
 
         // ENTER na lista abre a primeira célula editável da linha.
-        ((InputElement)ListaItens).KeyDown += (_, e) =>
+        ListaItens.KeyDown += (_, e) =>
         {
             if (e.Key != Key.Enter || Vm is not { PodeEditar: true, TemItens: true })
             {
@@ -555,7 +555,7 @@ public partial class OrdemServicoWindow
 
     private static void AoEnter(TextBox campo, Func<Control> proximo)
     {
-        ((InputElement)campo).KeyDown += (_, e) =>
+        campo.KeyDown += (_, e) =>
         {
             if (e.Key != Key.Enter)
             {
