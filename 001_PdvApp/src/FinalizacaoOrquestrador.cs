@@ -30,7 +30,7 @@ public static partial class FinalizacaoOrquestrador
     private const string FraseClienteComTef = "Quando tem transação TEF, para trocar o cliente que muda o desconto de fidelidade voce tem que cancelar a transação TEF.";
 
     /// <summary>Tipo da forma de pagamento TROCA (voucher e Haver).</summary>
-    private const int FormaTroca = 8;
+    internal const int FormaTroca = 8;
 
     /// <summary>
     /// Abre a tela de finalização e resolve quando o atendente conclui ou desiste.

@@ -350,7 +350,7 @@ public static class FinalizacaoOsOrquestrador
 
             var forma = escolhida.Forma;
             // Type 8 is refused outright because this screen has no voucher number to attach.
-            if (forma.TpoForma == 8)
+            if (forma.TpoForma == FinalizacaoOrquestrador.FormaTroca)
             {
                 // Troca precisa do nº de voucher, que este passo ainda não coleta
                 // (FormFinalizacao.pas:941-946).

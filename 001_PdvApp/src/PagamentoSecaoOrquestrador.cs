@@ -143,7 +143,7 @@ public sealed class PagamentoSecaoOrquestrador
         }
 
         var forma = escolha.Forma;
-        if (forma.TpoForma == 8)
+        if (forma.TpoForma == FinalizacaoOrquestrador.FormaTroca)
         {
             // Troca pede Voucher.
             await AvisarAsync(
