@@ -8,7 +8,7 @@ using Pdv.App.ViewModels;
 
 namespace Pdv.App.Views {
     /// <summary>
-    /// UI-32 — Venda em consignado: escolhe o fornecedor dono do estoque.
+    /// Venda em consignado: escolhe o fornecedor dono do estoque.
     /// </summary>
     public partial class ConsignadoWindow : Window
     {
