@@ -187,14 +187,14 @@ public static class FinalizacaoOsOrquestrador
             catch (Exception e) when (e is not OutOfMemoryException)
             {
                 // Sem a consulta o crédito ficaria errado. Só quando o limite é validado
-                // e o caixa está sem internet a venda segue sem consultar, marcada como falha.
+                // e o caixa tem internet a venda segue sem a consulta, marcada como falha.
                 if (!config.FlgValidarLimiteCredito || e is SessaoDoErpRecusadaException ||
                     !await limiteCredito.TemInternetAsync())
                 {
                     // Returning here leaves saldoCreditoConhecido false. The sale then carries no
                     // known balance instead of being treated as debt-free. This happens when the
-                    // limit is not validated, when the ERP session was refused, or when there is
-                    // internet and the query still failed.
+                    // limit is not validated, when the ERP session was refused, or when there is no
+                    // internet.
                     return;
                 }
                 saldo = 0;
