@@ -1,4 +1,4 @@
-// Stand-in for the company's ERP back end that 005_PdvSyncApi talks to (sign-in, users, profiles,
+// Stand-in for the company's ERP back end that Pdv.Sync talks to (sign-in, users, profiles,
 // licence, billing, brand, registers, the data load, the records the register sends, quotes,
 // pre-sales, consignments, service orders, receivables, customers, vehicles, receipt upload, NF-e
 // registration), plus the CEP lookup (/cep) and the WhatsApp sender (/whatsapp). It keeps in memory
