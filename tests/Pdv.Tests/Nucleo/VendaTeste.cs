@@ -62,6 +62,24 @@ public sealed class VendaTeste
     }
 
     [Fact]
+    public async Task FiltroNaoFiscalDeixaDeForaAVendaComNfe()
+    {
+        using var banco = new BancoDeTeste();
+        banco.Executar("insert into tb_pdv (cod_empresa, cod_loja, num_pdv, num_ultimo_cupom) values (1, 1, 1, 0)");
+        var vendas = new VendaRepositorio(banco.Fabrica, 1, 1, 1, 1);
+        var agora = DateTime.Now;
+        var dinheiro = new FormaIncluida { CodForma = 1, DesForma = "DINHEIRO", TpoForma = 0, ValRecebido = 10m, DtaVencimento = agora };
+        var comum = await vendas.GravarAsync(new VendaParaGravar("", "", 0m, 0m, 10m, null, null, 10m, 0m, [], [dinheiro]));
+        var nfe = await vendas.GravarAsync(new VendaParaGravar("", "", 0m, 0m, 10m, null, null, 10m, 0m, [], [dinheiro]));
+        banco.Executar($"update tb_venda set flg_nfe = true where cod_venda = {nfe.CodVenda}");
+
+        // A venda com NF-e é do filtro NF-e, não do não fiscal.
+        var pagina = await new VendasCaixaRepositorio(banco.Fabrica, 1, 1, 1, 1).ConsultarAsync(new ConsultaVendasCaixa(
+            agora.AddDays(-1), agora.AddDays(1), null, SituacaoVendaCaixa.Todas, EnvioVendaCaixa.Todos, TipoVendaCaixa.NaoFiscal, 1, 50));
+        Assert.Equal([comum.CodVenda], pagina.Itens.Select(v => v.CodVenda));
+    }
+
+    [Fact]
     public async Task VoucherDeCaixaComDoisDigitosSegueOContador()
     {
         using var banco = new BancoDeTeste();
