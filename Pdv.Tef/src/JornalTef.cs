@@ -152,9 +152,7 @@ public sealed class JornalTef
         {
             // The month folder comes from CriadaEm in local time, the same rule MoverParaHistorico
             // uses; a different rule would look in the wrong month.
-            var mes = transacao.CriadaEm.LocalDateTime.ToString("yyyyMM");
-            var pasta = Path.Combine(PastaHistorico, mes);
-            var arquivo = Path.Combine(pasta, Path.GetFileName(ArquivoPendente(transacao)));
+            var arquivo = ArquivoHistorico(transacao);
             if (!File.Exists(arquivo)) return false;
             TransacaoTef? noDisco;
             await using (var stream = new FileStream(arquivo, FileMode.Open, FileAccess.Read, FileShare.Read))
