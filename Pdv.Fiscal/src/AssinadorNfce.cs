@@ -99,8 +99,8 @@ public static class AssinadorNfce
     /// <summary>
     /// True se <paramref name="xmlNfeAssinado"/> é uma NFC-e assinada
     /// <b>para a chave</b> <paramref name="chaveEsperada"/>. Exige: Id do
-    /// <c>infNFe</c> = "NFe" + chave; exatamente uma <c>Signature</c>; e que a
-    /// assinatura bata com o conteúdo.
+    /// <c>infNFe</c> = "NFe" + chave; exatamente uma <c>Signature</c>, com uma só
+    /// <c>Reference</c>, a esse infNFe; e que a assinatura bata com o conteúdo.
     /// Falha de forma segura: XML malformado, assinatura ausente/duplicada ou
     /// chave inválida retornam False.
     /// </summary>
@@ -129,6 +129,11 @@ public static class AssinadorNfce
 
             SignedXml signed = new(doc);
             signed.LoadXml(elemento);
+            // Its one reference must be this infNFe: a signature over another element says
+            // nothing of the document's content.
+            if (signed.SignedInfo!.References.Count != 1
+                || ((Reference)signed.SignedInfo.References[0]!).Uri != "#" + idEsperado)
+                return false;
             return signed.CheckSignature();
         }
         catch (Exception ex) when (ex is XmlException

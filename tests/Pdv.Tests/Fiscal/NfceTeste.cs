@@ -80,4 +80,14 @@ public sealed class NfceTeste(SefazDeTeste sefaz)
         RegistroRecusaNfce.Registrar(new ResultadoEmissao(false, false, "", 7, 1, "", 539, "Duplicidade de NF-e", ""), 1, pasta);
         Assert.Contains("NAO AUTORIZADA: 539 - Duplicidade de NF-e", File.ReadAllText(Path.Combine(pasta, RegistroRecusaNfce.NomeLog)));
     }
+
+    [Fact]
+    public void Assinatura_de_outro_elemento_nao_vale_para_a_chave_da_NFCe()
+    {
+        var chave = new string('1', 44);
+        var xml = $"""<NFe xmlns="http://www.portalfiscal.inf.br/nfe"><infNFe Id="NFe{chave}"><vNF>21.25</vNF></infNFe><evento><infEvento Id="ID1"/></evento></NFe>""";
+        using var certificado = sefaz.Certificado();
+        Assert.True(AssinadorNfce.VerificarParaChave(AssinadorNfce.Assinar(xml, certificado), chave));
+        Assert.False(AssinadorNfce.VerificarParaChave(AssinadorNfce.AssinarEvento(xml, certificado), chave));
+    }
 }
