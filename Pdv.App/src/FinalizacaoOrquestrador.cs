@@ -1742,6 +1742,12 @@ public static partial class FinalizacaoOrquestrador
                     pagamentos.Remover(forma);
                 }
                 Recalcular();
+                // A reversal that was only requested has left the sale, but the charge stands
+                // until the next opening's check ends it: the register is told so.
+                if (desfeita.EmAndamento || desfeita.Pendente)
+                {
+                    vm.AvisarErro("O cancelamento desta transação foi pedido ao TEF e ainda não terminou: ele será conferido na próxima abertura da finalização. CONFIRA A MAQUININHA antes de cobrar de novo.");
+                }
                 await ImprimirCancelamentosTefAsync(janela, tef, fabrica, usuario, numCaixa);
                 return;
             }
