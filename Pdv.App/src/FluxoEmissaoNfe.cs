@@ -522,10 +522,10 @@ internal sealed class FluxoEmissaoNfe
             return Fechamento;
         }
 
-        // Enviando means SEFAZ may still have received the note; voiding that
+        // Enviando or Indeterminada means SEFAZ may still have received the note; voiding that
         // number could contradict an authorization.
         if (jornal.TentativasNfe.Any(t =>
-                t.Estado is EstadoTentativaNfe.Enviando))
+                t.Estado is EstadoTentativaNfe.Enviando or EstadoTentativaNfe.Indeterminada))
         {
             Fechamento = ResultadoTelaNfe.Indeterminada(TextoIndeterminada(
                 "a última transmissão desta NF-e ficou sem desfecho conhecido; a desistência não foi registrada."));
@@ -566,8 +566,8 @@ internal sealed class FluxoEmissaoNfe
     {
         var jornal = _jornal;
         if (jornal is null || Encerrado) return null;
-        // EncerrarAoVoltar also counts Indeterminada as unresolved, unlike
-        // DesistirAsync and ImpedimentoDoJornal.
+        // EncerrarAoVoltar also counts Indeterminada as unresolved, like DesistirAsync and
+        // unlike ImpedimentoDoJornal.
         var temTentativaSemDesfecho = jornal.TentativasNfe.Any(t => t.Estado is EstadoTentativaNfe.Enviando
             or EstadoTentativaNfe.Indeterminada);
         var reserva = ReservaAtual;
