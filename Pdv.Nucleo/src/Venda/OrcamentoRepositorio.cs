@@ -1299,13 +1299,17 @@ public sealed class OrcamentoRepositorio
         foreach (LinhaEspelhoLocal antigo in antigos)
         {
             bool duplicata = antigo.CodVenda != reaproveitar?.CodVenda;
-            // The reused copy's children are deleted only when new items arrived. Duplicates
+            // The reused copy's items are deleted only when new items arrived, and its payments
+            // when new items or a payment list arrived, as those are inserted below. Duplicates
             // always lose them together with their header.
             if (duplicata || itens is not null)
             {
                 await conexao.ExecuteAsync(new CommandDefinition(
                     "delete from tb_pre_venda_item where cod_venda = @codVenda",
                     new { antigo.CodVenda }, tx, cancellationToken: ct)).ConfigureAwait(false);
+            }
+            if (duplicata || itens is not null || e.Formas is not null)
+            {
                 await conexao.ExecuteAsync(new CommandDefinition(
                     """
                     delete from tb_pre_venda_financeiro
@@ -1651,7 +1655,8 @@ public sealed class OrcamentoRepositorio
         await using NpgsqlConnection conexao = await _fabrica.AbrirAsync(ct).ConfigureAwait(false);
         await using NpgsqlTransaction tx = await conexao.BeginTransactionAsync(ct).ConfigureAwait(false);
 
-        // Travar a capa evita duas baixas concorrentes calcularem a mesma soma incremental.
+        // Travar a capa enfileira duas baixas concorrentes; a que leu antes da outra gravar é
+        // recusada abaixo, em vez de somar sobre o devolvido antigo.
         long? travada = await conexao.ExecuteScalarAsync<long?>(new CommandDefinition(
             """
             select cod_venda from tb_pre_venda
@@ -1678,8 +1683,8 @@ public sealed class OrcamentoRepositorio
             decimal valorPago = RoundAbnt.Arredondar(
                 (linha.Qtd - l.QtdDevolvida) * linha.ValUnitarioLiquido,
                 2);
-            // The update refuses transformed lines, so a line transformed after the read is not
-            // touched.
+            // The update refuses transformed lines, and lines whose returns changed after the read
+            // (another settlement that locked the header first), so neither is touched.
             int atualizado = await conexao.ExecuteAsync(new CommandDefinition(
                 """
                 update tb_pre_venda_item
@@ -1694,10 +1699,12 @@ public sealed class OrcamentoRepositorio
                   and cod_item = @codItem
                   and cod_empresa = @codEmpresa and cod_loja = @codLoja
                   and coalesce(flg_transformado, false) = false
+                  and coalesce(qtd_devolvido_condicional, 0) = @qtdDevolvidaLida
                 """,
                 new
                 {
                     l.QtdDevolvida,
+                    qtdDevolvidaLida = linha.QtdDevolvida,
                     l.DtaDevolucao,
                     l.Status,
                     l.ValDescontoVenda,
@@ -1714,7 +1721,7 @@ public sealed class OrcamentoRepositorio
                 .ConfigureAwait(false);
             if (atualizado != 1)
             {
-                // Uma linha sumiu ou apareceu entre a leitura e esta atualização.
+                // Uma linha sumiu, apareceu ou mudou entre a leitura e esta atualização.
                 throw new InvalidOperationException(_msgMudouNaEdicao);
             }
         }

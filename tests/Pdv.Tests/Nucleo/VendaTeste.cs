@@ -91,6 +91,48 @@ public sealed class VendaTeste
         Assert.Equal("123", Pdv.Nucleo.Caixa.ValePresente.GerarNumero(12, 122));
     }
 
+    [Fact]
+    public async Task ReenvioDoErpSemItensTrocaOsPagamentosDoEspelho()
+    {
+        using var banco = new BancoDeTeste();
+        var repo = new OrcamentoRepositorio(banco.Fabrica, 1, 1, 1, 1);
+        var dinheiro = new PagamentoOrcamento(1, "DINHEIRO", 0, 30m, DateTime.Today, 0, 1, 0, 0m);
+        var documento = new OrcamentoEspelho(77, 5, 1, DateTime.Today, null, 0, 0, "", "", 0m, 0m, 30m, false, [], [dinheiro]);
+        await repo.EspelharAsync(documento);
+
+        // O ERP reenvia o documento já enviado com o pagamento mudado e sem a lista de itens.
+        var cod = await repo.EspelharAsync(documento with { Itens = null!, Formas = [dinheiro with { ValPagamento = 20m }] });
+
+        await using var conexao = await banco.Fabrica.AbrirAsync();
+        Assert.Equal([20m], await conexao.QueryAsync<decimal>(
+            "select val_pagamento from tb_pre_venda_financeiro where cod_venda = @cod", new { cod }));
+    }
+
+    [Fact]
+    public async Task BaixaDoConsignadoLidaAntesDeOutraGravarNaoApagaAsDevolucoesDela()
+    {
+        using var banco = new BancoDeTeste();
+        var repo = new OrcamentoRepositorio(banco.Fabrica, 1, 1, 1, 1, "C");
+        var camisa = new ItemOrcamentoEspelho(1, 10, 5m, 10m, 0m, 0m, 0m, 0m, 50m, "CAMISA", false, "Em Aberto");
+        var cod = await repo.EspelharAsync(new OrcamentoEspelho(77, 5, 1, DateTime.Today, null, 0, 0, "", "", 0m, 0m, 50m, false, [camisa]));
+
+        // Outra baixa trava a capa e devolve 1 camisa; esta lê antes dela gravar (fatura 3, devolve 2).
+        await using var outra = await banco.Fabrica.AbrirAsync();
+        await using var tx = await outra.BeginTransactionAsync();
+        await outra.ExecuteAsync("select 1 from tb_pre_venda where cod_venda = @cod for update", new { cod }, tx);
+        var esta = repo.AplicarBaixaConsignadoAsync(cod, [new BaixaItemConsignado(1, 3m)]);
+        await using (var olhar = await banco.Fabrica.AbrirAsync())
+            while (!esta.IsCompleted && await olhar.ExecuteScalarAsync<long>(
+                       "select count(*) from pg_stat_activity where datname = current_database() and wait_event_type = 'Lock'") == 0)
+                await Task.Delay(20);
+        await outra.ExecuteAsync("update tb_pre_venda_item set qtd_devolvido_condicional = 1 where cod_venda = @cod", new { cod }, tx);
+        await tx.CommitAsync();
+
+        await Assert.ThrowsAsync<InvalidOperationException>(() => esta);
+        Assert.Equal(1m, await outra.ExecuteScalarAsync<decimal>(
+            "select qtd_devolvido_condicional from tb_pre_venda_item where cod_venda = @cod", new { cod }));
+    }
+
     private static ItemVenda Registrar(CarrinhoVenda carrinho, ProdutoParaVenda produto, decimal qtd, decimal preco, DateTime agora) =>
         ItemVenda.Registrar(carrinho.ProximaSeq, produto, qtd, preco, 0m, TipoDesconto.Valor,
             PrecificacaoItem.TotalDoItem(qtd, preco, 0m, TipoDesconto.Valor),
