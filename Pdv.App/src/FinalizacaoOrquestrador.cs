@@ -1746,7 +1746,7 @@ public static partial class FinalizacaoOrquestrador
                 // until the next opening's check ends it: the register is told so.
                 if (desfeita.EmAndamento || desfeita.Pendente)
                 {
-                    vm.AvisarErro("O cancelamento desta transação foi pedido ao TEF e ainda não terminou: ele será conferido na próxima abertura da finalização. CONFIRA A MAQUININHA antes de cobrar de novo.");
+                    vm.AvisarErro(TefDaFinalizacao.AvisoCancelamentoPedido);
                 }
                 await ImprimirCancelamentosTefAsync(janela, tef, fabrica, usuario, numCaixa);
                 return;

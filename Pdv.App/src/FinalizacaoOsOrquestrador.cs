@@ -788,7 +788,7 @@ public static class FinalizacaoOsOrquestrador
                 Atualizar();
                 // Estorno só pedido: saiu da venda, mas a cobrança fica até a conferência da próxima abertura.
                 if (desfeito.EmAndamento || desfeito.Pendente)
-                    vm.AvisarErro("O cancelamento desta transação foi pedido ao TEF e ainda não terminou: ele será conferido na próxima abertura da finalização. CONFIRA A MAQUININHA antes de cobrar de novo.");
+                    vm.AvisarErro(TefDaFinalizacao.AvisoCancelamentoPedido);
                 await ImprimirCancelamentosTefAsync(janela, tef, fabrica, usuario, numCaixa);
                 return;
             }

@@ -298,6 +298,10 @@ public sealed class TefDaFinalizacao
             : "A transação pendente no host não foi resolvida: " + resolvida.Mensagem;
     }
 
+    /// <summary>O aviso à operadora quando <see cref="DesfazerOuEstornarAsync"/> só pediu o cancelamento
+    /// (EmAndamento ou Pendente): a transação saiu da venda, mas a cobrança fica até a conferência.</summary>
+    public const string AvisoCancelamentoPedido = "O cancelamento desta transação foi pedido ao TEF e ainda não terminou: ele será conferido na próxima abertura da finalização. CONFIRA A MAQUININHA antes de cobrar de novo.";
+
     /// <summary>
     /// Tira a transação da venda: desfaz a que ainda não foi confirmada, estorna a confirmada. Desfeita, ela
     /// sai do jornal e o comprovante de cancelamento fica para <see cref="RetirarComprovantesDeCancelamento"/>.
